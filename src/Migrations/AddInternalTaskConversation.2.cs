@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace IxreNor.Migrations;
+
+public partial class AddInternalTaskConversation : Migration
+{
+}

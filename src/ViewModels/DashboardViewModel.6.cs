@@ -1,0 +1,8 @@
+using IxreNor.Common;
+
+namespace IxreNor.ViewModels
+{
+    public partial class DashboardViewModel : BaseViewModel
+    {
+    }
+}
