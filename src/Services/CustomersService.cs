@@ -282,7 +282,7 @@ namespace IxreNor.Services
                             Code = dto.Code,
                             CreatedAt = DateTime.UtcNow,
                             RegistrationDate = DateTime.UtcNow,
-                            VisibilityScope = Common.VisibilityScope.Department,
+                            VisibilityScope = (int)Common.VisibilityScope.Department,
                             CreatedByUserId = auth.UserId
                         };
 

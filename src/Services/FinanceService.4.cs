@@ -6,11 +6,8 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.SqlClient;
-using IxreNor.Data;
 using IxreNor.Entities;
 using IxreNor.Infrastructure.Auth;
-using IxreNor.Infrastructure.Numbering;
-using IxreNor.Repositories;
 
 namespace IxreNor.Services;
 

@@ -7,7 +7,6 @@
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
-using IxreNor.Data;
 using IxreNor.Entities;
 
 namespace IxreNor.Services;

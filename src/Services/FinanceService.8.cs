@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using IxreNor.Data;
 using IxreNor.Entities;
 using IxreNor.Infrastructure.Auth;
 

@@ -3,10 +3,7 @@
  */
 using System.Security.Cryptography;
 using Microsoft.EntityFrameworkCore;
-using IxreNor.Data;
 using IxreNor.Entities;
-using IxreNor.Entities.Models;
-using IxreNor.Interfaces;
 
 namespace IxreNor.Services;
 

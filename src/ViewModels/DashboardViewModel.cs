@@ -19,7 +19,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.EntityFrameworkCore;
 using IxreNor.Common;
-using IxreNor.Data;
 using IxreNor.Entities;
 using IxreNor.Infrastructure.Auth;
 using IxreNor.Services;

@@ -1,5 +1,4 @@
 using System.Windows.Threading;
-using IxreNor.Data;
 using IxreNor.Entities;
 
 namespace IxreNor.ViewModels;

@@ -25,7 +25,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using IxreNor;
-using IxreNor.Data;
 using IxreNor.Domain.Legal;
 using IxreNor.Helpers.Stores;
 using IxreNor.Infrastructure.Auth;

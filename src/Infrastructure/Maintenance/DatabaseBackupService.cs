@@ -21,6 +21,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
 using IxreNor.Infrastructure.Runtime;
 
 namespace IxreNor.Infrastructure.Maintenance

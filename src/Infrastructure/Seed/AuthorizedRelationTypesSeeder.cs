@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
 
-using IxreNor.Data;
 using IxreNor.Entities;
 
 namespace IxreNor.Infrastructure.Seed

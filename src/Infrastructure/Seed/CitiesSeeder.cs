@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
-using IxreNor.Data;
 using IxreNor.Entities;
 
 namespace IxreNor.Infrastructure.Seed
