@@ -259,7 +259,7 @@ namespace IxreNor.Services
             => await GetOrCreateAsync<UserDto>("lookup.lawyers", async () =>
             {
                 // Compared ignoring case, so several entries match the same names. A role
-                // qualifies if its trimmed Name is in this set or its trimmed NameAr equals the
+                // qualifies if its trimmed Name is in this set or its trimmed Description (the Arabic name) equals the
                 // literal below.
                 var lawyerRoleNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                 {
@@ -273,13 +273,13 @@ namespace IxreNor.Services
                 // case-insensitive set apply to every name.
                 var roleRows = await db.Roles
                     .AsNoTracking()
-                    .Select(r => new { r.Id, r.Name, r.NameAr })
+                    .Select(r => new { r.Id, r.Name, r.Description })
                     .ToListAsync();
 
                 var roleIds = roleRows
                     .Where(r =>
                         lawyerRoleNames.Contains((r.Name ?? string.Empty).Trim()) ||
-                        (r.NameAr ?? string.Empty).Trim() == "محامي")
+                        (r.Description ?? string.Empty).Trim() == "محامي")
                     .Select(r => r.Id)
                     .Distinct()
                     .ToList();
