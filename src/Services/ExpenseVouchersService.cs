@@ -164,7 +164,7 @@ public sealed class ExpenseVouchersService
         // account; that account must exist and be active, otherwise the voucher is rejected.
         if (!methodParsed)
         {
-            var account = await PaymentAccountsService.FindAccountAsync(db, entity.PaymentAccountId, ct, activeOnly: true)
+            var account = await PaymentAccountsService.FindAccountAsync(db, entity.PaymentAccountId, ct, requireActive: true)
                          .ConfigureAwait(false);
             if (account == null)
             {
@@ -682,11 +682,11 @@ public sealed class ExpenseVouchersService
     /// two below are used only by ValidateUpdate, so creation enforces fewer category links.
     /// </summary>
     private static bool RequiresFreeTextBeneficiary(VoucherCategory category) =>
-        category is VoucherCategory.LegalExpense or VoucherCategory.AdministrativeExpense or VoucherCategory.Other or
-                    VoucherCategory.GovernmentFees;
+        category is VoucherCategory.LegalExpense or VoucherCategory.GeneralExpense or
+                    VoucherCategory.GovernmentExpense;
 
     private static bool RequiresCustomer(VoucherCategory category) =>
-        category is VoucherCategory.CustomerExpense or VoucherCategory.CustomerRefund;
+        category is VoucherCategory.CustomerExpense;
 
     private static bool RequiresEmployee(VoucherCategory category) =>
         category is VoucherCategory.SalaryPayment or VoucherCategory.Bonus or VoucherCategory.Advance;

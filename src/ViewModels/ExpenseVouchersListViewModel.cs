@@ -302,7 +302,7 @@ namespace IxreNor.ViewModels
                 var (vouchers, totalCount) = await _expenseService.GetExpenseVouchersPagedAsync(
                     _pageIndex,
                     _pageSize,
-                    query: Query,
+                    searchQuery: Query,
                     internalNotesFilter: _internalNotesFilter
                 );
 
