@@ -682,8 +682,7 @@ public sealed class ExpenseVouchersService
     /// two below are used only by ValidateUpdate, so creation enforces fewer category links.
     /// </summary>
     private static bool RequiresFreeTextBeneficiary(VoucherCategory category) =>
-        category is VoucherCategory.LegalExpense or VoucherCategory.GeneralExpense or
-                    VoucherCategory.GovernmentExpense;
+        category is VoucherCategory.GeneralExpense or VoucherCategory.GovernmentExpense;
 
     private static bool RequiresCustomer(VoucherCategory category) =>
         category is VoucherCategory.CustomerExpense;
