@@ -28,11 +28,12 @@ public partial class AppDbContext : DbContext
 		// over it.
 		base.OnModelCreating(modelBuilder);
 
-		// The store counts as SQLite when either the runtime edition flag is set or the active
-		// provider reports the SQLite provider name, compared without regard to case. Every
-		// provider-specific choice below reads this one value.
-		var isSqlite = AppRuntimeOptions.IsSqliteEdition ||
-			string.Equals(Database.ProviderName, "Microsoft.EntityFrameworkCore.Sqlite", StringComparison.OrdinalIgnoreCase);
+		// The store counts as SQLite when the active provider reports the SQLite provider name,
+		// compared without regard to case; only when no provider is known does the runtime edition
+		// flag decide. Every provider-specific choice below reads this one value.
+		var isSqlite = Database.ProviderName is { } providerName
+			? string.Equals(providerName, "Microsoft.EntityFrameworkCore.Sqlite", StringComparison.OrdinalIgnoreCase)
+			: AppRuntimeOptions.IsSqliteEdition;
 
 		// Store default for timestamp columns. On SQL Server, GETUTCDATE() returns UTC. On SQLite,
 		// CURRENT_TIMESTAMP also returns UTC, as text. EF leaves a column to this default only
