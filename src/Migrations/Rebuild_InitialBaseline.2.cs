@@ -71,8 +71,8 @@ namespace IxreNor.Migrations
         }
 
         /// <summary>
-        /// Like TeamMembers, both parents use Restrict, so a user's role links must be removed
-        /// before the user or the role can be deleted.
+        /// Like RolePermissions, both foreign keys cascade (as the model configures UserRole), so
+        /// deleting a user or a role also deletes the role links between them.
         /// </summary>
         private static void ConfigureUserRoles<TColumns>(CreateTableBuilder<TColumns> table)
         {
@@ -84,7 +84,7 @@ namespace IxreNor.Migrations
                 principalSchema: "dbo",
                 principalTable: "Roles",
                 principalColumn: "Id",
-                onDelete: ReferentialAction.Restrict);
+                onDelete: ReferentialAction.Cascade);
 
             table.ForeignKey(
                 name: "FK_UserRoles_Users_UserId",
@@ -92,7 +92,7 @@ namespace IxreNor.Migrations
                 principalSchema: "dbo",
                 principalTable: "Users",
                 principalColumn: "Id",
-                onDelete: ReferentialAction.Restrict);
+                onDelete: ReferentialAction.Cascade);
         }
 
         /// <summary>
