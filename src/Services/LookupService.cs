@@ -273,7 +273,7 @@ namespace IxreNor.Services
                 // case-insensitive set apply to every name.
                 var roleRows = await db.Roles
                     .AsNoTracking()
-                    .Select(r => new { r.Id, r.Name, r.NameAr })
+                    .Select(r => new { r.Id, r.Name, NameAr = r.Description })
                     .ToListAsync();
 
                 var roleIds = roleRows

@@ -142,6 +142,12 @@ namespace IxreNor.Services
         }
 
         /// <summary>
+        /// Returns every role, read through RolesService.GetAllAsync (the role picker of
+        /// AssignRolesDialogViewModel looks this method up by name as its last fallback).
+        /// </summary>
+        public Task<List<Role>> GetAllRolesAsync() => new RolesService(_dbFactory).GetAllAsync();
+
+        /// <summary>
         /// Returns the distinct set of permission categories for UI filters.
         /// </summary>
         public async Task<List<string>> GetCategoriesAsync()

@@ -17,6 +17,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using IxreNor.Common;
+using IxreNor.Contracts;
 using IxreNor.Entities;
 using IxreNor.Infrastructure;
 using IxreNor.Infrastructure.Auth;

@@ -372,7 +372,7 @@ namespace IxreNor.ViewModels
                 // and 9 with target 5 sends [3, 9]. Team selections and lead flags are not saved
                 // here; the caller reads them through GetSelectedTeams.
                 var svc = await _usersService.SaveTeamMembersAsync(uid, selectedUserIds);
-                if (!svc.Succeeded)
+                if (!svc.Success)
                 {
                     // Falls back to a fixed text when the service gives no message.
                     Message = svc.Message ?? "تعذّر الحفظ.";
