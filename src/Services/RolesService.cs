@@ -334,8 +334,11 @@ namespace IxreNor.Services
             );
 
             // حِل الأسماء إلى معرّفات الأدوار الفعّالة
+            // Lower-cased on both sides: the set's comparer does not reach the SQL, where SQLite
+            // would otherwise compare case-sensitively.
+            var namesLower = namesSet.Select(n => n.ToLower()).ToList();
             var targetRoleIds = await db.Roles
-                .Where(r => r.IsActive && r.Name != null && namesSet.Contains(r.Name))
+                .Where(r => r.IsActive && r.Name != null && namesLower.Contains(r.Name.ToLower()))
                 .Select(r => new { r.Id, r.Name })   // حفظ الاسمين إن احتجت لاحقًا
                 .ToListAsync();
 
