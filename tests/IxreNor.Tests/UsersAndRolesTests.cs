@@ -72,7 +72,8 @@ public class UsersAndRolesTests
         var upd = await _users.UpdateAsync(new UserUpdateRequest
         { Id = res.Id, Username = "ahmad.ali", FullName = "أحمد علي محمد", Email = "ahmad.ali@office.sa", Phone = "", IsActive = true });
         Assert.True(upd.Succeeded, upd.Message);
-        Assert.Equal(("ahmad.ali", "أحمد علي محمد", ""), ((await _users.GetForEditAsync(res.Id))!.Username, (await _users.GetForEditAsync(res.Id))!.FullName, (await _users.GetForEditAsync(res.Id))!.Phone));
+        edit = await _users.GetForEditAsync(res.Id);
+        Assert.Equal(("ahmad.ali", "أحمد علي محمد", ""), (edit!.Username, edit.FullName, edit.Phone));
 
         Assert.True((await _users.SetActiveAsync(res.Id, false)).Succeeded);
         Assert.Equal(res.Id, Assert.Single((await _users.SearchAsync(new UserSearchFilter { IsActive = false })).Items).Id);
@@ -167,7 +168,8 @@ public class UsersAndRolesTests
         Assert.Equal("يوجد دور آخر بنفس الاسم (الإنجليزي).", (await _roles.CreateAsync("Paralegal", null)).message);
         Assert.Equal("يوجد دور آخر بنفس اسم العرض (العربي).", (await _roles.CreateAsync("Other", "محامٍ")).message);
         Assert.True((await _roles.UpdateAsync(id!.Value, "Clerk", "كاتب")).ok);
-        Assert.Equal(("Clerk", "كاتب"), ((await _roles.GetByIdAsync(id.Value))!.Name, (await _roles.GetByIdAsync(id.Value))!.Description));
+        var renamed = await _roles.GetByIdAsync(id.Value);
+        Assert.Equal(("Clerk", "كاتب"), (renamed!.Name, renamed.Description));
 
         var all = await _roles.GetAllAsync();
         int Role(string n) => all.Single(r => r.Name == n).Id;
