@@ -2405,8 +2405,8 @@ namespace IxreNor.Services
         }
 
         /// <summary>
-        /// Finds a public, non-generic instance Set method that takes a single Type and calls it
-        /// with the entity type. It returns null when no such method exists or the call throws.
+        /// Calls DbContext.Set&lt;TEntity&gt;() for the entity type (EF Core has no Set(Type)). It
+        /// returns null when the call throws.
         /// </summary>
         private static object? InvokeDbSetByType(DbContext db, Type entityClrType)
         {
@@ -2419,14 +2419,13 @@ namespace IxreNor.Services
                     .GetMethods(BindingFlags.Public | BindingFlags.Instance)
                     .FirstOrDefault(m =>
                         m.Name == "Set" &&
-                        !m.IsGenericMethod &&
-                        m.GetParameters().Length == 1 &&
-                        m.GetParameters()[0].ParameterType == typeof(Type));
+                        m.IsGenericMethodDefinition &&
+                        m.GetParameters().Length == 0);
 
                 if (method == null)
                     return null;
 
-                return method.Invoke(db, new object[] { entityClrType });
+                return method.MakeGenericMethod(entityClrType).Invoke(db, null);
             }
             catch
             {

@@ -300,7 +300,8 @@ public sealed class SmtpTaskNotificationService
 
         // The boundary with trailing dashes closes the multipart body.
         sb.AppendLine($"--{boundary}--");
-        return sb.ToString();
+        // SMTP needs CRLF line ends; AppendLine writes the platform's newline (LF outside Windows).
+        return sb.ToString().ReplaceLineEndings("\r\n");
     }
 
     /// <summary>
