@@ -465,13 +465,9 @@ namespace IxreNor.Services
         {
             try
             {
-                if (Application.Current != null && Application.Current.Properties.Contains(AuthContextPropertyKey))
-                {
-                    // A value under the key that is not an AuthContext is ignored and the
-                    // fallbacks are tried.
-                    if (Application.Current.Properties[AuthContextPropertyKey] is AuthContext ctx)
-                        return ctx;
-                }
+                var ctx = ReadFromApplicationProperties();
+                if (ctx != null)
+                    return ctx;
             }
             catch
             {
@@ -496,6 +492,23 @@ namespace IxreNor.Services
                 // benign fallback
             }
 
+            return null;
+        }
+
+        /// <summary>
+        /// Reads the context stored in Application.Properties, or null. Kept apart from
+        /// GetCurrentUser so that where WPF cannot load (the tests on Linux) only this call fails,
+        /// inside GetCurrentUser's try, and the fallbacks are still read.
+        /// </summary>
+        private static AuthContext ReadFromApplicationProperties()
+        {
+            if (Application.Current != null && Application.Current.Properties.Contains(AuthContextPropertyKey))
+            {
+                // A value under the key that is not an AuthContext is ignored and the
+                // fallbacks are tried.
+                if (Application.Current.Properties[AuthContextPropertyKey] is AuthContext ctx)
+                    return ctx;
+            }
             return null;
         }
 
