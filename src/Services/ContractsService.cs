@@ -487,8 +487,8 @@ namespace IxreNor.Services
                 CountHolidaysAsNormalDays = c.CountHolidaysAsNormalDays
             };
 
-            // Attachment sizes are computed in SQL with DATALENGTH, so no file bytes are loaded
-            // here; a null length shows as 0.
+            // Attachment sizes are computed in SQL (DATALENGTH on SQL Server, length() on SQLite), so no
+            // file bytes are loaded here; a null length shows as 0.
             var attachments = await _db.Set<ContractAttachment>()
                 .AsNoTracking()
                 .Where(a => a.ContractId == id)
@@ -498,7 +498,7 @@ namespace IxreNor.Services
                     a.Id,
                     a.FileName,
                     a.ContentType,
-                    Size = SqlServerDbFunctionsExtensions.DataLength(EF.Functions, a.Bytes),
+                    Size = (long?)a.Bytes.Length,
                     a.CreatedAt
                 })
                 .ToListAsync(ct);
@@ -1052,7 +1052,7 @@ namespace IxreNor.Services
 
         /// <summary>
         /// Lists attachment metadata newest first, after the contract-level access check. Sizes
-        /// come from DATALENGTH, so no file bytes are loaded.
+        /// come from the blob length in SQL, so no file bytes are loaded.
         /// </summary>
         public async Task<(int Id, string FileName, string ContentType, long Size, DateTime CreatedAt)[]> ListAttachmentsAsync(int contractId, CancellationToken ct)
         {
@@ -1062,7 +1062,7 @@ namespace IxreNor.Services
                 .AsNoTracking()
                 .Where(a => a.ContractId == contractId)
                 .OrderByDescending(a => a.CreatedAt)
-                .Select(a => new { a.Id, a.FileName, a.ContentType, a.CreatedAt, Size = SqlServerDbFunctionsExtensions.DataLength(EF.Functions, a.Bytes) })
+                .Select(a => new { a.Id, a.FileName, a.ContentType, a.CreatedAt, Size = (long?)a.Bytes.Length })
                 .ToArrayAsync(ct);
 
             return rows

@@ -6,7 +6,7 @@ namespace IxreNor.Services;
 
 public sealed partial class FinanceService
 {
-    public sealed class ReceiptVouchersSearchResult
+    public sealed partial class ReceiptVouchersSearchResult
     {
         /// <summary>
         /// Starts as an empty array, so an unset list reads as empty rather than null.

@@ -9,6 +9,7 @@
 using System.ComponentModel.DataAnnotations;
 using Microsoft.EntityFrameworkCore;
 using IxreNor.Entities;
+using IxreNor.Infrastructure.Auth;
 
 namespace IxreNor.Services;
 
@@ -20,7 +21,7 @@ public sealed partial class FinanceService
     /// </summary>
     public async Task<ReceiptVoucherDto> UpdateReceiptAsync(UpdateReceiptRequest req, AuthContext auth, CancellationToken ct = default)
     {
-        bool isAdminLike = DbService.IsAdminLike(auth);
+        bool isAdminLike = IsAdminLike(auth);
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
 
         ReceiptVoucher voucher = await _db.ReceiptVouchers

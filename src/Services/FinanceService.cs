@@ -72,9 +72,10 @@ public sealed partial class FinanceService
                 var contract = await _db.Contracts
                     .FirstOrDefaultAsync(x => x.Id == pt.ContractId, ct);
 
+                pt.Status = newStatus;
+
                 if (contract != null)
                 {
-                    contract.Status = newStatus;
                     contract.UpdatedAt = now;
                 }
 
@@ -82,7 +83,7 @@ public sealed partial class FinanceService
                 var actor = AuthService.GetCurrentUser();
                 var receiptNo = await GenerateNextReceiptNumberAsync(ct);
                 var customer = await _db.Customers
-                    .FirstOrDefaultAsync(x => x.Id == pt.CustomerId, ct);
+                    .FirstOrDefaultAsync(x => x.Id == contract.CustomerId, ct);
 
                 var method = req.Method;
                 var methodDisplay = BuildMethodDisplay(method, null, null);
@@ -91,7 +92,7 @@ public sealed partial class FinanceService
                 {
                     ReceiptNumber = receiptNo,
                     InvoiceNumber = receiptNo,
-                    CustomerId = pt.CustomerId,
+                    CustomerId = contract.CustomerId,
                     ContractId = pt.ContractId,
                     PaymentTransactionId = pt.Id,
                     Amount = amount,
@@ -101,30 +102,14 @@ public sealed partial class FinanceService
                     PaymentAccountName = null,
                     ReceivedAt = req.ReceivedAtUtc ?? now,
                     Notes = string.IsNullOrWhiteSpace(req.Notes) ? null : req.Notes.Trim(),
-                    CustomerName = customer?.PrimaryDisplayName ?? customer?.DisplayName,
+                    CustomerName = customer?.Name,
                     ContractNumber = contract?.ContractNumber,
                     InstallmentText =
-                        $"قسط #{pt.IndexInContract} — تاريخ الاستحقاق: {pt.DueDate:yyyy-MM-dd}",
+                        $"قسط #{pt.SequenceNo} — تاريخ الاستحقاق: {pt.DueDate:yyyy-MM-dd}",
                     CreatedByUserId = actor.UserId == 0 ? null : actor.UserId,
                 };
 
                 _db.ReceiptVouchers.Add(voucher);
-
-                if (req.PaymentAccountId.HasValue)
-                {
-                    await _db.Account.InsertPaymentAccountLedgerAsync(
-                        accountId: req.PaymentAccountId.Value,
-                        direction: "Debit",
-                        amount: amount,
-                        referenceNo: receiptNo,
-                        entryDate: req.ReceivedAtUtc ?? now,
-                        memo: null,
-                        sourceType: "FinanceReceipt",
-                        sourceId: null,
-                        invoiceNumber: receiptNo,
-                        createdAtUtc: now,
-                        ct: ct);
-                }
 
                 await _db.SaveChangesAsync(ct);
                 await tx.CommitAsync(ct);
@@ -160,92 +145,6 @@ public sealed partial class FinanceService
     }
 
     // ─── Receipt creation ────────────────────────────────────────────────────
-
-    public async Task<ReceiptVoucherDto> CreateReceiptAsync(
-        CreateReceiptRequest req, CancellationToken ct = default)
-    {
-        ValidateCreate(req);
-
-        var auth = AuthService.GetCurrentUser();
-        EnsureCanCreateReceipt(auth);
-        await EnsureCreateOnCustomerAllowedAsync(auth, req.CustomerId, ct);
-
-        // التحقق من وجود حساب التحصيل عند اختياره.
-        if (req.PaymentAccountId.HasValue)
-        {
-            var accountExists = await _db.PaymentAccounts.AsNoTracking()
-                .AnyAsync(x => x.Id == req.PaymentAccountId.Value, ct);
-
-            if (!accountExists)
-                throw new ValidationException("كيان المدفوعات المختار غير موجود.");
-        }
-
-        var receiptNumber = await GenerateNextReceiptNumberAsync(ct);
-        var paymentMethod = req.PaymentAccountId.HasValue ? PaymentMethod.BankTransfer : req.Method;
-        var methodDisplay = req.PaymentAccountId.HasValue
-            ? "تحويل بنكي"
-            : BuildMethodDisplay(req.Method, req.MethodText, null);
-        var voucher = new ReceiptVoucher
-        {
-            ReceiptNumber = receiptNumber,
-            InvoiceNumber = receiptNumber,
-            CustomerId = req.CustomerId,
-            ContractId = req.ContractId,
-            PaymentTransactionId = req.PaymentTransactionId,
-            Amount = req.Amount,
-            Method = paymentMethod,
-            MethodText = methodDisplay,
-            PaymentAccountId = req.PaymentAccountId,
-            PaymentAccountName = null,
-            ReceivedAt = req.ReceivedAtUtc ?? DateTime.UtcNow,
-            Notes = string.IsNullOrWhiteSpace(req.Notes) ? null : req.Notes.Trim(),
-            CustomerName = string.IsNullOrWhiteSpace(req.CustomerName) ? null : req.CustomerName.Trim(),
-            ContractNumber = string.IsNullOrWhiteSpace(req.ContractNumber) ? null : req.ContractNumber.Trim(),
-            InstallmentText = string.IsNullOrWhiteSpace(req.InstallmentText) ? null : req.InstallmentText.Trim(),
-            CreatedByUserId = auth.UserId == 0 ? (int?)null : auth.UserId,
-        };
-
-        _db.ReceiptVouchers.Add(voucher);
-        await _db.SaveChangesAsync(ct);
-
-        if (req.PaymentAccountId.HasValue)
-        {
-            await _db.Account.InsertPaymentAccountLedgerAsync(
-                accountId: req.PaymentAccountId.Value,
-                direction: "Debit",
-                amount: req.Amount,
-                referenceNo: receiptNumber,
-                entryDate: req.ReceivedAtUtc ?? DateTime.UtcNow,
-                memo: req.Notes?.Trim(),
-                sourceType: "FinanceReceipt",
-                sourceId: voucher.Id,
-                invoiceNumber: receiptNumber,
-                createdAtUtc: DateTime.UtcNow,
-                ct: ct);
-        }
-
-        return new ReceiptVoucherDto
-        {
-            Id = voucher.Id,
-            ReceiptNumber = voucher.ReceiptNumber,
-            InvoiceNumber = voucher.InvoiceNumber,
-            CustomerId = voucher.CustomerId,
-            ContractId = voucher.ContractId,
-            PaymentTransactionId = voucher.PaymentTransactionId,
-            Amount = voucher.Amount,
-            Method = voucher.Method,
-            MethodText = voucher.MethodText,
-            PaymentAccountId = voucher.PaymentAccountId,
-            PaymentAccountName = voucher.PaymentAccountName,
-            ReceivedAt = voucher.ReceivedAt,
-            Notes = voucher.Notes,
-            CustomerName = voucher.CustomerName,
-            ContractNumber = voucher.ContractNumber,
-            InstallmentText = voucher.InstallmentText,
-            CreatedAt = voucher.CreatedAt,
-            CreatedByUserId = voucher.CreatedByUserId,
-        };
-    }
 
     public async Task<ReceiptVoucherDto> UpdateReceiptAsync(
         int id, UpdateReceiptRequest req, CancellationToken ct = default)
@@ -327,7 +226,7 @@ public sealed partial class FinanceService
                         ? MapMethodToArabic(req.Method)
                         : req.MethodText.Trim();
                     v.PaymentAccountId = req.PaymentAccountId;
-                    v.PaymentAccountName = accountForBalance?.AccountName;
+                    v.PaymentAccountName = accountForBalance?.Name;
                     v.ReceivedAt = req.ReceivedAtUtc ?? previousReceivedAt;
                     v.Notes = string.IsNullOrWhiteSpace(req.Notes) ? null : req.Notes.Trim();
                 }
@@ -345,9 +244,6 @@ public sealed partial class FinanceService
                 if (financeImpactChanged)
                 {
                     await RebuildContractPaymentsAsync(v.ContractId ?? 0, baseline, ct);
-
-                    if (accountForBalance != null)
-                        accountForBalance.Balance += req.Amount;
                 }
 
                 await _db.SaveChangesAsync(ct);
@@ -432,99 +328,6 @@ public sealed partial class FinanceService
         };
     }
 
-    public async Task<ReceiptVouchersSearchResult> SearchReceiptVouchersAsync(
-        ReceiptVouchersSearchRequest req, CancellationToken ct = default)
-    {
-        req ??= new ReceiptVouchersSearchRequest();
-
-        var query = _db.ReceiptVouchers.AsNoTracking().AsQueryable();
-
-        if (!string.IsNullOrWhiteSpace(req.Query))
-        {
-            var term = req.Query.Trim();
-            query = query.Where(x =>
-                x.ReceiptNumber.Contains(term) ||
-                x.InvoiceNumber.Contains(term) ||
-                (x.CustomerName != null && x.CustomerName.Contains(term)) ||
-                (x.ContractNumber != null && x.ContractNumber.Contains(term)));
-        }
-
-        if (req.CustomerId.HasValue)
-        {
-            var customerId = req.CustomerId.Value;
-            query = query.Where(x => x.CustomerId == customerId);
-        }
-
-        if (req.ContractId.HasValue)
-        {
-            var contractId = req.ContractId.Value;
-            query = query.Where(x => x.ContractId == contractId);
-        }
-
-        if (req.Method.HasValue)
-        {
-            var method = req.Method.Value;
-            query = query.Where(x => x.Method == method);
-        }
-
-        if (req.PaymentAccountId.HasValue)
-        {
-            var accountId = req.PaymentAccountId.Value;
-            query = query.Where(x => x.PaymentAccountId == accountId);
-        }
-
-        if (req.FromUtc.HasValue)
-        {
-            var from = req.FromUtc.Value;
-            query = query.Where(x => x.ReceivedAt >= from);
-        }
-
-        if (req.ToUtc.HasValue)
-        {
-            var to = req.ToUtc.Value;
-            query = query.Where(x => x.ReceivedAt <= to);
-        }
-
-        var total = await query.CountAsync(ct);
-
-        var pageIndex = Math.Max(0, req.PageIndex);
-        var pageSize = req.PageSize <= 0 ? 20 : req.PageSize;
-
-        var items = await query
-            .OrderByDescending(x => x.ReceivedAt)
-            .ThenByDescending(x => x.Id)
-            .Skip(pageIndex * pageSize)
-            .Take(pageSize)
-            .Select(v => new ReceiptVoucherDto
-            {
-                Id = v.Id,
-                ReceiptNumber = v.ReceiptNumber,
-                InvoiceNumber = v.InvoiceNumber,
-                CustomerId = v.CustomerId,
-                ContractId = v.ContractId,
-                PaymentTransactionId = v.PaymentTransactionId,
-                Amount = v.Amount,
-                Method = v.Method,
-                MethodText = v.MethodText,
-                PaymentAccountId = v.PaymentAccountId,
-                PaymentAccountName = v.PaymentAccountName,
-                ReceivedAt = v.ReceivedAt,
-                Notes = v.Notes,
-                CustomerName = v.CustomerName,
-                ContractNumber = v.ContractNumber,
-                InstallmentText = v.InstallmentText,
-                CreatedAt = v.CreatedAt,
-                CreatedByUserId = v.CreatedByUserId,
-            })
-            .ToListAsync(ct);
-
-        return new ReceiptVouchersSearchResult
-        {
-            TotalCount = total,
-            Items = items,
-        };
-    }
-
     // ----------------------------
     // Helpers
     // ----------------------------
@@ -539,7 +342,7 @@ public sealed partial class FinanceService
         var transactions = await _db.PaymentTransactions
             .AsNoTracking()
             .Where(x => x.ContractId == contractId)
-            .Select(x => new { x.Id, x.AmountPaid, x.AmountDue, x.SettledAt })
+            .Select(x => new { x.Id, x.AmountPaid, x.AmountDue, x.PaidAt })
             .ToListAsync(ct);
 
         var receiptTotals = await _db.ReceiptVouchers
@@ -566,8 +369,8 @@ public sealed partial class FinanceService
                 return new PaymentBaseline
                 {
                     AmountPaid = Math.Max(0m, baselinePaid),
-                    SettledAt = baselinePaid + 0.0001m > tx.AmountDue
-                        ? tx.SettledAt
+                    PaidAt = baselinePaid + 0.0001m > tx.AmountDue
+                        ? tx.PaidAt
                         : null
                 };
             });
@@ -606,19 +409,19 @@ public sealed partial class FinanceService
             var settledAmount = Math.Max(0m, baselineState.AmountPaid) + Math.Max(0m, receiptAmount);
 
             tx.AmountPaid = Math.Min(tx.AmountDue, settledAmount);
-            tx.SettledAt = tx.AmountPaid + 0.0001m >= tx.AmountDue
-                ? receiptGroup?.LatestReceivedAt ?? baselineState.SettledAt
+            tx.PaidAt = tx.AmountPaid + 0.0001m >= tx.AmountDue
+                ? receiptGroup?.LatestReceivedAt ?? baselineState.PaidAt
                 : null;
             tx.UpdatedAt = DateTime.UtcNow;
         }
 
-        var term = await _db.ContractTerms
-            .FirstOrDefaultAsync(x => x.ContractId == contractId, ct);
+        var term = await _db.Contracts
+            .FirstOrDefaultAsync(x => x.Id == contractId, ct);
 
         if (term != null)
         {
-            term.VatAmount = Math.Max(0m, term.PaymentAmount) * (term.VatRate / 100m);
-            term.UpdatedAtUtc = DateTime.UtcNow;
+            term.VatAmount = Math.Max(0m, term.Amount) * (term.VatRate / 100m);
+            term.UpdatedAt = DateTime.UtcNow;
         }
     }
 
@@ -1044,6 +847,9 @@ public sealed partial class FinanceService
 
     public sealed class UpdateReceiptRequest
     {
+        /// <summary>The receipt to change; read by the UpdateReceiptAsync(request, auth) overload.</summary>
+        public int Id { get; set; }
+
         [Required, MaxLength(64)]
         public string InvoiceNumber { get; set; } = string.Empty;
 

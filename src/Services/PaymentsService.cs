@@ -342,8 +342,8 @@ public async Task<IReadOnlyList<PaymentsService.DashboardPaymentDueItem>> GetPay
     var today = DateTime.UtcNow.Date;
     var to = today.AddDays(daysAhead);
 
-    // Inner join to Users on PrimaryLawyerUserId, so a contract with no matching primary lawyer
-    // row drops out of the dashboard.
+    // Inner join to Users on the customer's PrimaryLawyerUserId, so a contract whose customer has
+    // no matching primary lawyer row drops out of the dashboard.
     var query = _db.PaymentTransactions
         .AsNoTracking()
         .Join(
@@ -358,8 +358,8 @@ public async Task<IReadOnlyList<PaymentsService.DashboardPaymentDueItem>> GetPay
             (x, cust) => new { x.pt, x.c, cust })
         .Join(
             _db.Users.AsNoTracking(),
-            x => x.c.PrimaryLawyerUserId,
-            plu => plu.Id,
+            x => x.cust.PrimaryLawyerUserId,
+            plu => (int?)plu.Id,
             (x, plu) => new { x.pt, x.c, x.cust, plu });
 
     // Same scope rule as SearchAsync, applied inside the query after EnsureCanView has passed.
@@ -382,7 +382,7 @@ public async Task<IReadOnlyList<PaymentsService.DashboardPaymentDueItem>> GetPay
             x.pt.DueDate >= today &&
             x.pt.DueDate <= to &&
             x.pt.AmountPaid < x.pt.AmountDue &&
-            x.c.Status != ContractStatus.Canceled)
+            x.c.Status != "ملغي")
         .GroupJoin(
             _db.ReceiptVouchers.AsNoTracking(),
             x => x.pt.Id,
@@ -401,7 +401,7 @@ public async Task<IReadOnlyList<PaymentsService.DashboardPaymentDueItem>> GetPay
                 DueDate = x.pt.DueDate,
                 AmountDue = x.pt.AmountDue,
                 AmountPaid = x.pt.AmountPaid,
-                InvoiceNumber = rv == null ? "" : (rv.VoucherNo ?? "")
+                InvoiceNumber = rv == null ? "" : (rv.ReceiptNumber ?? "")
             })
         .OrderBy(x => x.DueDate)
         .ToListAsync(ct);
