@@ -243,6 +243,9 @@ public sealed partial class FinanceService
 
                 if (financeImpactChanged)
                 {
+                    // The rebuild reads the receipt totals from the database, so the edited
+                    // voucher is saved first (inside the transaction).
+                    await _db.SaveChangesAsync(ct);
                     await RebuildContractPaymentsAsync(v.ContractId ?? 0, baseline, ct);
                 }
 
@@ -292,7 +295,13 @@ public sealed partial class FinanceService
         if (voucher == null)
             return false;
 
+        // The contract's instalments are rebuilt without the deleted receipt, as on update.
+        var baseline = await CaptureNonReceiptPaymentBaselineAsync(voucher.ContractId ?? 0, ct);
+
         _db.ReceiptVouchers.Remove(voucher);
+        await _db.SaveChangesAsync(ct);
+
+        await RebuildContractPaymentsAsync(voucher.ContractId ?? 0, baseline, ct);
         await _db.SaveChangesAsync(ct);
         return true;
     }
