@@ -566,14 +566,14 @@ namespace IxreNor.ViewModels
                     while (true)
                     {
                         var fetch = new PaymentsService.PaymentSearchParams(
-                            query: string.IsNullOrWhiteSpace(Query) ? null : Query.Trim(),
-                            customerId: CustomerId,
-                            contractId: ContractId,
-                            dueFrom: null,
-                            dueTo: null,
-                            status: (PaymentsService.PaymentStatusFilter?)null,
-                            pageIndex: fetchPage,
-                            pageSize: 200
+                            Query: string.IsNullOrWhiteSpace(Query) ? null : Query.Trim(),
+                            CustomerId: CustomerId,
+                            ContractId: ContractId,
+                            DueFrom: null,
+                            DueTo: null,
+                            Status: (PaymentsService.PaymentStatusFilter?)null,
+                            Page: fetchPage,
+                            PageSize: 200
                         );
 
                         var fetched = await service.SearchAsync(fetch, ct);
@@ -628,14 +628,14 @@ namespace IxreNor.ViewModels
                 // The unrestricted path lets the service page directly. The service's pages start
                 // at 1, hence PageIndex + 1.
                 var p = new PaymentsService.PaymentSearchParams(
-                    query: string.IsNullOrWhiteSpace(Query) ? null : Query.Trim(),
-                    customerId: CustomerId,
-                    contractId: ContractId,
-                    dueFrom: null,
-                    dueTo: null,
-                    status: (PaymentsService.PaymentStatusFilter?)null,
-                    pageIndex: PageIndex + 1,
-                    pageSize: PageSize
+                    Query: string.IsNullOrWhiteSpace(Query) ? null : Query.Trim(),
+                    CustomerId: CustomerId,
+                    ContractId: ContractId,
+                    DueFrom: null,
+                    DueTo: null,
+                    Status: (PaymentsService.PaymentStatusFilter?)null,
+                    Page: PageIndex + 1,
+                    PageSize: PageSize
                 );
 
                 var pr = await service.SearchAsync(p, ct);
