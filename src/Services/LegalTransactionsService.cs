@@ -1,7 +1,8 @@
 /*
  * Supplies the case-management screens with read-only lookups and helper logic over the EF Core
  * model. The lawyer picker comes from active Users sorted by name, and the customer picker comes
- * from ContractsService; GetLookupsAsync bundles the lawyers. Private helpers probe EF model
+ * from ContractsService; GetLookupsAsync bundles the lawyers. SearchAsync pages the cases list,
+ * scoped to the signed-in user unless the caller may view all. Private helpers probe EF model
  * metadata for the first matching property or entity name, convert between LegalCaseStatus and
  * Arabic text, decide whether an AuthContext counts as a team manager, and query CustomerCoLawyer
  * links. Every query shown uses the injected AppDbContext with AsNoTracking and only reads. Most
@@ -84,6 +85,166 @@ namespace IxreNor.Services
                 Lawyers = lawyersTask.Result
             };
         }
+
+        /// <summary>
+        /// One page of the cases list. Without CanViewAll the page is scoped to cases the signed-in
+        /// user owns (primary lawyer, else creator), created, leads through a team, or reaches as a
+        /// co-lawyer of the customer; with no signed-in user the result is empty. Filters: free-text
+        /// tokens (each must match the case numbers, customer name/code or description), exact
+        /// customer code, primary lawyer, status (enum name or Arabic word), case and court type
+        /// (enum name or Arabic label) and active-only. Newest open date first.
+        /// </summary>
+        public async Task<LegalTransactionsSearchResult> SearchAsync(LegalTransactionsSearchRequest req, CancellationToken ct = default)
+        {
+            req ??= new LegalTransactionsSearchRequest();
+            var ctx = _auth ?? AuthService.GetCurrentUser();
+            if (!req.CanViewAll && (ctx == null || ctx.UserId <= 0))
+                return CreateEmptySearchResult();
+
+            IQueryable<LegalCase> q = _db.LegalCases.AsNoTracking();
+
+            if (!req.CanViewAll)
+            {
+                var uid = ctx!.UserId;
+                var teamMemberIds = IsTeamLike(ctx) ? ctx.MyTeamMemberIds.ToList() : new List<int>();
+                var coLawyerCustomerIds = BuildCoLawyerCustomersQuery(uid);
+                q = q.Where(c => c.PrimaryLawyerUserId == uid
+                                 || c.CreatedByUserId == uid
+                                 || teamMemberIds.Contains(c.PrimaryLawyerUserId)
+                                 || coLawyerCustomerIds.Contains(c.CustomerId));
+            }
+
+            foreach (var token in (req.Query ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                q = q.Where(c => (c.CaseNumber != null && c.CaseNumber.Contains(token))
+                                 || (c.AppealCaseNumber != null && c.AppealCaseNumber.Contains(token))
+                                 || (c.SupremeCaseNumber != null && c.SupremeCaseNumber.Contains(token))
+                                 || (c.Description != null && c.Description.Contains(token))
+                                 || (c.Customer != null && (c.Customer.Name.Contains(token) || c.Customer.Code.Contains(token))));
+            }
+
+            if (!string.IsNullOrWhiteSpace(req.CustomerCode))
+            {
+                var code = req.CustomerCode.Trim();
+                q = q.Where(c => c.Customer != null && c.Customer.Code == code);
+            }
+
+            var lawyerProp = ResolveLegalCasesProperty("PrimaryLawyerUserId", "PrimaryLawyerId", "LawyerId");
+            if (req.LawyerId is > 0 && lawyerProp != null)
+            {
+                var p = Expression.Parameter(typeof(LegalCase), "c");
+                q = q.Where(Expression.Lambda<Func<LegalCase, bool>>(MakeIntPropEquals(p, lawyerProp, req.LawyerId.Value), p));
+            }
+
+            var status = ParseLegalCaseStatusOrNull(req.Status);
+            if (status.HasValue)
+                q = q.Where(c => c.Status == status.Value);
+
+            var caseType = ParseEnumOrDisplay<LegalCaseType>(req.CaseType, GetCaseTypeDisplay);
+            if (caseType.HasValue)
+                q = q.Where(c => c.CaseType == caseType.Value);
+
+            var court = ParseEnumOrDisplay<LegalCourtType>(req.CourtType, GetCourtDisplay);
+            if (court.HasValue)
+                q = q.Where(c => c.Court == court.Value);
+
+            if (req.ShowOnlyActiveCases == true)
+                q = q.Where(c => c.IsActive);
+
+            var total = await q.CountAsync(ct);
+            if (total == 0)
+                return CreateEmptySearchResult();
+
+            var pageSize = req.PageSize > 0 ? req.PageSize : 20;
+            var page = Math.Max(req.Page, 1);
+
+            var rows = await q
+                .OrderByDescending(c => c.OpenDate ?? c.CreatedAt)
+                .ThenByDescending(c => c.Id)
+                .Skip((page - 1) * pageSize)
+                .Take(pageSize)
+                .Select(c => new
+                {
+                    c.Id,
+                    c.CaseNumber,
+                    c.CustomerId,
+                    CustomerName = c.Customer != null ? c.Customer.Name : null,
+                    CustomerPrimaryLawyerUserId = c.Customer != null ? c.Customer.PrimaryLawyerUserId : null,
+                    c.CaseType,
+                    c.Court,
+                    OpenDate = c.OpenDate ?? c.CreatedAt,
+                    c.Status,
+                    c.PrimaryLawyerUserId,
+                    PrimaryLawyerName = c.PrimaryLawyer != null ? c.PrimaryLawyer.FullName : null,
+                    c.CreatedByUserId
+                })
+                .ToListAsync(ct);
+
+            var primaryByCustomer = rows.GroupBy(r => r.CustomerId).ToDictionary(g => g.Key, g => g.First().CustomerPrimaryLawyerUserId);
+            var coLawyers = await BuildCoLawyersNamesMapAsync(primaryByCustomer.Keys.ToList(), primaryByCustomer, ct);
+
+            return new LegalTransactionsSearchResult
+            {
+                TotalCount = total,
+                Items = rows.Select(r => new LegalTransactionListItem
+                {
+                    Id = r.Id,
+                    CaseNumber = r.CaseNumber,
+                    CustomerId = r.CustomerId,
+                    CustomerName = r.CustomerName,
+                    CaseTypeDisplay = GetCaseTypeDisplay(r.CaseType),
+                    CourtName = GetCourtDisplay(r.Court),
+                    OpenDate = r.OpenDate,
+                    StatusDisplay = GetLegalCaseStatusDisplay(r.Status),
+                    PrimaryLawyerUserId = r.PrimaryLawyerUserId,
+                    PrimaryLawyerName = r.PrimaryLawyerName,
+                    CoLawyersNames = coLawyers != null && coLawyers.TryGetValue(r.CustomerId, out var names) ? names : string.Empty,
+                    CreatedByUserId = r.CreatedByUserId
+                }).ToList()
+            };
+        }
+
+        /// <summary>
+        /// An enum member from its name or number, else from its Arabic label; blank or unknown
+        /// text gives null (no filter).
+        /// </summary>
+        private static T? ParseEnumOrDisplay<T>(string? text, Func<T, string> display) where T : struct, Enum
+        {
+            if (string.IsNullOrWhiteSpace(text)) return null;
+            var t = text.Trim();
+            if (Enum.TryParse<T>(t, ignoreCase: true, out var parsed)) return parsed;
+            foreach (var v in Enum.GetValues<T>())
+                if (display(v) == t) return v;
+            return null;
+        }
+
+        /// <summary>Arabic label of a case type.</summary>
+        private static string GetCaseTypeDisplay(LegalCaseType type) => type switch
+        {
+            LegalCaseType.PersonalStatus => "أحوال شخصية",
+            LegalCaseType.Criminal => "جزائية",
+            LegalCaseType.Commercial => "تجارية",
+            LegalCaseType.Labor => "عمالية",
+            LegalCaseType.Civil => "حقوقية",
+            LegalCaseType.Specialized => "متخصصة",
+            LegalCaseType.Administrative => "إدارية",
+            _ => "غير محدد"
+        };
+
+        /// <summary>Arabic name of a court type.</summary>
+        private static string GetCourtDisplay(LegalCourtType court) => court switch
+        {
+            LegalCourtType.GeneralCourt => "المحكمة العامة",
+            LegalCourtType.PersonalStatusCourt => "محكمة الأحوال الشخصية",
+            LegalCourtType.CriminalCourt => "المحكمة الجزائية",
+            LegalCourtType.CommercialCourt => "المحكمة التجارية",
+            LegalCourtType.LaborCourt => "المحكمة العمالية",
+            LegalCourtType.EnforcementCourt => "محكمة التنفيذ",
+            LegalCourtType.BoardOfGrievances => "ديوان المظالم",
+            LegalCourtType.CourtOfAppeal => "محكمة الاستئناف",
+            LegalCourtType.SupremeCourt => "المحكمة العليا",
+            _ => "غير محددة"
+        };
 
         // ===== Helpers: Unified Legal Cases (no Entities.Lawyer) =====
 

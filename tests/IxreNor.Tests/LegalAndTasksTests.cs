@@ -187,6 +187,48 @@ public class LegalAndTasksTests
             Assert.Equal(LegalCaseStage.Judgment, (await db.LegalCases.SingleAsync(c => c.Id == o.CaseId)).CurrentStage);
     }
 
+    [Fact]
+    public async Task CasesSearch_FiltersByNumberCustomerAndStatus_PagesAndScopesToTheLawyer()
+    {
+        var o = await SeedAsync();
+        using (var db = TestDatabase.Open())
+        {
+            db.LegalCases.AddRange(
+                NewCase("4410002", o.Customer2Id, o.Lawyer.UserId, LegalCaseStatus.Closed, DateTime.Today.AddDays(-20)),
+                NewCase("4410003", o.CustomerId, o.Lawyer2.UserId, LegalCaseStatus.Open, DateTime.Today.AddDays(-10)));
+            db.CustomerCoLawyers.Add(new CustomerCoLawyer { CustomerId = o.Customer2Id, UserId = o.Lawyer2.UserId });
+            await db.SaveChangesAsync();
+        }
+
+        async Task<LegalTransactionsSearchResult> Search(AuthContext? auth, LegalTransactionsSearchRequest req)
+        {
+            using var db = TestDatabase.Open();
+            return await new LegalTransactionsService(db, auth!).SearchAsync(req, CancellationToken.None);
+        }
+        static string Numbers(LegalTransactionsSearchResult r) => string.Join(",", r.Items.Select(i => i.CaseNumber));
+
+        var all = await Search(o.Admin, new() { CanViewAll = true });
+        Assert.Equal((3, "4410003,4410002,4410001"), (all.TotalCount, Numbers(all)));
+        var row = all.Items.Single(i => i.CaseNumber == "4410001");
+        Assert.Equal(("شركة الأفق", "تجارية", "المحكمة التجارية", "مسجلة", "المستخدم lawyer1"),
+            (row.CustomerName, row.CaseTypeDisplay, row.CourtName, row.StatusDisplay, row.PrimaryLawyerName));
+
+        Assert.Equal("4410002", Numbers(await Search(o.Admin, new() { CanViewAll = true, Query = "10002" })));
+        Assert.Equal("4410003,4410001", Numbers(await Search(o.Admin, new() { CanViewAll = true, Query = "الأفق" })));
+        Assert.Equal("4410003,4410001", Numbers(await Search(o.Admin, new() { CanViewAll = true, CustomerCode = "C-0001" })));
+        Assert.Equal("4410002", Numbers(await Search(o.Admin, new() { CanViewAll = true, Status = "مغلق" })));
+        Assert.Equal("4410003", Numbers(await Search(o.Admin, new() { CanViewAll = true, LawyerId = o.Lawyer2.UserId })));
+        var page2 = await Search(o.Admin, new() { CanViewAll = true, Page = 2, PageSize = 2 });
+        Assert.Equal((3, "4410001"), (page2.TotalCount, Numbers(page2)));
+
+        // A lawyer sees their own cases, plus those of customers they are co-lawyer for.
+        Assert.Equal("4410002,4410001", Numbers(await Search(o.Lawyer, new())));
+        var mine = await Search(o.Lawyer2, new());
+        Assert.Equal("4410003,4410002", Numbers(mine));
+        Assert.Equal("المستخدم lawyer2", mine.Items.Single(i => i.CaseNumber == "4410002").CoLawyersNames);
+        Assert.Equal(0, (await Search(AuthContext.Empty(), new())).TotalCount);
+    }
+
     /// <summary>A local aiosmtpd server accepting any login, storing each message in a Maildir.</summary>
     private sealed class LocalSmtp : IDisposable
     {
