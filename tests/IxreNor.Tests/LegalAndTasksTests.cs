@@ -271,6 +271,7 @@ public class LegalAndTasksTests
         {
             try { _process.StandardInput.Close(); if (!_process.WaitForExit(5000)) _process.Kill(); } catch { }
             _process.Dispose();
+            try { Directory.Delete(_dir, true); } catch { }
         }
     }
 
