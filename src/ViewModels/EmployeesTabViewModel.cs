@@ -637,10 +637,10 @@ namespace IxreNor.ViewModels
 
             var owner = System.Windows.Application.Current?.MainWindow;
             var periodDialog = new IxreNor.Views.Dialogs.CustomerStatementPeriodDialog(
-                customerDisplay: employeeDisplay,
+                customerDisplayName: employeeDisplay,
                 fromDate: null,
                 toDate: null,
-                title: "كشف حساب موظف")
+                statementTitle: "كشف حساب موظف")
             {
                 Owner = owner
             };

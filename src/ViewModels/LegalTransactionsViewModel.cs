@@ -1103,16 +1103,13 @@ namespace IxreNor.ViewModels
 			try
 			{
 				await ExportPdfHelper.ExportLegalTransactionsAsync(
-					rows: Items.ToList(),
-					filePath: dlg.FileName,
-					exportedBy: GetExportedByDisplayName(),
-					exportedAtUtc: DateTime.UtcNow,
-					stampDate: null,
-					stampText: null,
-					systemName: null,
-					orgName: null,
+					items: Items.ToList(),
+					outputFilePath: dlg.FileName,
+					exportedByUserDisplayName: GetExportedByDisplayName(),
+					utcNow: DateTime.UtcNow,
+					officeName: null,
 					reportTitle: "تقرير القضايا",
-					reportSubtitle: "قائمة القضايا الظاهرة حسب الفلاتر الحالية"
+					reportSubTitle: "قائمة القضايا الظاهرة حسب الفلاتر الحالية"
 				);
 
 				MessageBox.Show("تم تصدير القضايا بنجاح.\n\n" + dlg.FileName, "تصدير القضايا", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -752,12 +752,9 @@ namespace IxreNor.ViewModels
                 var path = await ExportExcelHelper.ExportUsersAsync(
                     items: Items.Cast<object>().ToList(),
                     outputFolder: outputDir,
-                    exportedBy: exportedBy,
-                    exportedAtUtc: DateTime.UtcNow,
-                    dateField: null,
-                    from: null,
-                    to: null,
-                    exportTitle: "Users"
+                    exportedByUserDisplayName: exportedBy,
+                    utcNow: DateTime.UtcNow,
+                    fileBaseName: "Users"
                 );
 
                 MessageBox.Show($"تم تصدير Excel بنجاح:\n{path}", "تصدير", MessageBoxButton.OK, MessageBoxImage.Information);

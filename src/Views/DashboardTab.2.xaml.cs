@@ -26,7 +26,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using IxreNor;
 using IxreNor.Domain.Legal;
-using IxreNor.Helpers.Stores;
 using IxreNor.Infrastructure.Auth;
 using IxreNor.Models.Dashboard;
 using IxreNor.ViewModels;

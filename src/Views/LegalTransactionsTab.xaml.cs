@@ -3056,7 +3056,7 @@ namespace IxreNor.Views
                     model,
                     kind,
                     filePath,
-                    exportedBy: GetExportedByDisplayName());
+                    exportedByDisplayName: GetExportedByDisplayName());
 
                 MessageBox.Show(
                     "تم إنشاء التقرير بنجاح.\n\n" + filePath,
@@ -3159,7 +3159,7 @@ namespace IxreNor.Views
                 model,
                 kind,
                 filePath,
-                exportedBy: GetExportedByDisplayName());
+                exportedByDisplayName: GetExportedByDisplayName());
 
             return filePath;
         }

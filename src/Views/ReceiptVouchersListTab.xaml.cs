@@ -315,8 +315,8 @@ namespace IxreNor.Views
             try
             {
                 var outPath = exportKind == ExportKind.Excel
-                    ? await ReceiptVoucherExportHelper.ExportExcelAsync(rows, dialog.FileName, exportedByDisplayName: exportedBy)
-                    : await ReceiptVoucherExportHelper.ExportPdfAsync(rows, dialog.FileName, exportedByDisplayName: exportedBy);
+                    ? await ReceiptVoucherExportHelper.ExportExcelAsync(rows, dialog.FileName, exportedByUserDisplayName: exportedBy)
+                    : await ReceiptVoucherExportHelper.ExportPdfAsync(rows, dialog.FileName, exportedByUserDisplayName: exportedBy);
 
                 // UseShellExecute opens the file with the program registered for its extension; if
                 // this throws, no success message appears and the button handler reports the

@@ -1,5 +1,3 @@
-using IxreNor.ViewModels;
-
 namespace IxreNor.Helpers.Export;
 
 /// <summary>

@@ -20,8 +20,8 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using IxreNor.Entities;
 using IxreNor.Infrastructure;
-using IxreNor.Infrastructure.IdentityBranding;
-using IxreNor.Services.PaymentAccountsService;
+using IxreNor.Helpers;
+using static IxreNor.Services.PaymentAccountsService;
 
 namespace IxreNor.Helpers.Export;
 
