@@ -60,15 +60,6 @@ namespace IxreNor.Services
         };
 
         /// <summary>
-        /// Matches runs that start with an ASCII letter or digit and continue with letters, digits
-        /// or - . / : , + #; PrepareDisplayText reverses each match, so "Case 12" becomes "esaC 21"
-        /// because the space ends the first run.
-        /// </summary>
-        private static readonly Regex RtlPdfTokenRegex = new(
-            @"[A-Za-z0-9][A-Za-z0-9\-\./:,\+\#]*",
-            RegexOptions.Compiled | RegexOptions.CultureInvariant);
-
-        /// <summary>
         /// Every read uses AsNoTracking, and this service never saves changes.
         /// </summary>
         private readonly AppDbContext _db;
@@ -882,8 +873,8 @@ namespace IxreNor.Services
             if (center)
                 cell = cell.AlignCenter();
 
-            // All cell text goes through PrepareDisplayText, so numbers and Latin runs are
-            // reversed before layout.
+            // All cell text goes through PrepareDisplayText, so directional control characters
+            // are dropped before layout.
             var span = cell.Text(PrepareDisplayText(text)).FontSize(8.5f);
             if (bold)
                 span.SemiBold().FontColor("#183153");
@@ -1101,31 +1092,12 @@ namespace IxreNor.Services
         }
 
         /// <summary>
-        /// First strips directional control characters, then reverses every ASCII letter or digit
-        /// run. A formatted amount like 1,234.50 is one run and becomes 05.432,1.
+        /// Strips directional control characters; the PDF's bidirectional layout orders the Latin
+        /// and digit runs inside the Arabic text itself.
         /// </summary>
         private static string PrepareDisplayText(string? value)
         {
-            var sanitized = Sanitize(value);
-            if (string.IsNullOrEmpty(sanitized))
-                return sanitized;
-
-            // Characters outside the regex class, including Arabic letters and spaces, stay where
-            // they are; only the matched runs change.
-            return RtlPdfTokenRegex.Replace(sanitized, match => ReverseTokenForRtlPdf(match.Value));
-        }
-
-        /// <summary>
-        /// Reverses the characters of a single run; the empty check also covers a null input.
-        /// </summary>
-        private static string ReverseTokenForRtlPdf(string value)
-        {
-            if (string.IsNullOrEmpty(value))
-                return string.Empty;
-
-            var chars = value.ToCharArray();
-            Array.Reverse(chars);
-            return new string(chars);
+            return Sanitize(value);
         }
 
         /// <summary>

@@ -6,7 +6,7 @@
  * employee card, summary totals, movement table, verification block and footer with QuestPDF.
  * ConfigureQuestPdf must run before GeneratePdf because it sets the license and fills the shared
  * default font family that the page style reads. Every string shown is stripped of bidirectional
- * control characters, and display strings also have their Latin and digit runs reversed.
+ * control characters.
  */
 using Microsoft.EntityFrameworkCore;
 using QRCoder;
@@ -55,15 +55,6 @@ namespace IxreNor.Services
             '\u200E', '\u200F', '\u202A', '\u202B', '\u202C', '\u202D', '\u202E',
             '\u2066', '\u2067', '\u2068', '\u2069'
         };
-
-        /// <summary>
-        /// Matches a run that starts with an ASCII letter or digit and continues with letters,
-        /// digits and - . / : , + #; for example "WTHQ-EMP-SOA" is one match, while "ID 42" gives
-        /// two matches because a space ends a run.
-        /// </summary>
-        private static readonly Regex RtlPdfTokenRegex = new(
-            @"[A-Za-z0-9][A-Za-z0-9\-\./:,\+\#]*",
-            RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         /// <summary>
         /// Static and shared by all instances; ConfigureQuestPdf fills it during an export, and
@@ -1021,30 +1012,12 @@ namespace IxreNor.Services
         }
 
         /// <summary>
-        /// Sanitizes the text, then reverses each Latin or digit run in place and leaves the Arabic
-        /// text between runs untouched; null or empty input returns empty.
+        /// Sanitizes the text; the PDF's bidirectional layout orders the Latin and digit runs inside
+        /// the Arabic text itself. Null or empty input returns empty.
         /// </summary>
         private static string PrepareDisplayText(string? value)
         {
-            var clean = Sanitize(value);
-            if (string.IsNullOrEmpty(clean))
-                return clean;
-
-            // Each match is reversed on its own: "ID 42" becomes "DI 24".
-            return RtlPdfTokenRegex.Replace(clean, match => ReverseTokenForRtlPdf(match.Value));
-        }
-
-        /// <summary>
-        /// Reverses the characters of one token; null or empty returns an empty string.
-        /// </summary>
-        private static string ReverseTokenForRtlPdf(string? value)
-        {
-            if (string.IsNullOrEmpty(value))
-                return string.Empty;
-
-            var chars = value.ToCharArray();
-            Array.Reverse(chars);
-            return new string(chars);
+            return Sanitize(value);
         }
 
         /// <summary>
