@@ -1,5 +1,5 @@
 /*
- * Legal cases search (job 14), hearings with the automatic next session and the pending-session
+ * Legal cases search and its PDF list (job 14), hearings with the automatic next session and the pending-session
  * lists (job 15), and internal tasks with in-app notices and e-mail (job 8), run through the
  * services on a bootstrapped local-client database. Task e-mails go to a real SMTP server
  * (Debian's python3-aiosmtpd) that the test starts on 127.0.0.1 at a free port.
@@ -212,6 +212,11 @@ public class LegalAndTasksTests
         var row = all.Items.Single(i => i.CaseNumber == "4410001");
         Assert.Equal(("شركة الأفق", "تجارية", "المحكمة التجارية", "مسجلة", "المستخدم lawyer1"),
             (row.CustomerName, row.CaseTypeDisplay, row.CourtName, row.StatusDisplay, row.PrimaryLawyerName));
+        var pdfPath = Path.Combine(Path.GetTempPath(), "ixrenor-cases-" + Guid.NewGuid().ToString("N") + ".pdf");
+        await IxreNor.Helpers.Export.ExportPdfHelper.ExportLegalTransactionsAsync(all.Items, pdfPath, "boss");
+        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(pdfPath))
+            Assert.Subset(pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text).ToHashSet(), new HashSet<string> { "4410001", "4410002", "4410003" });
+        File.Delete(pdfPath);
 
         Assert.Equal("4410002", Numbers(await Search(o.Admin, new() { CanViewAll = true, Query = "10002" })));
         Assert.Equal("4410003,4410001", Numbers(await Search(o.Admin, new() { CanViewAll = true, Query = "الأفق" })));
