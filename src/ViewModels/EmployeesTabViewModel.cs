@@ -41,7 +41,8 @@ namespace IxreNor.ViewModels
             };
 
             RefreshCommand = new RelayCommand(async _ => await RefreshAsync(), _ => !IsBusy && CanViewTab);
-            SearchCommand = new RelayCommand(async _ => await SearchAsync(), _ => !IsBusy && CanViewTab);
+            // A new search starts from the first page, so a narrower query is not paged past its end.
+            SearchCommand = new RelayCommand(async _ => { _pageIndex = 0; await SearchAsync(); }, _ => !IsBusy && CanViewTab);
             ClearFiltersCommand = new RelayCommand(async _ => await ClearAndSearchAsync(), _ => !IsBusy && CanViewTab);
             PrevPageCommand = new RelayCommand(async _ => await PrevPageAsync(), _ => !IsBusy && _pageIndex > 0 && CanViewTab);
             NextPageCommand = new RelayCommand(async _ => await NextPageAsync(), _ => !IsBusy && CanNextPage && CanViewTab);

@@ -1560,9 +1560,9 @@ namespace IxreNor.ViewModels
 
         /// <summary>
         /// Prorated rows are refused with a warning before the permission check. The dialog edits
-        /// the selected row in place. Afterwards the row's rewards, deductions, advances, custody
-        /// settlement and notes are written to the stored line, its totals are recomputed and the
-        /// lines reload.
+        /// the selected row in place. When it is saved, the row's rewards, deductions, advances,
+        /// custody settlement and notes are written to the stored line, its totals are recomputed
+        /// and the lines reload; when it is cancelled, the lines reload and the edits are dropped.
         /// </summary>
         private async Task EditSelectedLineAsync()
         {
@@ -1596,6 +1596,14 @@ namespace IxreNor.ViewModels
                         w.Owner = Application.Current.MainWindow;
                     result = w.ShowDialog();
                 });
+
+                // The dialog edits the row in place, so a cancelled dialog reloads the lines from
+                // the database instead of saving the row.
+                if (result != true)
+                {
+                    await LoadLinesForSelectedRunAsync();
+                    return;
+                }
 
                 IsBusy = true;
 
