@@ -22,6 +22,7 @@ using IxreNor.Infrastructure;
 using IxreNor.Infrastructure.Runtime;
 using IxreNor.Services;
 using IxreNor.Views;
+using RelayCommand = IxreNor.Common.RelayCommand;
 
 namespace IxreNor.ViewModels
 {
