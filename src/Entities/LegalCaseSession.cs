@@ -113,28 +113,6 @@ public class LegalCaseSession
         _ => LitigationLevel.FirstInstance,
     };
 
-    /// <summary>
-    /// Like the one-argument form, but a level that is not Appeal or Supreme is taken from the
-    /// court when it is the court of appeal or the supreme court; the case type does not change
-    /// the result.
-    /// </summary>
-    public static LitigationLevel NormalizeSessionLitigationLevel(
-        LitigationLevel level,
-        LegalCourtType? court,
-        LegalCaseType? caseType)
-    {
-        var normalized = NormalizeSessionLitigationLevel(level);
-        if (normalized != LitigationLevel.FirstInstance)
-            return normalized;
-
-        return court switch
-        {
-            LegalCourtType.CourtOfAppeal => LitigationLevel.Appeal,
-            LegalCourtType.SupremeCourt => LitigationLevel.Supreme,
-            _ => LitigationLevel.FirstInstance,
-        };
-    }
-
     /// <summary>Arabic name of a session's litigation level, after normalising it.</summary>
     public static string GetLitigationLevelDisplay(LitigationLevel level) => NormalizeSessionLitigationLevel(level) switch
     {

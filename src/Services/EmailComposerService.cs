@@ -321,7 +321,7 @@ namespace IxreNor.Services
         /// attachment names, and a two-column signature table. All request and database text is
         /// HTML-encoded before insertion.
         /// </summary>
-        private static string BuildHtmlBody(EmailCompositionRequest request,
+        internal static string BuildHtmlBody(EmailCompositionRequest request,
             string officeName, string phone, string mobile, string email, string website,
             string logoCid, string qrCid)
         {

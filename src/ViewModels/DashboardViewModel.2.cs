@@ -240,21 +240,22 @@ namespace IxreNor.ViewModels
                 // follow-up date, their date falls within the window, or they are rejected or
                 // waiting for documents or a response; e.g. with a window of 3 the date limit is
                 // today plus 2 days. Rows sort by follow-up date (or start date), oldest first,
-                // ties by newest id, capped at HomePendingItemsTakeCount.
+                // ties by newest id, capped at HomePendingItemsTakeCount. The follow-up date is the
+                // transaction's DueDate and the start date its TransactionDate.
                 var followUps = await followUpBase
                     .Include(g => g.Customer)
                     .Where(g =>
                         g.Status != GovernmentTransactionStatus.Completed
                         && g.Status != GovernmentTransactionStatus.Cancelled
                         && (
-                            g.NextFollowUpDate == null
-                            || g.NextFollowUpDate <= today.AddDays(GovernmentFollowUpOverdueDaysWindow - 1)
+                            g.DueDate == null
+                            || g.DueDate <= today.AddDays(GovernmentFollowUpOverdueDaysWindow - 1)
                             || g.Status == GovernmentTransactionStatus.Rejected
                             || g.Status == GovernmentTransactionStatus.WaitingForDocuments
                             || g.Status == GovernmentTransactionStatus.WaitingForResponse
                         )
                     )
-                    .OrderBy(g => g.NextFollowUpDate ?? g.StartDate)
+                    .OrderBy(g => g.DueDate ?? g.TransactionDate)
                     .ThenByDescending(g => g.Id)
                     .Take(HomePendingItemsTakeCount)
                     .ToListAsync(ct);
@@ -262,8 +263,8 @@ namespace IxreNor.ViewModels
                 foreach (var g in followUps)
                 {
                     // A missing follow-up date falls back to the start date, matching the sort key
-                    // used in the query.
-                    var nextDate = g.NextFollowUpDate?.Date ?? g.StartDate.Date;
+                    // used in the query, and then to the day the record was created.
+                    var nextDate = g.DueDate?.Date ?? g.TransactionDate?.Date ?? g.CreatedAt.Date;
                     // Whole days from the next date to today, where positive means late; e.g. a
                     // next date 3 days ago gives 3 and the message "late for 3 days".
                     var daysDelay = (today - nextDate).Days;
@@ -281,11 +282,11 @@ namespace IxreNor.ViewModels
                         TransactionNumber = g.TransactionNumber ?? string.Empty,
                         AuthorityName = g.AuthorityName ?? string.Empty,
                         CustomerName = g.Customer?.Name ?? "—",
-                        TransactionType = g.TransactionType ?? string.Empty,
-                        StageDisplay = GetGovernmentTransactionStageDisplay(g.Stage),
+                        TransactionType = g.RequestType.ToString(),
+                        StageDisplay = GetGovernmentTransactionStageDisplay(g.CurrentStage),
                         StatusDisplay = GetGovernmentTransactionStatusDisplay(g.Status),
                         PriorityDisplay = GetGovernmentTransactionPriorityDisplay(g.Priority),
-                        NextFollowUpDate = nextDate,
+                        DueDate = nextDate,
                         DaysDelay = isOverdue ? daysDelay : 0,
                         IsOverdue = isOverdue,
                         StatusMessage = statusMessage
@@ -696,9 +697,10 @@ namespace IxreNor.ViewModels
             var horizon = today.AddDays(UpcomingSessionsWindowDays);
 
             // Hearings that still need a next step or await a next date are included whatever
-            // their date, on top of dated hearings inside the window.
+            // their date, on top of dated hearings inside the window. A hearing needs a next step
+            // when its date has passed while it is still Scheduled with no next date set.
             var baseQuery = BuildAccessibleSessionsQuery(db, auth).Where(s =>
-                s.RequiresNextStep
+                (s.SessionDate != null && s.SessionDate < today && s.NextSessionDate == null && s.SessionStatus == LegalCaseSessionStatus.Scheduled)
                 || s.IsNextSessionDatePending
                 || (
                     s.SessionDate != null
@@ -721,33 +723,29 @@ namespace IxreNor.ViewModels
                     s.Summary,
                     s.NextSessionDate,
                     s.NextSessionTimeText,
-                    s.NextAction,
+                    NextAction = s.NextSessionRequests,
                     s.CreatedAt,
-                    s.RequiresNextStep,
+                    RequiresNextStep = s.SessionDate != null && s.SessionDate < today && s.NextSessionDate == null && s.SessionStatus == LegalCaseSessionStatus.Scheduled,
                     s.IsNextSessionDatePending,
 
-                    Lawyer = s.Lawyer,
+                    Lawyer = s.AttendingLawyerUser,
                     LegalCase = s.LegalCase == null ? null : new
                     {
                         s.LegalCase.Id,
                         s.LegalCase.CaseNumber,
-                        s.LegalCase.Subject,
-                        s.LegalCase.CourtType,
+                        Subject = s.LegalCase.Description,
                         s.LegalCase.CaseType,
                         s.LegalCase.LitigationLevel,
                         s.LegalCase.Court,
-                        s.LegalCase.CircuitNumber,
                         s.LegalCase.CustomerId,
                         s.LegalCase.PrimaryLawyerUserId,
-                        s.LegalCase.AssignedToUserIdDeprecated,
                         s.LegalCase.CreatedByUserId,
                         Customer = s.LegalCase.Customer == null ? null : new
                         {
                             s.LegalCase.Customer.Id,
                             s.LegalCase.Customer.Name,
-                            s.LegalCase.Customer.Phone1,
-                            s.LegalCase.Customer.Phone2,
-                            s.LegalCase.Customer.WhatsAppNumber,
+                            s.LegalCase.Customer.Mobile,
+                            s.LegalCase.Customer.Phone,
                             s.LegalCase.Customer.Email
                         },
                         PrimaryLawyer = s.LegalCase.PrimaryLawyer == null ? null : new
@@ -756,7 +754,7 @@ namespace IxreNor.ViewModels
                             s.LegalCase.PrimaryLawyer.FullName,
                             s.LegalCase.PrimaryLawyer.Username
                         },
-                        CoLawyers = s.LegalCase.CoLawyers
+                        CoLawyers = s.LegalCase.Customer!.CoLawyers
                             .Select(cl => new
                             {
                                 cl.UserId,
@@ -767,13 +765,7 @@ namespace IxreNor.ViewModels
                                     cl.User.Username
                                 }
                             })
-                            .ToList(),
-                        AssignedToUserLegacy = s.LegalCase.AssignedToUserLegacy == null ? null : new
-                        {
-                            s.LegalCase.AssignedToUserLegacy.Id,
-                            s.LegalCase.AssignedToUserLegacy.FullName,
-                            s.LegalCase.AssignedToUserLegacy.Username
-                        }
+                            .ToList()
                     }
                 })
                 .ToListAsync(ct);
@@ -805,15 +797,13 @@ namespace IxreNor.ViewModels
                         ? BuildCountdownText(scheduledAt.Value)
                         : (x.SessionDate.HasValue ? $"خلال {daysLeft} يوم" : "الموعد لاحق");
 
-                // The name falls back from the primary lawyer's full name to the username, then to
-                // the legacy assigned user's full name and username.
+                // The name falls back from the primary lawyer's full name to the username.
                 var primaryLawyer = x.LegalCase?.PrimaryLawyer?.FullName
-                    ?? x.LegalCase?.PrimaryLawyer?.Username
-                    ?? x.LegalCase?.AssignedToUserLegacy?.FullName
-                    ?? x.LegalCase?.AssignedToUserLegacy?.Username;
+                    ?? x.LegalCase?.PrimaryLawyer?.Username;
 
-                // Co-lawyers without a usable name are dropped and repeats removed; a missing case
-                // gives an empty list, which joins to an empty string.
+                // The co-lawyers are those of the case's customer. Co-lawyers without a usable name
+                // are dropped and repeats removed; a missing case gives an empty list, which joins
+                // to an empty string.
                 var coLawyers = x.LegalCase?.CoLawyers
                     .Select(cl => cl.User?.FullName ?? cl.User?.Username)
                     .Where(v => !string.IsNullOrWhiteSpace(v))
@@ -823,12 +813,10 @@ namespace IxreNor.ViewModels
 
                 // Key built from the session id alone, so it is the same on every reload.
                 var itemId = $"session:{x.Id}";
-                // The snapshot is normalized together with the case's court type and case type,
-                // and the one result feeds both level fields on the card.
+                // The session's level snapshot is normalized, and the one result feeds both level
+                // fields on the card.
                 var sessionLitigationLevel = LegalCaseSession.NormalizeSessionLitigationLevel(
-                    x.LitigationLevelSnapshot,
-                    x.LegalCase?.CourtType,
-                    x.LegalCase?.CaseType);
+                    x.LitigationLevelSnapshot);
 
                 (UpcomingSessionItemKind ItemKind, string SectionTitle, string SectionBadgeText) sessionCard = ClassifySessionCard(
                     x.SessionDate,
@@ -849,21 +837,20 @@ namespace IxreNor.ViewModels
 
                     SessionNumber = x.SessionNumber,
                     SessionLitigationLevel = sessionLitigationLevel,
-                    SessionDate = x.SessionDate,
+                    SessionDate = x.SessionDate.GetValueOrDefault(),
                     SessionTimeText = x.SessionTimeText ?? string.Empty,
                     ScheduledAtLocal = scheduledAt ?? x.SessionDate,
 
                     CaseNumber = x.LegalCase?.CaseNumber,
                     CaseSubject = x.LegalCase?.Subject,
                     CaseCourt = x.LegalCase?.Court,
-                    CaseCircuitNumber = x.LegalCase?.CircuitNumber,
                     LitigationLevel = sessionLitigationLevel,
 
                     PrimaryLawyerName = primaryLawyer,
                     CoLawyersNames = string.Join(" / ", coLawyers),
 
                     Summary = x.Summary,
-                    NextSessionDate = x.NextSessionDate?.ToDateTime(TimeOnly.MinValue),
+                    NextSessionDate = x.NextSessionDate,
                     NextSessionTimeText = x.NextSessionTimeText,
                     NextAction = x.NextAction,
                     RequiresNextStepText = BuildRequiresNextStepText(x.RequiresNextStep, x.IsNextSessionDatePending),
@@ -900,7 +887,7 @@ namespace IxreNor.ViewModels
                     CanOpenCase = x.LegalCaseId > 0,
                     CanSendReminder = scheduledAt.HasValue,
                     CanSnoozeReminder = false,
-                    HasWhatsAppNumber = !string.IsNullOrWhiteSpace(x.LegalCase?.Customer?.WhatsAppNumber),
+                    HasWhatsAppNumber = !string.IsNullOrWhiteSpace(x.LegalCase?.Customer?.Mobile),
                     HasEmail = !string.IsNullOrWhiteSpace(x.LegalCase?.Customer?.Email),
 
                     // القيم الافتراضية للمنبه (سيتم تحديثها من قاعدة البيانات)
@@ -949,8 +936,8 @@ namespace IxreNor.ViewModels
             // them can be cancelled.
             await LoadPendingSessionTrackingInternal(sessionService, auth, CancellationToken.None);
             await LoadPendingExpenseVoucherTrackingInternal(db, auth, CancellationToken.None);
-            await LoadUpcomingSessionsInternal(db, auth, CancellationToken.None);
-            await LoadGovernmentTransactionFollowUpsInternal(db, auth, CancellationToken.None);
+            await LoadPendingDashboardItemsAsync(auth, db, CancellationToken.None);
+            await LoadAllGovernmentTransactionsFollowUpsAsync(db, auth, CancellationToken.None);
 
             // Countdowns and preview state are recomputed only after all lists are filled.
             RefreshAllSessionCountdowns();

@@ -48,7 +48,6 @@ namespace IxreNor.ViewModels
                     .Where(g => g.DueDate.HasValue && g.DueDate.Value <= dueLimit)
                     .Where(g => g.Status != GovernmentTransactionStatus.Completed)
                     .Where(g => g.Status != GovernmentTransactionStatus.Cancelled)
-                    .Where(g => g.Status != GovernmentTransactionStatus.Archived)
                     .OrderBy(g => g.DueDate!.Value < today ? 0 : 1)
                     .ThenBy(g => g.DueDate)
                     .ThenByDescending(g => g.Priority)

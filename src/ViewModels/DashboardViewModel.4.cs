@@ -137,9 +137,8 @@ namespace IxreNor.ViewModels
                             (s.SessionDate >= tomorrow && s.SessionDate < endLimit && s.SessionStatus == LegalCaseSessionStatus.Scheduled) ||
                             (s.SessionDate < today && s.SessionStatus == LegalCaseSessionStatus.Scheduled &&
                                 (s.LegalCase.Status == LegalCaseStatus.Registered ||
-                                 s.LegalCase.Status == LegalCaseStatus.UnderReview ||
+                                 s.LegalCase.Status == LegalCaseStatus.Open ||
                                  s.LegalCase.Status == LegalCaseStatus.InProgress ||
-                                 s.LegalCase.Status == LegalCaseStatus.Reopened ||
                                  s.LegalCase.Status == LegalCaseStatus.Postponed)) ||
                             pendingSessionIdsList.Contains(s.Id)
                         ))

@@ -1,7 +1,8 @@
 /*
  * Loads every dashboard list in one pass, guarded against overlapping runs. It clears the bound
- * collections, then fills the session, expense-voucher, upcoming-session and
- * government-transaction lists through the internal loaders. It then builds the expiring contract,
+ * collections, then fills the pending-session, expense-voucher, session radar and case follow-up
+ * (LoadPendingDashboardItemsAsync) and government-transaction (LoadAllGovernmentTransactionsFollowUpsAsync)
+ * lists through the internal loaders. It then builds the expiring contract,
  * expiring power of attorney and payments-due-soon lists here, each narrowed to what the current
  * user may see and tagged with the responsible lawyer's short name and colour brush. One database
  * context is shared by these steps and disposed when the method ends. A missing permission in one
@@ -62,10 +63,14 @@ namespace IxreNor.ViewModels
                 AdminPendingSessionAlerts.Clear();
                 AdminPendingExpenseVoucherAlerts.Clear();
 
+                // The pending lists are filled first: LoadPendingDashboardItemsAsync reads them to
+                // mark and group the sessions. It fills the session radar (for the chosen period),
+                // the registered and struck-out case follow-ups, the case workflow cards and the
+                // appeal deadlines.
                 await LoadPendingSessionTrackingInternal(trackingService, currentUser, cancellationToken);
                 await LoadPendingExpenseVoucherTrackingInternal(context, currentUser, cancellationToken);
-                await LoadUpcomingSessionsInternal(context, currentUser, cancellationToken);
-                await LoadGovernmentTransactionFollowUpsInternal(context, currentUser, cancellationToken);
+                await LoadPendingDashboardItemsAsync(currentUser, context, cancellationToken);
+                await LoadAllGovernmentTransactionsFollowUpsAsync(context, currentUser, cancellationToken);
                 // Runs only after the session loaders above, so the countdowns are computed over
                 // the freshly loaded session items.
                 RefreshAllSessionCountdowns();

@@ -20,8 +20,8 @@ using System.Windows.Media;
 using IxreNor.Entities;
 using IxreNor.Infrastructure;
 using IxreNor.Infrastructure.Auth;
-using IxreNor.Security;
 using IxreNor.Services;
+using IxreNor.Views.Dialogs;
 
 namespace IxreNor.ViewModels;
 
@@ -589,11 +589,11 @@ public partial class DashboardViewModel : BaseViewModel
             // With allowPartial false and a default of the full remaining amount, the dialog is
             // set up to collect the full balance.
             var dialog = new InstallmentPaymentDialog(
-                remainingAmount: remaining,
-                allowPartial: false,
-                defaultAmount: remaining,
-                titleText: "تحصيل القسط",
-                messageText: $"سيتم تحصيل كامل المبلغ المتبقي للقسط رقم {item.PaymentId} من العقد {item.ContractNumber}.",
+                maxAmount: remaining,
+                allowEditAmount: false,
+                initialAmount: remaining,
+                title: "تحصيل القسط",
+                message: $"سيتم تحصيل كامل المبلغ المتبقي للقسط رقم {item.PaymentId} من العقد {item.ContractNumber}.",
                 paymentAccounts: activeAccounts)
             {
                 Owner = owner
@@ -729,11 +729,11 @@ public partial class DashboardViewModel : BaseViewModel
             // The remaining amount is shown to two decimals in the message and used as the default
             // amount, so accepting without editing pays the full balance.
             var dialog = new InstallmentPaymentDialog(
-                remainingAmount: remaining,
-                allowPartial: true,
-                defaultAmount: remaining,
-                titleText: "تحصيل جزئي للقسط",
-                messageText: $"أدخل مبلغ التحصيل الجزئي للقسط رقم {item.PaymentId} من العقد {item.ContractNumber}.\nالمبلغ المتبقي: {remaining:N2}.",
+                maxAmount: remaining,
+                allowEditAmount: true,
+                initialAmount: remaining,
+                title: "تحصيل جزئي للقسط",
+                message: $"أدخل مبلغ التحصيل الجزئي للقسط رقم {item.PaymentId} من العقد {item.ContractNumber}.\nالمبلغ المتبقي: {remaining:N2}.",
                 paymentAccounts: activeAccounts)
             {
                 Owner = owner

@@ -23,6 +23,7 @@ using IxreNor.Entities;
 using IxreNor.Infrastructure.Auth;
 using IxreNor.Services;
 using IxreNor.Views;
+using RelayCommand = IxreNor.Common.RelayCommand;
 
 namespace IxreNor.ViewModels
 {

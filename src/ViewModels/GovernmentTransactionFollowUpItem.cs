@@ -51,6 +51,12 @@ public class GovernmentTransactionFollowUpItem
     public Brush LawyerColorBrush { get; set; } = DefaultLawyerBrush;
     public DateTime? DueDate { get; set; }
     public bool IsOverdue { get; set; }
+    /// <summary>Request type of the transaction (name of its RequestType).</summary>
+    public string TransactionType { get; set; } = "";
+    /// <summary>Days past the follow-up date; 0 when not late.</summary>
+    public int DaysDelay { get; set; }
+    /// <summary>Late / due-today / due-within text set by the loader.</summary>
+    public string StatusMessage { get; set; } = "";
 
     public string DueDateDisplay =>
         DueDate.HasValue

@@ -618,5 +618,90 @@ namespace IxreNor.ViewModels
 
             return $"منذ {days} أيام";
         }
+
+        // Card values set by DashboardViewModel.LoadUpcomingSessionsInternal (plain values, no
+        // change notices; they are set before the card is added to a list).
+
+        /// <summary>Stable key of the card, e.g. "session:42".</summary>
+        public string ItemId { get; set; } = "";
+        /// <summary>The session's time as entered, e.g. "10:30".</summary>
+        public string SessionTimeText { get; set; } = "";
+        /// <summary>Session date joined with its time, when known.</summary>
+        public DateTime? ScheduledAtLocal { get; set; }
+        /// <summary>Subject (description) of the case.</summary>
+        public string? CaseSubject { get; set; }
+        /// <summary>Court of the case.</summary>
+        public LegalCourtType? CaseCourt { get; set; }
+        /// <summary>The case's primary lawyer.</summary>
+        public string? PrimaryLawyerName { get; set; }
+        /// <summary>The customer's co-lawyers joined with " / ".</summary>
+        public string CoLawyersNames { get; set; } = "";
+        /// <summary>The session summary.</summary>
+        public string? Summary { get; set; }
+        /// <summary>Date of the next session, when set.</summary>
+        public DateTime? NextSessionDate { get; set; }
+        /// <summary>Time text of the next session.</summary>
+        public string? NextSessionTimeText { get; set; }
+        /// <summary>What was requested for the next session.</summary>
+        public string? NextAction { get; set; }
+        /// <summary>The follow-up line (next step or awaited next date).</summary>
+        public string RequiresNextStepText { get; set; } = "";
+        /// <summary>The next session's date has not been issued yet.</summary>
+        public bool IsNextSessionDatePending { get; set; }
+        /// <summary>Countdown or waiting text of the card.</summary>
+        public string CountdownText { get; set; } = "";
+        /// <summary>Urgency text of the card.</summary>
+        public string UrgencyLabel { get; set; } = "";
+        /// <summary>The radar section the card belongs to.</summary>
+        public UpcomingSessionItemKind ItemKind { get; set; }
+        /// <summary>Title of that section.</summary>
+        public string SectionTitle { get; set; } = "";
+        /// <summary>Badge shown for that section.</summary>
+        public string SectionBadgeText { get; set; } = "";
+        /// <summary>Card heading, e.g. "قضية 123".</summary>
+        public string CardTitle { get; set; } = "";
+        /// <summary>Card sub-heading.</summary>
+        public string? CardSubtitle { get; set; }
+        /// <summary>Session and next-session dates line.</summary>
+        public string SecondaryLine { get; set; } = "";
+        /// <summary>Next date and requests line.</summary>
+        public string DetailLine { get; set; } = "";
+        /// <summary>Lawyer and next date line.</summary>
+        public string MetaLine { get; set; } = "";
+        /// <summary>Summary or requested action.</summary>
+        public string DescriptionLine { get; set; } = "";
+        /// <summary>Status text of the card.</summary>
+        public string StatusText { get; set; } = "";
+        /// <summary>Colour of the status text.</summary>
+        public Brush StatusBrush { get; set; } = DefaultLawyerBrush;
+        /// <summary>The session can be opened.</summary>
+        public bool CanOpenSession { get; set; }
+        /// <summary>The case can be opened.</summary>
+        public bool CanOpenCase { get; set; }
+        /// <summary>A reminder can be sent to the customer.</summary>
+        public bool CanSendReminder { get; set; }
+        /// <summary>A sent reminder can be snoozed.</summary>
+        public bool CanSnoozeReminder { get; set; }
+        /// <summary>The customer has a mobile number for WhatsApp.</summary>
+        public bool HasWhatsAppNumber { get; set; }
+        /// <summary>The customer has an e-mail address.</summary>
+        public bool HasEmail { get; set; }
+        /// <summary>A reminder is set for this session.</summary>
+        public bool IsReminderEnabled { get; set; }
+        /// <summary>Minutes before the session the reminder fires.</summary>
+        public int ReminderMinutesBefore { get; set; }
+
+        /// <summary>
+        /// Settles the action flags against each other: no reminder without a WhatsApp number or
+        /// an e-mail address, and no snooze without a reminder.
+        /// </summary>
+        public void ApplyActionAvailability()
+        {
+            if (!HasWhatsAppNumber && !HasEmail)
+                CanSendReminder = false;
+
+            if (!CanSendReminder)
+                CanSnoozeReminder = false;
+        }
     }
 }

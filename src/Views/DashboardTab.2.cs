@@ -4,7 +4,7 @@
  * image. The identity lookup fails quietly, so the draft still opens with whatever fields were
  * read before the failure. Caller attachments, then the logo and QR, are written to a temporary
  * folder and attached from disk. The logo and QR each get a fresh Content-ID, which is handed to
- * BuildHtmlBody so the HTML can reference the images inline. The draft is then shown modally for
+ * EmailComposerService.BuildHtmlBody so the HTML can reference the images inline. The draft is then shown modally for
  * the user to review.
  */
 using System;
@@ -308,7 +308,7 @@ namespace IxreNor.Views
 
                 // Built only after the inline attachments, because the body needs their
                 // Content-IDs.
-                var htmlBody = BuildHtmlBody(request, company, phone, mobile, email, website, logoCid, qrCid);
+                var htmlBody = IxreNor.Services.EmailComposerService.BuildHtmlBody(request, company, phone, mobile, email, website, logoCid, qrCid);
                 mail.HTMLBody = htmlBody;
 
                 // Display

@@ -25,9 +25,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using IxreNor;
-using IxreNor.Domain.Legal;
 using IxreNor.Infrastructure.Auth;
-using IxreNor.Models.Dashboard;
 using IxreNor.ViewModels;
 
 namespace IxreNor.Views

@@ -30,7 +30,6 @@ using IxreNor.Entities;
 using IxreNor.Infrastructure;
 using IxreNor.Infrastructure.Auth;
 using IxreNor.Models;
-using IxreNor.Models.Dashboard;
 using IxreNor.Services;
 using IxreNor.ViewModels;
 using IxreNor.Views.Dialogs;
