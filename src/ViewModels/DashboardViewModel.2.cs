@@ -4,7 +4,11 @@
  * users, upcoming hearing cards, and government transaction follow-ups. Access is decided by
  * IsAdminLike and IsTeamLike on the AuthContext, which widen queries from the user's own records
  * to the team's or to all of them. RefreshSessionsOnlyAsync empties every list and then runs the
- * loaders one after another on one shared context. It then refreshes countdowns and preview state.
+ * pending-session and voucher loaders here and the session/case follow-up loader
+ * (LoadPendingDashboardItemsAsync) and government loader (LoadAllGovernmentTransactionsFollowUpsAsync)
+ * of the other parts, one after another on one shared context. It then refreshes countdowns and
+ * preview state. LoadUpcomingSessionsInternal and LoadGovernmentTransactionFollowUpsInternal here are
+ * the card-building variants of those two and are not called by the refresh paths.
  * The session, voucher and government loaders swallow their own exceptions, so a failure there
  * leaves the other panels loading.
  */

@@ -73,12 +73,14 @@ namespace IxreNor.ViewModels
                     }
                     catch { }
 
-                    // Only team leads get team member ids. Any other restricted user sees only the
-                    // customers they are linked to as a co-lawyer.
+                    // Only team leads get team member ids. Every restricted user also counts as a
+                    // lawyer of their own: their own cases and the sessions they attend are theirs,
+                    // besides the customers they are linked to as a co-lawyer.
                     if (teamLead && auth?.MyTeamMemberIds != null)
                     {
                         teamUserIdsList = auth.MyTeamMemberIds.ToList();
                     }
+                    teamUserIdsList.Add(userId);
                 }
 
                 // 2. Define Dashboard Filters Range
@@ -169,7 +171,7 @@ namespace IxreNor.ViewModels
                     .ToListAsync(ct);
 
                 // Access is applied in memory after loading. A row passes if its customer is an
-                // allowed co-lawyer customer or if a team member is its lawyer.
+                // allowed co-lawyer customer or if the user or a team member is its lawyer.
                 if (!teamAll)
                 {
                     // A session can also pass through its attending lawyer, even when the case's
@@ -553,12 +555,13 @@ namespace IxreNor.ViewModels
                     .Where(ShouldTrackAppealDeadline)
                     .ToList();
 
-                // Here only the allowed customer list narrows the deadlines, and team membership
-                // is not consulted. A team lead with no co-lawyer customers therefore gets no
-                // deadline rows.
+                // The deadlines are narrowed by the same rule as the case follow-ups: an allowed
+                // co-lawyer customer, or the user or a team member as the case's lawyer.
                 if (!teamAll)
                 {
-                    fetchedAppealCases = fetchedAppealCases.Where(c => allowedCustomerIdsList.Contains(c.CustomerId)).ToList();
+                    fetchedAppealCases = fetchedAppealCases.Where(c =>
+                        allowedCustomerIdsList.Contains(c.CustomerId) ||
+                        teamUserIdsList.Contains(c.PrimaryLawyerUserId)).ToList();
                 }
 
                 // Cases without a tracked deadline sort last. They are then skipped below, so they
