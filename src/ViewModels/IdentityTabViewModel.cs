@@ -33,6 +33,7 @@ using IxreNor.Infrastructure.Configuration;
 using IxreNor.Infrastructure.Seed;
 using IxreNor.Views;
 using IxreNor.Views.Dialogs;
+using RelayCommand = IxreNor.Common.RelayCommand;
 
 namespace IxreNor.ViewModels
 {

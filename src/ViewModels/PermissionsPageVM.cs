@@ -185,8 +185,13 @@ namespace IxreNor.ViewModels
             foreach (var r in roles)
                 Roles.Add(new RoleDto(r.Id, r.Name, r.Description, r.IsActive, r.IsBuiltin));
 
-            // Preserve selection when possible
-            if (oldSelectedId.HasValue)
+            // Preserve selection when possible. With the picker hidden the host drives
+            // SelectedRole (UsersTab binds it to its own role list), so its instance is kept: a
+            // fresh copy from this list would be written back into the host's selection.
+            if (!ShowRolePicker)
+            {
+            }
+            else if (oldSelectedId.HasValue)
             {
                 // If the old Id is gone, the first role is chosen; if the list is empty, the
                 // result is null and the setter clears the grid. Example: with Id 4 selected and a

@@ -49,7 +49,7 @@ namespace IxreNor.Views
             // real id is pushed in afterwards by SyncUserIdIntoVm.
             if (DataContext is not AssignTeamsDialogViewModel)
             {
-                DataContext = new AssignTeamsDialogViewModel(new UsersService(), targetUserId: 0, currentRoles: null);
+                DataContext = new AssignTeamsDialogViewModel(new UsersService(), userId: 0);
             }
 
             // The check runs before any wiring or loading, so a denied user never triggers the

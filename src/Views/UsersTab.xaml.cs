@@ -316,6 +316,34 @@ namespace IxreNor.Views
 
                 return await Task.FromResult(ok);
             };
+
+            // Role add (null id) or edit from the roles and permissions tab: RoleDialog over a
+            // RoleDialogViewModel, which saves the role and its permission grants. The view model
+            // loads once the window is shown, so a missing role can close it through
+            // CloseRequested. The view model reloads its role list when this returns true.
+            vm.OpenRoleDialogRequested = async (int? roleId) =>
+            {
+                var roleVm = new RoleDialogViewModel(new RolesService(), new PermissionsService(), roleId);
+                var dlg = new RoleDialog
+                {
+                    Owner = Window.GetWindow(this),
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    DataContext = roleVm
+                };
+
+                dlg.Loaded += async (_, _) =>
+                {
+                    try { await roleVm.InitializeAsync(); }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("تعذّر تحميل بيانات الدور: " + ex.Message, "الأدوار",
+                            MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
+                };
+
+                var ok = dlg.ShowDialog();
+                return await Task.FromResult(ok);
+            };
         }
 
         // ===================== Export wiring =====================
