@@ -734,9 +734,8 @@ namespace IxreNor.ViewModels
                 IsExporting = true;
                 try
                 {
-                    var result = await (ExportExcelRequested(rows) ?? Task.FromResult<bool?>(false));
-                    if (result == true)
-                        MessageBox.Show("تم تصدير Excel بنجاح.", "تصدير", MessageBoxButton.OK, MessageBoxImage.Information);
+                    // The view's callback picks the file and reports success or failure itself.
+                    await (ExportExcelRequested(rows) ?? Task.FromResult<bool?>(false));
                 }
                 finally { IsExporting = false; }
                 return;
@@ -781,9 +780,8 @@ namespace IxreNor.ViewModels
                 IsExporting = true;
                 try
                 {
-                    var result = await (ExportPdfRequested(rows) ?? Task.FromResult<bool?>(false));
-                    if (result == true)
-                        MessageBox.Show("تم تصدير PDF بنجاح.", "تصدير", MessageBoxButton.OK, MessageBoxImage.Information);
+                    // The view's callback picks the file and reports success or failure itself.
+                    await (ExportPdfRequested(rows) ?? Task.FromResult<bool?>(false));
                 }
                 finally { IsExporting = false; }
                 return;
