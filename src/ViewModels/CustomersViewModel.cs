@@ -24,7 +24,6 @@ using Microsoft.Win32;
 using Microsoft.EntityFrameworkCore;
 
 using IxreNor.Common;
-using IxreNor.Common.Permissions;
 using IxreNor.Contracts;
 using IxreNor.Contracts.Services;
 using IxreNor.Entities;

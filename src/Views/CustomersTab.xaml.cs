@@ -738,14 +738,14 @@ public partial class CustomersTab : UserControl
     }
 
     /// <summary>
-    /// Public entry point that forwards to the list view with show set to true and turns any
-    /// exception into false.
+    /// Public entry point that forwards to the list view with its default preferEdit (edit,
+    /// unless the user's role is read-only) and turns any exception into false.
     /// </summary>
     public static bool OpenCustomerExternally(int customerId)
     {
         try
         {
-            return CustomersListView.OpenCustomerExternally(customerId, show: true);
+            return CustomersListView.OpenCustomerExternally(customerId);
         }
         catch
         {

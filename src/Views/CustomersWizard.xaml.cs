@@ -17,7 +17,10 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Microsoft.EntityFrameworkCore;
 using IxreNor.Common;
+using IxreNor.Entities;
+using IxreNor.Infrastructure;
 using IxreNor.Infrastructure.Auth;
 using IxreNor.Services;
 using IxreNor.ViewModels;
@@ -520,6 +523,38 @@ namespace IxreNor.Views
             EvaluateReadOnlyFromAuth();
             ApplyReadonlyVisualStateIfNeeded();
             return loaded == true;
+        }
+
+        /// <summary>
+        /// Builds the list row that LoadFromListItemAsync expects for a client id: the Id, the
+        /// client number (Code) and the name, read without tracking from the Customers table. It
+        /// returns null for an id outside the positive int range, an unknown id, or any error.
+        /// </summary>
+        private static async Task<CustomerRowVm?> BuildListRowByIdAsync(long customerId)
+        {
+            if (customerId <= 0 || customerId > int.MaxValue)
+                return null;
+
+            try
+            {
+                var id = (int)customerId;
+                await using var db = AppDbContextFactory.CreateDbContext();
+                return await db.Set<Customer>()
+                    .AsNoTracking()
+                    .Where(c => c.Id == id)
+                    .Select(c => new CustomerRowVm
+                    {
+                        Id = c.Id,
+                        CustomerNumber = c.Code,
+                        FullName = c.Name,
+                        RegisterDate = c.RegistrationDate
+                    })
+                    .FirstOrDefaultAsync();
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         /// <summary>
