@@ -1,9 +1,11 @@
 /*
  * The e-mail data passed between the windows that prepare a message and EmailComposerService:
  * the recipient and attachment choices offered in the send dialog, and the request (addresses,
- * subject, body, attachment bytes) that the dialog hands to Outlook.
+ * subject, body, attachment bytes) that the dialog hands to Outlook. The two option classes raise
+ * PropertyChanged for IsSelected, so the dialog's check boxes follow "select all / none".
  */
 using System.Collections.Generic;
+using System.ComponentModel;
 
 namespace IxreNor.Models
 {
@@ -34,8 +36,13 @@ namespace IxreNor.Models
     }
 
     /// <summary>A recipient offered in the send dialog.</summary>
-    public sealed class EmailRecipientOption
+    public sealed class EmailRecipientOption : INotifyPropertyChanged
     {
+        private bool _isSelected;
+
+        /// <summary>Raised when IsSelected changes.</summary>
+        public event PropertyChangedEventHandler? PropertyChanged;
+
         /// <summary>The name shown.</summary>
         public string DisplayName { get; set; } = string.Empty;
         /// <summary>The e-mail address.</summary>
@@ -43,14 +50,28 @@ namespace IxreNor.Models
         /// <summary>True for the main recipient (the customer).</summary>
         public bool IsPrimary { get; set; }
         /// <summary>Whether the recipient is ticked.</summary>
-        public bool IsSelected { get; set; }
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set
+            {
+                if (_isSelected == value) return;
+                _isSelected = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
+            }
+        }
         /// <summary>Where the recipient came from ("Customer", "AuthorizedPerson").</summary>
         public string? Tag { get; set; }
     }
 
     /// <summary>An attachment offered in the send dialog.</summary>
-    public sealed class EmailAttachmentOption
+    public sealed class EmailAttachmentOption : INotifyPropertyChanged
     {
+        private bool _isSelected;
+
+        /// <summary>Raised when IsSelected changes.</summary>
+        public event PropertyChangedEventHandler? PropertyChanged;
+
         /// <summary>The attachment's group (e.g. "PDF", "Identity").</summary>
         public string Category { get; set; } = string.Empty;
         /// <summary>The name shown.</summary>
@@ -64,6 +85,15 @@ namespace IxreNor.Models
         /// <summary>Sent even when not ticked.</summary>
         public bool IsRequired { get; set; }
         /// <summary>Whether the attachment is ticked.</summary>
-        public bool IsSelected { get; set; }
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set
+            {
+                if (_isSelected == value) return;
+                _isSelected = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
+            }
+        }
     }
 }
