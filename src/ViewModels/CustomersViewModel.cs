@@ -882,8 +882,8 @@ namespace IxreNor.ViewModels
 
 
         /// <summary>
-        /// Size is computed in SQL with EF.Functions.DataLength, so only the length comes back, and
-        /// a null Bytes column gives 0. Missing names and content types become file and
+        /// Size is computed in SQL from the byte array's length (DATALENGTH on SQL Server, length()
+        /// on SQLite), so only the length comes back, and a null Bytes column gives 0. Missing names and content types become file and
         /// application/octet-stream, and the newest attachments come first.
         /// </summary>
         private static async Task<List<CustomerAttachmentInfo>> LoadAttachmentInfosAsync(AppDbContext db, int customerId)
@@ -896,7 +896,7 @@ namespace IxreNor.ViewModels
                     a.Id,
                     a.FileName ?? "file",
                     a.ContentType ?? "application/octet-stream",
-                    a.Bytes != null ? (long?)EF.Functions.DataLength(a.Bytes) ?? 0L : 0L,
+                    a.Bytes != null ? (long)a.Bytes.Length : 0L,
                     a.CreatedAt))
                 .ToListAsync();
             }
