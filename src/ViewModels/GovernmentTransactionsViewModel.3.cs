@@ -330,7 +330,7 @@ namespace IxreNor.ViewModels
         /// raise the text change, then push the parsed date. Text that cannot be parsed is kept as
         /// typed, while the date value becomes null.
         /// </summary>
-        private void SetDateText(ref string? field, string? value, Action<DateTime?> assignDateValue, string propertyName)
+        private void SetDateText(ref string? field, string? value, Action<DateTime?> assignDateValue, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
             var normalized = NormalizeText(value);
             if (EqualityComparer<string?>.Default.Equals(field, normalized))

@@ -17,7 +17,7 @@ namespace IxreNor.ViewModels;
 
 public sealed partial class GovernmentTransactionsViewModel : INotifyPropertyChanged, IDisposable
 {
-    public async Task OpenEntryAsync(GovernmentTransactionListItem? item, bool openForFollowUp)
+    public async Task OpenTransactionAsync(GovernmentTransactionListItem? item, bool openForFollowUp)
     {
         // A missing item or non-positive id returns at once, before IsBusy is touched.
         if (item is null || item.Id <= 0)
@@ -118,6 +118,36 @@ public sealed partial class GovernmentTransactionsViewModel : INotifyPropertyCha
         {
             // Runs on every path, including the early return when no row was found.
             IsBusy = false;
+        }
+    }
+    /// <summary>
+    /// Fills HistoryItems with the transaction's history rows, newest first, through the caller's
+    /// context: local time, the action's Arabic label, the acting user's name and the description.
+    /// </summary>
+    private async Task LoadHistoryAsync(int transactionId, AppDbContext db)
+    {
+        var rows = await db.GovernmentTransactionHistories.AsNoTracking()
+            .Where(h => h.GovernmentTransactionId == transactionId)
+            .OrderByDescending(h => h.ActionAt).ThenByDescending(h => h.Id)
+            .Select(h => new
+            {
+                h.ActionAt,
+                h.ActionType,
+                h.Description,
+                ActorName = h.ActionByUser != null ? (h.ActionByUser.FullName ?? h.ActionByUser.Username) : null
+            })
+            .ToListAsync();
+
+        HistoryItems.Clear();
+        foreach (var h in rows)
+        {
+            HistoryItems.Add(new HistoryItem
+            {
+                ActionAtDisplay = DateTime.SpecifyKind(h.ActionAt, DateTimeKind.Utc).ToLocalTime().ToString("yyyy/MM/dd HH:mm", System.Globalization.CultureInfo.InvariantCulture),
+                ActionTypeDisplay = GetHistoryActionDisplay(h.ActionType),
+                ActorName = string.IsNullOrWhiteSpace(h.ActorName) ? "غير محدد" : h.ActorName,
+                Description = h.Description ?? string.Empty
+            });
         }
     }
 }

@@ -16,14 +16,13 @@ using IxreNor.Models;
 using IxreNor.Services;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using IxreNor.Security;
 using ClosedXML.Excel;
 
 namespace IxreNor.ViewModels
 {
     public sealed partial class GovernmentTransactionsViewModel : INotifyPropertyChanged, IDisposable
     {
-        private async Task LoadReferenceDataAsync(int? preferredCustomerId = null)
+        private async Task RefreshLookupsAsync(int? preferredCustomerId = null)
         {
             // The auth context is read again on every load, and the customer query below assumes
             // it is not null.

@@ -23,7 +23,7 @@ namespace IxreNor.ViewModels;
 
 public sealed partial class GovernmentTransactionsViewModel : INotifyPropertyChanged, IDisposable
 {
-    private async Task LoadAsync(bool resetToFirstPage)
+    private async Task RunSearchAsync(bool resetToFirstPage)
     {
         if (_isDisposed) return;
         // The page is reset before the query is built, so the `Skip` below already uses page 1.
@@ -193,7 +193,11 @@ public sealed partial class GovernmentTransactionsViewModel : INotifyPropertyCha
                     UpdatedAt = row.UpdatedAt,
                     IsActive = row.IsActive,
                     CustomerPrimaryLawyerUserId = row.CustomerPrimaryLawyerUserId,
-                    CustomerCreatedByUserId = row.CustomerCreatedByUserId
+                    CustomerCreatedByUserId = row.CustomerCreatedByUserId,
+                    StageDisplay = GetStageDisplay(row.CurrentStage),
+                    StatusDisplay = GetStatusDisplay(row.Status),
+                    CanEdit = true,
+                    CanDelete = CanDeleteByCustomerOwnership(authCtx, row.CustomerPrimaryLawyerUserId, row.CustomerCreatedByUserId)
                 })
                 .ToList();
 

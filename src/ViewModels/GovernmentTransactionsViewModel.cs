@@ -950,7 +950,7 @@ namespace IxreNor.ViewModels
 
             // A manual search always goes back to page 1. The returned task is discarded, so the
             // command returns at once.
-            SearchCommand = new RelayCommand(_ => { _ = RunSearchAsync(resetPage: true); });
+            SearchCommand = new RelayCommand(_ => { _ = RunSearchAsync(resetToFirstPage: true); });
             ClearFiltersCommand = new RelayCommand(_ => ClearFilters());
             RefreshCommand = new RelayCommand(_ => { _ = RefreshAsync(); }, _ => !IsBusy);
             PrevPageCommand = new RelayCommand(_ =>
@@ -959,7 +959,7 @@ namespace IxreNor.ViewModels
                 if (Page > 1)
                 {
                     Page--;
-                    _ = RunSearchAsync(resetPage: false);
+                    _ = RunSearchAsync(resetToFirstPage: false);
                 }
             }, _ => CanPrevPage);
 
@@ -970,7 +970,7 @@ namespace IxreNor.ViewModels
                 if (HasNextPage)
                 {
                     Page++;
-                    _ = RunSearchAsync(resetPage: false);
+                    _ = RunSearchAsync(resetToFirstPage: false);
                 }
             }, _ => CanNextPage);
 
@@ -1018,7 +1018,7 @@ namespace IxreNor.ViewModels
                 // Lookups load before the first search. Null means there is no selected customer
                 // to keep.
                 await RefreshLookupsAsync(null);
-                await RunSearchAsync(resetPage: true);
+                await RunSearchAsync(resetToFirstPage: true);
 
                 // Reached only when both awaits succeed. Any exception skips it, so initialization
                 // can be retried.
@@ -1046,7 +1046,7 @@ namespace IxreNor.ViewModels
         {
             _debounceTimer.Stop();
             // The debounced search keeps the current page instead of returning to page 1.
-            await RunSearchAsync(resetPage: false);
+            await RunSearchAsync(resetToFirstPage: false);
         }
 
         private async Task RefreshAsync()
@@ -1062,7 +1062,7 @@ namespace IxreNor.ViewModels
             // The selected customer's Id is passed so the reload can take it into account, and the
             // list then returns to page 1.
             await RefreshLookupsAsync(SelectedCustomer?.Id);
-            await RunSearchAsync(resetPage: true);
+            await RunSearchAsync(resetToFirstPage: true);
         }
 
         private void DebounceSearch()
@@ -1107,7 +1107,7 @@ namespace IxreNor.ViewModels
             }
 
             // A single search runs after all resets, instead of one per cleared filter.
-            _ = RunSearchAsync(resetPage: true);
+            _ = RunSearchAsync(resetToFirstPage: true);
         }
 
         #endregion
@@ -1152,7 +1152,7 @@ namespace IxreNor.ViewModels
 
             if (forceRefresh)
             {
-                await RunSearchAsync(resetPage: true);
+                await RunSearchAsync(resetToFirstPage: true);
             }
         }
 

@@ -21,12 +21,8 @@ using IxreNor.Common;
 using IxreNor.Entities;
 using IxreNor.Infrastructure;
 using IxreNor.Infrastructure.Auth;
-using IxreNor.Infrastructure.Documents.Word;
 using IxreNor.Services;
-using IxreNor.Services.Governance;
-using IxreNor.Services.Word;
 using IxreNor.Views.Dialogs;
-using AppPaths = IxreNor.Infrastructure.AppPaths;
 
 namespace IxreNor.ViewModels
 {

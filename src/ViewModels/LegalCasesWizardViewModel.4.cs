@@ -39,14 +39,14 @@ namespace IxreNor.ViewModels
             _statusItems.Clear();
 
             // Two rule sets apply. Before any session exists, the list is filtered by
-            // IsStatusAllowedWithoutSessions; once sessions exist, every status except None and
+            // IsStatusAllowedWithoutSessions; once sessions exist, every status except Unknown and
             // Registered is offered.
             if (!HasSessionsForCurrentCase())
             {
                 foreach (var status in Enum.GetValues(typeof(LegalCaseStatus)).Cast<LegalCaseStatus>())
                 {
-                    // None is skipped in both branches, so it can never be picked from the list.
-                    if (status == LegalCaseStatus.None)
+                    // Unknown is skipped in both branches, so it can never be picked from the list.
+                    if (status == LegalCaseStatus.Unknown)
                         continue;
 
                     if (!IsStatusAllowedWithoutSessions(status))
@@ -55,10 +55,10 @@ namespace IxreNor.ViewModels
                     AddStatusItemIfMissing(status);
                 }
 
-                // In this branch any non-None selection is kept, even one the allowance filter
+                // In this branch any non-Unknown selection is kept, even one the allowance filter
                 // rejected; the null check on x only guards the lambda.
                 if (selectedStatusToPreserve != null &&
-                    selectedStatusToPreserve.Value != LegalCaseStatus.None &&
+                    selectedStatusToPreserve.Value != LegalCaseStatus.Unknown &&
                     !_statusItems.Any(x => x != null && x.Value.Equals(selectedStatusToPreserve.Value)))
                 {
                     AddStatusItemIfMissing(selectedStatusToPreserve.Value);
@@ -74,7 +74,7 @@ namespace IxreNor.ViewModels
 
             foreach (var status in Enum.GetValues(typeof(LegalCaseStatus)).Cast<LegalCaseStatus>())
             {
-                if (status == LegalCaseStatus.None)
+                if (status == LegalCaseStatus.Unknown)
                     continue;
 
                 // Registered is never offered once the case has sessions; RebuildStatusItemsOnly
@@ -91,7 +91,7 @@ namespace IxreNor.ViewModels
             // Unlike the branch above, Registered is not preserved here, so a case that gains
             // sessions loses Registered from its choices even when it was selected.
             if (selectedStatusToPreserve != null &&
-                selectedStatusToPreserve.Value != LegalCaseStatus.None &&
+                selectedStatusToPreserve.Value != LegalCaseStatus.Unknown &&
                 selectedStatusToPreserve.Value != LegalCaseStatus.Registered &&
                 !_statusItems.Any(x => x != null && x.Value.Equals(selectedStatusToPreserve.Value)))
             {

@@ -30,7 +30,6 @@ using IxreNor.Entities;
 using IxreNor.Infrastructure;
 using IxreNor.Helpers;
 using IxreNor.Services;
-using IxreNor.Views.Popups;
 
 namespace IxreNor.ViewModels
 {

@@ -74,7 +74,7 @@ namespace IxreNor.ViewModels
                 // This call works on the selected status and may change it when sessions exist.
                 // Any exception it throws is discarded, and the save continues with whatever
                 // status is current.
-                EnsureRegisteredStatusIsNotKeptWhenSessionsExist(showMessageIfChanged: false);
+                EnsureRegisteredStatusIsNotKeptWhenSessionsExist(silent: true);
             }
             catch
             {
@@ -157,12 +157,12 @@ namespace IxreNor.ViewModels
                     ? await db.LegalCases.FindAsync(existingCaseId)
                     : null;
 
-                // If an id was set but no row was found, the edit state and pending attachments
+                // If an id was set but no row was found, the edit state and the sessions list
                 // are cleared and a new case is inserted instead of failing.
                 if (entity is null)
                 {
                     if (existingCaseId > 0)
-                        ResetEditStateForNewCase(clearPendingAttachments: true);
+                        ResetEditStateForNewCase(resetSessions: true);
 
                     isNewlyCreated = true;
                     entity = CreateNewLegalCaseEntity(db);
@@ -320,7 +320,7 @@ namespace IxreNor.ViewModels
                 ShowFriendlyMessage(
                     "حفظ القضية",
                     "تعذر حفظ القضية بدون رقم قضية لأن فهرس قاعدة البيانات الحالي ما زال يمنع تكرار القيم الفارغة أو NULL. نحتاج تعديل الفهرس في قاعدة البيانات بالطريقة الصحيحة.",
-                    icon: MessageBoxImage.Warning);
+                    image: MessageBoxImage.Warning);
                 return;
             }
             catch (DbUpdateException ex) when (IsDuplicateCaseNumberDbUpdateException(ex))
@@ -331,7 +331,7 @@ namespace IxreNor.ViewModels
                 ShowFriendlyMessage(
                     "حفظ القضية",
                     "رقم القضية مستخدم مسبقاً. أدخل رقم قضية مختلفاً ثم حاول مرة أخرى.",
-                    icon: MessageBoxImage.Warning);
+                    image: MessageBoxImage.Warning);
                 return;
             }
             catch (Exception ex)
@@ -342,7 +342,7 @@ namespace IxreNor.ViewModels
                 ShowFriendlyMessage(
                     "حفظ القضية",
                     "حدث خطأ أثناء حفظ القضية. لم يتم اعتماد التغييرات الحالية.",
-                    icon: MessageBoxImage.Error);
+                    image: MessageBoxImage.Error);
                 return;
             }
             finally

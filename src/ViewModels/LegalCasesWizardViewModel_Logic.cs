@@ -706,8 +706,8 @@ namespace IxreNor.ViewModels
 
         /// <summary>
         /// The draft uses EditingLegalCaseId, or 0 when there is none, today's date, in-person
-        /// attendance and Scheduled status. It is marked First when the loaded sessions have none
-        /// at this level yet and Follow otherwise, and it snapshots the level, the resolved number
+        /// attendance and Scheduled status. It is marked FirstSession when the loaded sessions have none
+        /// at this level yet and Pleading otherwise, and it snapshots the level, the resolved number
         /// and the trimmed description.
         /// </summary>
         private LegalCaseSession BuildWorkflowSessionDraft(LitigationLevel litigationLevel)
@@ -724,8 +724,8 @@ namespace IxreNor.ViewModels
                 NextAttendanceMode = LegalCaseSessionAttendanceMode.InPerson,
 
                 SessionType = HasSessionsForCurrentCase(normalizedLevel)
-                    ? LegalCaseSessionType.Follow
-                    : LegalCaseSessionType.First,
+                    ? LegalCaseSessionType.Pleading
+                    : LegalCaseSessionType.FirstSession,
 
                 SessionStatus = LegalCaseSessionStatus.Scheduled,
                 LitigationLevelSnapshot = normalizedLevel,
@@ -988,7 +988,7 @@ namespace IxreNor.ViewModels
                     {
                         // Runs after the status is assigned, so the registered status is not left
                         // showing when the case has sessions.
-                        EnsureRegisteredStatusIsNotKeptWhenSessionsExist(forceSync: true);
+                        EnsureRegisteredStatusIsNotKeptWhenSessionsExist(silent: false);
                     }
                     catch
                     {
