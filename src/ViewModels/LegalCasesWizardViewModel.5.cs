@@ -617,6 +617,7 @@ namespace IxreNor.ViewModels
                         TrySetPropValue(row, "CreatedById", currentUserId);
                     }
 
+                    TrySetPropValue(row, "FileData", p.Bytes);
                     TrySetPropValue(row, "Content", p.Bytes);
                     TrySetPropValue(row, "Bytes", p.Bytes);
                     TrySetPropValue(row, "Data", p.Bytes);

@@ -868,7 +868,7 @@ namespace IxreNor.ViewModels
 
                     // جلب Bytes من الحقل المتوفر فعليًا
                     byte[] bytes = TryGetBytesProp(dbAtt,
-                        "Content", "Bytes", "Data", "FileContent", "FileBytes")
+                        "FileData", "Content", "Bytes", "Data", "FileContent", "FileBytes")
                         ?? Array.Empty<byte>();
 
                     // No readable byte field or zero bytes ends with a message, and nothing is

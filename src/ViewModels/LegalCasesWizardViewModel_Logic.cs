@@ -156,23 +156,23 @@ namespace IxreNor.ViewModels
                 // =========================
                 var canSeeAll = CanSeeAll;
 
-                // Both branches keep customers whose IsActive is null or true and who have at
-                // least one name. Users with CanSeeAll get up to 10000 rows; other users get up to
+                // Both branches keep customers whose IsActive is null or true and who have a
+                // non-empty name. Users with CanSeeAll get up to 10000 rows; other users get up to
                 // 5000 rows from their own scope, ordered by Id.
                 CustomerLookupItem[] list;
 
                 if (canSeeAll)
                 {
                     // The display text is built in the query. For example, Id 12 with a ministry
-                    // number "A1", no NameAr and NameAl "X" yields "#12", then the labelled "A1",
-                    // then "X", joined by " | ". NameAr wins over NameAl when both exist.
+                    // number "A1" and Name "X" yields "#12", then the labelled "A1", then "X",
+                    // joined by " | ". The primary lawyer's name is read from Users by
+                    // PrimaryLawyerUserId.
                     list = await db.Customers
                         .AsNoTracking()
                         .Where(c =>
                                 (c.IsActive == null || c.IsActive == true) &&   // ✅ العملاء السابقون ما ينعرضون بقائمة اختيار العملاء
                             (
-                                (c.NameAr != null) ||
-                                (c.NameAl != null)
+                                c.Name != null && c.Name != ""
                             ))
                         .OrderBy(c => c.Id)
                         .Select(c => new CustomerLookupItem
@@ -181,12 +181,11 @@ namespace IxreNor.ViewModels
                             Display =
                                 $"#{c.Id}" +
                                 (c.MinistryNumber != null ? $" | م.و: {c.MinistryNumber}" : "") +
-                                (c.NameAr != null
-                                    ? $" | {c.NameAr}"
-                                    : (c.NameAl != null ? $" | {c.NameAl}" : "")),
-                            PrimaryLawyerName = c.PrimaryLawyer != null
-                                ? c.PrimaryLawyer.FullName
-                                : null,
+                                $" | {c.Name}",
+                            PrimaryLawyerName = db.Users
+                                .Where(u => u.Id == c.PrimaryLawyerUserId)
+                                .Select(u => u.FullName)
+                                .FirstOrDefault(),
                             PrimaryLawyerUserId = c.PrimaryLawyerUserId,
                             CreatedByUserId = c.CreatedByUserId
                         })
@@ -203,8 +202,7 @@ namespace IxreNor.ViewModels
                         .Where(c =>
                                 (c.IsActive == null || c.IsActive == true) &&   // ✅ العملاء السابقون ما ينعرضون بقائمة اختيار العملاء
                             (
-                                (c.NameAr != null) ||
-                                (c.NameAl != null)
+                                c.Name != null && c.Name != ""
                             ))
                         // ✅ يظهر للمحامي عملاؤه فقط
                         .Where(c =>
@@ -218,12 +216,11 @@ namespace IxreNor.ViewModels
                             Display =
                                 $"#{c.Id}" +
                                 (c.MinistryNumber != null ? $" | م.و: {c.MinistryNumber}" : "") +
-                                (c.NameAr != null
-                                    ? $" | {c.NameAr}"
-                                    : (c.NameAl != null ? $" | {c.NameAl}" : "")),
-                            PrimaryLawyerName = c.PrimaryLawyer != null
-                                ? c.PrimaryLawyer.FullName
-                                : null,
+                                $" | {c.Name}",
+                            PrimaryLawyerName = db.Users
+                                .Where(u => u.Id == c.PrimaryLawyerUserId)
+                                .Select(u => u.FullName)
+                                .FirstOrDefault(),
                             PrimaryLawyerUserId = c.PrimaryLawyerUserId,
                             CreatedByUserId = c.CreatedByUserId
                         })

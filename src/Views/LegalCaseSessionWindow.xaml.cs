@@ -150,7 +150,7 @@ namespace IxreNor.Views
             return new LegalCaseSessionWindowViewModel(
                 legalCaseId: legalCaseId,
                 session: session,
-                currentUser: user,
+                authContext: user,
                 closeAction: () =>
                 {
                     try { Close(); } catch { }

@@ -3214,8 +3214,8 @@ namespace IxreNor.Views
             var vm = new EmailSendDialogViewModel(
                 recipients,
                 new[] { attachment },
-                subject: subject,
-                bodyText: bodyText)
+                defaultSubject: subject,
+                defaultBody: bodyText)
             {
                 HeaderInstruction = "راجع المستلمين والتقرير المرفق، ثم اضغط \"فتح البريد\" لإنشاء الرسالة في برنامج البريد.",
                 AttachmentSectionTitle = "التقرير المرفق",
