@@ -3,6 +3,7 @@
  * form Visual Studio's resource generator produces: a lazily created ResourceManager over the
  * embedded "IxreNor.Resources.Strings" resources and an overridable Culture.
  */
+#nullable enable
 using System.Globalization;
 using System.Resources;
 

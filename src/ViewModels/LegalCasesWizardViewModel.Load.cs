@@ -26,7 +26,7 @@ namespace IxreNor.ViewModels
         /// Set once the wizard is torn down; nothing disposes the wizard yet, so it stays false and
         /// the customer loader's follow-up steps always run.
         /// </summary>
-        private bool _disposed;
+        private bool _disposed = false;
 
         /// <summary>
         /// Customers outside the user's own list may see every customer: admin-like users.
