@@ -30,7 +30,6 @@ using IxreNor.Entities;
 using IxreNor.Infrastructure;
 using IxreNor.Helpers;
 using IxreNor.Services;
-using IxreNor.Views.Popups;
 
 namespace IxreNor.ViewModels
 {
@@ -618,6 +617,7 @@ namespace IxreNor.ViewModels
                         TrySetPropValue(row, "CreatedById", currentUserId);
                     }
 
+                    TrySetPropValue(row, "FileData", p.Bytes);
                     TrySetPropValue(row, "Content", p.Bytes);
                     TrySetPropValue(row, "Bytes", p.Bytes);
                     TrySetPropValue(row, "Data", p.Bytes);

@@ -156,23 +156,23 @@ namespace IxreNor.ViewModels
                 // =========================
                 var canSeeAll = CanSeeAll;
 
-                // Both branches keep customers whose IsActive is null or true and who have at
-                // least one name. Users with CanSeeAll get up to 10000 rows; other users get up to
+                // Both branches keep customers whose IsActive is null or true and who have a
+                // non-empty name. Users with CanSeeAll get up to 10000 rows; other users get up to
                 // 5000 rows from their own scope, ordered by Id.
                 CustomerLookupItem[] list;
 
                 if (canSeeAll)
                 {
                     // The display text is built in the query. For example, Id 12 with a ministry
-                    // number "A1", no NameAr and NameAl "X" yields "#12", then the labelled "A1",
-                    // then "X", joined by " | ". NameAr wins over NameAl when both exist.
+                    // number "A1" and Name "X" yields "#12", then the labelled "A1", then "X",
+                    // joined by " | ". The primary lawyer's name is read from Users by
+                    // PrimaryLawyerUserId.
                     list = await db.Customers
                         .AsNoTracking()
                         .Where(c =>
                                 (c.IsActive == null || c.IsActive == true) &&   // ✅ العملاء السابقون ما ينعرضون بقائمة اختيار العملاء
                             (
-                                (c.NameAr != null) ||
-                                (c.NameAl != null)
+                                c.Name != null && c.Name != ""
                             ))
                         .OrderBy(c => c.Id)
                         .Select(c => new CustomerLookupItem
@@ -181,12 +181,11 @@ namespace IxreNor.ViewModels
                             Display =
                                 $"#{c.Id}" +
                                 (c.MinistryNumber != null ? $" | م.و: {c.MinistryNumber}" : "") +
-                                (c.NameAr != null
-                                    ? $" | {c.NameAr}"
-                                    : (c.NameAl != null ? $" | {c.NameAl}" : "")),
-                            PrimaryLawyerName = c.PrimaryLawyer != null
-                                ? c.PrimaryLawyer.FullName
-                                : null,
+                                $" | {c.Name}",
+                            PrimaryLawyerName = db.Users
+                                .Where(u => u.Id == c.PrimaryLawyerUserId)
+                                .Select(u => u.FullName)
+                                .FirstOrDefault(),
                             PrimaryLawyerUserId = c.PrimaryLawyerUserId,
                             CreatedByUserId = c.CreatedByUserId
                         })
@@ -203,8 +202,7 @@ namespace IxreNor.ViewModels
                         .Where(c =>
                                 (c.IsActive == null || c.IsActive == true) &&   // ✅ العملاء السابقون ما ينعرضون بقائمة اختيار العملاء
                             (
-                                (c.NameAr != null) ||
-                                (c.NameAl != null)
+                                c.Name != null && c.Name != ""
                             ))
                         // ✅ يظهر للمحامي عملاؤه فقط
                         .Where(c =>
@@ -218,12 +216,11 @@ namespace IxreNor.ViewModels
                             Display =
                                 $"#{c.Id}" +
                                 (c.MinistryNumber != null ? $" | م.و: {c.MinistryNumber}" : "") +
-                                (c.NameAr != null
-                                    ? $" | {c.NameAr}"
-                                    : (c.NameAl != null ? $" | {c.NameAl}" : "")),
-                            PrimaryLawyerName = c.PrimaryLawyer != null
-                                ? c.PrimaryLawyer.FullName
-                                : null,
+                                $" | {c.Name}",
+                            PrimaryLawyerName = db.Users
+                                .Where(u => u.Id == c.PrimaryLawyerUserId)
+                                .Select(u => u.FullName)
+                                .FirstOrDefault(),
                             PrimaryLawyerUserId = c.PrimaryLawyerUserId,
                             CreatedByUserId = c.CreatedByUserId
                         })
@@ -706,8 +703,8 @@ namespace IxreNor.ViewModels
 
         /// <summary>
         /// The draft uses EditingLegalCaseId, or 0 when there is none, today's date, in-person
-        /// attendance and Scheduled status. It is marked First when the loaded sessions have none
-        /// at this level yet and Follow otherwise, and it snapshots the level, the resolved number
+        /// attendance and Scheduled status. It is marked FirstSession when the loaded sessions have none
+        /// at this level yet and Pleading otherwise, and it snapshots the level, the resolved number
         /// and the trimmed description.
         /// </summary>
         private LegalCaseSession BuildWorkflowSessionDraft(LitigationLevel litigationLevel)
@@ -724,8 +721,8 @@ namespace IxreNor.ViewModels
                 NextAttendanceMode = LegalCaseSessionAttendanceMode.InPerson,
 
                 SessionType = HasSessionsForCurrentCase(normalizedLevel)
-                    ? LegalCaseSessionType.Follow
-                    : LegalCaseSessionType.First,
+                    ? LegalCaseSessionType.Pleading
+                    : LegalCaseSessionType.FirstSession,
 
                 SessionStatus = LegalCaseSessionStatus.Scheduled,
                 LitigationLevelSnapshot = normalizedLevel,
@@ -988,7 +985,7 @@ namespace IxreNor.ViewModels
                     {
                         // Runs after the status is assigned, so the registered status is not left
                         // showing when the case has sessions.
-                        EnsureRegisteredStatusIsNotKeptWhenSessionsExist(forceSync: true);
+                        EnsureRegisteredStatusIsNotKeptWhenSessionsExist(silent: false);
                     }
                     catch
                     {
