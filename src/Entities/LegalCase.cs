@@ -106,9 +106,6 @@ public class LegalCase
     /// <summary>Why the follow-up was hidden (max 500).</summary>
     public string? FollowUpHiddenReason { get; set; }
 
-    /// <summary>Time of last update, read by the finance activity figures.</summary>
-    public DateTime? LastUpdatedAtUtc { get; set; }
-
     /// <summary>UTC creation time (store default is the current time).</summary>
     public DateTime CreatedAt { get; set; }
 

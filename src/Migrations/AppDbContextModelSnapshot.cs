@@ -1576,9 +1576,6 @@ namespace IxreNor.Migrations
                         .HasColumnType("bit")
                         .HasDefaultValue(false);
 
-                    b.Property<DateTime?>("LastUpdatedAtUtc")
-                        .HasColumnType("datetime2");
-
                     b.Property<int>("LitigationLevel")
                         .HasColumnType("int");
 

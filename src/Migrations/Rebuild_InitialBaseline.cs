@@ -654,7 +654,6 @@ namespace IxreNor.Migrations
                     FollowUpSnoozedUntil = table.Column<DateTime>(type: "datetime2", nullable: true),
                     IsFollowUpHidden = table.Column<bool>(type: "bit", nullable: false, defaultValue: false),
                     FollowUpHiddenReason = table.Column<string>(type: "nvarchar(500)", maxLength: 500, nullable: true),
-                    LastUpdatedAtUtc = table.Column<DateTime>(type: "datetime2", nullable: true),
                     CreatedAt = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "GETUTCDATE()"),
                     CreatedByUserId = table.Column<int>(type: "int", nullable: true)
                 },

@@ -1642,7 +1642,7 @@ namespace IxreNor.Services
         /// stored end date kept, cut to its date. Returns null when neither applies and no end date
         /// was stored.
         /// </summary>
-        private static DateTime? ResolveContractEndDate(
+        internal static DateTime? ResolveContractEndDate(
             DateTime? existingEndDate,
             DateTime? startDate,
             DateTime? firstDueDate,

@@ -169,10 +169,9 @@ namespace IxreNor.ViewModels
             try
             {
                 var key = autoKey.Trim();
+                // The key filters on the internal notes only: the general query stays as it
+                // is, because a voucher's number, payee and description never hold the key.
                 _internalNotesFilter = key;
-                // The key goes into both Query and the notes filter, so the search box shows it
-                // and the service receives it in both parameters.
-                Query = key;
                 _pageIndex = 1;
                 _ = LoadDataAsync();
             }
@@ -299,9 +298,12 @@ namespace IxreNor.ViewModels
                 // Items are cleared before the fetch, so the list stays empty if the call fails.
                 Items.Clear();
 
+                // Every matching voucher is fetched (one page of unlimited size): the posting
+                // filter and the paging below run in memory over the whole result, so asking the
+                // service for page _pageIndex as well would page twice and leave pages 2+ empty.
                 var (vouchers, totalCount) = await _expenseService.GetExpenseVouchersPagedAsync(
-                    _pageIndex,
-                    _pageSize,
+                    1,
+                    int.MaxValue,
                     searchQuery: Query,
                     internalNotesFilter: _internalNotesFilter
                 );

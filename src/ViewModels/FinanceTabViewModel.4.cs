@@ -84,7 +84,7 @@ namespace IxreNor.ViewModels
             // Distinct counts a case once even if it was marked Completed several times in the
             // same month. A case completed in two different months counts in each.
             var completedCasesRaw = completedStatusHistoriesRaw
-                .Where(x => x.Status == LegalCaseStatus.Completed && scopedCaseIdSet.Contains(x.LegalCaseId))
+                .Where(x => IsCompletedCaseStatus(x.Status) && scopedCaseIdSet.Contains(x.LegalCaseId))
                 .GroupBy(x => new { x.ChangedAt.Year, x.ChangedAt.Month })
                 .Select(g => new ActivityMonthCount
                 {

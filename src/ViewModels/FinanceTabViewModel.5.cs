@@ -22,7 +22,7 @@ namespace IxreNor.ViewModels
         /// <summary>
         /// تحميل إحصاءات «تفاصيل النشاط» للفترة المحددة؛ وإلا افتراضياً من بداية السنة إلى اليوم.
         /// </summary>
-        private async Task LoadActivityStatsAsync()
+        public async Task LoadActivityStatsAsync()
         {
             // A second call while one is running returns at once and changes nothing.
             if (IsActivityStatsBusy)
@@ -75,7 +75,7 @@ namespace IxreNor.ViewModels
                 }
 
                 using var db = AppDbContextFactory.CreateDbContext();
-                ActivityOfficeName = await LoadOfficeDisplayNameAsync(db);
+                ActivityOfficeName = await GetOfficeLetterheadLeftTitleAsync(db);
 
                 var customersQuery = await BuildScopedCustomerQueryAsync(db, ctx);
                 var legalCasesQuery = await BuildScopedLegalCaseQueryAsync(db, ctx);
@@ -105,7 +105,7 @@ namespace IxreNor.ViewModels
 
                 // Distinct makes a case completed more than once in the period count once.
                 var completedCaseIds = statusRows
-                    .Where(x => x.Status == LegalCaseStatus.Completed)
+                    .Where(x => IsCompletedCaseStatus(x.Status))
                     .Select(x => x.LegalCaseId)
                     .Distinct()
                     .ToList();
@@ -128,8 +128,8 @@ namespace IxreNor.ViewModels
 
                 // This call takes the scoped queries without the period filter, and the inclusive
                 // end date rather than toExclusive.
-                await LoadActivityMonthlyChartAsync(db, customersQuery, legalCasesQuery, contractsQuery, from, to);
-                await LoadCaseStatusSummaryAsync(legalCasesQuery);
+                await LoadActivityChartAsync(from, to, customersQuery, legalCasesQuery, contractsQuery, db);
+                await LoadCaseStatusChartAsync(legalCasesQuery);
 
                 // The "no activity" message depends only on the four counts; revenue is not
                 // checked.

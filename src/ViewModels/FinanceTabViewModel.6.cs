@@ -10,9 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using IxreNor.Entities;
 using IxreNor.Services;
 using IxreNor.Views;
-using CaseMilestoneEntity = IxreNor.Entities.CaseMilestone;
-using SpecialSessionEntity = IxreNor.Entities.SpecialSession;
-using WhatsAppMessageTemplateEntity = IxreNor.Entities.WhatsAppMessageTemplate;
 
 namespace IxreNor.ViewModels
 {

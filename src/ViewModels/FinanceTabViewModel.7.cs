@@ -26,7 +26,7 @@ namespace IxreNor.ViewModels
     {
         #region Analytics
 
-        private async Task LoadFinanceAnalyticsAsync()
+        public async Task LoadFinanceAnalyticsAsync()
         {
             // The busy flag makes a second call return at once while a load is running, so two
             // runs never write into the shared lists together.
@@ -213,7 +213,7 @@ namespace IxreNor.ViewModels
 
                 // The chart receives the same filtered queries and the inclusive from and to
                 // dates.
-                await LoadFinanceMonthlyChartAsync(receiptPeriod, expensePeriod, from, to);
+                await LoadAmountChartDataAsync(receiptPeriod, expensePeriod, from, to);
 
                 // The empty-data message is chosen only when both the receipt count and the
                 // voucher count are zero.

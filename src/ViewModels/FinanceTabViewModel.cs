@@ -17,11 +17,8 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.Data.SqlClient;
 using IxreNor.Entities;   // للوصول إلى DbContext + Entities
-using IxreNor.Forms;
 using IxreNor.Infrastructure.Auth;
-using IxreNor.Reports;
 using IxreNor.Services;
-using IxreNor.Services.Payments;
 using IxreNor.ViewModels;
 using IxreNor.Common;
 using IxreNor.Helpers;

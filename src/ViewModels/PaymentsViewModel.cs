@@ -24,6 +24,7 @@ using IxreNor.Infrastructure.Auth;
 using IxreNor.Services;
 using IxreNor.Views;
 using IxreNor.Views.Dialogs;
+using RelayCommand = IxreNor.Common.RelayCommand;
 
 namespace IxreNor.ViewModels
 {

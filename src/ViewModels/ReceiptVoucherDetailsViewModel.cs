@@ -19,6 +19,7 @@ using IxreNor.Entities;
 using IxreNor.Infrastructure;
 using IxreNor.Infrastructure.Auth;
 using IxreNor.Services;
+using Microsoft.EntityFrameworkCore;
 using EF = Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions;
 
 namespace IxreNor.ViewModels

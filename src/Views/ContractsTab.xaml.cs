@@ -526,9 +526,8 @@ private void ViewBtn_Click(object sender, RoutedEventArgs e)
                 if (vm == null)
                     return;
 
-                // If this throws, the flag stays false and the next refresh forces again. Inactive
-                // entries are always requested.
-                await vm.SmartRefreshLookupsAsync(force: !_autoRefreshedOnce, includeInactive: true);
+                // If this throws, the flag stays false and the next refresh forces again.
+                await vm.SmartRefreshLookupsAsync(force: !_autoRefreshedOnce);
                 _autoRefreshedOnce = true;
             }
             catch
