@@ -14,6 +14,7 @@ using IxreNor.Entities;
 using IxreNor.Infrastructure;
 using IxreNor.Views;
 using IxreNor.Services;
+using RelayCommand = IxreNor.Common.RelayCommand;
 
 namespace IxreNor.ViewModels
 {

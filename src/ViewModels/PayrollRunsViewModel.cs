@@ -26,6 +26,7 @@ using IxreNor.Infrastructure;      // AppDbContextFactory
 using IxreNor.Infrastructure.Auth; // AuthContext
 using IxreNor.Services;           // AuthService, PayrollService, PaymentAccountsService
 using IxreNor.Views;          // EditPayrollLineWindow
+using RelayCommand = IxreNor.Common.RelayCommand;
 namespace IxreNor.ViewModels
 {
     /// <summary>

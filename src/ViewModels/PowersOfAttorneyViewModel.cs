@@ -16,6 +16,7 @@ using IxreNor.Common;
 using System.Windows.Input;
 using System.Collections.ObjectModel;
 using System.Globalization;
+using RelayCommand = IxreNor.Common.RelayCommand;
 
 namespace IxreNor.ViewModels
 {
