@@ -643,6 +643,15 @@ namespace IxreNor.ViewModels
 			_authCtx = AuthService.GetCurrentUser();
 			_serviceFactory = () => new LegalTransactionsService(AppDbContextFactory.CreateDbContext(), _authCtx);
 			RefreshAuthDependentState();
+			// The lawyer filter's list comes from the service's lookups.
+			try
+			{
+				var lookups = await _serviceFactory().GetLookupsAsync();
+				Lawyers.Clear();
+				foreach (var lawyer in lookups.Lawyers)
+					Lawyers.Add(lawyer);
+			}
+			catch { }
 			if (!_didRunInitialSearch)
 			{
 				_didRunInitialSearch = true;
