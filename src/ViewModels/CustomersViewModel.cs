@@ -1185,6 +1185,8 @@ namespace IxreNor.ViewModels
                 Phone = Phone?.Trim(),
                 Email = string.IsNullOrWhiteSpace(Email) ? null : Email.Trim(),
                 NationalityIso2 = SelectedNationality?.Iso2,
+                // The form's date is a calendar date: sent as UTC so the service keeps it as shown.
+                RegisterDate = DateTime.SpecifyKind(RegistrationDate, DateTimeKind.Utc),
                 Address = new AddressDto
                     {
                     ShortAddress = ShortAddress?.Trim(),
