@@ -231,6 +231,11 @@ namespace IxreNor.ViewModels
                 param => OnViewSelected(param as PowerOfAttorney),
                 param => CanView && (param is PowerOfAttorney || SelectedItem != null));
 
+            // CanDelete comes from the PowersOfAttorney.Delete permission.
+            DeleteSelectedCommand = new RelayCommand(
+                async param => await DeleteSelectedAsync(param as PowerOfAttorney ?? SelectedItem),
+                param => CanDelete && (param is PowerOfAttorney || SelectedItem != null));
+
             _debounceTimer.Interval = TimeSpan.FromMilliseconds(420);
             _debounceTimer.Tick += async (_, __) =>
             {
@@ -487,7 +492,30 @@ namespace IxreNor.ViewModels
         public ICommand PrevPageCommand { get; }
         public ICommand ExportCommand { get; }
         public ICommand ViewSelectedCommand { get; } // عرض/تعديل توكيل محدد
+        public ICommand DeleteSelectedCommand { get; } // حذف توكيل محدد
         #endregion
+
+        /// <summary>
+        /// Deletes the chosen power of attorney after confirmation and reloads the list; a power
+        /// that a case still names cannot be deleted, and the database error says so.
+        /// </summary>
+        private async Task DeleteSelectedAsync(PowerOfAttorney? item)
+        {
+            if (item == null || item.Id <= 0 || !CanDelete) return;
+            if (MessageBox.Show($"حذف التوكيل رقم {item.PowerNumber}؟", "التوكيلات",
+                    MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                return;
+            try
+            {
+                await _serviceFactory().DeleteAsync(item.Id);
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("تعذّر حذف التوكيل.\n" + (ex.InnerException?.Message ?? ex.Message),
+                    "التوكيلات", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
 
         #region Load & Search
         public async Task LoadAsync()
