@@ -13,6 +13,7 @@ using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using IxreNor.Entities;
+using IxreNor.Helpers.Export;
 using IxreNor.Infrastructure;
 using IxreNor.Infrastructure.Auth;
 using IxreNor.Models;
@@ -140,11 +141,11 @@ namespace IxreNor.Services
             if (status.HasValue)
                 q = q.Where(c => c.Status == status.Value);
 
-            var caseType = ParseEnumOrDisplay<LegalCaseType>(req.CaseType, GetCaseTypeDisplay);
+            var caseType = ParseEnumOrDisplay<LegalCaseType>(req.CaseType, LegalCaseReportExportHelper.GetCaseTypeDisplay);
             if (caseType.HasValue)
                 q = q.Where(c => c.CaseType == caseType.Value);
 
-            var court = ParseEnumOrDisplay<LegalCourtType>(req.CourtType, GetCourtDisplay);
+            var court = ParseEnumOrDisplay<LegalCourtType>(req.CourtType, LegalCaseReportExportHelper.GetCourtDisplay);
             if (court.HasValue)
                 q = q.Where(c => c.Court == court.Value);
 
@@ -192,8 +193,8 @@ namespace IxreNor.Services
                     CaseNumber = r.CaseNumber,
                     CustomerId = r.CustomerId,
                     CustomerName = r.CustomerName,
-                    CaseTypeDisplay = GetCaseTypeDisplay(r.CaseType),
-                    CourtName = GetCourtDisplay(r.Court),
+                    CaseTypeDisplay = LegalCaseReportExportHelper.GetCaseTypeDisplay(r.CaseType),
+                    CourtName = LegalCaseReportExportHelper.GetCourtDisplay(r.Court),
                     OpenDate = r.OpenDate,
                     StatusDisplay = GetLegalCaseStatusDisplay(r.Status),
                     PrimaryLawyerUserId = r.PrimaryLawyerUserId,
@@ -217,34 +218,6 @@ namespace IxreNor.Services
                 if (display(v) == t) return v;
             return null;
         }
-
-        /// <summary>Arabic label of a case type.</summary>
-        private static string GetCaseTypeDisplay(LegalCaseType type) => type switch
-        {
-            LegalCaseType.PersonalStatus => "أحوال شخصية",
-            LegalCaseType.Criminal => "جزائية",
-            LegalCaseType.Commercial => "تجارية",
-            LegalCaseType.Labor => "عمالية",
-            LegalCaseType.Civil => "حقوقية",
-            LegalCaseType.Specialized => "متخصصة",
-            LegalCaseType.Administrative => "إدارية",
-            _ => "غير محدد"
-        };
-
-        /// <summary>Arabic name of a court type.</summary>
-        private static string GetCourtDisplay(LegalCourtType court) => court switch
-        {
-            LegalCourtType.GeneralCourt => "المحكمة العامة",
-            LegalCourtType.PersonalStatusCourt => "محكمة الأحوال الشخصية",
-            LegalCourtType.CriminalCourt => "المحكمة الجزائية",
-            LegalCourtType.CommercialCourt => "المحكمة التجارية",
-            LegalCourtType.LaborCourt => "المحكمة العمالية",
-            LegalCourtType.EnforcementCourt => "محكمة التنفيذ",
-            LegalCourtType.BoardOfGrievances => "ديوان المظالم",
-            LegalCourtType.CourtOfAppeal => "محكمة الاستئناف",
-            LegalCourtType.SupremeCourt => "المحكمة العليا",
-            _ => "غير محددة"
-        };
 
         // ===== Helpers: Unified Legal Cases (no Entities.Lawyer) =====
 

@@ -864,7 +864,7 @@ namespace IxreNor.Helpers.Export
         /// Maps the case type to its Arabic label; any value not listed gives the "not specified"
         /// text instead of throwing.
         /// </summary>
-        private static string GetCaseTypeDisplay(LegalCaseType value) => value switch
+        internal static string GetCaseTypeDisplay(LegalCaseType value) => value switch
         {
             LegalCaseType.PersonalStatus => "أحوال شخصية",
             LegalCaseType.Criminal => "جزائية",
@@ -879,7 +879,7 @@ namespace IxreNor.Helpers.Export
         /// <summary>
         /// Court names in Arabic, with the feminine "not specified" form for unknown values.
         /// </summary>
-        private static string GetCourtDisplay(LegalCourtType value) => value switch
+        internal static string GetCourtDisplay(LegalCourtType value) => value switch
         {
             LegalCourtType.GeneralCourt => "المحكمة العامة",
             LegalCourtType.PersonalStatusCourt => "محكمة الأحوال الشخصية",
