@@ -192,8 +192,8 @@ public partial class TaskDetailsWindow : Window
     }
 
     /// <summary>
-    /// Only the first item's text changes and its tag stays AllUsers, so a creator's reply goes to
-    /// the recipients and a recipient's reply goes to the sender.
+    /// Only the first item's text changes and its tag stays AllParticipants, so a creator's reply
+    /// goes to the recipients and a recipient's reply goes to the sender and the other recipients.
     /// </summary>
     private void UpdateReplyScopeLabels(bool currentUserIsCreator)
     {

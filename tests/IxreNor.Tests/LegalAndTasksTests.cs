@@ -8,6 +8,8 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using IxreNor.Entities;
 using IxreNor.Infrastructure.Auth;
 using IxreNor.Models;
@@ -289,6 +291,15 @@ public class LegalAndTasksTests
         Environment.SetEnvironmentVariable("Notifications__Smtp__Password", "local-secret");
     }
 
+    /// <summary>The tag of the reply choice that TaskDetailsWindow.xaml selects first (its ReplyScopeBox).</summary>
+    private static string DefaultReplyScope([CallerFilePath] string here = "")
+    {
+        var xaml = XDocument.Load(Path.Combine(Path.GetDirectoryName(here)!, "../../src/Views/TaskDetailsWindow.xaml"));
+        XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+        var box = xaml.Descendants().Single(e => (string?)e.Attribute(x + "Name") == "ReplyScopeBox");
+        return (string)box.Elements().ElementAt((int?)box.Attribute("SelectedIndex") ?? 0).Attribute("Tag")!;
+    }
+
     [Fact]
     public async Task Task_NotifiesAndMailsEachRecipient_CarriesReplies_TracksReadCompleteArchive_AndRefusesARepeat()
     {
@@ -334,6 +345,11 @@ public class LegalAndTasksTests
         Assert.Empty((await svc.GetDetailsAsync(taskId, o.Lawyer2.UserId)).Messages);
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.GetAttachmentAsync(message.Attachments[0].Id, o.Lawyer2.UserId));
         Assert.Contains(smtp.Recipients(), t => t.EndsWith("<boss@office.test>"));
+
+        // The same recipient's reply with the details window's default choice reaches the other recipient too.
+        await svc.AddReplyAsync(new ReplyInternalTaskRequest { TaskId = taskId, Body = "للجميع", Scope = DefaultReplyScope() }, o.Lawyer);
+        Assert.Equal((1, 2), (await svc.GetUnreadCountAsync(o.Lawyer2.UserId), smtp.Recipients().Count(t => t.EndsWith("<lawyer2@office.test>"))));
+        Assert.Equal("للجميع", Assert.Single((await svc.GetDetailsAsync(taskId, o.Lawyer2.UserId)).Messages).Body);
 
         await svc.CompleteAsync(taskId, o.Lawyer.UserId);
         await svc.CompleteAsync(taskId, o.Lawyer2.UserId);
