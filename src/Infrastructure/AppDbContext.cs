@@ -746,8 +746,9 @@ public partial class AppDbContext : DbContext
 
 			b.Property(c => c.Amount).HasColumnType("decimal(18,2)");
 			// VatRate is kept with two decimals and defaults to 15 when EF leaves the column to
-			// the store; the VAT and total amounts are separate stored columns.
-			b.Property(c => c.VatRate).HasDefaultValue(15m).HasColumnType("decimal(18,2)");
+			// the store; its sentinel is the entity's starting 15, so an entered 0 is written. The
+			// VAT and total amounts are separate stored columns.
+			b.Property(c => c.VatRate).HasDefaultValue(15m).HasSentinel(15m).HasColumnType("decimal(18,2)");
 			b.Property(c => c.VatAmount).HasColumnType("decimal(18,2)");
 			b.Property(c => c.TotalAmount).HasColumnType("decimal(18,2)");
 			b.Property(c => c.AdvancePayment).HasColumnType("decimal(18,2)");

@@ -110,6 +110,20 @@ public class ContractsAndFinanceTests
             Assert.Equal((2, dto.Id, 5), (renewed.RenewalSequence, renewed.RenewalRootContractId!.Value, await db.PaymentTransactions.CountAsync(p => p.ContractId == renewed.Id)));
         }
         await Assert.ThrowsAsync<InvalidOperationException>(() => new ContractsService(TestDatabase.Open(), auth).GetRenewalDraftAsync(dto.Id, default));
+
+        // A contract without VAT keeps rate 0, its instalments add up to its amount, and its renewal keeps rate 0.
+        var noVat = NewContract(w, w.CustomerA);
+        noVat.VatRate = 0m;
+        noVat.Installments = 2;
+        await new ContractsService(TestDatabase.Open(), auth).CreateOrUpdateAsync(noVat, default);
+        var noVatRenewal = await new ContractsService(TestDatabase.Open(), auth).GetRenewalDraftAsync(noVat.Id, default);
+        await new ContractsService(TestDatabase.Open(), auth).CreateOrUpdateAsync(noVatRenewal, default);
+        foreach (var id in new[] { noVat.Id, noVatRenewal.Id })
+        {
+            using var db = TestDatabase.Open();
+            Assert.Equal(0m, (await db.Contracts.SingleAsync(c => c.Id == id)).VatRate);
+            Assert.Equal(1000m, (await InstalmentsAsync(id)).Sum(r => r.AmountDue));
+        }
     }
 
     [Fact]
