@@ -1136,7 +1136,7 @@ namespace IxreNor.ViewModels
         /// Turns the displayed type label into the category sent to the service; any label not
         /// listed, including the general one, maps to GeneralExpense.
         /// </summary>
-        private static VoucherCategory MapExpenseType(string expenseType)
+        public static VoucherCategory MapExpenseType(string expenseType)
             => expenseType switch
             {
                 "عهدة" => VoucherCategory.CustodyHandover,

@@ -881,6 +881,7 @@ private async Task GenerateAutoVoucherNumber()
                     VoucherNo = VoucherNo.Trim(),
                     VoucherDate = VoucherDate,
                     ExpenseType = ExpenseType.Trim(),
+                    Category = ExpenseVoucherDetailsViewModel.MapExpenseType(ExpenseType.Trim()),
                     TotalAmount = TotalAmount,
 
                     CurrencyCode = "SAR",

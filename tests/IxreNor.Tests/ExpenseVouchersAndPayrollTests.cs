@@ -8,6 +8,7 @@ using IxreNor.Entities;
 using IxreNor.Infrastructure;
 using IxreNor.Infrastructure.Auth;
 using IxreNor.Services;
+using IxreNor.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
@@ -109,6 +110,16 @@ public class ExpenseVouchersAndPayrollTests
             Assert.All(new[] { paidId, canceledId, laterOpenId }, id => Assert.Equal(1000m, due[id]));
             Assert.Contains("250350", (await db.PaymentTransactions.SingleAsync(p => p.Id == oldestOpenId)).Notes);
         }
+
+        // The add form's labels take their category through the details view's mapping: «إيجار» is rent, and a
+        // «مصاريف عملاء» voucher for the customer raises the same oldest open instalment.
+        Assert.Equal(VoucherCategory.Rent, ExpenseVoucherDetailsViewModel.MapExpenseType("إيجار"));
+        var customerExpense = NewVoucher("250351", ExpenseVoucherDetailsViewModel.MapExpenseType("مصاريف عملاء"), 500, cash);
+        customerExpense.CustomerId = customerId;
+        customerExpense.SupplierName = null;
+        await Vouchers.CreateExpenseVoucherAsync(customerExpense);
+        using (var db = TestDatabase.Open())
+            Assert.Equal(3000m, (await db.PaymentTransactions.SingleAsync(p => p.Id == oldestOpenId)).AmountDue);
 
         await Vouchers.PostExpenseVoucherAsync(voucher.Id);
         using (var db = TestDatabase.Open())
