@@ -250,13 +250,13 @@ namespace IxreNor
                     return;
 
                 var dispatcher = Application.Current?.Dispatcher;
-                // Background threads must not create UI, so the box is queued on the UI
-                // dispatcher. When Application.Current is null, the box is shown on the calling
-                // thread.
+                // Background threads must not create UI, so the box is shown through the UI
+                // dispatcher, and the calling thread waits until it closes. When
+                // Application.Current is null, the box is shown on the calling thread.
                 if (dispatcher != null && !dispatcher.CheckAccess())
                 {
-                    // The flag stays at 1 until the queued ShowMessage runs and resets it.
-                    dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(ShowMessage));
+                    // The flag stays at 1 until ShowMessage runs on the UI thread and resets it.
+                    dispatcher.Invoke(DispatcherPriority.Send, new Action(ShowMessage));
                     return;
                 }
 
