@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 
 namespace IxreNor.Controls
 {
@@ -21,6 +22,7 @@ namespace IxreNor.Controls
     /// </summary>
     public partial class BrandHeader : UserControl
     {
+        private bool _taglineRetryQueued;
         /// <summary>
         /// Default tagline used when markup sets none. FindTaglineBlock locates the text block by
         /// comparing its text against this property, so the displayed text must equal it after
@@ -192,14 +194,20 @@ namespace IxreNor.Controls
                 // Resetting to the start size on every call lets the text grow back after the
                 // header gets taller, since the loop below only shrinks it.
                 tb.FontSize = startFontSpacing;
+                tb.UpdateLayout();
 
                 // Before layout has run, the heights are zero and cannot be measured, so the check
-                // is queued on the dispatcher and retried after the current work.
+                // is queued on the dispatcher once and retried after layout; later resizes run it again.
                 if (ActualHeight <= 0 || tb.ActualHeight <= 0)
                 {
-                    Dispatcher.BeginInvoke(new Action(EnsureTaglineFitsSafe));
+                    if (!_taglineRetryQueued)
+                    {
+                        _taglineRetryQueued = true;
+                        Dispatcher.BeginInvoke(new Action(EnsureTaglineFitsSafe), DispatcherPriority.Loaded);
+                    }
                     return;
                 }
+                _taglineRetryQueued = false;
 
                 var logoHeight = (FindName("LogoImage") as FrameworkElement)?.ActualHeight ?? 0;
                 const double innerMarginT = 10 * 2; // 10+10 اعلى/اسفل في داخل المربع
