@@ -240,6 +240,7 @@ namespace IxreNor.Controls
 
             // ✅ اسم + لوقو الجهة (DB: IdentitySettings، ثم ملف الشعار)
             await RefreshTenantBrandAsync();
+            if (!IsLoaded) return;
 
             // مراقبة تغيير الشعار على القرص تلقائيًا
             TryAttachLogoWatcher();
