@@ -710,7 +710,8 @@ namespace IxreNor.Helpers.Export
                 {
                     try
                     {
-                        QuestPDF.Drawing.FontManager.RegisterFont(File.OpenRead(fontPath));
+                        using var fontStream = File.OpenRead(fontPath);
+                        QuestPDF.Drawing.FontManager.RegisterFont(fontStream);
                     }
                     catch { }
 
