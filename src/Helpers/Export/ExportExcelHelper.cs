@@ -62,9 +62,9 @@ namespace IxreNor.Helpers.Export
 
             // Resolve logos and names
             var resolvedHeaderLogo = ResolveHeaderLogoPath(headerLogoPath);
-            // Never null: either the fixed absolute asset path or the relative
-            // Assets/Brand/logo.png, whether or not that file exists.
-            var resolvedFooterLogo = ResolveFooterLogoPath();
+            // Never null: the caller's footer logo when that file exists, else the fixed absolute
+            // asset path or the relative Assets/Brand/logo.png, whether or not that file exists.
+            var resolvedFooterLogo = !string.IsNullOrWhiteSpace(footerLogoPath) && File.Exists(footerLogoPath) ? footerLogoPath : ResolveFooterLogoPath();
 
             // No explicit name is passed, so it comes from ConfigStore or the identity types; if
             // nothing is found the header-right section is empty.
