@@ -943,8 +943,8 @@ namespace IxreNor.Helpers.Export
         /// <summary>
         /// Payroll run writer. It loads the run and its lines, sums the three allowance fields per
         /// line, and writes a six-column table to
-        /// BaseDirectory\Exports\PayrollRun_&lt;id&gt;_&lt;UTC stamp&gt;.pdf. Database errors are
-        /// swallowed, so a missing run or a failed query still yields a PDF with a generic title
+        /// BaseDirectory\Exports\PayrollRun_&lt;id&gt;_&lt;UTC stamp&gt;.pdf. Database errors
+        /// propagate to the caller, while a missing run still yields a PDF with a generic title
         /// and no rows.
         /// </summary>
         public static async Task<string> ExportPayrollRunAsync(int payrollRunId, IxreNor.Infrastructure.Auth.AuthContext? auth)
@@ -1018,7 +1018,7 @@ namespace IxreNor.Helpers.Export
             }
             catch
             {
-                // ignore - fallback to empty
+                throw;
             }
 
             // Title choice: no run found gives the generic title with "#id". A run with a blank
@@ -1194,25 +1194,25 @@ namespace IxreNor.Helpers.Export
                 // family only while it is null; the second pair fills it only while it is blank.
                 if (FileExists(preferredCairoRegular))
                 {
-                    try { FontManager.RegisterFont(File.OpenRead(preferredCairoRegular!)); } catch { }
+                    try { using var fs = File.OpenRead(preferredCairoRegular!); FontManager.RegisterFont(fs); } catch { }
                     if (_defaultArabicFontFamily is null) _defaultArabicFontFamily = "Cairo";
                 }
 
                 if (FileExists(preferredCairoBold))
                 {
-                    try { FontManager.RegisterFont(File.OpenRead(preferredCairoBold!)); } catch { }
+                    try { using var fs = File.OpenRead(preferredCairoBold!); FontManager.RegisterFont(fs); } catch { }
                     if (_defaultArabicFontFamily is null) _defaultArabicFontFamily = "Cairo";
                 }
 
                 if (FileExists(preferredNotoRegular))
                 {
-                    try { FontManager.RegisterFont(File.OpenRead(preferredNotoRegular!)); } catch { }
+                    try { using var fs = File.OpenRead(preferredNotoRegular!); FontManager.RegisterFont(fs); } catch { }
                     if (string.IsNullOrWhiteSpace(_defaultArabicFontFamily)) _defaultArabicFontFamily = "Noto Sans Arabic";
                 }
 
                 if (FileExists(preferredNotoBold))
                 {
-                    try { FontManager.RegisterFont(File.OpenRead(preferredNotoBold!)); } catch { }
+                    try { using var fs = File.OpenRead(preferredNotoBold!); FontManager.RegisterFont(fs); } catch { }
                     if (string.IsNullOrWhiteSpace(_defaultArabicFontFamily)) _defaultArabicFontFamily = "Noto Sans Arabic";
                 }
 
@@ -1225,7 +1225,7 @@ namespace IxreNor.Helpers.Export
                     foreach (var f in candidates.Distinct(StringComparer.OrdinalIgnoreCase))
                     {
                         if (!FileExists(f)) continue;
-                        try { FontManager.RegisterFont(File.OpenRead(f)); } catch { }
+                        try { using var fs = File.OpenRead(f); FontManager.RegisterFont(fs); } catch { }
                     }
                 }
 
