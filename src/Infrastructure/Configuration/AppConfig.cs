@@ -165,7 +165,7 @@ namespace IxreNor.Infrastructure.Configuration
 
         /// <summary>
         /// With integrated security, Username, Password and Encrypt are left out. Otherwise they
-        /// are inserted as-is, so a null Username or Password produces an empty value.
+        /// are included, quoted where needed, so a null Username or Password produces an empty value.
         /// </summary>
         public string BuildConnectionString()
         {
@@ -174,7 +174,16 @@ namespace IxreNor.Infrastructure.Configuration
                 if (IntegratedSecurity)
                     return $"Server={Server};Database={Database};Trusted_Connection=True;TrustServerCertificate={TrustServerCertificate};MultipleActiveResultSets={MultipleActiveResultSets}";
 
-                return $"Server={Server};Database={Database};User Id={Username};Password={Password};Encrypt={Encrypt};TrustServerCertificate={TrustServerCertificate};MultipleActiveResultSets={MultipleActiveResultSets}";
+                return new SqlConnectionStringBuilder
+                {
+                    DataSource = Server ?? string.Empty,
+                    InitialCatalog = Database ?? string.Empty,
+                    UserID = Username ?? string.Empty,
+                    Password = Password ?? string.Empty,
+                    Encrypt = Encrypt,
+                    TrustServerCertificate = TrustServerCertificate,
+                    MultipleActiveResultSets = MultipleActiveResultSets
+                }.ConnectionString;
             }
             catch
             {
