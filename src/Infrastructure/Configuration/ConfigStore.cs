@@ -123,6 +123,13 @@ namespace IxreNor.Infrastructure.Configuration
             catch
             {
                 Current = AppConfig.CreateDefault();
+                try
+                {
+                    var cs = Current.GetEffectiveConnectionString();
+                    if (!string.IsNullOrWhiteSpace(cs))
+                        AppDbContext.DefaultConnectionString = cs;
+                }
+                catch { /* تجاهل */ }
                 IsLoaded = true;
             }
         }
