@@ -253,5 +253,39 @@ namespace IxreNor.Infrastructure.Diagnostics
             Log(command, ms);
             return base.ScalarExecutedAsync(command, eventData, result, cancellationToken);
         }
+
+        public override void CommandFailed(
+            DbCommand command,
+            CommandErrorEventData eventData)
+        {
+            StopWatch(command);
+            base.CommandFailed(command, eventData);
+        }
+
+        public override Task CommandFailedAsync(
+            DbCommand command,
+            CommandErrorEventData eventData,
+            CancellationToken cancellationToken = default)
+        {
+            StopWatch(command);
+            return base.CommandFailedAsync(command, eventData, cancellationToken);
+        }
+
+        public override void CommandCanceled(
+            DbCommand command,
+            CommandEndEventData eventData)
+        {
+            StopWatch(command);
+            base.CommandCanceled(command, eventData);
+        }
+
+        public override Task CommandCanceledAsync(
+            DbCommand command,
+            CommandEndEventData eventData,
+            CancellationToken cancellationToken = default)
+        {
+            StopWatch(command);
+            return base.CommandCanceledAsync(command, eventData, cancellationToken);
+        }
     }
 }
