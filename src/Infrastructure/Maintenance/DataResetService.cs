@@ -74,7 +74,10 @@ namespace IxreNor.Infrastructure.Maintenance
                 {
                     // Read before the connection closes and the database is dropped, then reused
                     // to reach the recreated database.
-                    var currentConnectionString = _db.Database.GetDbConnection().ConnectionString;
+                    var readyCsb = new SqlConnectionStringBuilder(_db.Database.GetDbConnection().ConnectionString);
+                    if (string.IsNullOrWhiteSpace(readyCsb.InitialCatalog))
+                        readyCsb.InitialCatalog = "IxreNorDB";
+                    var currentConnectionString = readyCsb.ConnectionString;
 
                     // Releases the context's own session so it cannot block the drop; failures are
                     // ignored.
@@ -96,6 +99,7 @@ namespace IxreNor.Infrastructure.Maintenance
                         // before seeding.
                         await fresh.Database.MigrateAsync();
                         await SeedAllAsync(fresh);
+                        _db.ChangeTracker.Clear();
                         return;
                     }
                     catch (SqlException ex) when (IsMasterAccessProblem(ex))
