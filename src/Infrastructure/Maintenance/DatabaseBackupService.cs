@@ -855,7 +855,10 @@ ORDER BY s.name, seq.name;";
 
             if (IsTextType(column.SqlTypeName) || IsBinaryType(column.SqlTypeName))
             {
-                if (column.MaxLength < 0)
+                if (column.MaxLength < 0
+                    || column.SqlTypeName.Equals("text", StringComparison.OrdinalIgnoreCase)
+                    || column.SqlTypeName.Equals("ntext", StringComparison.OrdinalIgnoreCase)
+                    || column.SqlTypeName.Equals("image", StringComparison.OrdinalIgnoreCase))
                 {
                     parameter.Size = -1;
                 }
