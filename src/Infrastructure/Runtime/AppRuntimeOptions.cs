@@ -136,7 +136,9 @@ internal static class AppRuntimeOptions
         {
             // Reading this property creates the database's folder as a side effect, so the file
             // can be opened on first run.
-            Directory.CreateDirectory(Path.GetDirectoryName(SqliteDatabasePath)!);
+            var directory = Path.GetDirectoryName(SqliteDatabasePath);
+            if (!string.IsNullOrEmpty(directory))
+                Directory.CreateDirectory(directory);
             // Foreign keys are enforced on each connection, and commands wait up to 30 seconds.
             var builder = new SqliteConnectionStringBuilder
             {
