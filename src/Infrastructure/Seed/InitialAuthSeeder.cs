@@ -353,7 +353,8 @@ public static class InitialAuthSeeder
     /// <summary>
     /// Loads every role into the tracker, so the returned Role is tracked and any edit to it is
     /// written by the next SaveChanges. Name matches against the canonical name or an alias take
-    /// priority, and the first hit in load order wins. The Arabic description is tried only when no
+    /// priority, an exact canonical name is preferred over an alias, and otherwise the first hit in
+    /// load order wins. The Arabic description is tried only when no
     /// name matches.
     /// </summary>
     private static async Task<Role?> FindRoleByNameArabicOrAliasesAsync(
@@ -385,7 +386,8 @@ public static class InitialAuthSeeder
 
         // Roles stored under an alias, such as "administrator" for admin, are found here and later
         // renamed by NormalizeRoleAsync.
-        var byName = allRoles.FirstOrDefault(r => normalizedNames.Contains(NormalizeRoleLookupValue(r.Name)));
+        var byName = allRoles.FirstOrDefault(r => NormalizeRoleLookupValue(r.Name) == normalizedCanonical)
+            ?? allRoles.FirstOrDefault(r => normalizedNames.Contains(NormalizeRoleLookupValue(r.Name)));
         if (byName != null)
             return byName;
 
@@ -636,14 +638,16 @@ public static class InitialAuthSeeder
             }
 
             // These deletes run against the database immediately, not at SaveChanges. Dependent
-            // RolePermission and UserRole rows go first and the Role row last, while the copies
-            // made above stay pending until the save after the loop.
+            // RolePermission and UserRole rows go first and the Role row last, after the copies
+            // made above are saved; if that save is given up, the duplicate is kept.
+            if (db.ChangeTracker.HasChanges() && await SaveSafeAsync(db, $"Normalize role '{canonicalName}' merge") == 0)
+                continue;
             await db.RolePermissions.Where(rp => rp.RoleId == dup.Id).ExecuteDeleteAsync();
             await db.UserRoles.Where(ur => ur.RoleId == dup.Id).ExecuteDeleteAsync();
             await db.Roles.Where(r => r.Id == dup.Id).ExecuteDeleteAsync();
         }
 
-        // Writes the copied user and permission links for all duplicates in one batch.
+        // Writes any copied user and permission links still pending.
         await SaveSafeAsync(db, $"Normalize role '{canonicalName}' merge");
 
         // Detach everything so later steps start from fresh data.
@@ -939,9 +943,11 @@ public static class InitialAuthSeeder
             };
 
             // 4) Refresh cache after normalize
-            var permKey2Id = await db.Permissions
+            var permKey2Id = (await db.Permissions
                 .AsNoTracking()
-                .ToDictionaryAsync(p => p.Key, p => p.Id, StringComparer.OrdinalIgnoreCase);
+                .ToListAsync())
+                .GroupBy(p => p.Key, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First().Id, StringComparer.OrdinalIgnoreCase);
 
             allRolesForSeed = await db.Roles
                 .IgnoreQueryFilters()
