@@ -469,7 +469,20 @@ ELSE
             }
 
             if (insertedCount > 0)
-                await db.SaveChangesAsync();
+            {
+                try
+                {
+                    await db.SaveChangesAsync();
+                }
+                catch
+                {
+                    foreach (var entry in db.ChangeTracker.Entries()
+                                 .Where(e => e.State == EntityState.Added && e.Entity.GetType() == rpType)
+                                 .ToList())
+                        entry.State = EntityState.Detached;
+                    throw;
+                }
+            }
         }
         catch
         {
