@@ -921,7 +921,7 @@ namespace IxreNor.Services
                 {
                     // A font that fails to open or register is skipped, and the loop continues
                     // with the next file.
-                    try { FontManager.RegisterFont(File.OpenRead(fontPath)); } catch { }
+                    try { using var fontStream = File.OpenRead(fontPath); FontManager.RegisterFont(fontStream); } catch { }
                     var fontFile = Path.GetFileName(fontPath) ?? string.Empty;
                     // Files come in directory enumeration order. The first file name matching
                     // either prefix sets the family, and later matches are ignored because the
@@ -1086,9 +1086,9 @@ namespace IxreNor.Services
             // here to get month names matching the Gregorian month number.
             culture.DateTimeFormat.Calendar = new GregorianCalendar(GregorianCalendarTypes.Localized);
             var monthName = culture.DateTimeFormat.GetMonthName(value.Month);
-            // Day and year are formatted by the interpolation with the current culture, and only
-            // the month name comes from the Arabic culture.
-            return $"{value:dd} {monthName} {value:yyyy}";
+            // Day and year are formatted with the invariant culture, and only the month name comes
+            // from the Arabic culture.
+            return $"{value.ToString("dd", CultureInfo.InvariantCulture)} {monthName} {value.ToString("yyyy", CultureInfo.InvariantCulture)}";
         }
 
         /// <summary>
