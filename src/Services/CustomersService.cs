@@ -485,6 +485,7 @@ namespace IxreNor.Services
                     }
                     catch
                     {
+                        throw;
                     }
 
                     await tx.CommitAsync();
