@@ -166,7 +166,14 @@ namespace IxreNor.Services
                 string tempFilePath = Path.Combine(tempDir, Guid.NewGuid().ToString("N") + safeExtension);
                 File.WriteAllBytes(tempFilePath, a.FileBytes);
 
-                mail.Attachments.Add(tempFilePath, Type.Missing, Type.Missing, displayName);
+                try
+                {
+                    mail.Attachments.Add(tempFilePath, Type.Missing, Type.Missing, displayName);
+                }
+                finally
+                {
+                    File.Delete(tempFilePath);
+                }
             }
         }
 
@@ -190,7 +197,15 @@ namespace IxreNor.Services
                 File.WriteAllBytes(tempFilePath, bytes);
 
                 // إضافة المرفق
-                dynamic attachment = mail.Attachments.Add(tempFilePath, Type.Missing, Type.Missing, displayName);
+                dynamic attachment;
+                try
+                {
+                    attachment = mail.Attachments.Add(tempFilePath, Type.Missing, Type.Missing, displayName);
+                }
+                finally
+                {
+                    File.Delete(tempFilePath);
+                }
 
                 // تخصيص معرّف MIME للصورة حتى يعرف Outlook أن الملف مضمّن وليس مجرد مرفق عادي.
                 string contentId = displayName.ToLowerInvariant() + "-" + Guid.NewGuid().ToString("N");
