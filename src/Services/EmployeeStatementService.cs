@@ -1008,7 +1008,7 @@ namespace IxreNor.Services
             // calendar.
             culture.DateTimeFormat.Calendar = new GregorianCalendar(GregorianCalendarTypes.Localized);
             var month = culture.DateTimeFormat.GetMonthName(value.Month);
-            return $"{value:dd} {month} {value:yyyy}";
+            return $"{value.ToString("dd", CultureInfo.InvariantCulture)} {month} {value.ToString("yyyy", CultureInfo.InvariantCulture)}";
         }
 
         /// <summary>
@@ -1077,7 +1077,7 @@ namespace IxreNor.Services
                 // register is skipped and the loop goes on.
                 foreach (var fontFile in fontFiles.Distinct(StringComparer.OrdinalIgnoreCase))
                 {
-                    try { FontManager.RegisterFont(File.OpenRead(fontFile)); }
+                    try { using var fontStream = File.OpenRead(fontFile); FontManager.RegisterFont(fontStream); }
                     catch { }
 
                     var fileName = Path.GetFileName(fontFile) ?? string.Empty;
