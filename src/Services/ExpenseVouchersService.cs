@@ -417,7 +417,8 @@ public sealed class ExpenseVouchersService
         var lastVoucherNo = await db.ExpenseVouchers
             .AsNoTracking()
             .Where(v => v.VoucherNo.StartsWith(prefix))
-            .OrderByDescending(v => v.VoucherNo)
+            .OrderByDescending(v => v.VoucherNo.Length)
+            .ThenByDescending(v => v.VoucherNo)
             .Select(v => v.VoucherNo)
             .FirstOrDefaultAsync(ct);
 
