@@ -479,6 +479,7 @@ public sealed class InternalTasksService
         var task = await db.InternalTasks
             .Include(t => t.CreatedByUser)
             .Include(t => t.Recipients).ThenInclude(r => r.RecipientUser)
+            .Include(t => t.Notifications)
             .FirstOrDefaultAsync(t => t.Id == request.TaskId && !t.IsArchived);
         if (task == null)
             throw new InvalidOperationException("المهمة غير موجودة.");
@@ -560,6 +561,7 @@ public sealed class InternalTasksService
         await using var db = AppDbContextFactory.CreateDbContext();
         var attachment = await db.InternalTaskMessageAttachments.AsNoTracking()
             .Include(a => a.InternalTaskMessage).ThenInclude(m => m.InternalTask).ThenInclude(t => t!.Recipients)
+            .Include(a => a.InternalTaskMessage).ThenInclude(m => m.InternalTask).ThenInclude(t => t!.Notifications)
             .FirstOrDefaultAsync(a => a.Id == attachmentId);
 
         if (attachment?.InternalTaskMessage?.InternalTask == null)
