@@ -82,7 +82,7 @@ namespace IxreNor.Services
                 }
                 // Reached for an expired entry or one holding another element type; removing it
                 // makes the caller rebuild the list.
-                _cache.TryRemove(key, out _);
+                _cache.TryRemove(new KeyValuePair<string, CacheEntry>(key, entry));
             }
             return false;
         }
