@@ -275,6 +275,25 @@ namespace IxreNor.Services
                 query = query.Where(x => x.pt.DueDate >= p.DueFrom.Value);
             if (p.DueTo != null)
                 query = query.Where(x => x.pt.DueDate <= p.DueTo.Value);
+            // Status mirrors ComputeStatus in a form the database can run, by UTC calendar date.
+            if (p.Status != null)
+            {
+                var today = DateTime.UtcNow.Date;
+                var tomorrow = today.AddDays(1);
+                query = p.Status.Value switch
+                {
+                    PaymentStatusFilter.Canceled => query.Where(x => x.pt.IsCanceled),
+                    PaymentStatusFilter.Paid => query.Where(x => !x.pt.IsCanceled && x.pt.AmountDue > 0 && x.pt.AmountPaid >= x.pt.AmountDue),
+                    PaymentStatusFilter.PartiallyPaid => query.Where(x => !x.pt.IsCanceled && x.pt.AmountPaid > 0 && x.pt.AmountPaid < x.pt.AmountDue),
+                    PaymentStatusFilter.DueToday => query.Where(x => !x.pt.IsCanceled && x.pt.AmountPaid == 0 && x.pt.DueDate >= today && x.pt.DueDate < tomorrow),
+                    PaymentStatusFilter.Overdue => query.Where(x => !x.pt.IsCanceled && x.pt.AmountPaid == 0 && x.pt.DueDate < today),
+                    PaymentStatusFilter.NotYetDue => query.Where(x => !x.pt.IsCanceled &&
+                        !(x.pt.AmountDue > 0 && x.pt.AmountPaid >= x.pt.AmountDue) &&
+                        !(x.pt.AmountPaid > 0 && x.pt.AmountPaid < x.pt.AmountDue) &&
+                        (x.pt.AmountPaid != 0 || x.pt.DueDate >= tomorrow)),
+                    _ => query
+                };
+            }
 
             // Counted before ordering and paging so that TotalCount covers all matching rows. This
             // costs a separate round trip with the same filters.
@@ -880,6 +899,8 @@ public async Task<IReadOnlyList<PaymentsService.DashboardPaymentDueItem>> GetPay
 
 
             if (IsAdminLike(auth)) return;
+            if (auth.ScopeFinanceNone())
+                throw new UnauthorizedAccessException("ليست لديك صلاحية لتعديل الدفعات.");
             if (IsAccountant(auth)) return;
             if (IsPrimaryLawyer(auth)) return;
             if (IsTeamManager(auth)) return;
