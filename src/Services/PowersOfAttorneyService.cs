@@ -241,6 +241,7 @@ public sealed class PowersOfAttorneyService
         existing.Status = entity.Status;
         existing.Notes = entity.Notes;
         existing.IsActive = entity.IsActive;
+        existing.TrackInDashboard = entity.TrackInDashboard;
         existing.UpdatedAt = DateTime.UtcNow;
         // A caller-supplied updater wins; otherwise the current user id is used, which may be
         // null.
@@ -493,7 +494,7 @@ public sealed class PowersOfAttorneyService
     private static string FormatHijri(DateTime? gregorian)
     {
         if (gregorian == null) return string.Empty;
-        var d = gregorian.Value.Date;
+        var d = gregorian.Value.ToLocalTime().Date;
         int y = _umAlQuraCalendar.GetYear(d);
         int m = _umAlQuraCalendar.GetMonth(d);
         int day = _umAlQuraCalendar.GetDayOfMonth(d);
