@@ -457,10 +457,10 @@ public sealed class SmtpTaskNotificationService
         var currentDirectory = Directory.GetCurrentDirectory();
         var config = new ConfigurationBuilder()
             .SetBasePath(appDirectory)
-            .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
-            .AddJsonFile("appsettings.local.json", optional: true, reloadOnChange: false)
+            .AddJsonFile(Path.Combine(appDirectory, "appsettings.json"), optional: true, reloadOnChange: false)
+            .AddJsonFile(Path.Combine(appDirectory, "appsettings.local.json"), optional: true, reloadOnChange: false)
             .SetBasePath(currentDirectory)
-            .AddJsonFile("appsettings.local.json", optional: true, reloadOnChange: false)
+            .AddJsonFile(Path.Combine(currentDirectory, "appsettings.local.json"), optional: true, reloadOnChange: false)
             .AddEnvironmentVariables()
             .Build();
 
@@ -473,9 +473,11 @@ public sealed class SmtpTaskNotificationService
         // The password is looked up as a plain value, then the MELRINIX_SMTP_PASSWORD key, then
         // PasswordBase64, then PasswordProtected. Each fallback is tried only while the password
         // is still blank.
-        var password = config["Notifications:Smtp:Password"]
-            ?? config["MELRINIX_SMTP_PASSWORD"]
-            ?? string.Empty;
+        var password = config["Notifications:Smtp:Password"];
+        if (string.IsNullOrWhiteSpace(password))
+        {
+            password = config["MELRINIX_SMTP_PASSWORD"] ?? string.Empty;
+        }
         if (string.IsNullOrWhiteSpace(password))
         {
             password = TryDecodeBase64(config["Notifications:Smtp:PasswordBase64"]);
