@@ -255,13 +255,10 @@ namespace IxreNor.Services
             // Treat "sysadmin" name as admin-like
             try
             {
-                // Username is used when present, otherwise FullName. Punctuation and spaces are
-                // stripped before comparing, so "Sys_Admin" and "sys admin" both become
-                // "sysadmin".
-                var uname = ctx.Username ?? ctx.FullName ?? string.Empty;
-                var norm = new string((uname ?? string.Empty)
-                                  .Where(char.IsLetterOrDigit)
-                                  .ToArray())
+                // Only the username is used, trimmed and lower-cased, so just an exact system
+                // name qualifies and "Sys_Admin" or "sys admin" do not.
+                var uname = ctx.Username ?? string.Empty;
+                var norm = (uname ?? string.Empty).Trim()
                            .ToLowerInvariant();
 
                 if (norm == "sysadmin" || norm == "sysroot" || norm == "systemadmin")
