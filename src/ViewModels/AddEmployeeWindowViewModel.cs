@@ -480,8 +480,8 @@ namespace IxreNor.ViewModels
 
         /// <summary>
         /// Fills the form from the row with this key. A non-positive id or a missing row returns
-        /// without touching the form. Any exception is swallowed silently, possibly after some
-        /// fields were already assigned.
+        /// without touching the form. Any exception is reported to the user and leaves the form
+        /// read-only, possibly after some fields were already assigned.
         /// </summary>
         public void LoadForEdit(int employeeId)
         {
@@ -516,10 +516,20 @@ namespace IxreNor.ViewModels
                 // Force button state refresh
                 RaiseCanExecuteChanged();
             }
-            catch
+            catch (Exception ex)
             {
-                // تجاهل
+                IsReadOnly = true;
+                ShowLoadError(ex);
             }
+        }
+
+        /// <summary>
+        /// Tells the user that loading the employee failed. It stands apart so that LoadForEdit
+        /// itself names no WPF type.
+        /// </summary>
+        private static void ShowLoadError(Exception ex)
+        {
+            MessageBox.Show("تعذر تحميل بيانات الموظف: " + ex.Message, "الموظفون", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         /// <summary>
@@ -899,8 +909,8 @@ namespace IxreNor.ViewModels
                 {
                     var ch = raw[i];
                     // char.IsDigit also accepts other Unicode decimal digits, such as Arabic-Indic
-                    // ones, and they are kept unchanged.
-                    if (char.IsDigit(ch)) sb.Append(ch);
+                    // ones, and they are converted to ASCII digits.
+                    if (char.IsDigit(ch)) sb.Append((char)('0' + (int)char.GetNumericValue(ch)));
                 }
 
                 var digits = sb.ToString();

@@ -585,17 +585,17 @@ namespace IxreNor.ViewModels
                         if (wnd.DataContext is AddEmployeeWindowViewModel vm)
                         {
                             try { vm.EmployeeId = SelectedItem.Id; } catch { }
-                            try { vm.LoadForEdit(SelectedItem.Id); } catch { }
                             try { vm.IsReadOnly = false; } catch { }
                             try { vm.IsViewOnly = false; } catch { }
+                            try { vm.LoadForEdit(SelectedItem.Id); } catch { }
                         }
                         else
                         {
                             dynamic dyn = wnd.DataContext;
                             try { dyn.EmployeeId = SelectedItem.Id; } catch { }
-                            try { dyn.LoadForEdit(SelectedItem.Id); } catch { }
                             try { dyn.IsReadOnly = false; } catch { }
                             try { dyn.IsViewOnly = false; } catch { }
+                            try { dyn.LoadForEdit(SelectedItem.Id); } catch { }
                         }
                     }
                 }
