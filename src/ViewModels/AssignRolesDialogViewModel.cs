@@ -787,6 +787,7 @@ namespace IxreNor.ViewModels
                     // A non-generic task gives no usable Succeeded property and falls through to
                     // success.
                     var resultObj = resultProp?.GetValue(t);
+                    if (resultObj is bool rb) return (rb, null);
 
                     if (resultObj != null)
                     {
@@ -893,18 +894,18 @@ namespace IxreNor.ViewModels
                     var mi = hasAnyRole;
                     var ps = mi.GetParameters();
 
-                    // Accepts a single parameter of string[] or of any type that
-                    // IEnumerable<string> can be assigned to. Any other shape skips this check
+                    // Accepts a single parameter of string[] or of any type that a
+                    // List<string> can be assigned to. Any other shape skips this check
                     // without invoking it.
                     if (ps.Length == 1 && ps[0].ParameterType == typeof(string[]))
                     {
                         if (mi.Invoke(auth, new object[] { adminNames }) is bool b1 && b1) return true;
                         if (mi.Invoke(auth, new object[] { teamLeadNames }) is bool b2 && b2) return true;
                     }
-                    else if (ps.Length == 1 && typeof(IEnumerable<string>).IsAssignableFrom(ps[0].ParameterType))
+                    else if (ps.Length == 1 && ps[0].ParameterType.IsAssignableFrom(typeof(List<string>)))
                     {
-                        if (mi.Invoke(auth, new object[] { adminNames }) is bool b1 && b1) return true;
-                        if (mi.Invoke(auth, new object[] { teamLeadNames }) is bool b2 && b2) return true;
+                        if (mi.Invoke(auth, new object[] { adminNames.ToList() }) is bool b1 && b1) return true;
+                        if (mi.Invoke(auth, new object[] { teamLeadNames.ToList() }) is bool b2 && b2) return true;
                     }
                 }
             }
@@ -942,11 +943,11 @@ namespace IxreNor.ViewModels
                         if (x is string s)
                         {
                             // Strips everything except letters and digits, lowercases, and tests
-                            // by substring. For example, "System Admin" becomes "systemadmin",
-                            // which contains "admin"; "TeamLeader" contains "teamlead". Both pass.
+                            // for equality. For example, "System Admin" becomes "systemadmin",
+                            // which equals the normalized "SystemAdmin"; "TeamLeader" matches no name.
                             var norm = new string(s.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-                            bool isAdmin = adminNames.Any(m => norm.Contains(new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()));
-                            bool isTL = teamLeadNames.Any(m => norm.Contains(new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()));
+                            bool isAdmin = adminNames.Any(m => norm == new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant());
+                            bool isTL = teamLeadNames.Any(m => norm == new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant());
                             if (isAdmin || isTL) return true;
                         }
                     }
