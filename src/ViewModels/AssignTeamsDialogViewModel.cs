@@ -671,13 +671,13 @@ namespace IxreNor.ViewModels
                     {
                         if (r is string s)
                         {
-                            // Keeps letters and digits and lowercases, then does a substring test
-                            // against each normalized known name. Example: "Senior_Manager"
-                            // becomes "seniormanager", which contains "manager", so it passes.
+                            // Keeps letters and digits and lowercases, then does an equality test
+                            // against each normalized known name. Example: "Team_Manager"
+                            // becomes "teammanager", which equals "teammanager", so it passes.
                             var norm = new string(s.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-                            if (adminRoles.Any(m => norm.Contains(new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant())) ||
-                                leadRoles.Any(m => norm.Contains(new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant())) ||
-                                managerRoles.Any(m => norm.Contains(new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant())))
+                            if (adminRoles.Any(m => norm == new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()) ||
+                                leadRoles.Any(m => norm == new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()) ||
+                                managerRoles.Any(m => norm == new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()))
                             {
                                 return true;
                             }
