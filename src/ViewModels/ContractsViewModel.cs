@@ -717,7 +717,7 @@ namespace IxreNor.ViewModels
             if (string.IsNullOrEmpty(value)) return string.Empty;
 
             var v = value.Replace("\"", "\"\"");
-            if (v.Contains(',') || v.Contains('\n') || v.Contains('\r'))
+            if (v.Contains(',') || v.Contains('"') || v.Contains('\n') || v.Contains('\r'))
                 return "\"" + v + "\"";
 
             return v;
