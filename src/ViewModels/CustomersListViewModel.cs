@@ -362,8 +362,8 @@ namespace IxreNor.ViewModels
 
         /// <summary>
         /// The four lookup calls run at the same time and are awaited together, so reading Result
-        /// below does not block; if any of them fails, WhenAll throws, no collection is replaced
-        /// and only IsBusy is reset.
+        /// below does not block; if any of them fails, WhenAll throws, no collection is replaced,
+        /// the error is reported and IsBusy is reset.
         /// </summary>
         private async Task LoadLookupsAsync()
         {
@@ -404,6 +404,13 @@ namespace IxreNor.ViewModels
                     Items.Clear();
                     UpdatePagerText();
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"تعذر تحميل قوائم التصفية:\n{ex.Message}",
+                    "العملاء",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
             }
             finally
             {
@@ -533,6 +540,14 @@ namespace IxreNor.ViewModels
             {
                 return;
             }
+            catch (Exception ex)
+            {
+                if (currentToken == _searchToken)
+                    MessageBox.Show($"تعذر تحميل العملاء:\n{ex.Message}",
+                        "العملاء",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Error);
+            }
             finally
             {
                 // Only the search that still owns _cts clears it and IsBusy, so a superseded
@@ -644,14 +659,14 @@ namespace IxreNor.ViewModels
         }
 
         /// <summary>
-        /// Doubles embedded quotes and adds surrounding quotes only when the field holds a comma or
-        /// a line break; a,"b" becomes "a,""b""". Null and empty both give an empty field.
+        /// Doubles embedded quotes and adds surrounding quotes only when the field holds a comma,
+        /// a quote or a line break; a,"b" becomes "a,""b""". Null and empty both give an empty field.
         /// </summary>
         private static string Csv(string? v)
         {
             if (string.IsNullOrEmpty(v)) return "";
             var s = v.Replace("\"", "\"\"");
-            if (s.Contains(",") || s.Contains("\n") || s.Contains("\r"))
+            if (s.Contains(",") || s.Contains("\"") || s.Contains("\n") || s.Contains("\r"))
                 s = "\"" + s + "\"";
             return s;
         }
