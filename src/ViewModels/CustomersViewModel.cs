@@ -263,7 +263,11 @@ namespace IxreNor.ViewModels
         public DateTime RegistrationDate
             {
             get => _registrationDate;
-            set => Set(ref _registrationDate, value);
+            set
+                {
+                if (Set(ref _registrationDate, value))
+                    OnPropertyChanged(nameof(RegistrationDateText));
+                }
             }
 
         /// <summary>
@@ -685,9 +689,10 @@ namespace IxreNor.ViewModels
                 }
             catch
                 {
-                // The error is swallowed, so awaiting callers carry on with the lists they already
-                // have and only see that matching finds nothing.
+                // The error is reported through Error; awaiting callers carry on with the lists
+                // they already have.
                 _lookupsLoaded = false;
+                Error = "تعذر تحميل القوائم المرجعية.";
                 }
             finally
                 {
