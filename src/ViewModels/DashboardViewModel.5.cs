@@ -155,14 +155,15 @@ namespace IxreNor.ViewModels
                         (auth?.HasRole("sysadmin") == true) ||
                         (auth?.HasRole("admin") == true);
 
-                    // The owner filter is added only when the user is not system-level and has a
-                    // positive id.
-                    if (!isSysRole && userId > 0)
+                    // The owner filter is added whenever the user is not system-level; without a
+                    // positive id it matches nothing.
+                    if (!isSysRole)
                     {
                         // A power of attorney belongs to the user if its customer's primary lawyer
                         // is the user. A customer with no primary lawyer belongs to its creator.
                         // Records whose customer did not load are excluded.
                         poaQuery = poaQuery.Where(p =>
+                            userId > 0 &&
                             p.Customer != null &&
                             (p.Customer.PrimaryLawyerUserId == userId ||
                              (p.Customer.PrimaryLawyerUserId == null && p.Customer.CreatedByUserId == userId)));
