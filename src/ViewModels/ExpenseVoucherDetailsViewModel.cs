@@ -40,6 +40,12 @@ namespace IxreNor.ViewModels
         private readonly List<PaymentAccountsService.PaymentAccountOption> _allPaymentAccounts = new();
 
         /// <summary>
+        /// Payment account stored on the voucher at the last refresh, kept so a reload of the
+        /// account lists can still include it when it is inactive.
+        /// </summary>
+        private PaymentAccount? _storedPaymentAccount;
+
+        /// <summary>
         /// Token source of the latest RefreshAsync; a new refresh cancels the previous one so its
         /// results are dropped in the OperationCanceledException handler instead of overwriting
         /// newer data.
@@ -183,12 +189,12 @@ namespace IxreNor.ViewModels
             if (_loadingPaymentAccounts) return;
             try
             {
-                // Passes the current method and account id as preferences and no stored account,
-                // so the list is built from the active accounts returned by the service.
+                // Passes the current method and account id as preferences and the voucher's stored
+                // account, so the list is built from the active accounts plus that stored account.
                 await LoadPaymentAccountsAsync(
                     SelectedPaymentMethod,
                     SelectedPaymentAccountId,
-                    null,
+                    _storedPaymentAccount,
                     CancellationToken.None).ConfigureAwait(true);
             }
             catch (Exception ex)
@@ -551,6 +557,7 @@ namespace IxreNor.ViewModels
                 // Resolved before any property is set so the account filter later starts from a
                 // method that matches the stored account type.
                 var storedMethod = ResolveStoredPaymentMethod(entity);
+                _storedPaymentAccount = entity.PaymentAccount;
 
                 _loadingVoucher = true;
                 try
