@@ -48,6 +48,10 @@ namespace IxreNor.ViewModels
         /// </summary>
         private bool _disposed;
         /// <summary>
+        /// True while Save is running, so a second Save request is ignored until it finishes.
+        /// </summary>
+        private bool _isSaving;
+        /// <summary>
         /// Gate for EnsureLookupsLoadedOnceAsync; the login-change handler resets it to false so
         /// the next call loads the lookups again for the new user.
         /// </summary>
@@ -472,42 +476,44 @@ namespace IxreNor.ViewModels
             catch { }
             try
             {
-                // Runs on every login change: it stores the new user, rebuilds the type list for
-                // that user's role, refreshes the payee mode and permission binding, then reloads
-                // the lookups.
-                AuthService.CurrentUserChanged += (ctx) =>
-                {
-                    try
-                    {
-                        _currentUser = ctx;
-                    }
-                    catch
-                    {
-                        _currentUser = null;
-                    }
-
-                    try
-                    {
-                        SetupExpenseTypesBasedOnRole();
-                        UpdateUIState();
-                        OnPropertyChanged(nameof(CanCreateExpenseVoucher));
-                    }
-                    catch { }
-
-                    // ✅ إعادة تحميل البيانات الأولية حسب الدور الجديد
-                    try
-                    {
-                        // Clearing the gate first makes EnsureLookupsLoadedOnceAsync actually
-                        // reload instead of returning early.
-                        _didLoadLookupsOnceAfterLogin = false;
-                        _ = EnsureLookupsLoadedOnceAsync();
-                    }
-                    catch { }
-
-                    try { CommandManager.InvalidateRequerySuggested(); } catch { }
-                };
+                AuthService.CurrentUserChanged += AuthService_CurrentUserChanged;
             }
             catch { }
+        }
+
+        // Runs on every login change: it stores the new user, rebuilds the type list for
+        // that user's role, refreshes the payee mode and permission binding, then reloads
+        // the lookups.
+        private void AuthService_CurrentUserChanged(AuthContext? ctx)
+        {
+            try
+            {
+                _currentUser = ctx;
+            }
+            catch
+            {
+                _currentUser = null;
+            }
+
+            try
+            {
+                SetupExpenseTypesBasedOnRole();
+                UpdateUIState();
+                OnPropertyChanged(nameof(CanCreateExpenseVoucher));
+            }
+            catch { }
+
+            // ✅ إعادة تحميل البيانات الأولية حسب الدور الجديد
+            try
+            {
+                // Clearing the gate first makes EnsureLookupsLoadedOnceAsync actually
+                // reload instead of returning early.
+                _didLoadLookupsOnceAfterLogin = false;
+                _ = EnsureLookupsLoadedOnceAsync();
+            }
+            catch { }
+
+            try { CommandManager.InvalidateRequerySuggested(); } catch { }
         }
 
         // ✅ تحديث المستخدم مع توافق مع توقيعات AuthService المختلفة
@@ -611,27 +617,27 @@ namespace IxreNor.ViewModels
 
 /// <summary>
 /// Builds the number as prefix, two-digit month, then the sequence the service returns for that
-/// prefix and month. For example, in March with sequence 12 the result is "2503" + "12" = "250312".
-/// The prefix is the literal 25, and the month comes from the current clock, not from VoucherDate.
-/// If the service throws, the fallback for March is "250350".
+/// prefix and month. For example, in March 2025 with sequence 12 the result is "2503" + "12" = "250312".
+/// The prefix is the last two digits of the current year, and it and the month come from the current
+/// clock, not from VoucherDate. If the service throws, the fallback for March 2025 is "250350".
 /// </summary>
 private async Task GenerateAutoVoucherNumber()
 {
     try
     {
         DateTime voucherDate = DateTime.Now;
-        int prefixYear = 25; // 25XXXX
+        int prefixYear = voucherDate.Year % 100; // YYXXXX
         int month = voucherDate.Month;
 
         // ConfigureAwait(true) keeps the VoucherNo setter, and the property change it raises, on
         // the UI thread.
         var seq = await _service.GetNextVoucherSequenceAsync(prefixYear, month, CancellationToken.None).ConfigureAwait(true);
-        VoucherNo = $"{prefixYear}{month:D2}{seq}";
+        VoucherNo = $"{prefixYear:D2}{month:D2}{seq}";
     }
     catch
     {
-        // Fallback: 25MM50
-        VoucherNo = "25" + DateTime.Now.Month.ToString("D2") + "50";
+        // Fallback: YYMM50
+        VoucherNo = (DateTime.Now.Year % 100).ToString("D2") + DateTime.Now.Month.ToString("D2") + "50";
     }
 }
 
@@ -737,6 +743,7 @@ private async Task GenerateAutoVoucherNumber()
         private bool CanSave()
         {
             if (!CanCreateExpenseVoucher) return false;
+            if (_isSaving) return false;
             if (string.IsNullOrWhiteSpace(VoucherNo)) return false;
             if (string.IsNullOrWhiteSpace(ExpenseType)) return false;
             if (TotalAmount <= 0) return false;
@@ -840,6 +847,8 @@ private async Task GenerateAutoVoucherNumber()
         /// </summary>
         private async void Save()
         {
+            if (_isSaving) return;
+            _isSaving = true;
             try
             {
                 if (!TryValidateBeforeSave(out var validationError))
@@ -912,6 +921,11 @@ private async Task GenerateAutoVoucherNumber()
             catch (Exception ex)
             {
                 MessageBox.Show("خطأ: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                _isSaving = false;
+                CommandManager.InvalidateRequerySuggested();
             }
         }
 
@@ -1122,6 +1136,9 @@ private async Task GenerateAutoVoucherNumber()
                 // No ConfigureAwait, so the method resumes on the context that started it; the
                 // list updates below still go through Dispatcher.Invoke.
                 var cases = await GetLegalCasesLiteByCustomerAsync(cid.Value);
+
+                // A newer customer selection supersedes this result.
+                if (CustomerId != cid) return;
 
                 // Read after the fetch, so a case picked while the request was running is the one
                 // kept if it exists in the result.
@@ -1356,7 +1373,7 @@ private async Task LoadLookupsAsync()
         #endregion
 
         /// <summary>
-        /// Detaches the five AppEvents handlers added in the constructor so the shared events stop
+        /// Detaches the five AppEvents handlers and the login handler added in the constructor so the shared events stop
         /// reaching this instance; repeated calls return at the _disposed check.
         /// </summary>
         public void Dispose()
@@ -1371,6 +1388,7 @@ private async Task LoadLookupsAsync()
                 AppEvents.EmployeesChanged -= AppEvents_EmployeesChanged;
                 AppEvents.EmployeeCreated -= AppEvents_EmployeeCreated;
                 AppEvents.PaymentAccountsChanged -= AppEvents_PaymentAccountsChanged;
+                AuthService.CurrentUserChanged -= AuthService_CurrentUserChanged;
             }
             catch { }
 }
