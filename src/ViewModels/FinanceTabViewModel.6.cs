@@ -34,10 +34,11 @@ namespace IxreNor.ViewModels
             // A case can be counted here and also as closed or suspended, so the groups may
             // overlap.
             var enforcement = statuses.Count(x => x.CurrentStage == LegalCaseStage.Enforcement || x.Status == LegalCaseStatus.UnderEnforcement);
-            // Active is whatever remains, clamped at zero because overlaps can make it negative:
-            // with total 10, closed 4, suspended 3 and enforcement 5, the result is -2, shown as
-            // 0.
-            var active = Math.Max(0, total - closed - suspended - enforcement);
+            // Active counts the cases that fall in none of the other groups, so an overlapping
+            // case is never taken away from the total more than once.
+            var active = statuses.Count(x => !IsCompletedCaseStatus(x.Status)
+                && x.Status != LegalCaseStatus.Suspended && x.Status != LegalCaseStatus.Postponed
+                && x.CurrentStage != LegalCaseStage.Enforcement && x.Status != LegalCaseStatus.UnderEnforcement);
 
             AddCaseStatusSummary("نشطة", active, total, "#D4AF37");
             AddCaseStatusSummary("منجزة / منتهية", closed, total, "#2E7D32");
