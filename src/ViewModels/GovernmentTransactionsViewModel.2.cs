@@ -225,9 +225,12 @@ namespace IxreNor.ViewModels
                 entity.TransactionDate = TransactionDateValue?.Date;
                 entity.SubmittedAt = SubmittedAtDateValue?.Date;
                 entity.DueDate = FollowUpDateValue?.Date;
-                // A closed status sets today's local date on every save. Any other status clears
+                // A closed status keeps the existing completion date if the record was already
+                // closed, and otherwise sets today's local date. Any other status clears
                 // CompletedAt.
-                entity.CompletedAt = IsClosedStatus(entity.Status) ? DateTime.Today : null;
+                entity.CompletedAt = IsClosedStatus(entity.Status)
+                    ? (IsClosedStatus(oldStatus) && entity.CompletedAt.HasValue ? entity.CompletedAt : DateTime.Today)
+                    : null;
                 entity.Description = NormalizeText(Description);
                 entity.Notes = NormalizeText(Notes);
                 entity.UpdatedAt = DateTime.UtcNow;
