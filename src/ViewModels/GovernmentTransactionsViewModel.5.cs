@@ -77,9 +77,8 @@ namespace IxreNor.ViewModels
             Dictionary<int, string> coLawyersBulk = new();
             if (customerIds.Count > 0)
             {
-                // Unlike the other queries, this one falls back to Username only when FullName is
-                // null. A whitespace-only FullName therefore yields a blank name, which the join
-                // below drops.
+                // Like the other queries, this one falls back to Username when FullName is null or
+                // blank.
                 var coLawyerRows = await db.CustomerCoLawyers
                     .AsNoTracking()
                     .Where(x => customerIds.Contains(x.CustomerId))
@@ -87,7 +86,7 @@ namespace IxreNor.ViewModels
                     {
                         x.CustomerId,
                         UserName = x.User != null
-                            ? (x.User.FullName ?? x.User.Username)
+                            ? (string.IsNullOrWhiteSpace(x.User.FullName) ? x.User.Username : x.User.FullName)
                             : string.Empty
                     })
                     .ToListAsync();
