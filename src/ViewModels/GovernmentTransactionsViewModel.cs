@@ -241,8 +241,7 @@ namespace IxreNor.ViewModels
                     "GovernmentTransactions.Create",
                     "GovernmentTransactions.Manage",
                     "LegalTransactions.Government.Create",
-                    "LegalTransactions.Government.Manage",
-                    "Customers.View");
+                    "LegalTransactions.Government.Manage");
             }
         }
 
