@@ -368,7 +368,7 @@ namespace IxreNor.ViewModels
                 if (!string.IsNullOrWhiteSpace(Settings.City) && Cities.Count > 0)
                 {
                     // Matches the stored text against city names. If nothing matches, SelectedCity
-                    // stays null and SaveAsync will clear the city.
+                    // stays null and SaveAsync keeps the stored city text.
                     TrySelectCityFromStoredName(Settings.City);
 
                     if (SelectedCity != null && string.IsNullOrWhiteSpace(Settings.Country))
@@ -447,9 +447,9 @@ namespace IxreNor.ViewModels
             {
                 using var db = AppDbContextFactory.CreateDbContext();
 
-                // The city always comes from the combo box; with no selection the saved city
-                // becomes null even if text was stored before.
-                Settings.City = SelectedCity?.NameAr;
+                // The city comes from the combo box; with no selection, or a city without names,
+                // the stored city text is kept.
+                Settings.City = SelectedCity?.NameAr ?? SelectedCity?.NameEn ?? Settings.City;
                 if (!string.IsNullOrWhiteSpace(Settings.City) && string.IsNullOrWhiteSpace(Settings.Country))
                     Settings.Country = "المملكة العربية السعودية";
                 // Normalize main phone: accept local formats and store mobile as +9665XXXXXXXX
@@ -692,9 +692,9 @@ namespace IxreNor.ViewModels
 
             try
             {
-                var name = string.IsNullOrWhiteSpace(attachment.FileName)
+                var name = string.IsNullOrWhiteSpace(Path.GetFileName(attachment.FileName))
                     ? $"Attachment_{attachment.Id}"
-                    : attachment.FileName;
+                    : Path.GetFileName(attachment.FileName);
 
                 // Files are written to a shared folder under the user's temp path and named after
                 // the attachment. Opening another attachment with the same name overwrites the
@@ -1225,7 +1225,10 @@ namespace IxreNor.ViewModels
                 && string.IsNullOrWhiteSpace(s.TwitterUrl) && string.IsNullOrWhiteSpace(s.FacebookUrl)
                 && string.IsNullOrWhiteSpace(s.LinkedInUrl) && string.IsNullOrWhiteSpace(s.YouTubeUrl)
                 && string.IsNullOrWhiteSpace(s.InstagramUrl) && string.IsNullOrWhiteSpace(s.TelegramUrl)
-                && string.IsNullOrWhiteSpace(s.TikTokUrl) && string.IsNullOrWhiteSpace(BuildNationalAddressString(s)))
+                && string.IsNullOrWhiteSpace(s.TikTokUrl) && string.IsNullOrWhiteSpace(s.City)
+                && string.IsNullOrWhiteSpace(s.District) && string.IsNullOrWhiteSpace(s.StreetName)
+                && string.IsNullOrWhiteSpace(s.BuildingNumber) && string.IsNullOrWhiteSpace(s.AdditionalNumber)
+                && string.IsNullOrWhiteSpace(s.PostalCode))
             {
                 return null;
             }
