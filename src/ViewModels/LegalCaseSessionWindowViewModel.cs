@@ -3116,6 +3116,7 @@ namespace IxreNor.ViewModels
 
             try
             {
+                var failedCount = 0;
                 foreach (var path in files)
                 {
                     try
@@ -3144,12 +3145,15 @@ namespace IxreNor.ViewModels
                     catch
                     {
                         // best effort per file
+                        failedCount++;
                     }
                 }
 
                 await ReloadAttachmentsSafeAsync(sid);
 
-                SaveStatusMessage = "تم حفظ مرفقات الجلسة ✅";
+                SaveStatusMessage = failedCount > 0
+                    ? "فشل حفظ مرفقات الجلسة ❌"
+                    : "تم حفظ مرفقات الجلسة ✅";
             }
             catch
             {
