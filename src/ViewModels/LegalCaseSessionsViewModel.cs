@@ -176,9 +176,10 @@ namespace IxreNor.ViewModels
             LegalCaseId = legalCaseId;
 
             // A non-positive id means the case is not saved yet. The list and any pending
-            // selection are cleared and the busy flag is left untouched.
+            // selection are cleared and the busy flag is cleared.
             if (legalCaseId <= 0)
             {
+                IsBusy = false;
                 Sessions.Clear();
                 SelectedSession = null;
                 _pendingSelectSessionId = null;
@@ -288,6 +289,8 @@ namespace IxreNor.ViewModels
         /// </summary>
         public void ResetForNewCase()
         {
+            ++_loadSessionsVersion;
+            IsBusy = false;
             LegalCaseId = 0;
             Sessions.Clear();
             SelectedSession = null;
@@ -873,7 +876,8 @@ namespace IxreNor.ViewModels
                 return true;
             }
 
-            return TimeSpan.TryParse(normalized, System.Globalization.CultureInfo.InvariantCulture, out timeOfDay);
+            return TimeSpan.TryParse(normalized, System.Globalization.CultureInfo.InvariantCulture, out timeOfDay)
+                && timeOfDay >= TimeSpan.Zero && timeOfDay < TimeSpan.FromDays(1);
         }
 
         /// <summary>
