@@ -320,6 +320,11 @@ namespace IxreNor.ViewModels
             }
             catch
             {
+                if (_filedOnHijriDisplay != null)
+                {
+                    _filedOnHijriDisplay = null;
+                    OnPropertyChanged(nameof(FiledOnHijriDisplay));
+                }
             }
             finally
             {
