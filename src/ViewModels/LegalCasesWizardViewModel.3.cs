@@ -251,9 +251,9 @@ namespace IxreNor.ViewModels
         }
 
         /// <summary>
-        /// Registered gives 10, Open 25, InProgress 50 and ReservedForJudgment 85. Every other
-        /// status gives 100, and null gives 0. For example, Postponed reports 100 even though its
-        /// stage is Pleading, and JudgmentIssued also reports 100.
+        /// Registered gives 10, Open 25, the Pleading statuses (InProgress, Suspended, Postponed,
+        /// StruckOut) 50 and ReservedForJudgment 85. Every other status gives 100, and null gives
+        /// 0. For example, JudgmentIssued reports 100.
         /// </summary>
         private void UpdateProgressValue(LegalCaseStatus? status)
         {
@@ -267,7 +267,10 @@ namespace IxreNor.ViewModels
             {
                 case LegalCaseStatus.Registered: ProgressValue = 10; break;
                 case LegalCaseStatus.Open: ProgressValue = 25; break;
-                case LegalCaseStatus.InProgress: ProgressValue = 50; break;
+                case LegalCaseStatus.InProgress:
+                case LegalCaseStatus.Suspended:
+                case LegalCaseStatus.Postponed:
+                case LegalCaseStatus.StruckOut: ProgressValue = 50; break;
                 case LegalCaseStatus.ReservedForJudgment: ProgressValue = 85; break;
                 default: ProgressValue = 100; break;
             }
