@@ -693,7 +693,7 @@ namespace IxreNor.ViewModels
 
                     var whereMethod = typeof(Queryable).GetMethods()
                         .FirstOrDefault(m => m.Name == "Where" && m.IsGenericMethodDefinition && m.GetParameters().Length == 2);
-                    if (whereMethod != null)
+                    if (whereMethod != null && cityEntityType.FindProperty("IsActive") != null)
                     {
                         var filtered = whereMethod
                             .MakeGenericMethod(cityEntityType.ClrType)
@@ -741,7 +741,7 @@ namespace IxreNor.ViewModels
                         continue;
 
                     // The id is tried through common property names first, then through
-                    // EF.Property. A result of 0 or less drops the row, so an entity without a
+                    // the single-name fallbacks. A result of 0 or less drops the row, so an entity without a
                     // usable key never reaches the list.
                     var id =
                         TryGetIntProp(entity, "Id", "CityId", "CitiesCourtsId", "CourtCityId") ??
@@ -862,7 +862,7 @@ namespace IxreNor.ViewModels
         }
 
         /// <summary>
-        /// Tries EF.Property as a nullable int, then as an int, and accepts the non-nullable read
+        /// Reads the property as a nullable int, then as an int, and accepts the non-nullable read
         /// only when it is positive. Every exception is caught and leads to null.
         /// </summary>
         private static int? TryGetIntPropEfProperty(object entity, string propName)
@@ -874,14 +874,14 @@ namespace IxreNor.ViewModels
 
                 try
                 {
-                    var n = EF.Property<int?>(entity, propName);
+                    var n = TryGetPropValue(entity, propName) as int?;
                     if (n != null) return n;
                 }
                 catch { }
 
                 try
                 {
-                    var i = EF.Property<int>(entity, propName);
+                    var i = Convert.ToInt32(TryGetPropValue(entity, propName), CultureInfo.InvariantCulture);
                     if (i > 0)
                         return i;
                 }
@@ -896,7 +896,7 @@ namespace IxreNor.ViewModels
         }
 
         /// <summary>
-        /// Returns the EF.Property string value only when it is non-blank; any exception or empty
+        /// Returns the property's string value only when it is non-blank; any exception or empty
         /// text gives null, so the caller's next fallback name is tried.
         /// </summary>
         private static string? TryGetStringPropEfProperty(object entity, string propName)
@@ -908,7 +908,7 @@ namespace IxreNor.ViewModels
 
                 try
                 {
-                    var s = EF.Property<string>(entity, propName);
+                    var s = TryGetPropValue(entity, propName) as string;
                     if (!string.IsNullOrWhiteSpace(s))
                         return s;
                 }
