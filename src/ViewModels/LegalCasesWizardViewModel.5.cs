@@ -40,7 +40,7 @@ namespace IxreNor.ViewModels
         // Dynamic check to avoid compile-time dependency on exact entity names/DbSet properties
         private static bool IsCoLawyerLinkExistsDynamic(Microsoft.EntityFrameworkCore.DbContext db, int customerId, int userId)
         {
-            // Picks a model entity type by name, gets its set through Set(Type), casts it to a
+            // Picks a model entity type by name, gets its set through Set<T>(), casts it to a
             // typed query and runs Any(x => CustomerId == customerId && UserId == userId) on the
             // database. Any failure at any step, or any exception, gives false, so false means
             // either no link or no usable link entity.
@@ -86,7 +86,7 @@ namespace IxreNor.ViewModels
 
                 if (et == null || et.ClrType == null) return false;
 
-                // Get DbSet<T> via reflection: db.Set(entityType)
+                // Get DbSet<T> via reflection: db.Set<T>()
                 var setObj = InvokeDbSetByType(db, et.ClrType);
                 // The non-generic IQueryable is needed as the source for Queryable.Cast below.
                 if (setObj is not IQueryable query) return false;
@@ -132,9 +132,9 @@ namespace IxreNor.ViewModels
         }
 
         /// <summary>
-        /// Returns the set for a runtime type by calling a public, non-generic Set method that
-        /// takes one Type argument, or null on bad input, when no such method is found, or when the
-        /// call throws.
+        /// Returns the set for a runtime type by calling the public, generic, parameterless Set
+        /// method closed over that type, or null on bad input, when no such method is found, or
+        /// when the call throws.
         /// </summary>
         private static object InvokeDbSetByType(Microsoft.EntityFrameworkCore.DbContext db, Type entityClrType)
         {
@@ -142,14 +142,14 @@ namespace IxreNor.ViewModels
             {
                 if (db == null || entityClrType == null) return null;
 
-                // find the non-generic Set(Type) method
+                // find the generic, parameterless Set<T>() method
                 var setOpen = typeof(Microsoft.EntityFrameworkCore.DbContext).GetMethods(BindingFlags.Instance | BindingFlags.Public)
-                    .FirstOrDefault(m => m.Name == "Set" && !m.IsGenericMethod && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(Type));
+                    .FirstOrDefault(m => m.Name == "Set" && m.IsGenericMethodDefinition && m.GetParameters().Length == 0);
 
                 if (setOpen == null) return null;
 
                 // Invoke wraps exceptions from Set, and the catch below turns them into null.
-                return setOpen.Invoke(db, new object[] { entityClrType });
+                return setOpen.MakeGenericMethod(entityClrType).Invoke(db, null);
             }
             catch
             {
