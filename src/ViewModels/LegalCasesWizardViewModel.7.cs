@@ -211,7 +211,24 @@ namespace IxreNor.ViewModels
                 // note and the voucher all need.
                 await db.SaveChangesAsync();
 
-                await PersistPendingAttachmentsAsync(db, entity.Id);
+                // The case is committed at this point, so later saves must update it.
+                if (EditingLegalCaseId is null || EditingLegalCaseId <= 0)
+                    EditingLegalCaseId = entity.Id;
+
+                var attachmentsSaved = true;
+                try
+                {
+                    await PersistPendingAttachmentsAsync(db, entity.Id);
+                }
+                catch (Exception exAttach)
+                {
+                    attachmentsSaved = false;
+                    LogException("PersistPendingAttachmentsAsync error", exAttach);
+                    // The unsaved rows stay queued; detached here so the fee save below does not
+                    // retry them.
+                    foreach (var entry in db.ChangeTracker.Entries<LegalCaseAttachment>().Where(x => x.State == EntityState.Added).ToList())
+                        entry.State = EntityState.Detached;
+                }
 
                 // ✅ حفظ أتمتة الرسوم في حساب العميل والصندوق
                 if (isNewlyCreated && entity.FeesAmount.HasValue && entity.FeesAmount.Value > 0)
@@ -302,12 +319,14 @@ namespace IxreNor.ViewModels
                     // ignore
                 }
 
-                SaveStatusMessage = "تم الحفظ ✅";
+                SaveStatusMessage = attachmentsSaved
+                    ? "تم الحفظ ✅"
+                    : "تم حفظ القضية لكن تعذر حفظ المرفقات ⚠️";
 
                 // في وضع الإضافة، نعتبر الحفظ ناجحاً بعد أول حفظ رئيسي للقضية حتى لا يؤدي تغير مستويات
                 // التقاضي تلقائياً إلى عودة المستخدم إلى شاشة الإضافة.
                 // الخروج إلى قائمة القضايا يتم بعد اكتمال العملية كاملة.
-                _pendingGoBackToCasesListAfterSave = true;
+                _pendingGoBackToCasesListAfterSave = attachmentsSaved;
             }
             catch (DbUpdateException ex) when (IsDuplicateEmptyCaseNumberDbUpdateException(ex))
             {
