@@ -27,7 +27,7 @@ namespace IxreNor.ViewModels
     {
         /// <summary>
         /// Runs as async void, so the outer catch must absorb every failure, including a failed
-        /// save, and reset IsBusy; no error message is shown in that case and the row stays in the
+        /// save, and reset IsBusy; the status line then reports the failure and the row stays in the
         /// list.
         /// </summary>
         private async void DeleteAttachment(AttachmentItem? a)
@@ -120,6 +120,7 @@ namespace IxreNor.ViewModels
                 // Last-resort reset of IsBusy, itself wrapped because the property setter may
                 // raise change notifications into UI handlers.
                 try { IsBusy = false; } catch { }
+                try { SaveStatusMessage = "تعذر حذف المرفق ❌"; } catch { }
             }
         }
                /// <summary>
