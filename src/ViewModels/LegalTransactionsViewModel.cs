@@ -606,7 +606,17 @@ namespace IxreNor.ViewModels
 			EditCaseCommand = new RelayCommand(r => EditCaseAsync(r as LegalTransactionListItem), r => r is LegalTransactionListItem x && DetermineCanViewOrEditCaseCached(x));
 			// The cached check decides button state; DeleteCaseAsync repeats it and then re-checks
 			// without the cache before deleting.
-			DeleteCaseCommand = new RelayCommand(r => DeleteCaseAsync(r as LegalTransactionListItem), r => r is LegalTransactionListItem x && DetermineCanDeleteCaseCached(x));
+			DeleteCaseCommand = new RelayCommand(async r =>
+			{
+				try
+				{
+					await DeleteCaseAsync(r as LegalTransactionListItem);
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show("تعذر حذف القضية:\n" + ex.Message, "حذف قضية", MessageBoxButton.OK, MessageBoxImage.Error);
+				}
+			}, r => r is LegalTransactionListItem x && DetermineCanDeleteCaseCached(x));
 			CopyCaseNumberCommand = new RelayCommand(r => CopyCaseNumber(r as LegalTransactionListItem), r => r is LegalTransactionListItem);
 			ExportCustomerPdfCommand = new RelayCommand(async _ => await ExportPdfForCustomerAsync());
 
@@ -617,7 +627,8 @@ namespace IxreNor.ViewModels
 			_debounceTimer.Tick += async (_, __) =>
 			{
 				_debounceTimer.Stop();
-				await RunSearchAsync();
+				try { await RunSearchAsync(); }
+				catch { }
 			};
 			// Load current user for permission checks (View vs Edit for non-admin users)
 			
@@ -744,6 +755,7 @@ namespace IxreNor.ViewModels
 		/// </summary>
 		private void DebounceSearch()
 		{
+			Page = 1;
 			_debounceTimer.Stop();
 			_debounceTimer.Start();
 		}
@@ -1584,9 +1596,10 @@ namespace IxreNor.ViewModels
 							allowedIds.Add(it.Id);
 						}
 
-						// Every valid row gets an explicit delete answer, including false, so the
-						// delete check needs no database on this page.
-						cacheDelete[it.Id] = allowedDelete;
+						// Only granted deletes are stored; a refused row misses the cache and is
+						// rechecked through DetermineCanDeleteCase.
+						if (allowedDelete)
+							cacheDelete[it.Id] = true;
 					}
 					catch
 					{
