@@ -40,6 +40,7 @@ namespace IxreNor.ViewModels
             new(PaymentAccountsService.TypeOptions);
 
         private PaymentAccountsService.PaymentAccountDto? _selectedAccount;
+        private int _statementRequestVersion;
 
         public ICommand LoadCommand { get; }
         public ICommand NewCommand { get; }
@@ -316,6 +317,7 @@ namespace IxreNor.ViewModels
 
         private async System.Threading.Tasks.Task RefreshStatementAsync()
         {
+            var requestVersion = ++_statementRequestVersion;
             // With no permission or no selection, the totals and lines are zeroed rather than left
             // showing the previous account.
             if (!CanManage || SelectedAccount == null)
@@ -332,6 +334,9 @@ namespace IxreNor.ViewModels
                     StatementFrom,
                     StatementTo).ConfigureAwait(true);
 
+                if (requestVersion != _statementRequestVersion)
+                    return;
+
                 // The totals come straight from the service's statement; this class does not
                 // recompute them from the lines.
                 StatementOpeningBalance = statement.OpeningBalance;
@@ -345,6 +350,9 @@ namespace IxreNor.ViewModels
             }
             catch (Exception ex)
             {
+                if (requestVersion != _statementRequestVersion)
+                    return;
+
                 // Cleared before the message so a failed rebuild leaves no previous account's
                 // figures on screen.
                 ClearStatement();
