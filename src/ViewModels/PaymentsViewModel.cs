@@ -94,7 +94,7 @@ namespace IxreNor.ViewModels
                 _customerId = value;
                 OnPropertyChanged(nameof(CustomerId));
                 var txt = value?.ToString() ?? "";
-                if (_customerIdText != txt)
+                if (_customerIdText != txt && (value is not null || TryParseNullableInt(_customerIdText) is not null))
                 {
                     _customerIdText = txt;
                     OnPropertyChanged(nameof(CustomerIdText));
@@ -684,9 +684,12 @@ namespace IxreNor.ViewModels
             }
             finally
             {
-                // Runs on every exit path, including early returns and cancellation, so the
-                // commands are always enabled again.
-                IsBusy = false;
+                // Runs on every exit path, including early returns and cancellation; only the
+                // newest load enables the commands again.
+                if (_cts?.Token == ct)
+                {
+                    IsBusy = false;
+                }
             }
         }
 
