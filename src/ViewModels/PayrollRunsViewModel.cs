@@ -1615,7 +1615,7 @@ namespace IxreNor.ViewModels
                 if (line != null)
                 {
                     line.Rewards = SelectedLine.RewardsTotal;
-                    line.PenaltiesDeduction = SelectedLine.DeductionsTotal;
+                    line.PenaltiesDeduction = SelectedLine.DeductionsTotal - line.AbsenceDeduction - line.SocialSecurityDeduction;
                     line.AdvancesDeduction = SelectedLine.AdvancesTotal;
                     line.CustodySettlementDeduction = SelectedLine.CustodySettlementTotal;
                     line.Notes = SelectedLine.Notes;
