@@ -250,6 +250,9 @@ namespace IxreNor.ViewModels
             var all = await _permService.GetPermissionsAsync(new PermissionSearchFilter { OnlyActive = true });
             var grantedKeysArray = await _permService.GetGrantedKeysAsync(roleId);
 
+            // A newer selection started its own load, so these results belong to a role no longer shown.
+            if (!ReferenceEquals(SelectedRole, role)) return;
+
             // A null result counts as no grants. Keys match ignoring case, so a granted
             // "Users.Edit" marks the permission keyed "users.edit".
             var granted = new System.Collections.Generic.HashSet<string>(grantedKeysArray ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
