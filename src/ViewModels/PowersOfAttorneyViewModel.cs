@@ -80,7 +80,7 @@ namespace IxreNor.ViewModels
         {
             if (_authCtx is null)
             {
-                CanView = CanAdd = CanEdit = CanDelete = CanExport = true;
+                CanView = CanAdd = CanEdit = CanDelete = CanExport = false;
                 return;
             }
 
@@ -854,7 +854,7 @@ namespace IxreNor.ViewModels
             if (TryParseHijriToGregorian(IssueDateHijriText, out var gdt))
             {
                 SelectedItem.IssueDate = gdt;
-                IssueDateGregorianText = gdt.ToString("yyyy-MM-dd");
+                IssueDateGregorianText = gdt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
         }
 
@@ -890,7 +890,7 @@ namespace IxreNor.ViewModels
             if (TryParseHijriToGregorian(ExpiryDateHijriText, out var gdt))
             {
                 SelectedItem.ExpiryDate = gdt;
-                ExpiryDateGregorianText = gdt.ToString("yyyy-MM-dd");
+                ExpiryDateGregorianText = gdt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
         }
 
