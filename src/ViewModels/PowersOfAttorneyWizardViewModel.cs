@@ -741,8 +741,8 @@ namespace IxreNor.ViewModels
 
             // مرفقات
             Attachments.Clear();
-            // Attachments are read with a separate context. A failure leaves the list empty with
-            // no message, and each item's size comes from its stored byte length.
+            // Attachments are read with a separate context. A failure leaves the list empty, reports
+            // it and disables saving, and each item's size comes from its stored byte length.
             try
             {
                 using var dbAtt = AppDbContextFactory.CreateDbContext();
@@ -761,7 +761,16 @@ namespace IxreNor.ViewModels
                     });
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogException("LoadFromEntityAsync attachments", ex);
+                CanSave = false;
+                SaveStatusMessage = "تعذر تحميل مرفقات التوكيل ❌";
+                ShowFriendlyMessage(
+                    "التوكيلات - تحميل",
+                    "تعذر تحميل مرفقات التوكيل. أعد فتح التوكيل قبل الحفظ حتى لا تُفقد المرفقات المحفوظة.",
+                    System.Windows.MessageBoxImage.Warning);
+            }
         }
 
         // =======================
@@ -1278,9 +1287,15 @@ namespace IxreNor.ViewModels
                     }
                 });
             }
-            catch
+            catch (Exception ex)
             {
-                // Silent fail: list will stay empty; user can retry after a moment (e.g. when DB/connection ready).
+                // The list stays empty and the user is told; a later load can fill it (e.g. when DB/connection ready).
+                LogException("TryInitLookupsAsync error", ex);
+                SaveStatusMessage = "تعذر تحميل قائمة العملاء ❌";
+                ShowFriendlyMessage(
+                    "التوكيلات - العملاء",
+                    "تعذر تحميل قائمة العملاء. تحقق من الاتصال بقاعدة البيانات ثم أعد فتح الشاشة.",
+                    System.Windows.MessageBoxImage.Warning);
             }
             finally
             {
