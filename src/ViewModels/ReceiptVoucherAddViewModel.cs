@@ -830,6 +830,10 @@ namespace IxreNor.ViewModels
 
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
+                    // Dropped when another customer was selected while this query ran.
+                    if (SelectedCustomer?.Id != customerId)
+                        return;
+
                     CustomerContracts.Clear();
                     foreach (var c in contracts)
                         CustomerContracts.Add(c);
