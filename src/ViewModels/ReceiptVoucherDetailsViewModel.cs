@@ -32,7 +32,7 @@ namespace IxreNor.ViewModels
             // Assigning the same id does nothing. A new id always drops edit mode before
             // reloading, so another receipt never opens editable. The reload is fire-and-forget,
             // so its errors reach the user only through RefreshAsync's status message and message
-            // box. If a load is already running, RefreshAsync returns at once.
+            // box. If a load is already running, the new id is loaded once that load finishes.
             set
             {
                 if (_receiptId == value)
@@ -350,8 +350,14 @@ namespace IxreNor.ViewModels
 
         public async System.Threading.Tasks.Task RefreshAsync()
         {
-            if (ReceiptId <= 0 || IsBusy)
+            if (ReceiptId <= 0)
                 return;
+
+            if (IsBusy)
+            {
+                _refreshPending = true;
+                return;
+            }
 
             try
             {
@@ -381,6 +387,12 @@ namespace IxreNor.ViewModels
                 IsBusy = false;
                 NotifyPermissionsChanged();
                 InvalidateCommands();
+
+                if (_refreshPending)
+                {
+                    _refreshPending = false;
+                    await RefreshAsync();
+                }
             }
         }
 
@@ -876,6 +888,7 @@ namespace IxreNor.ViewModels
         private PaymentMethod _selectedPaymentMethod;
         private int? _selectedPaymentAccountId;
         private bool _isBusy;
+        private bool _refreshPending;
         /// <summary>
         /// Set only while ApplyDtoAsync fills the reference lists; it stops the selection setters
         /// from starting cascades.
