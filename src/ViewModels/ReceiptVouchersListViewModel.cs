@@ -682,8 +682,9 @@ namespace IxreNor.ViewModels
             // Cancelling first makes an older request end with OperationCanceledException, which
             // is caught below without a message.
             CancelOngoing();
-            _cts = new CancellationTokenSource();
-            var ct = _cts.Token;
+            var cts = new CancellationTokenSource();
+            _cts = cts;
+            var ct = cts.Token;
 
             try
             {
@@ -705,6 +706,11 @@ namespace IxreNor.ViewModels
                 // Uses the current PageIndex, PageSize and Query at call time; the token lets a
                 // newer load abandon this one.
                 var result = await QueryPageAsync(PageIndex, PageSize, Query, ct);
+                if (result.TotalCount > 0 && PageIndex * PageSize >= result.TotalCount)
+                {
+                    PageIndex = (result.TotalCount - 1) / PageSize;
+                    result = await QueryPageAsync(PageIndex, PageSize, Query, ct);
+                }
 
                 TotalCount = result.TotalCount;
 
@@ -767,8 +773,9 @@ namespace IxreNor.ViewModels
             finally
             {
                 // Runs on success, failure, cancellation and the early permission return alike,
-                // re-enabling the commands.
-                IsBusy = false;
+                // re-enabling the commands unless a newer load has taken over.
+                if (ReferenceEquals(_cts, cts))
+                    IsBusy = false;
             }
         }
 
