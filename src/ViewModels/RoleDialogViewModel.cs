@@ -258,6 +258,9 @@ namespace IxreNor.ViewModels
             catch (Exception)
             {
                 Message = "حدث خطأ أثناء التحميل.";
+                MessageBox.Show(Message, "الأدوار",
+                                MessageBoxButton.OK, MessageBoxImage.Warning);
+                RequestClose(false);
             }
             finally
             {
