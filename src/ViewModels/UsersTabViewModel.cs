@@ -544,9 +544,17 @@ namespace IxreNor.ViewModels
                 return;
             }
 
-            bool? result = await OpenEditUserDialogRequested(row.Id);
-            if (result == true)
-                await LoadAsync();
+            try
+            {
+                bool? result = await OpenEditUserDialogRequested(row.Id);
+                if (result == true)
+                    await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("حدث خطأ: " + ex.Message, "المستخدمون",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void ToggleActive(object? param)
@@ -556,14 +564,22 @@ namespace IxreNor.ViewModels
             var row = param as UserListItem ?? SelectedUser;
             if (row == null) return;
 
-            var res = await _usersService.SetActiveAsync(row.Id, !row.IsActive);
-            if (!res.Succeeded)
+            try
             {
-                System.Windows.MessageBox.Show(res.Message ?? "تعذّر تغيير الحالة.", "المستخدمون",
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
+                var res = await _usersService.SetActiveAsync(row.Id, !row.IsActive);
+                if (!res.Succeeded)
+                {
+                    System.Windows.MessageBox.Show(res.Message ?? "تعذّر تغيير الحالة.", "المستخدمون",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                await LoadAsync();
             }
-            await LoadAsync();
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("حدث خطأ: " + ex.Message, "المستخدمون",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void ResetPassword(object? param)
@@ -573,24 +589,33 @@ namespace IxreNor.ViewModels
             var row = param as UserListItem ?? SelectedUser;
             if (row == null) return;
 
-            // Identify the current user id to pass as the "actor" (admin performing the operation).
-            int actorUserId = await IxreNor.Services.AuthService.GetEffectiveActorUserIdForAdminOpsAsync();
-            if (actorUserId <= 0)
+            try
             {
-                ShowNoPerm();
-                return;
-            }
+                // Identify the current user id to pass as the "actor" (admin performing the operation).
+                int actorUserId = await IxreNor.Services.AuthService.GetEffectiveActorUserIdForAdminOpsAsync();
+                if (actorUserId <= 0)
+                {
+                    ShowNoPerm();
+                    return;
+                }
 
-            var res = await _usersService.ResetPasswordByAdminAsync(actorUserId, row.Id, "12345");
-            if (!res.Succeeded)
-            {
-                System.Windows.MessageBox.Show(res.Message ?? "تعذّرت العملية.", "المستخدمون",
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                var newPassword = Guid.NewGuid().ToString("N");
+                var res = await _usersService.ResetPasswordByAdminAsync(actorUserId, row.Id, newPassword);
+                if (!res.Succeeded)
+                {
+                    System.Windows.MessageBox.Show(res.Message ?? "تعذّرت العملية.", "المستخدمون",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                else
+                {
+                    System.Windows.MessageBox.Show("تمت إعادة تعيين كلمة المرور بنجاح.\nكلمة المرور الجديدة: " + newPassword, "المستخدمون",
+                        MessageBoxButton.OK, MessageBoxImage.Information);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                System.Windows.MessageBox.Show("تمت إعادة تعيين كلمة المرور بنجاح.\nكلمة المرور الجديدة: 12345", "المستخدمون",
-                    MessageBoxButton.OK, MessageBoxImage.Information);
+                System.Windows.MessageBox.Show("حدث خطأ: " + ex.Message, "المستخدمون",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -879,6 +904,8 @@ namespace IxreNor.ViewModels
 
         private async void DeleteRole(object? role)
         {
+            if (!CanDelete) { ShowNoPerm(); return; }
+
             await EnsureRolesAndTeamsLoadedAsync(true);
 
             var r = (role as RoleDto) ?? SelectedRoleForPermission;
@@ -979,6 +1006,7 @@ namespace IxreNor.ViewModels
                 await EnsureRolesAndTeamsLoadedAsync(true);
 
                 var granted = await _rolesService.GetGrantedPermissionKeysAsync(role.Id);
+                if (!ReferenceEquals(role, SelectedRoleForPermission)) return;
                 await BuildPermissionsMatrixAsync(granted ?? System.Array.Empty<string>());
             }
             catch (Exception ex)
@@ -1036,9 +1064,8 @@ namespace IxreNor.ViewModels
                     {
                         if (o is string rs)
                         {
-                            var ns = new string(rs.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-                            if (ns.Contains("admin") || ns.Contains("administrator") || ns.Contains("systemadmin") ||
-                                ns.Contains("مدير") || ns.Contains("مديرالنظام"))
+                            if (NormalizedMatchesAny(rs, "admin", "administrator", "systemadmin", "sysadmin",
+                                "مدير", "مديرالنظام"))
                                 return true;
                         }
                     }
