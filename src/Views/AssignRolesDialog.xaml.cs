@@ -598,12 +598,12 @@ namespace IxreNor.Views
                         if (r is string s)
                         {
                             // Drops every character that is not a letter or digit, lowercases the
-                            // rest, then looks for any alias normalized the same way inside it.
+                            // rest, then checks whether it equals any alias normalized the same way.
                             // For example, "Team-Lead" becomes "teamlead" and matches TeamLead,
-                            // and "SystemAdministrator" contains "admin" and matches.
+                            // while "SystemAdministrator" matches no alias.
                             var norm = new string(s.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-                            if (admin.Any(m => norm.Contains(new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant())) ||
-                                lead.Any(m => norm.Contains(new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant())))
+                            if (admin.Any(m => norm == new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()) ||
+                                lead.Any(m => norm == new string(m.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()))
                                 return true;
                         }
                     }
