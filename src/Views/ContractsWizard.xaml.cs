@@ -235,7 +235,7 @@ namespace IxreNor.Views
 
                 // Only a brand-new contract clears the form. An edited or renewed contract stays
                 // loaded while the list tab is shown.
-                if (!wasEditing && !wasRenewal)
+                if (!wasEditing && !wasRenewal && ReferenceEquals(_vm, vm))
                 {
                     ResetToNewEntry();
                 }
