@@ -475,7 +475,7 @@ public Task RefreshAsync()
             // Skips the warmup if an open is already under way, because that open builds and
             // configures the wizard itself and warmup must not switch its read-only mode
             // underneath it.
-            if (_isOpeningCustomer)
+            if (_isOpeningCustomer || (WizardOverlay != null && WizardOverlay.Visibility == Visibility.Visible))
                 return;
 
             // Build the wizard shell in background from the list view.
@@ -1005,10 +1005,11 @@ public Task RefreshAsync()
                 // this no-tracking query.
                 using (var db = AppDbContextFactory.CreateDbContext())
                 {
+                    var resolvedId = await ResolveCustomerIdForOpenAsync(row, row.Id);
                     var customer = await db.Customers
                         .AsNoTracking()
                         .Include(c => c.AuthorizedPersons)
-                        .FirstOrDefaultAsync(c => c.Id == row.Id);
+                        .FirstOrDefaultAsync(c => c.Id == resolvedId);
 
                     if (customer == null)
                     {
@@ -1145,7 +1146,7 @@ public Task RefreshAsync()
                 if (string.IsNullOrWhiteSpace(statementPath))
                     return;
 
-                var rawPhone = await LoadCustomerMobileAsync(row.Id);
+                var rawPhone = await LoadCustomerMobileAsync(await ResolveCustomerIdForOpenAsync(row, row.Id));
                 var message =
                     "السلام عليكم ورحمة الله وبركاته،" + Environment.NewLine + Environment.NewLine +
                     "تم تجهيز كشف حساب العميل " + DisplayText(row.Name) + "." + Environment.NewLine +
