@@ -45,8 +45,9 @@ public partial class CustomersTab : UserControl
     /// </summary>
     private static bool _isOpeningNumberingWindow;
     /// <summary>
-    /// Swallows the first SelectionChanged that arrives after subscribing, so the initial selection
-    /// made while the tabs load does not count as the user opening the add tab.
+    /// When no tab was selected at subscription, swallows the first SelectionChanged that arrives
+    /// after subscribing, so the initial selection made while the tabs load does not count as the
+    /// user opening the add tab.
     /// </summary>
     private bool _ignoreFirstSelectionChange = true;
 
@@ -129,6 +130,7 @@ public partial class CustomersTab : UserControl
             // SelectionChanged is a routed event, so selections bubbling up from selectors inside
             // either tab also reach this handler; the SelectedItem check in the handler limits the
             // work to the moment the add tab is current.
+            _ignoreFirstSelectionChange = _mainTabs.SelectedItem == null;
             _mainTabs.SelectionChanged += MainTabs_SelectionChanged;
             _handlersHooked = true;
         }
