@@ -378,14 +378,14 @@ namespace IxreNor.Views
                 // Gives WPF a chance to paint the overlay and wait cursor before SaveAsync starts.
                 await RenderSavingStateAsync();
                 var ok = await CallVmIfExistsAsync("SaveAsync");
-                // True means the save succeeded. False shows the view model's Error text, or a
-                // generic check-your-data warning when Error is blank.
+                // True means the save succeeded. False or null shows the view model's Error text,
+                // or a generic check-your-data warning when Error is blank.
                 if (ok == true)
                 {
                     saved = true;
                     await KeepSavingIndicatorVisibleAsync(savingStartedAt);
                 }
-                else if (ok == false)
+                else
                 {
                     if (DataContext is CustomersViewModel vm)
                         System.Windows.MessageBox.Show(string.IsNullOrWhiteSpace(vm.Error) ? "لم يتم الحفظ. تحقق من البيانات." : vm.Error, "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
