@@ -232,6 +232,7 @@ namespace IxreNor.Views
                             System.Type.Missing,
                             userFileName
                         );
+                        try { File.Delete(tempPath); } catch { }
                     }
                 }
 
@@ -259,6 +260,7 @@ namespace IxreNor.Views
                         File.WriteAllBytes(logoPath, logoBytes);
 
                         dynamic logoAtt = mail.Attachments.Add(logoPath, System.Type.Missing, System.Type.Missing, "Logo");
+                        try { File.Delete(logoPath); } catch { }
                         // A new Content-ID for each message; the HTML body refers to the logo
                         // through this value.
                         logoCid = "logo-" + Guid.NewGuid().ToString("N");
@@ -289,6 +291,7 @@ namespace IxreNor.Views
                         File.WriteAllBytes(qrPath, qrBytes);
 
                         dynamic qrAtt = mail.Attachments.Add(qrPath, System.Type.Missing, System.Type.Missing, "QR");
+                        try { File.Delete(qrPath); } catch { }
                         // Prefixed separately from the logo so the two inline images never share a
                         // Content-ID.
                         qrCid = "qr-" + Guid.NewGuid().ToString("N");
