@@ -82,6 +82,8 @@ namespace IxreNor.Views
         /// is never attached twice.
         /// </summary>
         private bool _appEventsSubscribed;
+        private bool _eventRefreshRunning;
+        private bool _eventRefreshPending;
 
         /// <summary>
         /// InitializeComponent must run first so the named XAML elements exist. The view model and
@@ -186,7 +188,8 @@ namespace IxreNor.Views
         /// Returns at once until permissions have been read and allow viewing. Otherwise it posts
         /// RefreshAsync to this control's dispatcher at Background priority, so it runs on the UI
         /// thread after pending input and render work, even when the event was raised on another
-        /// thread. Requests are not merged: three events in a row queue three separate refreshes.
+        /// thread. Events that arrive while an event-driven refresh is running are merged into one
+        /// follow-up refresh after it completes.
         /// </summary>
         private void QueueDashboardRefresh(string eventName)
         {
@@ -197,9 +200,32 @@ namespace IxreNor.Views
                 if (!_loadedOnce || !_canViewDashboard)
                     return;
 
-                Dispatcher.BeginInvoke(new Action(() =>
+                Dispatcher.BeginInvoke(new Action(async () =>
                 {
-                    _viewModel.RefreshAsync();
+                    if (_eventRefreshRunning)
+                    {
+                        _eventRefreshPending = true;
+                        return;
+                    }
+
+                    _eventRefreshRunning = true;
+                    try
+                    {
+                        do
+                        {
+                            _eventRefreshPending = false;
+                            await _viewModel.RefreshAsync();
+                        }
+                        while (_eventRefreshPending);
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Diagnostics.Debug.WriteLine($"Dashboard refresh after {eventName} failed: {ex}");
+                    }
+                    finally
+                    {
+                        _eventRefreshRunning = false;
+                    }
                 }),
                 System.Windows.Threading.DispatcherPriority.Background);
             }
@@ -662,8 +688,8 @@ namespace IxreNor.Views
         /// Prefers the database row for the signed-in user. It is read without change tracking and
         /// with global query filters bypassed, so a row those filters would hide is still found. If
         /// no row matches, it falls back to the auth snapshot with empty email and phone. It
-        /// returns null when there is no user, when the id is not positive, or when any exception
-        /// occurs, so callers cannot tell a database failure from a missing user.
+        /// returns null when there is no user or when the id is not positive; any exception
+        /// propagates to the caller, so a database failure is not reported as a missing user.
         /// </summary>
         private async Task<CurrentUserContactInfo?> GetCurrentUserContactInfoAsync()
         {
@@ -708,7 +734,7 @@ namespace IxreNor.Views
             }
             catch
             {
-                return null;
+                throw;
             }
         }
 
