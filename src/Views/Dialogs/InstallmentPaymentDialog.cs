@@ -103,7 +103,7 @@ namespace IxreNor.Views.Dialogs
             {
                 Width = 160,
                 VerticalContentAlignment = VerticalAlignment.Center,
-                Text = initialAmount.ToString("N2", System.Globalization.CultureInfo.CurrentCulture),
+                Text = (Math.Truncate(initialAmount * 100m) / 100m).ToString("N2", System.Globalization.CultureInfo.CurrentCulture),
                 IsReadOnly = !_allowEditAmount
             };
             amountRow.Children.Add(_amountTextBox);
