@@ -197,7 +197,7 @@ namespace IxreNor.Views
                     var fixedText = "+966" + raw.Substring(1);
                     int ci = PhoneBox.CaretIndex;
                     PhoneBox.Text = fixedText;
-                    PhoneBox.CaretIndex = System.Math.Min(fixedText.Length, ci + 1);
+                    PhoneBox.CaretIndex = System.Math.Min(fixedText.Length, ci + 3);
                 }
             };
 
