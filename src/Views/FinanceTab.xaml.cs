@@ -82,6 +82,8 @@ namespace IxreNor.Views
                 // نتخلص فقط إذا كنا نملك الـ VM بأنفسنا
                 if (_ownsDataContext && DataContext is IDisposable d)
                 {
+                    _ownsDataContext = false;
+                    ClearValue(DataContextProperty);
                     d.Dispose();
                 }
                 // Reset after disposal so the same owned object is not disposed a second time by a
@@ -322,7 +324,7 @@ namespace IxreNor.Views
                 }
 
                 // إذا تم تمرير DataContext من الخارج، نلغي الملكية
-                if (!_ownsDataContext)
+                if (_ownsDataContext)
                 {
                     _ownsDataContext = false;
                 }
