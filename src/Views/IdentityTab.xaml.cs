@@ -345,6 +345,8 @@ namespace IxreNor.Views
                 return;
             }
 
+            ToLocalPhoneForm(tb);
+
             int sel = tb.SelectionStart;
             int selLen = tb.SelectionLength;
             var prefix = tb.Text.Substring(0, sel);
@@ -358,7 +360,7 @@ namespace IxreNor.Views
 
         /// <summary>
         /// Handles the paste itself and then cancels the default paste. It keeps only digits, caps
-        /// them at ten, adds a leading 0 if missing, splices them into the selection, caps the
+        /// them at ten, adds a leading 0 at the start if missing, splices them into the selection, caps the
         /// result at ten and puts the caret after the inserted text. For example, pasting "50 123
         /// 4567" into an empty box gives "0501234567". Clipboard data that isn't text is rejected
         /// outright.
@@ -373,12 +375,16 @@ namespace IxreNor.Views
                 return;
             }
 
+            ToLocalPhoneForm(tb);
+
             var pasted = (string?)e.SourceDataObject.GetData(DataFormats.Text);
             pasted = pasted?.Trim() ?? string.Empty;
             pasted = Regex.Replace(pasted, "[^0-9]", "");
+            if (pasted.StartsWith("00")) pasted = pasted.Substring(2);
+            if (pasted.StartsWith("966")) pasted = pasted.Substring(3);
 
             if (pasted.Length > 10) pasted = pasted.Substring(0, 10);
-            if (pasted.Length > 0 && pasted[0] != '0') pasted = "0" + pasted;
+            if (tb.SelectionStart == 0 && pasted.Length > 0 && pasted[0] != '0') pasted = "0" + pasted;
 
             int sel = tb.SelectionStart;
             int selLen = tb.SelectionLength;
@@ -393,6 +399,17 @@ namespace IxreNor.Views
             tb.SelectionLength = 0;
 
             e.CancelCommand();
+        }
+
+        private static void ToLocalPhoneForm(System.Windows.Controls.TextBox tb)
+        {
+            var text = tb.Text ?? string.Empty;
+            if (!text.StartsWith("+966")) return;
+            int start = Math.Max(0, tb.SelectionStart - 3);
+            int end = Math.Max(0, tb.SelectionStart + tb.SelectionLength - 3);
+            tb.Text = "0" + text.Substring(4);
+            tb.SelectionStart = start;
+            tb.SelectionLength = end - start;
         }
 
         private void AttachAddressGuards()
