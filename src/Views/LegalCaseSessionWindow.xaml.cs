@@ -171,11 +171,12 @@ namespace IxreNor.Views
                         Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.AsNoTracking(db.Set<LegalCaseSession>()),
                         x => x.Id == sessionId);
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // A failed or empty lookup builds the view model with a null session, as if
-                    // adding to legalCaseId.
-                    session = null;
+                    // A failed lookup is reported and no view model is built, so the dialog
+                    // cannot save as an add.
+                    try { MessageBox.Show(ex.Message); } catch { }
+                    return;
                 }
 
                 int caseId = legalCaseId;
