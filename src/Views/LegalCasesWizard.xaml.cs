@@ -64,6 +64,7 @@ public partial class LegalCasesWizard : UserControl
     /// load works or a new-case request arrives.
     /// </summary>
     private int? _pendingExternalEditCaseId;
+    private bool _isPendingRetryScheduled;
 
     public LegalCasesWizard()
     {
@@ -131,6 +132,9 @@ public partial class LegalCasesWizard : UserControl
     {
         EnsureViewModel();
         TryInitOnce();
+        TryWireHostOpenCaseEventOnce();
+        TryWireVmPropertyChangedOnce();
+        TryWireVmRequestHandlersOnce();
         _ = TryProcessPendingExternalEditRequestAsync();
         TryWireSessionsVmPropertyChangedOnce();
         TryBringSelectedSessionIntoViewDeferred();
@@ -760,8 +764,8 @@ public partial class LegalCasesWizard : UserControl
     /// Handles the host event. The id is stored both as pending and as the last applied request
     /// first, so a TryApplyEditRequestFromHostAsync that reads the same id from host properties
     /// skips it instead of loading twice. Ids of 0 or less are ignored. If the forced load fails,
-    /// the host's properties are applied as well and the pending id is retried after the next
-    /// render pass.
+    /// the host's properties are applied as well when they name a case to edit, and the pending id
+    /// is retried after the next render pass.
     /// </summary>
     private async void HostOpenCaseForEditRequested_Internal(int caseId)
     {
@@ -790,7 +794,8 @@ public partial class LegalCasesWizard : UserControl
                 return;
             }
 
-            _ = TryApplyEditRequestFromHostAsync();
+            if (TryGetHostEditRequest(out var hostIsEdit, out var hostCaseId) && hostIsEdit && hostCaseId > 0)
+                _ = TryApplyEditRequestFromHostAsync();
             TryApplyEditPermissionsToVm();
             TryEnsureSelectedPowerVisibleInList(vm);
 
@@ -1900,9 +1905,10 @@ public partial class LegalCasesWizard : UserControl
     }
 
     /// <summary>
-    /// Retries the pending event-driven load. On failure it schedules itself again after the next
-    /// render pass, so it keeps retrying while the id stays pending; a successful load, a new-case
-    /// request or OnCloseClicked clears the id and ends the cycle.
+    /// Retries the pending event-driven load. On failure it schedules one retry after the next
+    /// render pass, unless one is already scheduled or the control is not loaded; later Loaded and
+    /// DataContext changes try again while the id stays pending. A successful load, a new-case
+    /// request or OnCloseClicked clears the id.
     /// </summary>
     private async System.Threading.Tasks.Task TryProcessPendingExternalEditRequestAsync()
     {
@@ -1942,6 +1948,11 @@ public partial class LegalCasesWizard : UserControl
     /// </summary>
     private void RetryPendingExternalEditAfterRender()
     {
+        if (_isPendingRetryScheduled || !IsLoaded)
+            return;
+
+        _isPendingRetryScheduled = true;
+
         try
         {
             Dispatcher.BeginInvoke(
@@ -1954,11 +1965,16 @@ public partial class LegalCasesWizard : UserControl
                     catch
                     {
                     }
+                    finally
+                    {
+                        _isPendingRetryScheduled = false;
+                    }
                 }),
                 DispatcherPriority.Render);
         }
         catch
         {
+            _isPendingRetryScheduled = false;
         }
     }
 
@@ -2212,11 +2228,13 @@ public partial class LegalCasesWizard : UserControl
             if (_originalValidPowersProvider == null)
                 _originalValidPowersProvider = vm.ValidPowersProvider;
 
+            var original = _originalValidPowersProvider;
+
             vm.ValidPowersProvider = () =>
             {
                 try
                 {
-                    var src = _originalValidPowersProvider?.Invoke() ?? Enumerable.Empty<LegalCasesWizardViewModel.PowerOfAttorneyPickItem>();
+                    var src = original?.Invoke() ?? Enumerable.Empty<LegalCasesWizardViewModel.PowerOfAttorneyPickItem>();
 
                     var cid = vm.CustomerId;
                     if (cid == null || cid.Value <= 0)
@@ -2818,7 +2836,7 @@ public partial class LegalCasesWizard : UserControl
     /// whose CLR name equals or contains one of the candidate names. It then asks the database
     /// whether any row has CustomerId = customerId and UserId = userId, reading both columns by
     /// name through EF.Property so the entity type need not be known at compile time. If there is
-    /// no such entity or no Set(Type) method, or anything fails, the result is false.
+    /// no such entity or no way to get its set, or anything fails, the result is false.
     /// </summary>
     private static bool IsCoLawyerLinkExistsDynamic(IxreNor.Infrastructure.AppDbContext db, int customerId, int userId)
     {
@@ -2916,8 +2934,9 @@ public partial class LegalCasesWizard : UserControl
     }
 
     /// <summary>
-    /// Looks on DbContext for a non-generic Set overload taking a Type and calls it; when none
-    /// exists, null is returned and callers give up.
+    /// Looks on DbContext for a non-generic Set overload taking a Type and calls it; otherwise the
+    /// generic parameterless Set is closed over the type and called. When neither exists, null is
+    /// returned and callers give up.
     /// </summary>
     private static object? InvokeDbSetByType(Microsoft.EntityFrameworkCore.DbContext db, Type entityClrType)
     {
@@ -2934,7 +2953,18 @@ public partial class LegalCasesWizard : UserControl
                     m.GetParameters()[0].ParameterType == typeof(Type));
 
             if (setMi == null)
-                return null;
+            {
+                var genericSetMi = typeof(Microsoft.EntityFrameworkCore.DbContext).GetMethods(BindingFlags.Instance | BindingFlags.Public)
+                    .FirstOrDefault(m =>
+                        m.Name == "Set" &&
+                        m.IsGenericMethodDefinition &&
+                        m.GetParameters().Length == 0);
+
+                if (genericSetMi == null)
+                    return null;
+
+                return genericSetMi.MakeGenericMethod(entityClrType).Invoke(db, null);
+            }
 
             return setMi.Invoke(db, new object[] { entityClrType });
         }
@@ -3214,8 +3244,8 @@ public partial class LegalCasesWizard : UserControl
     private void OnPickCassationDeadlineHijriClicked(object sender, RoutedEventArgs e) => PickCassationDeadlineHijri();
 
     /// <summary>
-    /// Seeds the picker from the current filing text, trying the current culture's parse before the
-    /// fixed yyyy-MM-dd form, and otherwise from today. A picked date is written both as yyyy-MM-dd
+    /// Seeds the picker from the current filing text, trying the fixed yyyy-MM-dd form before the
+    /// current culture's parse, and otherwise from today. A picked date is written both as yyyy-MM-dd
     /// text and as its Hijri display.
     /// </summary>
     private void PickFiledOnGregorian()
@@ -3230,17 +3260,17 @@ public partial class LegalCasesWizard : UserControl
             if (!string.IsNullOrWhiteSpace(vm.FiledOnText))
             {
                 var raw = vm.FiledOnText.Trim();
-                if (DateTime.TryParse(raw, out var parsed))
-                    initial = parsed.Date;
-                else if (DateTime.TryParseExact(raw, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var exact))
+                if (DateTime.TryParseExact(raw, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var exact))
                     initial = exact.Date;
+                else if (DateTime.TryParse(raw, out var parsed))
+                    initial = parsed.Date;
             }
 
             var picked = PromptForGregorianDate("اختيار تاريخ رفع القضية (ميلادي)", DateOnly.FromDateTime(initial));
             if (picked == null) return;
 
             var dt = picked.Value.ToDateTime(TimeOnly.MinValue);
-            vm.FiledOnText = dt.ToString("yyyy-MM-dd");
+            vm.FiledOnText = dt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             vm.FiledOnHijriDisplay = ToHijriString(dt);
         }
         catch
@@ -3263,6 +3293,8 @@ public partial class LegalCasesWizard : UserControl
 
             if (!string.IsNullOrWhiteSpace(vm.FiledOnHijriDisplay) && TryParseHijri(vm.FiledOnHijriDisplay, out var parsedHijri))
                 initial = parsedHijri;
+            else if (!string.IsNullOrWhiteSpace(vm.FiledOnText) && DateTime.TryParseExact(vm.FiledOnText.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var exact))
+                initial = exact;
             else if (!string.IsNullOrWhiteSpace(vm.FiledOnText) && DateTime.TryParse(vm.FiledOnText, out var parsed))
                 initial = parsed;
 
@@ -3270,7 +3302,7 @@ public partial class LegalCasesWizard : UserControl
             if (picked == null) return;
 
             var dt = picked.Value.ToDateTime(TimeOnly.MinValue);
-            vm.FiledOnText = dt.ToString("yyyy-MM-dd");
+            vm.FiledOnText = dt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             vm.FiledOnHijriDisplay = ToHijriString(dt);
         }
         catch
