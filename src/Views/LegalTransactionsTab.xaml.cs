@@ -37,8 +37,9 @@ namespace IxreNor.Views
     {
         /// <summary>
         /// WPF raises Loaded again each time the control re-enters the visual tree, for example
-        /// when a parent tab is reselected. This flag makes OnLoaded run its wizard binding,
-        /// pending-open processing and initial search only the first time.
+        /// when a parent tab is reselected. This flag makes OnLoaded run its pending-open
+        /// processing and initial search only the first time; later loads restore the
+        /// subscriptions that OnUnloaded removed.
         /// </summary>
         private bool _didLoadOnce = false;
 
@@ -516,9 +517,9 @@ namespace IxreNor.Views
 
                 if (TryInvokeBoolMethodWithStringArray(ctx, "HasAny", new[]
                 {
-                    "LegalCases.ViewAll", "LegalCases.EditAll",
+                    "LegalCases.EditAll",
                     "LegalCases.Manage", "LegalCases.Add",
-                    "Customers.ViewAll", "Customers.Manage"
+                    "Customers.Manage"
                 }))
                     return true;
 
@@ -1373,7 +1374,25 @@ namespace IxreNor.Views
         /// </summary>
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
-            if (_didLoadOnce) return;
+            try { TryWireVmOpenCaseEventOnce(); }
+            catch { }
+
+            try { TryWireVmPropertyChangedOnce(); }
+            catch { }
+
+            try { TryWireAuthCurrentUserChangedOnce(); }
+            catch { }
+
+            if (_didLoadOnce)
+            {
+                try { ApplyPersistentWizardVmToView(); }
+                catch { }
+
+                try { ApplyCasesAddPermissionUi(); }
+                catch { }
+
+                return;
+            }
             _didLoadOnce = true;
 
             try { ApplyPersistentWizardVmToView(); }
@@ -1644,11 +1663,11 @@ namespace IxreNor.Views
         /// </summary>
         private async Task TryProcessPendingExternalOpenRequestAsync()
         {
+            if (_isProcessingPendingExternalOpen)
+                return;
+
             try
             {
-                if (_isProcessingPendingExternalOpen)
-                    return;
-
                 if (!_pendingExternalOpenCaseId.HasValue || _pendingExternalOpenCaseId.Value <= 0)
                     return;
 
