@@ -486,6 +486,7 @@ if (paymentsTab != null)
 
 // تحميل كسول آمن: لا تبنِ واجهات الأقسام الثقيلة ولا الاتصالات قبل دخول صاحب التبويب الفعلي.
 PrepareLazyTab(_employeesAffairsTabItem);
+_employeesAffairsLoaded = false;
 
 // Fallback when no user context is available: every main section except employees affairs is made
 // visible, and dashboard, contracts and finance keep their XAML default. The branch returns early,
