@@ -67,6 +67,9 @@ namespace IxreNor.Views
 
         private void EmployeesAffairsTab_Loaded(object sender, RoutedEventArgs e)
         {
+            AuthService.CurrentUserChanged -= AuthService_CurrentUserChanged;
+            AuthService.CurrentUserChanged += AuthService_CurrentUserChanged;
+
             try
             {
                 // Repeated on load because the user may have changed since construction; creation
@@ -81,6 +84,7 @@ namespace IxreNor.Views
 
         private void EmployeesAffairsTab_Unloaded(object sender, RoutedEventArgs e)
         {
+            AuthService.CurrentUserChanged -= AuthService_CurrentUserChanged;
         }
 
         private void AuthService_CurrentUserChanged(AuthContext? ctx)
