@@ -136,14 +136,17 @@ namespace IxreNor.Views
         }
 
         /// <summary>
-        /// Performs no teardown; the guards keep their values, so a later Loaded neither recreates
-        /// the view model nor subscribes again.
+        /// Removes the static voucher event handler and clears its guard, so a later Loaded
+        /// subscribes again; the other guards keep their values and the view model is not recreated.
         /// </summary>
         private void PayrollRunsTab_Unloaded(object sender, RoutedEventArgs e)
         {
             try
             {
                 if (IsDesignMode) return;
+
+                try { PayrollRunsViewModel.OpenExpenseVouchersRequested -= PayrollRunsViewModel_OpenExpenseVouchersRequested; } catch { }
+                _didWireOpenVouchersEvent = false;
             }
             catch { /* silent */ }
         }
