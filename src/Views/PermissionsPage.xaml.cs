@@ -206,13 +206,13 @@ namespace IxreNor.Views
                 _syncing = true;
                 try
                 {
-                    if (!Equals(SelectedRole, vm.SelectedRole))
+                    if (!Dispatcher.CheckAccess() || !Equals(SelectedRole, vm.SelectedRole))
                     {
                         // PropertyChanged may arrive off the UI thread, and dependency properties
                         // must be set on their owner's thread, so the write is marshalled
                         // synchronously through the Dispatcher.
                         if (!Dispatcher.CheckAccess())
-                            Dispatcher.Invoke(() => SelectedRole = vm.SelectedRole);
+                            Dispatcher.Invoke(() => { if (!Equals(SelectedRole, vm.SelectedRole)) SelectedRole = vm.SelectedRole; });
                         else
                             SelectedRole = vm.SelectedRole;
                     }
