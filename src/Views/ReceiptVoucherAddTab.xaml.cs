@@ -108,6 +108,9 @@ namespace IxreNor.Views
                 // starts with them instead of being taken as free text.
                 PaymentMethodCombo.IsEditable = false;
                 PaymentMethodCombo.IsTextSearchEnabled = true;
+
+                PaymentMethodCombo.PreviewKeyDown -= PaymentMethodCombo_PreviewKeyDown;
+                PaymentMethodCombo.PreviewKeyDown += PaymentMethodCombo_PreviewKeyDown;
             }
             catch { }
         }
