@@ -73,6 +73,7 @@ public partial class TaskEditorWindow : Window
         catch (Exception ex)
         {
             StatusText.Text = "تعذر تحميل بيانات المستلمين.";
+            SaveButton.IsEnabled = !_editTaskId.HasValue;
             MessageBox.Show(ex.Message, "المهام", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
