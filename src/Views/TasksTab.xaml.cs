@@ -72,6 +72,8 @@ public partial class TasksTab : UserControl
 
     private async void TasksTab_Loaded(object sender, RoutedEventArgs e)
     {
+        AuthService.CurrentUserChanged -= AuthService_CurrentUserChanged;
+        AuthService.CurrentUserChanged += AuthService_CurrentUserChanged;
         await RefreshAsync();
     }
 
@@ -153,8 +155,15 @@ public partial class TasksTab : UserControl
         if (auth == null)
             return;
 
-        await _service.MarkReadAsync(item.Id, auth.UserId);
-        await RefreshAsync();
+        try
+        {
+            await _service.MarkReadAsync(item.Id, auth.UserId);
+            await RefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "المهام", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void Details_Click(object sender, RoutedEventArgs e)
