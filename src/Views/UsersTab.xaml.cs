@@ -554,6 +554,7 @@ namespace IxreNor.Views
                 var rowsAsObjects = vm.Items.Cast<object>().ToList();
 
                 object? taskObj = null;
+                var invoked = false;
 
                 foreach (var m in candidates)
                 {
@@ -585,6 +586,7 @@ namespace IxreNor.Views
                             // For an async helper, Invoke returns the Task without waiting for it.
                             // The break keeps the first successful call.
                             taskObj = m.Invoke(null, args);
+                            invoked = true;
                             break;
                         }
                     }
@@ -596,6 +598,9 @@ namespace IxreNor.Views
 
                 // Awaiting here sends exceptions thrown inside the helper's async body to the
                 // catch below, which then shows the failure instead of the success message.
+                if (!invoked)
+                    throw new InvalidOperationException("تعذر استدعاء ExportUsersAsync داخل ExportExcelHelper.");
+
                 if (taskObj is Task taskExport)
                     await taskExport;
 
@@ -666,6 +671,7 @@ namespace IxreNor.Views
                 var rowsAsObjects = vm.Items.Cast<object>().ToList();
 
                 object? taskObj = null;
+                var invoked = false;
 
                 foreach (var m in candidates)
                 {
@@ -691,6 +697,7 @@ namespace IxreNor.Views
                             if (ps.Length > 6) args[6] = null;
 
                             taskObj = m.Invoke(null, args);
+                            invoked = true;
                             break;
                         }
                     }
@@ -711,6 +718,7 @@ namespace IxreNor.Views
                             if (ps.Length > 6) args2[6] = null;
 
                             taskObj = m.Invoke(null, args2);
+                            invoked = true;
                             break;
                         }
                         catch
@@ -722,6 +730,9 @@ namespace IxreNor.Views
 
                 // As with Excel, awaiting the returned Task sends errors from the helper's async
                 // body to the catch below.
+                if (!invoked)
+                    throw new InvalidOperationException("تعذر استدعاء ExportUsersAsync داخل ExportPdfHelper.");
+
                 if (taskObj is Task taskPdf)
                     await taskPdf;
 
@@ -1816,7 +1827,7 @@ namespace IxreNor.Views
                             if (vm.RefreshCommand.CanExecute(null))
                                 vm.RefreshCommand.Execute(null);
                             else
-                                vm.RefreshCommand.Execute(null);
+                                return;
 
                             // give the UI a chance to settle
                             await Task.Yield();
