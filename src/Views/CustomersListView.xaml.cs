@@ -1102,7 +1102,7 @@ public Task RefreshAsync()
             {
                 // Mobile is preferred over phone. An empty result makes OpenCustomerWhatsApp show
                 // its warning instead of launching anything.
-                var rawPhone = await LoadCustomerMobileAsync(row.Id);
+                var rawPhone = await LoadCustomerMobileAsync(await ResolveCustomerIdForOpenAsync(row, row.Id));
                 var message =
                     "السلام عليكم ورحمة الله وبركاته،" + Environment.NewLine + Environment.NewLine +
                     "مراسلة بخصوص العميل " + DisplayText(row.Name) + "." + Environment.NewLine + Environment.NewLine +
@@ -2339,6 +2339,7 @@ public Task RefreshAsync()
                         File.WriteAllBytes(tempPath, att.FileBytes);
 
                         mail.Attachments.Add(tempPath, Type.Missing, Type.Missing, displayName);
+                        try { File.Delete(tempPath); } catch { }
                     }
                 }
 
@@ -2367,6 +2368,7 @@ public Task RefreshAsync()
                         File.WriteAllBytes(logoPath, logoBytes);
 
                         dynamic logoAttachment = mail.Attachments.Add(logoPath, Type.Missing, Type.Missing, "Logo");
+                        try { File.Delete(logoPath); } catch { }
                         // A fresh cid for every message. It is stored on the attachment through
                         // its PropertyAccessor below and referenced by BuildHtmlBody in the img
                         // source.
@@ -2390,6 +2392,7 @@ public Task RefreshAsync()
                         File.WriteAllBytes(qrPath, qrBytes);
 
                         dynamic qrAttachment = mail.Attachments.Add(qrPath, Type.Missing, Type.Missing, "QR");
+                        try { File.Delete(qrPath); } catch { }
                         qrCid = "qr-" + Guid.NewGuid().ToString("N");
 
                         dynamic qrPA = qrAttachment.PropertyAccessor;
