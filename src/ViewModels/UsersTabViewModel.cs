@@ -1078,7 +1078,7 @@ namespace IxreNor.ViewModels
             {
                 var uname = ctx.GetType().GetProperty("Username")?.GetValue(ctx) as string
                             ?? ctx.GetType().GetProperty("UserName")?.GetValue(ctx) as string;
-                if (NormalizedMatchesAny(uname, "sysadmin", "sysroot", "systemadmin")) return true;
+                if (new[] { "sysadmin", "sysroot", "systemadmin" }.Contains(uname?.Trim().ToLowerInvariant())) return true;
 
                 var usr = ctx.GetType().GetProperty("User")?.GetValue(ctx);
                 if (usr != null)
@@ -1087,7 +1087,7 @@ namespace IxreNor.ViewModels
                               ?? usr.GetType().GetProperty("UserName")?.GetValue(usr) as string
                               ?? usr.GetType().GetProperty("LoginName")?.GetValue(usr) as string
                               ?? usr.GetType().GetProperty("Name")?.GetValue(usr) as string;
-                    if (NormalizedMatchesAny(un2, "sysadmin", "sysroot", "systemadmin")) return true;
+                    if (new[] { "sysadmin", "sysroot", "systemadmin" }.Contains(un2?.Trim().ToLowerInvariant())) return true;
                 }
             }
             catch { }
@@ -1107,8 +1107,7 @@ namespace IxreNor.ViewModels
                     {
                         if (o is string rs)
                         {
-                            var ns = new string(rs.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-                            if (ns.Contains("teamlead") || ns.Contains("قائدفريق") || ns.Contains("قائدالفريق"))
+                            if (NormalizedMatchesAny(rs, "teamlead", "قائدفريق", "قائدالفريق"))
                                 return true;
                         }
                     }
