@@ -393,6 +393,11 @@ namespace IxreNor.ViewModels
             }
             catch
             {
+                if (_appealDeadlineHijriDisplay != null)
+                {
+                    _appealDeadlineHijriDisplay = null;
+                    OnPropertyChanged(nameof(AppealDeadlineHijriDisplay));
+                }
             }
             finally
             {
@@ -458,6 +463,11 @@ namespace IxreNor.ViewModels
             }
             catch
             {
+                if (_cassationDeadlineHijriDisplay != null)
+                {
+                    _cassationDeadlineHijriDisplay = null;
+                    OnPropertyChanged(nameof(CassationDeadlineHijriDisplay));
+                }
             }
             finally
             {
