@@ -1564,7 +1564,8 @@ namespace IxreNor.Services
                 return true;
             }
 
-            return TimeSpan.TryParse(normalized, CultureInfo.InvariantCulture, out timeOfDay);
+            return TimeSpan.TryParse(normalized, CultureInfo.InvariantCulture, out timeOfDay)
+                && timeOfDay >= TimeSpan.Zero && timeOfDay < TimeSpan.FromDays(1);
         }
 
         /// <summary>

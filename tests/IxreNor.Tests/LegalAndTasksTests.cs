@@ -172,6 +172,11 @@ public class LegalAndTasksTests
         backwards.NextSessionTimeText = "09:00";
         var ex = await Assert.ThrowsAsync<ValidationException>(() => svc.CreateSessionAsync(backwards));
         Assert.Contains("بعد موعد الجلسة الحالية", ex.Message);
+        // A bare number is no time of day (TimeSpan alone would read "10" as ten days).
+        var bare = Hearing(o.CaseId, KsaToday.AddDays(-3));
+        bare.SessionTimeText = "10";
+        ex = await Assert.ThrowsAsync<ValidationException>(() => svc.CreateSessionAsync(bare));
+        Assert.Contains("غير صالح", ex.Message);
 
         // A past hearing left without outcome blocks the next one until it is updated.
         var openId = await svc.CreateSessionAsync(Hearing(o.CaseId, KsaToday.AddDays(-3)));
