@@ -2221,8 +2221,8 @@ namespace IxreNor.ViewModels
 
                 if (entity == null || entity.ClrType == null) return false;
 
-                // Gets the set for the found type without a generic call; a null result ends the
-                // check with false.
+                // Gets the set for the found type through Set<T>() closed at run time; a null result
+                // ends the check with false.
                 var setObj = InvokeDbSetByType(db, entity.ClrType) as IQueryable;
                 if (setObj == null) return false;
 
@@ -2261,7 +2261,7 @@ namespace IxreNor.ViewModels
         }
 
         /// <summary>
-        /// Looks up a non-generic Set overload on DbContext that takes a Type, and calls it. It
+        /// Closes DbContext's generic, parameterless Set&lt;T&gt;() over the given type and calls it. It
         /// returns null when no such method exists or the call throws, and both callers then give
         /// up.
         /// </summary>
@@ -2272,15 +2272,11 @@ namespace IxreNor.ViewModels
                 if (db == null || entityClrType == null) return null;
 
                 var method = typeof(DbContext).GetMethods()
-                    .FirstOrDefault(m =>
-                        m.Name == "Set" &&
-                        !m.IsGenericMethod &&
-                        m.GetParameters().Length == 1 &&
-                        m.GetParameters()[0].ParameterType == typeof(Type));
+                    .FirstOrDefault(m => m.Name == "Set" && m.IsGenericMethodDefinition && m.GetParameters().Length == 0);
 
                 if (method == null) return null;
 
-                return method.Invoke(db, new object[] { entityClrType });
+                return method.MakeGenericMethod(entityClrType).Invoke(db, null);
             }
             catch
             {

@@ -2011,7 +2011,7 @@ namespace IxreNor.ViewModels
 				if (et == null || et.ClrType == null)
 					return false;
 
-				// get DbSet via reflection: db.Set(ClrType)
+				// get DbSet via reflection: db.Set<ClrType>()
 				if (InvokeDbSetByType(db, et.ClrType) is not System.Linq.IQueryable q0)
 					return false;
 
@@ -2053,8 +2053,8 @@ namespace IxreNor.ViewModels
 		}
 
 		/// <summary>
-		/// Looks for a public, non-generic Set overload that takes a single Type. It returns null
-		/// if none exists or the call throws, which makes the caller report no link.
+		/// Looks for the public, generic, parameterless Set&lt;T&gt;() and calls it closed over the type. It
+		/// returns null if none exists or the call throws, which makes the caller report no link.
 		/// </summary>
 		private static object? InvokeDbSetByType(Microsoft.EntityFrameworkCore.DbContext db, System.Type entityClrType)
 		{
@@ -2065,11 +2065,11 @@ namespace IxreNor.ViewModels
 
 				var m = typeof(Microsoft.EntityFrameworkCore.DbContext)
 					.GetMethods(BindingFlags.Instance | BindingFlags.Public)
-					.FirstOrDefault(mm => mm.Name == "Set" && !mm.IsGenericMethod && mm.GetParameters().Length == 1 && mm.GetParameters()[0].ParameterType == typeof(System.Type));
+					.FirstOrDefault(mm => mm.Name == "Set" && mm.IsGenericMethodDefinition && mm.GetParameters().Length == 0);
 
 				if (m == null) return null;
 
-				return m.Invoke(db, new object[] { entityClrType });
+				return m.MakeGenericMethod(entityClrType).Invoke(db, null);
 			}
 			catch
 			{

@@ -1229,14 +1229,14 @@ namespace IxreNor.ViewModels
                 // A restricted user sees customers whose primary lawyer or creator is that user,
                 // or that have a co-lawyer link row. The || stops at the first true test, so the
                 // link query runs only for customers that the first two tests reject, once per
-                // such customer, on the same context.
-                if (!canSeeAll && userId > 0)
+                // such customer, on the same context. Without a positive id nothing matches.
+                if (!canSeeAll)
                 {
                     // فلترة: أنشأه، أو شريك قانوني (PrimaryLawyerUserId == userId), أو في جدول التشارك المخصص
-                    q = q.Where(c =>
+                    q = q.Where(c => userId > 0 && (
                         (c.PrimaryLawyerUserId == userId) ||
                         (c.CreatedByUserId == userId) ||
-                        IsCoLawyerLinkExistsDynamic(db, c.Id, userId)
+                        IsCoLawyerLinkExistsDynamic(db, c.Id, userId))
                     );
                 }
                 // ========= نهاية فلترة الصلاحيات =========
@@ -1772,24 +1772,20 @@ namespace IxreNor.ViewModels
         {
             try
             {
-                // Looks for a public, non-generic instance Set that takes a single Type and
-                // invokes it with the CLR type. A missing method or any failure gives null.
+                // Looks for the public, generic, parameterless instance Set<T>() and invokes it
+                // closed over the CLR type. A missing method or any failure gives null.
                 if (db == null || entityClrType == null)
                     return null;
 
-                // find non-generic Set(Type)
+                // find generic, parameterless Set<T>()
                 var method = typeof(Microsoft.EntityFrameworkCore.DbContext)
                     .GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-                    .FirstOrDefault(m =>
-                        m.Name == "Set" &&
-                        !m.IsGenericMethod &&
-                        m.GetParameters().Length == 1 &&
-                        m.GetParameters()[0].ParameterType == typeof(Type));
+                    .FirstOrDefault(m => m.Name == "Set" && m.IsGenericMethodDefinition && m.GetParameters().Length == 0);
 
                 if (method == null)
                     return null;
 
-                return method.Invoke(db, new object[] { entityClrType });
+                return method.MakeGenericMethod(entityClrType).Invoke(db, null);
             }
             catch
             {
