@@ -595,9 +595,13 @@ namespace IxreNor.ViewModels
             }
             finally
             {
-                // Runs for success, cancellation and failure alike, so commands are re-enabled and
-                // permission bindings re-read in every case.
-                IsBusy = false;
+                // Runs for success, cancellation and failure alike, so permission bindings are
+                // re-read in every case; only the newest refresh clears IsBusy and so re-enables
+                // the commands.
+                if (_cts?.Token == ct)
+                {
+                    IsBusy = false;
+                }
                 NotifyPermissionsChanged();
                 InvalidateCommands();
             }

@@ -116,7 +116,7 @@ namespace IxreNor.ViewModels
                 _contractId = value;
                 OnPropertyChanged(nameof(ContractId));
                 var txt = value?.ToString() ?? "";
-                if (_contractIdText != txt)
+                if (_contractIdText != txt && (value is not null || TryParseNullableInt(_contractIdText) is not null))
                 {
                     _contractIdText = txt;
                     OnPropertyChanged(nameof(ContractIdText));
@@ -617,6 +617,10 @@ namespace IxreNor.ViewModels
                     // Paging happens here over the filtered list, so the pager's counts match what
                     // this user can see.
                     TotalCount = filteredRows.Count;
+                    if (TotalCount > 0 && PageIndex * PageSize >= TotalCount)
+                    {
+                        PageIndex = (TotalCount - 1) / PageSize;
+                    }
                     foreach (var row in filteredRows.Skip(PageIndex * PageSize).Take(PageSize))
                     {
                         Items.Add(row);
@@ -640,6 +644,11 @@ namespace IxreNor.ViewModels
                 );
 
                 var pr = await service.SearchAsync(p, ct);
+                if (pr.TotalCount > 0 && PageIndex * PageSize >= pr.TotalCount)
+                {
+                    PageIndex = (pr.TotalCount - 1) / PageSize;
+                    pr = await service.SearchAsync(p with { Page = PageIndex + 1 }, ct);
+                }
 
                 // Set before the rows are filled so the pager text updates first. Items is cleared
                 // only after the search succeeds.
