@@ -430,7 +430,7 @@ namespace IxreNor.ViewModels
         public CustomersViewModel()
             {
             // If the current user cannot be read, _auth stays null, which RecomputePermissions
-            // turns into view access plus primary-lawyer change. SaveCommand is still null here,
+            // turns into no rights at all. SaveCommand is still null here,
             // and RaisePermsChanged's null-conditional call allows for that.
             try { _auth = AuthService.GetCurrentUser(); } catch { _auth = null; }
             RecomputePermissions();
@@ -1973,8 +1973,8 @@ namespace IxreNor.ViewModels
             }
 
         /// <summary>
-        /// Starts from all-false and grants by role. No context gives view and primary-lawyer
-        /// change. System, admin or edit-all gives everything. A primary lawyer, team lead or plain
+        /// Starts from all-false and grants by role. No context keeps everything false.
+        /// System, admin or edit-all gives everything. A primary lawyer, team lead or plain
         /// lawyer gets view, create and edit. An associate gets view only. Any other role keeps
         /// everything false.
         /// </summary>
@@ -1984,7 +1984,6 @@ namespace IxreNor.ViewModels
 
             if (_auth == null)
                 {
-                _canView = _canChangePrimaryLawyer = true;
                 RaisePermsChanged();
                 return;
                 }

@@ -284,9 +284,8 @@ namespace IxreNor.ViewModels
             }
             catch
             {
-                // fallback: لا نمنع الاستعراض عند فشل تهيئة AuthContext
-                CanView = true;
-                OnPropertyChanged(nameof(CanView));
+                // A failed initialization grants no rights: LoadAsync loads only if CanView was
+                // already granted, and otherwise shows the no-permission message.
                 await LoadAsync();
             }
         }
