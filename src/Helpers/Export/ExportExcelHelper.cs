@@ -235,7 +235,7 @@ namespace IxreNor.Helpers.Export
 
             // Runs are exported one after another, each with its own database context and
             // timestamp; ConfigureAwait(true) resumes on the captured context, such as the WPF
-            // dispatcher. An exception from any save ends the loop, and the paths collected so far
+            // dispatcher. An exception from any run ends the loop, and the paths collected so far
             // are not returned.
             foreach (var id in ids)
                 results.Add(await ExportPayrollRunAsync(id, auth).ConfigureAwait(true));
@@ -254,8 +254,8 @@ namespace IxreNor.Helpers.Export
 
         /// <summary>
         /// Writes one workbook for a single run into the Exports folder under the application
-        /// directory and returns its path; a run with no lines, or a failed query, still yields a
-        /// header-only workbook.
+        /// directory and returns its path; a run with no lines still yields a header-only workbook,
+        /// while a failed query propagates to the caller.
         /// </summary>
         public static async Task<string> ExportPayrollRunAsync(int payrollRunId, AuthContext? auth)
         {
@@ -330,8 +330,8 @@ namespace IxreNor.Helpers.Export
             // Data
             int r = 2;
 
-            // The query and the row writing share one try, so a failure partway through the loop
-            // keeps the rows already written.
+            // The query and the row writing share one try; a failure is rethrown, so no partial
+            // workbook is saved.
             try
             {
                 // A fresh context for each run, disposed when this try block ends.
@@ -376,7 +376,7 @@ namespace IxreNor.Helpers.Export
             }
             catch
             {
-                // If anything fails, we keep what was written so far and export the workbook anyway.
+                throw;
             }
 
             // Columns/styles
