@@ -1129,8 +1129,8 @@ namespace IxreNor.ViewModels
         {
             if (string.IsNullOrWhiteSpace(input)) return null;
 
-            // remove all non-digits
-            var digits = new string(input.Where(char.IsDigit).ToArray());
+            // remove all non-digits; other Unicode decimal digits, such as Arabic-Indic ones, become ASCII
+            var digits = new string(input.Where(char.IsDigit).Select(ch => (char)('0' + (int)char.GetNumericValue(ch))).ToArray());
             // Input with no digits at all, such as a typed label, yields null so the caller keeps
             // the original text.
             if (digits.Length == 0) return null;

@@ -215,9 +215,9 @@ namespace IxreNor.Views
                 text = text.Trim();
 
                 // حوّل الصيغتين (9665 أو محلي 05) إلى +966 بعد حذف أي فواصل
-                string digits = new string(text.Where(char.IsDigit).ToArray());
-                // Matching uses the digits only, so separators are dropped: "0512 345 678" is
-                // pasted as +966512345678.
+                string digits = new string(text.Where(char.IsDigit).Select(ch => (char)('0' + (int)char.GetNumericValue(ch))).ToArray());
+                // Matching uses the digits only, so separators are dropped and Arabic-Indic digits
+                // become ASCII: "0512 345 678" is pasted as +966512345678.
                 if (_saIntlNoPlus.IsMatch(digits))
                 {
                     e.DataObject = new System.Windows.DataObject("+966" + digits.Substring(3));
@@ -275,9 +275,10 @@ namespace IxreNor.Views
                 return s;
             }
 
-            // Other forms are reduced to digits, so + and punctuation vanish: 966512345678 and
-            // 0512345678 both end as +966512345678, while a partial "0512" comes back as "0512".
-            string digits = new string(s.Where(char.IsDigit).ToArray());
+            // Other forms are reduced to ASCII digits (Arabic-Indic ones are converted), so + and
+            // punctuation vanish: 966512345678 and 0512345678 both end as +966512345678, while a
+            // partial "0512" comes back as "0512".
+            string digits = new string(s.Where(char.IsDigit).Select(ch => (char)('0' + (int)char.GetNumericValue(ch))).ToArray());
 
             if (_saIntlNoPlus.IsMatch(digits))
                 return "+966" + digits.Substring(3);
