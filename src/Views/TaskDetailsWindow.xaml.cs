@@ -39,7 +39,14 @@ public partial class TaskDetailsWindow : Window
 
     private async void TaskDetailsWindow_Loaded(object sender, RoutedEventArgs e)
     {
-        await LoadDetailsAsync();
+        try
+        {
+            await LoadDetailsAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "المهام", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     /// <summary>
@@ -161,7 +168,14 @@ public partial class TaskDetailsWindow : Window
         // DialogResult fails.
         if (editor.ShowDialog() == true || editor.WasSaved)
         {
-            await LoadDetailsAsync();
+            try
+            {
+                await LoadDetailsAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "المهام", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
     }
 
@@ -175,9 +189,16 @@ public partial class TaskDetailsWindow : Window
 
         if (result != MessageBoxResult.Yes) return;
 
-        await _service.ArchiveAsync(_taskId, _authContext);
-        DialogResult = true;
-        Close();
+        try
+        {
+            await _service.ArchiveAsync(_taskId, _authContext);
+            DialogResult = true;
+            Close();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "أرشفة المهمة", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void Close_Click(object sender, RoutedEventArgs e)
