@@ -224,8 +224,11 @@ namespace IxreNor.Views
             }
             else if (e.PropertyName == nameof(PermissionsPageVM.ShowRolePicker))
             {
-                // Keep view in sync if VM toggles it
-                if (!Equals(ShowRolePicker, vm.ShowRolePicker))
+                // Keep view in sync if VM toggles it; as above, the read and write are marshalled
+                // through the Dispatcher when the change arrives off the UI thread.
+                if (!Dispatcher.CheckAccess())
+                    Dispatcher.Invoke(() => { if (!Equals(ShowRolePicker, vm.ShowRolePicker)) ShowRolePicker = vm.ShowRolePicker; });
+                else if (!Equals(ShowRolePicker, vm.ShowRolePicker))
                     ShowRolePicker = vm.ShowRolePicker;
             }
         }
