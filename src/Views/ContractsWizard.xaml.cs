@@ -284,7 +284,7 @@ namespace IxreNor.Views
                 _vm.Contract.StartDate = DateOnly.FromDateTime(DateTime.Today);
                 // Each text field mirrors its date in the "yyyy-MM-dd" form that the date pickers
                 // write and that OnPickFirstDueDateClicked parses.
-                _vm.Contract.StartDateText = DateTime.Today.ToString("yyyy-MM-dd");
+                _vm.Contract.StartDateText = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                 _vm.Contract.EndDate = null;
                 _vm.Contract.EndDateText = string.Empty;
 
@@ -430,7 +430,7 @@ namespace IxreNor.Views
                 if (picked != null)
                 {
                     _vm.Contract.StartDate = picked.Value;
-                    _vm.Contract.StartDateText = picked.Value.ToDateTime(TimeOnly.MinValue).ToString("yyyy-MM-dd");
+                    _vm.Contract.StartDateText = picked.Value.ToDateTime(TimeOnly.MinValue).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                     _vm.Recalc();
                 }
             }
@@ -460,7 +460,7 @@ namespace IxreNor.Views
                 if (picked != null)
                 {
                     _vm.Contract.FirstDueDate = picked.Value;
-                    _vm.Contract.FirstDueDateText = picked.Value.ToDateTime(TimeOnly.MinValue).ToString("yyyy-MM-dd");
+                    _vm.Contract.FirstDueDateText = picked.Value.ToDateTime(TimeOnly.MinValue).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                     _vm.Recalc();
                 }
             }
