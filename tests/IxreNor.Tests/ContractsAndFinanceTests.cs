@@ -232,6 +232,11 @@ public class ContractsAndFinanceTests
         var cancelled = await new PaymentsService(TestDatabase.Open()).GetByIdAsync(first.Id);
         Assert.Equal((PaymentStatus.Canceled, "إلغاء"), (cancelled!.ComputedStatus, cancelled.CancelNote));
         Assert.Empty(await new PaymentsService(TestDatabase.Open()).GetPaymentsDueSoonAsync(7));
+        // The search's status filter: the cancelled instalment alone is cancelled, and it is not among those not yet due.
+        Task<PaymentsService.PaymentSearchResult> ByStatus(PaymentsService.PaymentStatusFilter status) =>
+            new PaymentsService(TestDatabase.Open()).SearchAsync(new PaymentsService.PaymentSearchParams(ContractId: dto.Id, Status: status));
+        Assert.Equal(first.Id, Assert.Single((await ByStatus(PaymentsService.PaymentStatusFilter.Canceled)).Items).Id);
+        Assert.DoesNotContain((await ByStatus(PaymentsService.PaymentStatusFilter.NotYetDue)).Items, i => i.Id == first.Id);
         await Assert.ThrowsAsync<ValidationException>(() => new FinanceService(TestDatabase.Open()).PayInstallmentAsync(
             new FinanceService.PayInstallmentRequest { PaymentTransactionId = first.Id, Method = PaymentMethod.Cash, PaymentAccountId = w.CashId }));
         // Associates see no finance data.

@@ -34,6 +34,9 @@ public class EmployeesAffairsUiTests
         vm.Phone = "501234567";
         Assert.Equal("0501234567", vm.Phone);
         Assert.True(vm.SaveCommand.CanExecute(null));
+        // Arabic-Indic digits are stored as ASCII ones.
+        vm.Phone = "٠٥٠١٢٣٤٥٦٧";
+        Assert.Equal("0501234567", vm.Phone);
 
         // Pay typed as text: Arabic-Indic digits and grouped numbers parse; the package sums them.
         vm.BaseSalaryText = "٢٥٠٠";

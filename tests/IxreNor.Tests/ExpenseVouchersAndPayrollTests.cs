@@ -100,6 +100,11 @@ public class ExpenseVouchersAndPayrollTests
         voucher.SupplierName = null;
         await Vouchers.CreateExpenseVoucherAsync(voucher);
         Assert.Equal(51, await Vouchers.GetNextVoucherSequenceAsync(25, 3));
+        // Past 99 the sequence keeps counting: 250399 is followed by 2503100, then 2503101.
+        await Vouchers.CreateExpenseVoucherAsync(NewVoucher("250399", VoucherCategory.Rent, 10, cash));
+        Assert.Equal(100, await Vouchers.GetNextVoucherSequenceAsync(25, 3));
+        await Vouchers.CreateExpenseVoucherAsync(NewVoucher("2503100", VoucherCategory.Rent, 10, cash));
+        Assert.Equal(101, await Vouchers.GetNextVoucherSequenceAsync(25, 3));
 
         using (var db = TestDatabase.Open())
         {

@@ -302,5 +302,15 @@ public class RemainingJobsTests
         Assert.Equal(new[] { ("نشطة", 1, 33.3m), ("منجزة / منتهية", 1, 33.3m), ("معلقة", 0, 0m), ("تحت التنفيذ", 1, 33.3m) },
             stats.CaseStatusSummaryItems.Select(x => (x.Label, x.Count, x.Percent)));
         Assert.Equal(6d, stats.CaseStatusSummaryItems[2].BarWidth);
+
+        // A closed case in the enforcement stage counts in both groups and leaves the active count alone.
+        using (var db = TestDatabase.Open())
+        {
+            (await db.LegalCases.SingleAsync(c => c.CaseNumber == "1")).CurrentStage = LegalCaseStage.Enforcement;
+            await db.SaveChangesAsync();
+            var overlap = Bare<FinanceTabViewModel>();
+            await CallAsync(overlap, "LoadCaseStatusChartAsync", await CallAsync(overlap, "BuildScopedLegalCaseQueryAsync", db, admin));
+            Assert.Equal((1, 2), (overlap.CaseStatusSummaryItems[0].Count, overlap.CaseStatusSummaryItems[3].Count));
+        }
     }
 }

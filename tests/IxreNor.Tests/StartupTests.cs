@@ -65,6 +65,25 @@ public class StartupTests
 
         using (var db = TestDatabase.Open())
             Assert.Equal(before, await CountRowsAsync(db));
+
+        // The admin role kept under its alias «administrator» beside a newer «admin»: the next start keeps
+        // «admin» and merges the alias into it, members and permissions included.
+        using (var db = TestDatabase.Open())
+        {
+            (await db.Roles.SingleAsync(r => r.Name == "admin")).Name = "administrator";
+            await db.SaveChangesAsync();
+            db.Roles.Add(new Entities.Role { Name = "admin", Description = "مدير النظام", IsActive = true, IsBuiltin = true, CreatedAt = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        await Bootstrapper.RunAsync();
+        using (var db = TestDatabase.Open())
+        {
+            Assert.False(await db.Roles.AnyAsync(r => r.Name == "administrator"));
+            Assert.NotEmpty((await db.Roles.Include(r => r.RolePermissions).SingleAsync(r => r.Name == "admin")).RolePermissions);
+            var sysadmin = await db.Users.IgnoreQueryFilters().Include(u => u.UserRoles).ThenInclude(ur => ur.Role)
+                .SingleAsync(u => u.Username == "sysadmin");
+            Assert.Contains(sysadmin.UserRoles, ur => ur.Role!.Name == "admin");
+        }
     }
 
     [Fact]
