@@ -320,6 +320,11 @@ namespace IxreNor.ViewModels
             }
             catch
             {
+                if (_filedOnHijriDisplay != null)
+                {
+                    _filedOnHijriDisplay = null;
+                    OnPropertyChanged(nameof(FiledOnHijriDisplay));
+                }
             }
             finally
             {
@@ -388,6 +393,11 @@ namespace IxreNor.ViewModels
             }
             catch
             {
+                if (_appealDeadlineHijriDisplay != null)
+                {
+                    _appealDeadlineHijriDisplay = null;
+                    OnPropertyChanged(nameof(AppealDeadlineHijriDisplay));
+                }
             }
             finally
             {
@@ -453,6 +463,11 @@ namespace IxreNor.ViewModels
             }
             catch
             {
+                if (_cassationDeadlineHijriDisplay != null)
+                {
+                    _cassationDeadlineHijriDisplay = null;
+                    OnPropertyChanged(nameof(CassationDeadlineHijriDisplay));
+                }
             }
             finally
             {

@@ -606,7 +606,17 @@ namespace IxreNor.ViewModels
 			EditCaseCommand = new RelayCommand(r => EditCaseAsync(r as LegalTransactionListItem), r => r is LegalTransactionListItem x && DetermineCanViewOrEditCaseCached(x));
 			// The cached check decides button state; DeleteCaseAsync repeats it and then re-checks
 			// without the cache before deleting.
-			DeleteCaseCommand = new RelayCommand(r => DeleteCaseAsync(r as LegalTransactionListItem), r => r is LegalTransactionListItem x && DetermineCanDeleteCaseCached(x));
+			DeleteCaseCommand = new RelayCommand(async r =>
+			{
+				try
+				{
+					await DeleteCaseAsync(r as LegalTransactionListItem);
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show("تعذر حذف القضية:\n" + ex.Message, "حذف قضية", MessageBoxButton.OK, MessageBoxImage.Error);
+				}
+			}, r => r is LegalTransactionListItem x && DetermineCanDeleteCaseCached(x));
 			CopyCaseNumberCommand = new RelayCommand(r => CopyCaseNumber(r as LegalTransactionListItem), r => r is LegalTransactionListItem);
 			ExportCustomerPdfCommand = new RelayCommand(async _ => await ExportPdfForCustomerAsync());
 
@@ -617,7 +627,8 @@ namespace IxreNor.ViewModels
 			_debounceTimer.Tick += async (_, __) =>
 			{
 				_debounceTimer.Stop();
-				await RunSearchAsync();
+				try { await RunSearchAsync(); }
+				catch { }
 			};
 			// Load current user for permission checks (View vs Edit for non-admin users)
 			
@@ -744,6 +755,7 @@ namespace IxreNor.ViewModels
 		/// </summary>
 		private void DebounceSearch()
 		{
+			Page = 1;
 			_debounceTimer.Stop();
 			_debounceTimer.Start();
 		}
@@ -1584,9 +1596,10 @@ namespace IxreNor.ViewModels
 							allowedIds.Add(it.Id);
 						}
 
-						// Every valid row gets an explicit delete answer, including false, so the
-						// delete check needs no database on this page.
-						cacheDelete[it.Id] = allowedDelete;
+						// Only granted deletes are stored; a refused row misses the cache and is
+						// rechecked through DetermineCanDeleteCase.
+						if (allowedDelete)
+							cacheDelete[it.Id] = true;
 					}
 					catch
 					{
@@ -1998,7 +2011,7 @@ namespace IxreNor.ViewModels
 				if (et == null || et.ClrType == null)
 					return false;
 
-				// get DbSet via reflection: db.Set(ClrType)
+				// get DbSet via reflection: db.Set<ClrType>()
 				if (InvokeDbSetByType(db, et.ClrType) is not System.Linq.IQueryable q0)
 					return false;
 
@@ -2040,8 +2053,8 @@ namespace IxreNor.ViewModels
 		}
 
 		/// <summary>
-		/// Looks for a public, non-generic Set overload that takes a single Type. It returns null
-		/// if none exists or the call throws, which makes the caller report no link.
+		/// Looks for the public, generic, parameterless Set&lt;T&gt;() and calls it closed over the type. It
+		/// returns null if none exists or the call throws, which makes the caller report no link.
 		/// </summary>
 		private static object? InvokeDbSetByType(Microsoft.EntityFrameworkCore.DbContext db, System.Type entityClrType)
 		{
@@ -2052,11 +2065,11 @@ namespace IxreNor.ViewModels
 
 				var m = typeof(Microsoft.EntityFrameworkCore.DbContext)
 					.GetMethods(BindingFlags.Instance | BindingFlags.Public)
-					.FirstOrDefault(mm => mm.Name == "Set" && !mm.IsGenericMethod && mm.GetParameters().Length == 1 && mm.GetParameters()[0].ParameterType == typeof(System.Type));
+					.FirstOrDefault(mm => mm.Name == "Set" && mm.IsGenericMethodDefinition && mm.GetParameters().Length == 0);
 
 				if (m == null) return null;
 
-				return m.Invoke(db, new object[] { entityClrType });
+				return m.MakeGenericMethod(entityClrType).Invoke(db, null);
 			}
 			catch
 			{

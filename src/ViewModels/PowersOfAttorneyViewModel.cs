@@ -80,7 +80,7 @@ namespace IxreNor.ViewModels
         {
             if (_authCtx is null)
             {
-                CanView = CanAdd = CanEdit = CanDelete = CanExport = true;
+                CanView = CanAdd = CanEdit = CanDelete = CanExport = false;
                 return;
             }
 
@@ -284,9 +284,8 @@ namespace IxreNor.ViewModels
             }
             catch
             {
-                // fallback: لا نمنع الاستعراض عند فشل تهيئة AuthContext
-                CanView = true;
-                OnPropertyChanged(nameof(CanView));
+                // A failed initialization grants no rights: LoadAsync loads only if CanView was
+                // already granted, and otherwise shows the no-permission message.
                 await LoadAsync();
             }
         }
@@ -854,7 +853,7 @@ namespace IxreNor.ViewModels
             if (TryParseHijriToGregorian(IssueDateHijriText, out var gdt))
             {
                 SelectedItem.IssueDate = gdt;
-                IssueDateGregorianText = gdt.ToString("yyyy-MM-dd");
+                IssueDateGregorianText = gdt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
         }
 
@@ -890,7 +889,7 @@ namespace IxreNor.ViewModels
             if (TryParseHijriToGregorian(ExpiryDateHijriText, out var gdt))
             {
                 SelectedItem.ExpiryDate = gdt;
-                ExpiryDateGregorianText = gdt.ToString("yyyy-MM-dd");
+                ExpiryDateGregorianText = gdt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
         }
 

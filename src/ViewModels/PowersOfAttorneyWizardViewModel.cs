@@ -741,8 +741,8 @@ namespace IxreNor.ViewModels
 
             // مرفقات
             Attachments.Clear();
-            // Attachments are read with a separate context. A failure leaves the list empty with
-            // no message, and each item's size comes from its stored byte length.
+            // Attachments are read with a separate context. A failure leaves the list empty, reports
+            // it and disables saving, and each item's size comes from its stored byte length.
             try
             {
                 using var dbAtt = AppDbContextFactory.CreateDbContext();
@@ -761,7 +761,16 @@ namespace IxreNor.ViewModels
                     });
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogException("LoadFromEntityAsync attachments", ex);
+                CanSave = false;
+                SaveStatusMessage = "تعذر تحميل مرفقات التوكيل ❌";
+                ShowFriendlyMessage(
+                    "التوكيلات - تحميل",
+                    "تعذر تحميل مرفقات التوكيل. أعد فتح التوكيل قبل الحفظ حتى لا تُفقد المرفقات المحفوظة.",
+                    System.Windows.MessageBoxImage.Warning);
+            }
         }
 
         // =======================
@@ -1220,14 +1229,14 @@ namespace IxreNor.ViewModels
                 // A restricted user sees customers whose primary lawyer or creator is that user,
                 // or that have a co-lawyer link row. The || stops at the first true test, so the
                 // link query runs only for customers that the first two tests reject, once per
-                // such customer, on the same context.
-                if (!canSeeAll && userId > 0)
+                // such customer, on the same context. Without a positive id nothing matches.
+                if (!canSeeAll)
                 {
                     // فلترة: أنشأه، أو شريك قانوني (PrimaryLawyerUserId == userId), أو في جدول التشارك المخصص
-                    q = q.Where(c =>
+                    q = q.Where(c => userId > 0 && (
                         (c.PrimaryLawyerUserId == userId) ||
                         (c.CreatedByUserId == userId) ||
-                        IsCoLawyerLinkExistsDynamic(db, c.Id, userId)
+                        IsCoLawyerLinkExistsDynamic(db, c.Id, userId))
                     );
                 }
                 // ========= نهاية فلترة الصلاحيات =========
@@ -1278,9 +1287,15 @@ namespace IxreNor.ViewModels
                     }
                 });
             }
-            catch
+            catch (Exception ex)
             {
-                // Silent fail: list will stay empty; user can retry after a moment (e.g. when DB/connection ready).
+                // The list stays empty and the user is told; a later load can fill it (e.g. when DB/connection ready).
+                LogException("TryInitLookupsAsync error", ex);
+                SaveStatusMessage = "تعذر تحميل قائمة العملاء ❌";
+                ShowFriendlyMessage(
+                    "التوكيلات - العملاء",
+                    "تعذر تحميل قائمة العملاء. تحقق من الاتصال بقاعدة البيانات ثم أعد فتح الشاشة.",
+                    System.Windows.MessageBoxImage.Warning);
             }
             finally
             {
@@ -1757,24 +1772,20 @@ namespace IxreNor.ViewModels
         {
             try
             {
-                // Looks for a public, non-generic instance Set that takes a single Type and
-                // invokes it with the CLR type. A missing method or any failure gives null.
+                // Looks for the public, generic, parameterless instance Set<T>() and invokes it
+                // closed over the CLR type. A missing method or any failure gives null.
                 if (db == null || entityClrType == null)
                     return null;
 
-                // find non-generic Set(Type)
+                // find generic, parameterless Set<T>()
                 var method = typeof(Microsoft.EntityFrameworkCore.DbContext)
                     .GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-                    .FirstOrDefault(m =>
-                        m.Name == "Set" &&
-                        !m.IsGenericMethod &&
-                        m.GetParameters().Length == 1 &&
-                        m.GetParameters()[0].ParameterType == typeof(Type));
+                    .FirstOrDefault(m => m.Name == "Set" && m.IsGenericMethodDefinition && m.GetParameters().Length == 0);
 
                 if (method == null)
                     return null;
 
-                return method.Invoke(db, new object[] { entityClrType });
+                return method.MakeGenericMethod(entityClrType).Invoke(db, null);
             }
             catch
             {

@@ -544,9 +544,17 @@ namespace IxreNor.ViewModels
                 return;
             }
 
-            bool? result = await OpenEditUserDialogRequested(row.Id);
-            if (result == true)
-                await LoadAsync();
+            try
+            {
+                bool? result = await OpenEditUserDialogRequested(row.Id);
+                if (result == true)
+                    await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("حدث خطأ: " + ex.Message, "المستخدمون",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void ToggleActive(object? param)
@@ -556,14 +564,22 @@ namespace IxreNor.ViewModels
             var row = param as UserListItem ?? SelectedUser;
             if (row == null) return;
 
-            var res = await _usersService.SetActiveAsync(row.Id, !row.IsActive);
-            if (!res.Succeeded)
+            try
             {
-                System.Windows.MessageBox.Show(res.Message ?? "تعذّر تغيير الحالة.", "المستخدمون",
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
+                var res = await _usersService.SetActiveAsync(row.Id, !row.IsActive);
+                if (!res.Succeeded)
+                {
+                    System.Windows.MessageBox.Show(res.Message ?? "تعذّر تغيير الحالة.", "المستخدمون",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                await LoadAsync();
             }
-            await LoadAsync();
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("حدث خطأ: " + ex.Message, "المستخدمون",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void ResetPassword(object? param)
@@ -573,24 +589,33 @@ namespace IxreNor.ViewModels
             var row = param as UserListItem ?? SelectedUser;
             if (row == null) return;
 
-            // Identify the current user id to pass as the "actor" (admin performing the operation).
-            int actorUserId = await IxreNor.Services.AuthService.GetEffectiveActorUserIdForAdminOpsAsync();
-            if (actorUserId <= 0)
+            try
             {
-                ShowNoPerm();
-                return;
-            }
+                // Identify the current user id to pass as the "actor" (admin performing the operation).
+                int actorUserId = await IxreNor.Services.AuthService.GetEffectiveActorUserIdForAdminOpsAsync();
+                if (actorUserId <= 0)
+                {
+                    ShowNoPerm();
+                    return;
+                }
 
-            var res = await _usersService.ResetPasswordByAdminAsync(actorUserId, row.Id, "12345");
-            if (!res.Succeeded)
-            {
-                System.Windows.MessageBox.Show(res.Message ?? "تعذّرت العملية.", "المستخدمون",
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                var newPassword = Guid.NewGuid().ToString("N");
+                var res = await _usersService.ResetPasswordByAdminAsync(actorUserId, row.Id, newPassword);
+                if (!res.Succeeded)
+                {
+                    System.Windows.MessageBox.Show(res.Message ?? "تعذّرت العملية.", "المستخدمون",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                else
+                {
+                    System.Windows.MessageBox.Show("تمت إعادة تعيين كلمة المرور بنجاح.\nكلمة المرور الجديدة: " + newPassword, "المستخدمون",
+                        MessageBoxButton.OK, MessageBoxImage.Information);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                System.Windows.MessageBox.Show("تمت إعادة تعيين كلمة المرور بنجاح.\nكلمة المرور الجديدة: 12345", "المستخدمون",
-                    MessageBoxButton.OK, MessageBoxImage.Information);
+                System.Windows.MessageBox.Show("حدث خطأ: " + ex.Message, "المستخدمون",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -879,6 +904,8 @@ namespace IxreNor.ViewModels
 
         private async void DeleteRole(object? role)
         {
+            if (!CanDelete) { ShowNoPerm(); return; }
+
             await EnsureRolesAndTeamsLoadedAsync(true);
 
             var r = (role as RoleDto) ?? SelectedRoleForPermission;
@@ -979,6 +1006,7 @@ namespace IxreNor.ViewModels
                 await EnsureRolesAndTeamsLoadedAsync(true);
 
                 var granted = await _rolesService.GetGrantedPermissionKeysAsync(role.Id);
+                if (!ReferenceEquals(role, SelectedRoleForPermission)) return;
                 await BuildPermissionsMatrixAsync(granted ?? System.Array.Empty<string>());
             }
             catch (Exception ex)
@@ -1036,9 +1064,8 @@ namespace IxreNor.ViewModels
                     {
                         if (o is string rs)
                         {
-                            var ns = new string(rs.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-                            if (ns.Contains("admin") || ns.Contains("administrator") || ns.Contains("systemadmin") ||
-                                ns.Contains("مدير") || ns.Contains("مديرالنظام"))
+                            if (NormalizedMatchesAny(rs, "admin", "administrator", "systemadmin", "sysadmin",
+                                "مدير", "مديرالنظام"))
                                 return true;
                         }
                     }
@@ -1051,7 +1078,7 @@ namespace IxreNor.ViewModels
             {
                 var uname = ctx.GetType().GetProperty("Username")?.GetValue(ctx) as string
                             ?? ctx.GetType().GetProperty("UserName")?.GetValue(ctx) as string;
-                if (NormalizedMatchesAny(uname, "sysadmin", "sysroot", "systemadmin")) return true;
+                if (new[] { "sysadmin", "sysroot", "systemadmin" }.Contains(uname?.Trim().ToLowerInvariant())) return true;
 
                 var usr = ctx.GetType().GetProperty("User")?.GetValue(ctx);
                 if (usr != null)
@@ -1060,7 +1087,7 @@ namespace IxreNor.ViewModels
                               ?? usr.GetType().GetProperty("UserName")?.GetValue(usr) as string
                               ?? usr.GetType().GetProperty("LoginName")?.GetValue(usr) as string
                               ?? usr.GetType().GetProperty("Name")?.GetValue(usr) as string;
-                    if (NormalizedMatchesAny(un2, "sysadmin", "sysroot", "systemadmin")) return true;
+                    if (new[] { "sysadmin", "sysroot", "systemadmin" }.Contains(un2?.Trim().ToLowerInvariant())) return true;
                 }
             }
             catch { }
@@ -1080,8 +1107,7 @@ namespace IxreNor.ViewModels
                     {
                         if (o is string rs)
                         {
-                            var ns = new string(rs.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-                            if (ns.Contains("teamlead") || ns.Contains("قائدفريق") || ns.Contains("قائدالفريق"))
+                            if (NormalizedMatchesAny(rs, "teamlead", "قائدفريق", "قائدالفريق"))
                                 return true;
                         }
                     }

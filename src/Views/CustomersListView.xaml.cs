@@ -475,7 +475,7 @@ public Task RefreshAsync()
             // Skips the warmup if an open is already under way, because that open builds and
             // configures the wizard itself and warmup must not switch its read-only mode
             // underneath it.
-            if (_isOpeningCustomer)
+            if (_isOpeningCustomer || (WizardOverlay != null && WizardOverlay.Visibility == Visibility.Visible))
                 return;
 
             // Build the wizard shell in background from the list view.
@@ -1005,10 +1005,11 @@ public Task RefreshAsync()
                 // this no-tracking query.
                 using (var db = AppDbContextFactory.CreateDbContext())
                 {
+                    var resolvedId = await ResolveCustomerIdForOpenAsync(row, row.Id);
                     var customer = await db.Customers
                         .AsNoTracking()
                         .Include(c => c.AuthorizedPersons)
-                        .FirstOrDefaultAsync(c => c.Id == row.Id);
+                        .FirstOrDefaultAsync(c => c.Id == resolvedId);
 
                     if (customer == null)
                     {
@@ -1101,7 +1102,7 @@ public Task RefreshAsync()
             {
                 // Mobile is preferred over phone. An empty result makes OpenCustomerWhatsApp show
                 // its warning instead of launching anything.
-                var rawPhone = await LoadCustomerMobileAsync(row.Id);
+                var rawPhone = await LoadCustomerMobileAsync(await ResolveCustomerIdForOpenAsync(row, row.Id));
                 var message =
                     "السلام عليكم ورحمة الله وبركاته،" + Environment.NewLine + Environment.NewLine +
                     "مراسلة بخصوص العميل " + DisplayText(row.Name) + "." + Environment.NewLine + Environment.NewLine +
@@ -1145,7 +1146,7 @@ public Task RefreshAsync()
                 if (string.IsNullOrWhiteSpace(statementPath))
                     return;
 
-                var rawPhone = await LoadCustomerMobileAsync(row.Id);
+                var rawPhone = await LoadCustomerMobileAsync(await ResolveCustomerIdForOpenAsync(row, row.Id));
                 var message =
                     "السلام عليكم ورحمة الله وبركاته،" + Environment.NewLine + Environment.NewLine +
                     "تم تجهيز كشف حساب العميل " + DisplayText(row.Name) + "." + Environment.NewLine +
@@ -2338,6 +2339,7 @@ public Task RefreshAsync()
                         File.WriteAllBytes(tempPath, att.FileBytes);
 
                         mail.Attachments.Add(tempPath, Type.Missing, Type.Missing, displayName);
+                        try { File.Delete(tempPath); } catch { }
                     }
                 }
 
@@ -2366,6 +2368,7 @@ public Task RefreshAsync()
                         File.WriteAllBytes(logoPath, logoBytes);
 
                         dynamic logoAttachment = mail.Attachments.Add(logoPath, Type.Missing, Type.Missing, "Logo");
+                        try { File.Delete(logoPath); } catch { }
                         // A fresh cid for every message. It is stored on the attachment through
                         // its PropertyAccessor below and referenced by BuildHtmlBody in the img
                         // source.
@@ -2389,6 +2392,7 @@ public Task RefreshAsync()
                         File.WriteAllBytes(qrPath, qrBytes);
 
                         dynamic qrAttachment = mail.Attachments.Add(qrPath, Type.Missing, Type.Missing, "QR");
+                        try { File.Delete(qrPath); } catch { }
                         qrCid = "qr-" + Guid.NewGuid().ToString("N");
 
                         dynamic qrPA = qrAttachment.PropertyAccessor;

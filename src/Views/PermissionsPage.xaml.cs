@@ -206,13 +206,13 @@ namespace IxreNor.Views
                 _syncing = true;
                 try
                 {
-                    if (!Equals(SelectedRole, vm.SelectedRole))
+                    if (!Dispatcher.CheckAccess() || !Equals(SelectedRole, vm.SelectedRole))
                     {
                         // PropertyChanged may arrive off the UI thread, and dependency properties
                         // must be set on their owner's thread, so the write is marshalled
                         // synchronously through the Dispatcher.
                         if (!Dispatcher.CheckAccess())
-                            Dispatcher.Invoke(() => SelectedRole = vm.SelectedRole);
+                            Dispatcher.Invoke(() => { if (!Equals(SelectedRole, vm.SelectedRole)) SelectedRole = vm.SelectedRole; });
                         else
                             SelectedRole = vm.SelectedRole;
                     }
@@ -224,8 +224,11 @@ namespace IxreNor.Views
             }
             else if (e.PropertyName == nameof(PermissionsPageVM.ShowRolePicker))
             {
-                // Keep view in sync if VM toggles it
-                if (!Equals(ShowRolePicker, vm.ShowRolePicker))
+                // Keep view in sync if VM toggles it; as above, the read and write are marshalled
+                // through the Dispatcher when the change arrives off the UI thread.
+                if (!Dispatcher.CheckAccess())
+                    Dispatcher.Invoke(() => { if (!Equals(ShowRolePicker, vm.ShowRolePicker)) ShowRolePicker = vm.ShowRolePicker; });
+                else if (!Equals(ShowRolePicker, vm.ShowRolePicker))
                     ShowRolePicker = vm.ShowRolePicker;
             }
         }
