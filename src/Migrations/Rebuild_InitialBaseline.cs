@@ -2,7 +2,7 @@
  * The first migration: creates, on an empty SQL Server database, every table, index and foreign key
  * that exists before the later migrations (internal tasks and their conversation, session
  * litigation level, cassation and Hijri deadline fields, payment accounts) add theirs. The three
- * link tables take their keys from the helpers in Rebuild_InitialBaseline.2.cs. Down drops it all.
+ * link tables take their keys from the helpers in Rebuild_InitialBaseline.LinkTableKeys.cs. Down drops it all.
  */
 using System;
 using Microsoft.EntityFrameworkCore.Infrastructure;

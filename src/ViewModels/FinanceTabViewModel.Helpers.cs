@@ -3,8 +3,9 @@
  * row shapes and the chart, ranking and case-status items, the completed-status list, the
  * role-scoped receipt, expense, customer, case and contract queries, the bar-height and
  * formatting helpers, and the permission rules. The loaders are elsewhere:
- * LoadFinanceAnalyticsAsync (.7) with its monthly chart LoadAmountChartDataAsync (.8), and
- * LoadActivityStatsAsync (.5) with LoadActivityChartAsync (.4) and LoadCaseStatusChartAsync (.6).
+ * LoadFinanceAnalyticsAsync (FinanceAnalytics) with its monthly chart LoadAmountChartDataAsync
+ * (AmountChart), and LoadActivityStatsAsync (ActivityStats) with LoadActivityChartAsync (ActivityChart)
+ * and LoadCaseStatusChartAsync (CaseStatusChart).
  */
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 /*
  * The dashboard view model's refresh entry point and the helpers of the card-building session
- * loader in DashboardViewModel.2.cs: the window and paging constants, the session access query,
+ * loader in DashboardViewModel.Panels.cs: the window and paging constants, the session access query,
  * date, countdown and text builders for a session card, the card classification and the bucket a
  * card goes to, and the one-session calendar (.ics) export behind SendToCalendarCommand.
  */

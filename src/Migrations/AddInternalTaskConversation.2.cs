@@ -1,7 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace IxreNor.Migrations;
-
-public partial class AddInternalTaskConversation : Migration
-{
-}
