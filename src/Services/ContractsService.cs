@@ -1308,8 +1308,7 @@ namespace IxreNor.Services
         /// </summary>
         private async Task EnsureSeedServicesAsync()
         {
-            var any = await _db.Services.AsNoTracking().AnyAsync();
-            if (any) return;
+            if (await _db.Services.AsNoTracking().AnyAsync()) return;
 
             _db.Services.AddRange(
                 new Service { ServiceName = "صياغة عقد", IsActive = true, CreatedAt = DateTime.UtcNow },
@@ -1693,12 +1692,12 @@ namespace IxreNor.Services
         /// </summary>
         private static DateTime ComputeNextDueDate(DateTime start, string? cycleType, int stepIndex)
         {
-            var ct = cycleType?.Trim() ?? "شهري";
-            if (string.Equals(ct, "أسبوعي", StringComparison.OrdinalIgnoreCase))      return start.AddDays(7 * stepIndex);
-            if (string.Equals(ct, "نصف شهري", StringComparison.OrdinalIgnoreCase))    return start.AddDays(15 * stepIndex);
-            if (string.Equals(ct, "ربع سنوي", StringComparison.OrdinalIgnoreCase))    return start.AddMonths(3 * stepIndex);
-            if (string.Equals(ct, "نصف سنوي", StringComparison.OrdinalIgnoreCase))    return start.AddMonths(6 * stepIndex);
-            if (string.Equals(ct, "سنوي", StringComparison.OrdinalIgnoreCase))       return start.AddYears(1 * stepIndex);
+            var cycle = cycleType?.Trim() ?? "شهري";
+            if (string.Equals(cycle, "أسبوعي", StringComparison.OrdinalIgnoreCase))      return start.AddDays(7 * stepIndex);
+            if (string.Equals(cycle, "نصف شهري", StringComparison.OrdinalIgnoreCase))    return start.AddDays(15 * stepIndex);
+            if (string.Equals(cycle, "ربع سنوي", StringComparison.OrdinalIgnoreCase))    return start.AddMonths(3 * stepIndex);
+            if (string.Equals(cycle, "نصف سنوي", StringComparison.OrdinalIgnoreCase))    return start.AddMonths(6 * stepIndex);
+            if (string.Equals(cycle, "سنوي", StringComparison.OrdinalIgnoreCase))       return start.AddYears(1 * stepIndex);
 
             return start.AddMonths(1 * stepIndex); // شهري
         }

@@ -140,9 +140,7 @@ namespace IxreNor.Services
         /// </summary>
         private static DateTime NormalizeToUtc(DateTime dt)
         {
-            var dtUnspec = default(DateTime);
-
-            if (dt == dtUnspec || dt == DateTime.MinValue)
+            if (dt == default(DateTime) || dt == DateTime.MinValue)
                 return DateTime.UtcNow;
 
             if (dt.Kind == DateTimeKind.Utc)
@@ -402,8 +400,8 @@ namespace IxreNor.Services
                         {
                             if (att.Id > 0)
                             {
-                                var db_att = existing.Attachments.FirstOrDefault(a => a.Id == att.Id);
-                                if (db_att == null)
+                                var storedAttachment = existing.Attachments.FirstOrDefault(a => a.Id == att.Id);
+                                if (storedAttachment == null)
                                 {
                                     // An Id that matches no stored row of this client is added as
                                     // a fresh attachment, but only when it carries content. The
@@ -421,12 +419,12 @@ namespace IxreNor.Services
                                 }
                                 else
                                 {
-                                    db_att.FileName = att.FileName ?? "file";
-                                    db_att.ContentType = att.ContentType ?? "application/octet-stream";
+                                    storedAttachment.FileName = att.FileName ?? "file";
+                                    storedAttachment.ContentType = att.ContentType ?? "application/octet-stream";
                                     // Without new content, only the name and content type change
                                     // and the stored bytes are kept.
                                     if (att.HasContent)
-                                        db_att.Bytes = att.Bytes ?? Array.Empty<byte>();
+                                        storedAttachment.Bytes = att.Bytes ?? Array.Empty<byte>();
                                 }
                             }
                             else if (att.HasContent || (att.Bytes != null && att.Bytes.Length > 0))

@@ -350,11 +350,11 @@ namespace IxreNor.Services
                 // line becomes its own paragraph, and a blank line becomes a paragraph holding a
                 // non-breaking space so the gap stays visible. For example, "Hi\r\n\r\nThanks"
                 // gives three paragraphs: Hi, a blank one, and Thanks.
-                string[] safe = request.Body
+                string[] lines = request.Body
                     .Replace("\r\n", "\n").Replace("\r", "\n")
                     .Split('\n');
 
-                foreach (var part in safe)
+                foreach (var part in lines)
                 {
                     if (string.IsNullOrWhiteSpace(part))
                     {

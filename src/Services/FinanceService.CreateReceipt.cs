@@ -84,7 +84,7 @@ namespace IxreNor.Services
                 normalizedMethodText = MapMethodToArabic(normalizedMethod);
 
             // لقطة اسم الحساب (حتى لا يتغير في القديم لو تعدل الحساب لاحقًا)
-            var pay_accName = acct.Name;
+            var paymentAccountName = acct.Name;
 
             // إذا كان مرتبطًا بدفعة: نطبّق على القسط + نخزن نص القسط
             if (req.PaymentTransactionId.HasValue)
@@ -262,7 +262,7 @@ namespace IxreNor.Services
                 InstallmentText = string.IsNullOrWhiteSpace(req.InstallmentText) ? null : req.InstallmentText.Trim(),
                 MethodText = normalizedMethodText,
                 PaymentAccountId = acct.Id,
-                PaymentAccountName = pay_accName
+                PaymentAccountName = paymentAccountName
             };
 
             // The voucher is only queued here; it gets its key and reaches the database with the
@@ -275,18 +275,18 @@ namespace IxreNor.Services
                 var due = req.Amount;
 
                 // ✅ NEW: ترحيل فرق الدفعات عند أول مقسط فيه فرق (يعتمد على اسم خاصية موحد)
-                bool autoCarry2 = false;
+                bool autoCarry = false;
                 try
                 {
                     // The flag is read by property name through reflection; if the property is
                     // missing or not a bool, or the read throws, carrying forward stays off.
-                    var pi2 = contract?.GetType().GetProperty("AutoCarryDifferences");
-                    if (pi2 != null && pi2.PropertyType == typeof(bool))
-                        autoCarry2 = (bool)(pi2.GetValue(contract) ?? false);
+                    var autoCarryProperty = contract?.GetType().GetProperty("AutoCarryDifferences");
+                    if (autoCarryProperty != null && autoCarryProperty.PropertyType == typeof(bool))
+                        autoCarry = (bool)(autoCarryProperty.GetValue(contract) ?? false);
                 }
                 catch { }
 
-                if (autoCarry2)
+                if (autoCarry)
                 {
                     var cid = contract!.Id;
 

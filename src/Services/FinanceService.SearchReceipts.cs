@@ -46,13 +46,11 @@ namespace IxreNor.Services
             bool isAssociateLawyer = IsAssociateLawyer(cur);
             bool isTeamManager = cur.HasRole("Team.Manager") || cur.HasRole("team_manager") || cur.HasRole("Manager");
 
-            var qBase = _db.ReceiptVouchers.AsNoTracking();
-
             // This is an inner join, so vouchers whose CustomerId matches no customer row are
             // dropped for every role, admins included. Customer fields are needed for both scoping
             // and the text search.
             var q =
-                qBase.Join(
+                _db.ReceiptVouchers.AsNoTracking().Join(
                     _db.Customers.AsNoTracking(),
                     rv => rv.CustomerId,
                     cust => cust.Id,
@@ -119,8 +117,8 @@ namespace IxreNor.Services
 
             if (req.ContractId != null)
             {
-                int conid = req.ContractId.Value;
-                if (conid > 0) q = q.Where(x => x.rv.ContractId == conid);
+                int contractId = req.ContractId.Value;
+                if (contractId > 0) q = q.Where(x => x.rv.ContractId == contractId);
             }
 
             if (req.Method != null)
@@ -133,8 +131,8 @@ namespace IxreNor.Services
 
             if (req.PaymentAccountId != null)
             {
-                int paid = req.PaymentAccountId.Value;
-                if (paid > 0) q = q.Where(x => x.rv.PaymentAccountId == paid);
+                int accountId = req.PaymentAccountId.Value;
+                if (accountId > 0) q = q.Where(x => x.rv.PaymentAccountId == accountId);
             }
 
             if (req.FromUtc != null)

@@ -39,7 +39,7 @@ public sealed partial class FinanceService
 
         Customer customer;
         Contract? contract = null;
-        PaymentTransaction? tx2 = null;
+        PaymentTransaction? installment = null;
 
         if (isAdminLike)
         {
@@ -68,15 +68,15 @@ public sealed partial class FinanceService
                 if (contract is null)
                     throw new ValidationException("لا يمكن اختيار قسط دون تحديد عقد.");
 
-                tx2 = await _db.PaymentTransactions
+                installment = await _db.PaymentTransactions
                     .AsNoTracking()
                     .FirstOrDefaultAsync(x => x.Id == req.PaymentTransactionId.Value, ct)
                     ?? throw new ValidationException("القسط المحدد غير موجود.");
 
-                if (tx2.ContractId != contract.Id)
+                if (installment.ContractId != contract.Id)
                     throw new ValidationException("القسط لا يتبع العقد المحدد.");
 
-                if (tx2.IsCanceled)
+                if (installment.IsCanceled)
                     throw new ValidationException("لا يمكن ربط سند القبض بقسط ملغى.");
             }
 
@@ -104,9 +104,9 @@ public sealed partial class FinanceService
             voucher.CustomerName = customer.Name ?? string.Empty;
             voucher.ContractId = contract?.Id;
             voucher.ContractNumber = contract?.ContractNumber ?? string.Empty;
-            voucher.PaymentTransactionId = tx2?.Id;
+            voucher.PaymentTransactionId = installment?.Id;
             // The installment is shown by its sequence number, or null when none is linked.
-            voucher.InstallmentText = tx2 is null ? null : tx2.SequenceNo.ToString();
+            voucher.InstallmentText = installment is null ? null : installment.SequenceNo.ToString();
             // A null ReceivedAtUtc keeps the existing receipt time.
             voucher.ReceivedAt = req.ReceivedAtUtc ?? voucher.ReceivedAt;
         }
@@ -152,13 +152,13 @@ public sealed partial class FinanceService
         if (voucher.PaymentTransactionId.HasValue && voucher.ContractId.HasValue)
             affectedContractIds.Add(voucher.ContractId.Value);
 
-        var receiptSnapshotsByContract = new Dictionary<int, Dictionary<int, PaymentBaseline>>();
+        var baselinesByContract = new Dictionary<int, Dictionary<int, PaymentBaseline>>();
 
         // The baselines are captured before the first SaveChanges, so they reflect each contract
         // as it was before this edit is written.
         foreach (int contractId in affectedContractIds)
         {
-            receiptSnapshotsByContract[contractId] =
+            baselinesByContract[contractId] =
                 await CaptureNonReceiptPaymentBaselineAsync(contractId, ct);
         }
 
@@ -170,7 +170,7 @@ public sealed partial class FinanceService
             // baseline captured for it.
             await RebuildContractPaymentsAsync(
                 contractId,
-                receiptSnapshotsByContract[contractId],
+                baselinesByContract[contractId],
                 ct);
         }
 

@@ -7,7 +7,7 @@ using IxreNor.Infrastructure.Auth;
 namespace IxreNor.Services;
 
 /// <summary>
-/// تدفّق النقد العام — bc16:
+/// تدفّق النقد العام:
 /// دفع قسط متأخر أو جزئي مباشرةً من لوحة التحكم.
 /// يستخدم ExecutionStrategy (retry on transient SQL failures).
 /// </summary>
@@ -17,10 +17,10 @@ public sealed partial class FinanceService
 
     public FinanceService(AppDbContext db) => _db = db;
 
-    // ─── bc16: دفع قسط مباشرةً من لوحة التحكم ───────────────────────────────
+    // ─── دفع قسط مباشرةً من لوحة التحكم ───────────────────────────────
 
     /// <summary>
-    /// bc16: دفع قسط متأخر أو جزئي من لوحة التحكم.
+    /// دفع قسط متأخر أو جزئي من لوحة التحكم.
     /// تنفيذ كامل داخل ExecutionStrategy + transaction واحد.
     /// </summary>
     public async Task<ReceiptVoucherDto> PayInstallmentAsync(
@@ -155,7 +155,7 @@ public sealed partial class FinanceService
         ValidateUpdate(req);
         var auth = AuthService.GetCurrentUser();
         EnsureCanEditReceipt(auth);
-        var isAdminLike = IsSysRootUser(auth);
+        var isSysRoot = IsSysRootUser(auth);
 
         return await _db.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
         {
@@ -178,7 +178,7 @@ public sealed partial class FinanceService
                     ? v.InvoiceNumber
                     : req.InvoiceNumber.Trim();
 
-                if (!isAdminLike && !string.Equals(newInvoice, v.InvoiceNumber, StringComparison.OrdinalIgnoreCase))
+                if (!isSysRoot && !string.Equals(newInvoice, v.InvoiceNumber, StringComparison.OrdinalIgnoreCase))
                     throw new ValidationException("تعديل رقم الفاتورة مسموح للإدارة فقط.");
 
                 var paymentTxId = req.PaymentTransactionId ?? v.PaymentTransactionId;
@@ -235,7 +235,7 @@ public sealed partial class FinanceService
                     v.Notes = string.IsNullOrWhiteSpace(req.Notes) ? v.Notes : req.Notes.Trim();
                 }
 
-                if (isAdminLike || financeImpactChanged)
+                if (isSysRoot || financeImpactChanged)
                 {
                     v.InvoiceNumber = newInvoice;
                     v.ReceiptNumber = newInvoice;
@@ -424,13 +424,13 @@ public sealed partial class FinanceService
             tx.UpdatedAt = DateTime.UtcNow;
         }
 
-        var term = await _db.Contracts
+        var contract = await _db.Contracts
             .FirstOrDefaultAsync(x => x.Id == contractId, ct);
 
-        if (term != null)
+        if (contract != null)
         {
-            term.VatAmount = Math.Max(0m, term.Amount) * (term.VatRate / 100m);
-            term.UpdatedAt = DateTime.UtcNow;
+            contract.VatAmount = Math.Max(0m, contract.Amount) * (contract.VatRate / 100m);
+            contract.UpdatedAt = DateTime.UtcNow;
         }
     }
 
@@ -795,7 +795,7 @@ public sealed partial class FinanceService
         if (!Enum.IsDefined(typeof(PaymentMethod), r.Method))
             throw new ValidationException("طريقة الدفع غير صالحة.");
     }
-    // ─── bc16: validation ────────────────────────────────────────────────────
+    // ─── validation ────────────────────────────────────────────────────
 
     private static void ValidatePayInstallment(PayInstallmentRequest r)
     {
@@ -888,7 +888,7 @@ public sealed partial class FinanceService
         public string? MethodText { get; set; }
     }
 
-    // ─── bc16: request/response من اللوحة ────────────────────────────────────
+    // ─── request/response من اللوحة ────────────────────────────────────
 
     public sealed class PayInstallmentRequest
     {

@@ -160,7 +160,7 @@ public static class NumberingService
                 var row = await sqliteDb.CustomerNumberingSettings.FirstAsync();
                 // Seed is the value handed out now: Seed 5 returns 5 and stores 6. At int.MaxValue
                 // it stays put, so every later call returns int.MaxValue.
-                if (row.Seed < 1) row.Seed = (int)InitialCounter;
+                if (row.Seed < InitialCounter) row.Seed = (int)InitialCounter;
                 var value = row.Seed;
                 row.Seed = value == int.MaxValue ? int.MaxValue : value + 1;
                 await sqliteDb.SaveChangesAsync();

@@ -634,7 +634,7 @@ public async Task<IReadOnlyList<PaymentsService.DashboardPaymentDueItem>> GetPay
 
             // Same projection as SearchAsync, including ComputeStatus run on the client. Id is a
             // key, so at most one row matches.
-            var x = await query
+            return await query
                 .Where(x => x.pt.Id == id)
                 .Select(x => new PaymentTransactionDto
                 {
@@ -657,8 +657,6 @@ public async Task<IReadOnlyList<PaymentsService.DashboardPaymentDueItem>> GetPay
                     ComputedStatus = ComputeStatus(x.pt)
                 })
                 .FirstOrDefaultAsync(ct);
-
-            return x;
         }
 
         /// <summary>

@@ -155,8 +155,7 @@ namespace IxreNor.Services
                 var affected = await db.SaveChangesAsync();
                 await tx.CommitAsync();
 
-                var message = $"تم الحفظ: إضافة {toAdd.Count} / حذف {toRemove.Count} (سجلات متأثرة: {affected}).";
-                return (true, message);
+                return (true, $"تم الحفظ: إضافة {toAdd.Count} / حذف {toRemove.Count} (سجلات متأثرة: {affected}).");
             }
             catch
             {
@@ -324,8 +323,8 @@ namespace IxreNor.Services
             using var db = _dbFactory();
 
             // فحص وجود المستخدم
-            var userExists = await db.Users.IgnoreQueryFilters().FirstOrDefaultAsync(u => u.Id == userId);
-            if (userExists == null)
+            var user = await db.Users.IgnoreQueryFilters().FirstOrDefaultAsync(u => u.Id == userId);
+            if (user == null)
                 return (false, "المستخدم غير موجود.");
 
             var namesSet = new HashSet<string>(
@@ -390,8 +389,8 @@ namespace IxreNor.Services
 
             using var db = _dbFactory();
 
-            var userExists = await db.Users.IgnoreQueryFilters().FirstOrDefaultAsync(u => u.Id == userId);
-            if (userExists == null)
+            var user = await db.Users.IgnoreQueryFilters().FirstOrDefaultAsync(u => u.Id == userId);
+            if (user == null)
                 return (false, "المستخدم غير موجود.");
 
             // حل المعرفات إلى معرفات الأدوار الفعّالة فقط
