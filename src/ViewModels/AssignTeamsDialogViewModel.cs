@@ -371,11 +371,11 @@ namespace IxreNor.ViewModels
                 // Only user ids are sent, and the target is removed first. Example: checked 3, 5
                 // and 9 with target 5 sends [3, 9]. Team selections and lead flags are not saved
                 // here; the caller reads them through GetSelectedTeams.
-                var svc = await _usersService.SaveTeamMembersAsync(uid, selectedUserIds);
-                if (!svc.Success)
+                var result = await _usersService.SaveTeamMembersAsync(uid, selectedUserIds);
+                if (!result.Success)
                 {
                     // Falls back to a fixed text when the service gives no message.
-                    Message = svc.Message ?? "تعذّر الحفظ.";
+                    Message = result.Message ?? "تعذّر الحفظ.";
                     System.Windows.MessageBox.Show(Message, "تعيين الفِرَق",
                         MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;

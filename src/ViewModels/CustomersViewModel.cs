@@ -1928,7 +1928,7 @@ namespace IxreNor.ViewModels
             try
                 {
                 var next = await NumberingService.PeekNextCounterAsync();
-                return NumberingService.FormatForDisplay((long)next);
+                return NumberingService.FormatForDisplay(next);
                 }
             catch
                 {

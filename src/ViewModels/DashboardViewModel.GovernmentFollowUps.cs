@@ -69,7 +69,7 @@ namespace IxreNor.ViewModels
                             : string.Empty,
                         g.DueDate,
                         PrimaryLawyerUserId = g.Customer != null
-                            ? (int?)g.Customer.PrimaryLawyerUserId
+                            ? g.Customer.PrimaryLawyerUserId
                             : null
                     });
 
@@ -94,7 +94,7 @@ namespace IxreNor.ViewModels
                     // A user's name is taken from FullName unless it is blank or whitespace, in
                     // which case Username is used. The assignee name above instead uses Username
                     // only when FullName is null.
-                    var lawyers = await db.Users
+                    lawyerDisplayNames = await db.Users
                         .AsNoTracking()
                         .Where(u => lawyerIds.Contains(u.Id))
                         .Select(u => new
@@ -107,8 +107,6 @@ namespace IxreNor.ViewModels
                             x => x.Id,
                             x => string.IsNullOrWhiteSpace(x.FullName) ? x.Username : x.FullName,
                             ct);
-
-                    lawyerDisplayNames = lawyers;
                 }
 
                 foreach (var row in rows)

@@ -691,7 +691,7 @@ namespace IxreNor.ViewModels
         }
 
         // =========================
-        // الباقة السابعة: الجلسات القادمة داخل الداشبورد
+        // الجلسات القادمة داخل الداشبورد
         // =========================
         private async Task LoadUpcomingSessionsInternal(AppDbContext db, AuthContext? auth, CancellationToken ct)
         {
@@ -949,7 +949,7 @@ namespace IxreNor.ViewModels
         }
 
         // =========================
-        // الباقة التاسعة: تصدير PDF
+        // تصدير PDF
         // =========================
         private async Task ExportSessionToPdfAsync(UpcomingSessionItem item)
         {

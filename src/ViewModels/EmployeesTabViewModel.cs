@@ -442,8 +442,7 @@ namespace IxreNor.ViewModels
                 if (SelectedStatus == "نشط") q = q.Where(e => e.IsActive);
                 else if (SelectedStatus == "غير نشط") q = q.Where(e => !e.IsActive);
 
-                var total = await q.CountAsync();
-                _totalCount = total;
+                _totalCount = await q.CountAsync();
 
                 var list = await q.OrderByDescending(e => e.Id)
                     .Skip(_pageIndex * PageSize)

@@ -625,9 +625,9 @@ private async Task GenerateAutoVoucherNumber()
 {
     try
     {
-        DateTime voucherDate = DateTime.Now;
-        int prefixYear = voucherDate.Year % 100; // YYXXXX
-        int month = voucherDate.Month;
+        DateTime now = DateTime.Now;
+        int prefixYear = now.Year % 100; // YYXXXX
+        int month = now.Month;
 
         // ConfigureAwait(true) keeps the VoucherNo setter, and the property change it raises, on
         // the UI thread.

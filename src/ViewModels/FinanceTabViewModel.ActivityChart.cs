@@ -33,7 +33,7 @@ namespace IxreNor.ViewModels
             // is midnight of the next day, so records from any time on that last day are counted.
             var toExclusive = to.AddDays(1);
 
-            var createdCustomersRaw = await customersBase
+            var createdCustomers = await customersBase
                 .Where(x => x.CreatedAt >= from && x.CreatedAt < toExclusive)
                 .GroupBy(x => new { x.CreatedAt.Year, x.CreatedAt.Month })
                 .Select(g => new ActivityMonthCount
@@ -44,7 +44,7 @@ namespace IxreNor.ViewModels
                 })
                 .ToListAsync();
 
-            var createdCasesRaw = await casesBase
+            var createdCases = await casesBase
                 .Where(x => x.CreatedAt >= from && x.CreatedAt < toExclusive)
                 .GroupBy(x => new { x.CreatedAt.Year, x.CreatedAt.Month })
                 .Select(g => new ActivityMonthCount
@@ -57,7 +57,7 @@ namespace IxreNor.ViewModels
 
             // Filters and groups by the related contract's creation time, and counts analytics
             // records rather than distinct contracts.
-            var contractsRaw = await contractsBase
+            var contracts = await contractsBase
                 .Where(x => x.Contract.CreatedAt >= from && x.Contract.CreatedAt < toExclusive)
                 .GroupBy(x => new { x.Contract.CreatedAt.Year, x.Contract.CreatedAt.Month })
                 .Select(g => new ActivityMonthCount
@@ -83,7 +83,7 @@ namespace IxreNor.ViewModels
 
             // Distinct counts a case once even if it was marked Completed several times in the
             // same month. A case completed in two different months counts in each.
-            var completedCasesRaw = completedStatusHistoriesRaw
+            var completedCases = completedStatusHistoriesRaw
                 .Where(x => IsCompletedCaseStatus(x.Status) && scopedCaseIdSet.Contains(x.LegalCaseId))
                 .GroupBy(x => new { x.ChangedAt.Year, x.ChangedAt.Month })
                 .Select(g => new ActivityMonthCount
@@ -93,11 +93,6 @@ namespace IxreNor.ViewModels
                     Count = g.Select(x => x.LegalCaseId).Distinct().Count()
                 })
                 .ToList();
-
-            var createdCustomers = createdCustomersRaw;
-            var createdCases = createdCasesRaw;
-            var contracts = contractsRaw;
-            var completedCases = completedCasesRaw;
 
             var chartMonths = BuildChartMonths(from, to);
 

@@ -91,7 +91,7 @@ namespace IxreNor.ViewModels
 
                 // The set holds every scoped case id, not only cases created in the period. It
                 // limits status history to cases the user may see, and that filter runs in memory.
-                var periodCaseIdSet = (await legalCasesQuery
+                var scopedCaseIdSet = (await legalCasesQuery
                     .Select(x => x.Id)
                     .ToListAsync()).ToHashSet();
 
@@ -100,7 +100,7 @@ namespace IxreNor.ViewModels
                     .Where(x => x.ChangedAt >= from && x.ChangedAt < toExclusive)
                     .Select(x => new { x.LegalCaseId, x.Status, x.ChangedAt })
                     .ToListAsync())
-                    .Where(x => periodCaseIdSet.Contains(x.LegalCaseId))
+                    .Where(x => scopedCaseIdSet.Contains(x.LegalCaseId))
                     .ToList();
 
                 // Distinct makes a case completed more than once in the period count once.

@@ -1421,7 +1421,7 @@ namespace IxreNor.ViewModels
             Settings.UnifiedQrSourceSnapshot = programmaticVCard;
         }
 
-        // -------- Hijri sync (حل: Settings.FoundedOnHijriDisplay null) --------
+        // -------- Hijri sync (Settings.FoundedOnHijriDisplay) --------
 
         public void UpdateHijriFromGregorian()
         {

@@ -35,7 +35,7 @@ namespace IxreNor.ViewModels
 {
     public sealed partial class LegalCasesWizardViewModel : INotifyPropertyChanged
     {
-#region Cross-customer collaboration (Additions only; no modification to existing code)
+#region Cross-customer collaboration
 
         // Dynamic check to avoid compile-time dependency on exact entity names/DbSet properties
         private static bool IsCoLawyerLinkExistsDynamic(Microsoft.EntityFrameworkCore.DbContext db, int customerId, int userId)
@@ -105,11 +105,11 @@ namespace IxreNor.ViewModels
                 var p = Expression.Parameter(et.ClrType, "x");
 
                 // x.CustomerId == customerId AND x.UserId == userId
-                Expression left1 = MakeIntPropEquals(p, "CustomerId", customerId);
+                Expression customerEquals = MakeIntPropEquals(p, "CustomerId", customerId);
                 // Each side reads the column through EF.Property, so the entity does not need C#
                 // properties with these names for the expression to compile.
-                Expression left2 = MakeIntPropEquals(p, "UserId", userId);
-                BinaryExpression body = Expression.AndAlso(left1, left2);
+                Expression userEquals = MakeIntPropEquals(p, "UserId", userId);
+                BinaryExpression body = Expression.AndAlso(customerEquals, userEquals);
 
                 // Expression.Lambda with an explicit Func<T,bool> type gives an
                 // Expression<Func<T,bool>>, which is what Queryable.Any expects.
@@ -454,8 +454,8 @@ namespace IxreNor.ViewModels
                             try
                             {
                                 var s = Convert.ToString(v, CultureInfo.InvariantCulture);
-                                if (!string.IsNullOrWhiteSpace(s) && DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var dt2))
-                                    created = dt2;
+                                if (!string.IsNullOrWhiteSpace(s) && DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var parsedDate))
+                                    created = parsedDate;
                             }
                             catch { }
                         }

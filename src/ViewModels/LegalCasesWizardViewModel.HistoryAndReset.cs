@@ -87,7 +87,7 @@ namespace IxreNor.ViewModels
                         {
                             // The id is read back through TryGetIntProp, and a user whose id comes
                             // back non-positive is skipped.
-                            int uid = Convert.ToInt32(TryGetIntProp(u, "Id") ?? 0);
+                            int uid = TryGetIntProp(u, "Id") ?? 0;
                             if (uid <= 0) continue;
 
                             string name = TryGetStringProp(u, "FullName", "Name", "DisplayName");

@@ -900,11 +900,11 @@ namespace IxreNor.ViewModels
 
                 // A long outside the int range makes the checked cast throw OverflowException,
                 // which the outer catch swallows. Example: 3000000000L loads nothing.
-                if (p is long l32)
+                if (p is long l)
                 {
                     checked
                     {
-                        await LoadForEditAsync((int)l32);
+                        await LoadForEditAsync((int)l);
                     }
 
                     return;
@@ -968,11 +968,11 @@ namespace IxreNor.ViewModels
                     return;
                 }
 
-                if (p is long l32)
+                if (p is long l)
                 {
                     checked
                     {
-                        await LoadCaseAsync((int)l32);
+                        await LoadCaseAsync((int)l);
                     }
 
                     return;
@@ -1132,9 +1132,7 @@ namespace IxreNor.ViewModels
             set
             {
                 var oldValue = _selectedStatusEnum;
-                var statusSetterChanged = Set(ref _selectedStatusEnum, value);
-
-                if (statusSetterChanged)
+                if (Set(ref _selectedStatusEnum, value))
                 {
                     // Each change takes a new version number. A prompt already queued compares its
                     // captured version with the current one, so a later status change cancels it.

@@ -610,8 +610,7 @@ namespace IxreNor.ViewModels
                 var uid = _authContext?.UserId ?? 0;
                 if (uid <= 0)
                 {
-                    var provider = CurrentUserIdProvider?.Invoke();
-                    uid = provider ?? 0;
+                    uid = CurrentUserIdProvider?.Invoke() ?? 0;
                 }
                 return uid;
             }

@@ -471,7 +471,7 @@ namespace IxreNor.ViewModels
 
                 _validPowersOfAttorney.Add(it);
             }
-            // ✅ إصلاح اختيار الوكالة: بعد إعادة بناء قائمة الوكالات، لازم نعيد ربط العنصر المطابق بالـ ID
+            // ✅ اختيار الوكالة: بعد إعادة بناء قائمة الوكالات، لازم نعيد ربط العنصر المطابق بالـ ID
             try
             {
                 if (targetId > 0)
@@ -514,8 +514,8 @@ namespace IxreNor.ViewModels
                         // state as well.
                         if (SelectedPowerOfAttorney != null && SelectedPowerOfAttorney.ExpiresOn != null)
                         {
-                            var today2 = DateOnly.FromDateTime(DateTime.Today);
-                            IsSelectedPowerExpired = (SelectedPowerOfAttorney.ExpiresOn.Value < today2);
+                            var todayNow = DateOnly.FromDateTime(DateTime.Today);
+                            IsSelectedPowerExpired = (SelectedPowerOfAttorney.ExpiresOn.Value < todayNow);
                         }
                         else
                         {

@@ -1513,7 +1513,7 @@ namespace IxreNor.ViewModels
 				await using var db = AppDbContextFactory.CreateDbContext();
 
 				// Customers on this page where the current user is a co-lawyer
-				var memberIds = new System.Collections.Generic.HashSet<int>();
+				var coLawyerCustomerIds = new System.Collections.Generic.HashSet<int>();
 
 				try
 				{
@@ -1531,7 +1531,7 @@ namespace IxreNor.ViewModels
 
 						foreach (var cid in rows)
 						{
-							if (cid > 0) memberIds.Add(cid);
+							if (cid > 0) coLawyerCustomerIds.Add(cid);
 						}
 					}
 				}
@@ -1586,7 +1586,7 @@ namespace IxreNor.ViewModels
 						}
 
 						// Co-lawyer allowed
-						if (!allowed && customerIdByCaseId.TryGetValue(it.Id, out var cid2) && cid2 > 0 && memberIds.Contains(cid2))
+						if (!allowed && customerIdByCaseId.TryGetValue(it.Id, out var rowCustomerId) && rowCustomerId > 0 && coLawyerCustomerIds.Contains(rowCustomerId))
 						{
 							allowed = true;
 						}
@@ -1698,13 +1698,13 @@ namespace IxreNor.ViewModels
 					try
 					{
 						// Query raw entity to read CustomerId even if list DTO doesn't have it
-						var caseEntity2 = db.Set<LegalCase>().AsNoTracking().FirstOrDefault(x => x.Id == row.Id);
-						if (caseEntity2 != null)
+						var caseEntity = db.Set<LegalCase>().AsNoTracking().FirstOrDefault(x => x.Id == row.Id);
+						if (caseEntity != null)
 						{
-							var p = caseEntity2.GetType().GetProperty("CustomerId", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+							var p = caseEntity.GetType().GetProperty("CustomerId", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 							if (p != null)
 							{
-								var v = p.GetValue(caseEntity2);
+								var v = p.GetValue(caseEntity);
 								if (v is int vi) customerId = vi;
 								else if ((v as int?) is int vn) customerId = vn;
 							}
@@ -1855,13 +1855,13 @@ namespace IxreNor.ViewModels
 				{
 					try
 					{
-						var caseEntity2 = db.Set<LegalCase>().AsNoTracking().FirstOrDefault(x => x.Id == row.Id);
-						if (caseEntity2 != null)
+						var caseEntity = db.Set<LegalCase>().AsNoTracking().FirstOrDefault(x => x.Id == row.Id);
+						if (caseEntity != null)
 						{
-							var p = caseEntity2.GetType().GetProperty("CustomerId", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+							var p = caseEntity.GetType().GetProperty("CustomerId", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 							if (p != null)
 							{
-								var v = p.GetValue(caseEntity2);
+								var v = p.GetValue(caseEntity);
 								if (v is int vi) customerId = vi;
 								else if ((v as int?) is int vn) customerId = vn;
 							}
@@ -2012,7 +2012,7 @@ namespace IxreNor.ViewModels
 					return false;
 
 				// get DbSet via reflection: db.Set<ClrType>()
-				if (InvokeDbSetByType(db, et.ClrType) is not System.Linq.IQueryable q0)
+				if (InvokeDbSetByType(db, et.ClrType) is not System.Linq.IQueryable untypedQuery)
 					return false;
 
 				// Queryable.Cast<T>() to get a typed query
@@ -2023,7 +2023,7 @@ namespace IxreNor.ViewModels
 				if (castMethod == null)
 					return false;
 
-				if (castMethod.MakeGenericMethod(et.ClrType).Invoke(null, new object[] { q0 }) is not System.Linq.IQueryable typed)
+				if (castMethod.MakeGenericMethod(et.ClrType).Invoke(null, new object[] { untypedQuery }) is not System.Linq.IQueryable typed)
 					return false;
 
 				// Build: x => x.CustomerId == customerId && x.UserId == userId

@@ -880,10 +880,10 @@ namespace IxreNor.ViewModels
 
                     if (ti.Content is System.Windows.DependencyObject content)
                     {
-                        var ct2 = FindChild<ContractsTab>(content);
-                        if (ct2 is not null)
+                        var nestedContractsTab = FindChild<ContractsTab>(content);
+                        if (nestedContractsTab is not null)
                         {
-                            contractsTab = ct2;
+                            contractsTab = nestedContractsTab;
                             contractsTabItem = ti;
                             break;
                         }

@@ -857,22 +857,22 @@ namespace IxreNor.ViewModels
                 // text is tried instead, so a bad Gregorian entry with a good Hijri entry still
                 // saves using the Hijri date.
                 if (!string.IsNullOrWhiteSpace(issueRaw) &&
-                    PowerOfAttorneyDateHelper.TryParseGregorian(issueRaw, out var d1))
+                    PowerOfAttorneyDateHelper.TryParseGregorian(issueRaw, out var issueGregorian))
                 {
                     // The Hijri text is filled from the parsed date only when the user left it
                     // blank; a typed Hijri text is stored unchanged. If formatting fails,
                     // FormatHijri returns an empty string, which is later stored as null.
-                    issueDate = d1.Date;
+                    issueDate = issueGregorian.Date;
                     // إن لم يُدخل الهجري نكمّله من الميلادي
                     if (string.IsNullOrWhiteSpace(issueHijriRaw))
-                        issueHijriRaw = FormatHijri(d1.Date);
+                        issueHijriRaw = FormatHijri(issueGregorian.Date);
                 }
                 else if (!string.IsNullOrWhiteSpace(issueHijriRaw) &&
-                         TryParseHijriToGregorian(issueHijriRaw, out var d2))
+                         TryParseHijriToGregorian(issueHijriRaw, out var issueFromHijri))
                 {
                     // On the Hijri path, the typed Hijri text itself is stored alongside the
                     // converted Gregorian date.
-                    issueDate = d2.Date;
+                    issueDate = issueFromHijri.Date;
                 }
 
                 // Reached with no value when neither text parses, even if both were filled.
@@ -888,16 +888,16 @@ namespace IxreNor.ViewModels
 
                 // Expiry dates follow the same precedence and fill-in rules as the issue date.
                 if (!string.IsNullOrWhiteSpace(expiryRaw) &&
-                    PowerOfAttorneyDateHelper.TryParseGregorian(expiryRaw, out var d3))
+                    PowerOfAttorneyDateHelper.TryParseGregorian(expiryRaw, out var expiryGregorian))
                 {
-                    expiryDate = d3.Date;
+                    expiryDate = expiryGregorian.Date;
                     if (string.IsNullOrWhiteSpace(expiryHijriRaw))
-                        expiryHijriRaw = FormatHijri(d3.Date);
+                        expiryHijriRaw = FormatHijri(expiryGregorian.Date);
                 }
                 else if (!string.IsNullOrWhiteSpace(expiryHijriRaw) &&
-                         TryParseHijriToGregorian(expiryHijriRaw, out var d4))
+                         TryParseHijriToGregorian(expiryHijriRaw, out var expiryFromHijri))
                 {
-                    expiryDate = d4.Date;
+                    expiryDate = expiryFromHijri.Date;
                 }
 
                 if (!expiryDate.HasValue)

@@ -692,9 +692,9 @@ namespace IxreNor.ViewModels
                         {
                             utc = dto.UtcDateTime;
                         }
-                        else if (raw is string s && DateTimeOffset.TryParse(s, out var dto2))
+                        else if (raw is string s && DateTimeOffset.TryParse(s, out var parsedOffset))
                         {
-                            utc = dto2.UtcDateTime;
+                            utc = parsedOffset.UtcDateTime;
                         }
                     }
 
@@ -738,7 +738,7 @@ namespace IxreNor.ViewModels
                 var pi = obj.GetType().GetProperty(prop, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 var v = pi?.GetValue(obj);
                 if (v is bool b) return b;
-                if (v is string s && bool.TryParse(s, out var b2)) return b2;
+                if (v is string s && bool.TryParse(s, out var parsedBool)) return parsedBool;
                 return false;
             }
             catch { return false; }
@@ -1083,11 +1083,11 @@ namespace IxreNor.ViewModels
                 var usr = ctx.GetType().GetProperty("User")?.GetValue(ctx);
                 if (usr != null)
                 {
-                    var un2 = usr.GetType().GetProperty("Username")?.GetValue(usr) as string
+                    var innerUsername = usr.GetType().GetProperty("Username")?.GetValue(usr) as string
                               ?? usr.GetType().GetProperty("UserName")?.GetValue(usr) as string
                               ?? usr.GetType().GetProperty("LoginName")?.GetValue(usr) as string
                               ?? usr.GetType().GetProperty("Name")?.GetValue(usr) as string;
-                    if (new[] { "sysadmin", "sysroot", "systemadmin" }.Contains(un2?.Trim().ToLowerInvariant())) return true;
+                    if (new[] { "sysadmin", "sysroot", "systemadmin" }.Contains(innerUsername?.Trim().ToLowerInvariant())) return true;
                 }
             }
             catch { }
@@ -1266,8 +1266,8 @@ namespace IxreNor.ViewModels
 
                 if (setter != null)
                 {
-                    var p0 = setter.GetParameters().FirstOrDefault();
-                    if (p0?.ParameterType is Type pt && pt != null)
+                    var firstParameter = setter.GetParameters().FirstOrDefault();
+                    if (firstParameter?.ParameterType is Type pt && pt != null)
                     {
                         object? arg = null;
 
