@@ -320,7 +320,7 @@ namespace IxreNor.Views
             {
                 // From Tag if a dialog-host or caller passed an int/string.
                 if (Tag is int tid) return tid;
-                if (Tag is string tstr && int.TryParse(tstr, out var tstr2)) return tstr2;
+                if (Tag is string tstr && int.TryParse(tstr, out var parsedTagId)) return parsedTagId;
             }
             catch { }
 

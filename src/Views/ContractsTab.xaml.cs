@@ -76,10 +76,10 @@ namespace IxreNor.Views
                 {
                     // MainTabs is looked up by name on the main window. If it is not found the
                     // scan is skipped and tab stays null.
-                    var innerTabs = main.FindName("MainTabs") as System.Windows.Controls.TabControl;
-                    if (innerTabs != null)
+                    var mainTabs = main.FindName("MainTabs") as System.Windows.Controls.TabControl;
+                    if (mainTabs != null)
                     {
-                        foreach (var obj in innerTabs.Items)
+                        foreach (var obj in mainTabs.Items)
                         {
                             if (obj is not TabItem ti)
                                 continue;
@@ -126,8 +126,8 @@ namespace IxreNor.Views
                         {
                             // Selecting the item and running a layout pass builds its content
                             // synchronously, so the lookups that follow can find the ContractsTab.
-                            innerTabs.SelectedItem = tabItem;
-                            innerTabs.UpdateLayout();
+                            mainTabs.SelectedItem = tabItem;
+                            mainTabs.UpdateLayout();
                             if (tabItem.Content is ContractsTab ct)
                             {
                                 tab = ct;
@@ -296,17 +296,17 @@ public void OpenContractById(int contractId)
                 // TabItem ancestor that belongs to another tab control is left unselected.
                 if (mw != null)
                 {
-                    var innerTabs = mw.FindName("MainTabs") as System.Windows.Controls.TabControl;
-                    if (innerTabs != null)
+                    var mainTabs = mw.FindName("MainTabs") as System.Windows.Controls.TabControl;
+                    if (mainTabs != null)
                     {
                         var tabItem = FindAncestor<System.Windows.Controls.TabItem>(this);
                         if (tabItem != null)
                         {
-                            foreach (var o in innerTabs.Items)
+                            foreach (var o in mainTabs.Items)
                             {
                                 if (ReferenceEquals(o, tabItem))
                                 {
-                                    innerTabs.SelectedItem = tabItem;
+                                    mainTabs.SelectedItem = tabItem;
                                     break;
                                 }
                             }
@@ -360,17 +360,17 @@ public bool OpenRenewalById(int contractId)
         var mw = System.Windows.Window.GetWindow(this) as MainWindow;
         if (mw != null)
         {
-            var innerTabs = mw.FindName("MainTabs") as System.Windows.Controls.TabControl;
-            if (innerTabs != null)
+            var mainTabs = mw.FindName("MainTabs") as System.Windows.Controls.TabControl;
+            if (mainTabs != null)
             {
                 var tabItem = FindAncestor<System.Windows.Controls.TabItem>(this);
                 if (tabItem != null)
                 {
-                    foreach (var o in innerTabs.Items)
+                    foreach (var o in mainTabs.Items)
                     {
                         if (ReferenceEquals(o, tabItem))
                         {
-                            innerTabs.SelectedItem = tabItem;
+                            mainTabs.SelectedItem = tabItem;
                             break;
                         }
                     }
@@ -444,16 +444,16 @@ private void ViewBtn_Click(object sender, RoutedEventArgs e)
                 var mw = System.Windows.Window.GetWindow(this) as MainWindow;
                 if (mw == null) return;
 
-                var innerTabs = mw.FindName("MainTabs") as System.Windows.Controls.TabControl;
-                if (innerTabs == null) return;
+                var mainTabs = mw.FindName("MainTabs") as System.Windows.Controls.TabControl;
+                if (mainTabs == null) return;
 
                 // The finance tab is found by name on the main window. Selecting it and running a
                 // layout pass builds its content before FinanceTab is searched for.
                 var finTabItem = mw.FindName("FinanceTabItem") as System.Windows.Controls.TabItem;
                 if (finTabItem == null) return;
 
-                innerTabs.SelectedItem = finTabItem;
-                innerTabs.UpdateLayout();
+                mainTabs.SelectedItem = finTabItem;
+                mainTabs.UpdateLayout();
 
                 if (finTabItem.Content is not Views.FinanceTab finTab)
                     finTab = FindChild<Views.FinanceTab>(finTabItem);

@@ -575,11 +575,11 @@ public Task RefreshAsync()
             {
                 // This value is true for the two read-only roles, and for them the button is
                 // collapsed. For every other user the Edit button stays visible.
-                bool canSeeEdit =
+                bool isReadOnlyRole =
                     auth.HasRole("Finance.Accountant") ||
                     auth.HasRole("Lawyer.Associate");
 
-                EditBtn.Visibility = canSeeEdit
+                EditBtn.Visibility = isReadOnlyRole
                     ? Visibility.Collapsed
                     : Visibility.Visible;
             }
@@ -1598,7 +1598,7 @@ public Task RefreshAsync()
                                     continue;
 
                                 // Apply IsActive only if property exists and is bool
-                                bool added = true;
+                                bool isActive = true;
                                 // An attachment is dropped only when a bool IsActive property
                                 // exists and is false. Without that property, every attachment
                                 // with content is kept.
@@ -1606,9 +1606,9 @@ public Task RefreshAsync()
                                 if (pActive != null && pActive.PropertyType == typeof(bool))
                                 {
                                     var v = pActive.GetValue(a);
-                                    if (v is bool b) added = b;
+                                    if (v is bool b) isActive = b;
                                 }
-                                if (!added) continue;
+                                if (!isActive) continue;
 
                                 var category = t.GetProperty("Category")?.GetValue(a) as string;
                                 var fileName = t.GetProperty("FileName")?.GetValue(a) as string;

@@ -1106,7 +1106,7 @@ namespace IxreNor.Views
                 Margin = new Thickness(0, 0, 0, 14)
             });
 
-            var quickPanel2 = new System.Windows.Controls.Primitives.UniformGrid
+            var quickPanel = new System.Windows.Controls.Primitives.UniformGrid
             {
                 Columns = 2,
                 Margin = new Thickness(0, 0, 0, 12)
@@ -1151,9 +1151,9 @@ namespace IxreNor.Views
                 win.Close();
             };
 
-            quickPanel2.Children.Add(daysButton);
-            quickPanel2.Children.Add(monthsButton);
-            panel.Children.Add(quickPanel2);
+            quickPanel.Children.Add(daysButton);
+            quickPanel.Children.Add(monthsButton);
+            panel.Children.Add(quickPanel);
 
             panel.Children.Add(new TextBlock
             {

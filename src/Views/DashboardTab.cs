@@ -184,10 +184,10 @@ namespace IxreNor.Views
 				}
 				try
 				{
-					System.Reflection.MethodInfo method2 = type.GetMethod("OpenCaseExternally", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
-					if (method2 != null)
+					System.Reflection.MethodInfo method = type.GetMethod("OpenCaseExternally", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
+					if (method != null)
 					{
-						method2.Invoke(legalView, new object[1] { caseId });
+						method.Invoke(legalView, new object[1] { caseId });
 						return true;
 					}
 				}
@@ -196,10 +196,10 @@ namespace IxreNor.Views
 				}
 				try
 				{
-					System.Reflection.MethodInfo method3 = type.GetMethod("OpenSelectedCaseExternally", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
-					if (method3 != null)
+					System.Reflection.MethodInfo method = type.GetMethod("OpenSelectedCaseExternally", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
+					if (method != null)
 					{
-						method3.Invoke(legalView, new object[1] { caseId });
+						method.Invoke(legalView, new object[1] { caseId });
 						return true;
 					}
 				}
@@ -208,10 +208,10 @@ namespace IxreNor.Views
 				}
 				try
 				{
-					System.Reflection.MethodInfo method4 = type.GetMethod("OpenCaseById", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
-					if (method4 != null)
+					System.Reflection.MethodInfo method = type.GetMethod("OpenCaseById", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
+					if (method != null)
 					{
-						method4.Invoke(legalView, new object[1] { caseId });
+						method.Invoke(legalView, new object[1] { caseId });
 						return true;
 					}
 				}
@@ -343,39 +343,39 @@ namespace IxreNor.Views
 				// when none was set.
 				if (legalView == null)
 				{
-					foreach (object item2 in tabs.Items)
+					foreach (object item in tabs.Items)
 					{
-						TabItem tabItem2 = item2 as TabItem;
-						if (tabItem2 == null)
+						TabItem tabItem = item as TabItem;
+						if (tabItem == null)
 						{
 							continue;
 						}
-						LegalTransactionsTab contentView2 = tabItem2.Content as LegalTransactionsTab;
-						if (contentView2 == null)
+						LegalTransactionsTab contentView = tabItem.Content as LegalTransactionsTab;
+						if (contentView == null)
 						{
-							DependencyObject content2 = tabItem2.Content as DependencyObject;
-							if (content2 != null)
+							DependencyObject content = tabItem.Content as DependencyObject;
+							if (content != null)
 							{
-								LegalTransactionsTab childView2 = FindChild<LegalTransactionsTab>(content2);
-								if (childView2 != null)
+								LegalTransactionsTab childView = FindChild<LegalTransactionsTab>(content);
+								if (childView != null)
 								{
-									legalView = childView2;
+									legalView = childView;
 									if (targetTab != null)
 									{
 										break;
 									}
-									targetTab = tabItem2;
+									targetTab = tabItem;
 									break;
 								}
 							}
 							continue;
 						}
-						legalView = contentView2;
+						legalView = contentView;
 						if (targetTab != null)
 						{
 							break;
 						}
-						targetTab = tabItem2;
+						targetTab = tabItem;
 						break;
 					}
 				}
@@ -523,13 +523,11 @@ namespace IxreNor.Views
 					object value = property.GetValue(rowObj);
 					if (value is int)
 					{
-						int intValue = (int)value;
-						return intValue;
+						return (int)value;
 					}
 					if (value is long)
 					{
-						long longValue = (long)value;
-						return (int)longValue;
+						return (int)(long)value;
 					}
 					string textValue = value as string;
 					if (textValue != null && int.TryParse(textValue, out var parsed))
@@ -601,8 +599,7 @@ namespace IxreNor.Views
 					object value = property.GetValue(rowObj);
 					if (value is bool)
 					{
-						bool boolValue = (bool)value;
-						return boolValue;
+						return (bool)value;
 					}
 					string textValue = value as string;
 					if (textValue != null && bool.TryParse(textValue, out var parsed))
@@ -640,15 +637,13 @@ namespace IxreNor.Views
 					}
 					if (value is DateTime)
 					{
-						DateTime dateTime = (DateTime)value;
-						return dateTime;
+						return (DateTime)value;
 					}
 					// The offset is dropped and the clock time is kept exactly as it was stored,
 					// with no conversion to local time.
 					if (value is DateTimeOffset)
 					{
-						DateTimeOffset dateTimeOffset = (DateTimeOffset)value;
-						return dateTimeOffset.DateTime;
+						return ((DateTimeOffset)value).DateTime;
 					}
 					string textValue = value as string;
 					if (textValue != null && TryParseDateTimeText(textValue, out var parsed))

@@ -1759,20 +1759,16 @@ public partial class LegalCasesWizard : UserControl
     {
         try
         {
-            var b1 = TryGetBoolPropFromObj(p, "IsExpired");
-            if (b1 == true)
+            if (TryGetBoolPropFromObj(p, "IsExpired") == true)
                 return true;
 
-            var b2 = TryGetBoolPropFromObj(p, "IsActive");
-            if (b2 == false)
+            if (TryGetBoolPropFromObj(p, "IsActive") == false)
                 return true;
 
-            var b3 = TryGetBoolPropFromObj(p, "IsValid");
-            if (b3 == false)
+            if (TryGetBoolPropFromObj(p, "IsValid") == false)
                 return true;
 
-            var b4 = TryGetBoolPropFromObj(p, "IsEnded");
-            if (b4 == true)
+            if (TryGetBoolPropFromObj(p, "IsEnded") == true)
                 return true;
 
             var names = new[]
@@ -3531,8 +3527,8 @@ public partial class LegalCasesWizard : UserControl
 
         win.Content = root;
 
-        var ok2 = win.ShowDialog();
-        if (ok2 == true && dp.SelectedDate != null)
+        var result = win.ShowDialog();
+        if (result == true && dp.SelectedDate != null)
         {
             return DateOnly.FromDateTime(dp.SelectedDate.Value);
         }
@@ -3763,8 +3759,8 @@ public partial class LegalCasesWizard : UserControl
 
         win.Content = root;
 
-        var ok2 = win.ShowDialog();
-        if (ok2 == true)
+        var result = win.ShowDialog();
+        if (result == true)
         {
             int selectedYear = GetSelectedInt(yearBox, initialYear);
             int selectedMonth = GetSelectedInt(monthBox, initialMonth);

@@ -2010,9 +2010,7 @@ namespace IxreNor.Views
                 if (wizardVm == null)
                     return false;
 
-                var persistentVm = wizardVm as LegalCasesWizardViewModel;
-                if (persistentVm != null)
-                    _casesWizardVm = persistentVm;
+                _casesWizardVm = wizardVm;
 
                 // Edit mode and the case id are written under every name the wizard might use.
                 // This lets ApplyHostEditRequestNow and the readiness checks recognize the target
@@ -3127,9 +3125,7 @@ namespace IxreNor.Views
 
             try
             {
-                var model = await LegalCaseReportExportHelper.LoadAsync(db, caseId.Value);
-
-                return model;
+                return await LegalCaseReportExportHelper.LoadAsync(db, caseId.Value);
             }
             finally
             {
@@ -3189,7 +3185,7 @@ namespace IxreNor.Views
         /// </summary>
         private static async Task<EmailAttachmentOption> BuildCaseReportEmailAttachmentAsync(string filePath, LegalCaseReportKind kind)
         {
-            var attachment = new EmailAttachmentOption
+            return new EmailAttachmentOption
             {
                 DisplayName = kind == LegalCaseReportKind.Sessions
                     ? "تقرير الجلسات PDF"
@@ -3201,8 +3197,6 @@ namespace IxreNor.Views
                 IsSelected = true,
                 IsRequired = true
             };
-
-            return attachment;
         }
 
         /// <summary>
@@ -3471,10 +3465,9 @@ namespace IxreNor.Views
         {
             try
             {
-                var id = TryGetIntFromObject(obj, "Id")
+                return TryGetIntFromObject(obj, "Id")
                       ?? TryGetIntFromObject(obj, "LegalCaseId")
                       ?? TryGetIntFromObject(obj, "CaseId");
-                return id;
             }
             catch
             {
@@ -3790,7 +3783,7 @@ namespace IxreNor.Views
         /// </summary>
         private static T FindDescendant<T>(DependencyObject root) where T : DependencyObject
         {
-            if (root is T ok) return ok;
+            if (root is T match) return match;
 
             try
             {

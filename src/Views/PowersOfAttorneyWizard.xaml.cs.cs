@@ -318,10 +318,9 @@ namespace IxreNor.Views
                 // Invariant culture keeps Latin digits and the Gregorian calendar in the stored
                 // text whatever the thread culture is.
                 _vm.IssueDateText = dt.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-                var hijri = ToHijriString(dt);
                 // If Hijri formatting fails, ToHijriString returns an empty string, so the Hijri
                 // field is cleared instead of keeping an old value.
-                _vm.IssueDateHijriText = hijri;
+                _vm.IssueDateHijriText = ToHijriString(dt);
             }
             catch
             {
@@ -346,8 +345,7 @@ namespace IxreNor.Views
                 if (picked == null) return;
                 var dt = picked.Value.ToDateTime(TimeOnly.MinValue);
                 _vm.ExpiryDateText = dt.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-                var hijri = ToHijriString(dt);
-                _vm.ExpiryDateHijriText = hijri;
+                _vm.ExpiryDateHijriText = ToHijriString(dt);
             }
             catch
             {
@@ -611,8 +609,7 @@ namespace IxreNor.Views
             {
                 if (dp.SelectedDate != null)
                 {
-                    var h = ToHijriString(dp.SelectedDate.Value);
-                    hijriText.Text = "التاريخ الهجري الموافق: " + h;
+                    hijriText.Text = "التاريخ الهجري الموافق: " + ToHijriString(dp.SelectedDate.Value);
                 }
                 else
                     hijriText.Text = string.Empty;

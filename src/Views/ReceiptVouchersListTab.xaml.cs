@@ -121,14 +121,14 @@ namespace IxreNor.Views
                 }
 
                 // إنشاء تاب جديد
-                var idHost = new ReceiptVoucherDetailsTab();
+                var detailsTab = new ReceiptVoucherDetailsTab();
                 // Details are loaded before the tab exists, so an exception here leaves the
                 // TabControl unchanged.
-                idHost.LoadDetails(row.Id);
+                detailsTab.LoadDetails(row.Id);
 
                 var tab = new TabItem
                 {
-                    Content = idHost,
+                    Content = detailsTab,
                     Tag = row.Id
                 };
 
@@ -184,12 +184,12 @@ namespace IxreNor.Views
                     return;
                 }
 
-                var idHost = new ReceiptVoucherDetailsTab();
-                idHost.LoadDetails(row.Id);
+                var detailsTab = new ReceiptVoucherDetailsTab();
+                detailsTab.LoadDetails(row.Id);
 
                 var tab = new TabItem
                 {
-                    Content = idHost,
+                    Content = detailsTab,
                     Tag = row.Id
                 };
 
@@ -358,13 +358,13 @@ namespace IxreNor.Views
             // Returns the first non-blank of FullName and Username, falling back to the Windows
             // account name when there is no current user or both are blank; for example, a blank
             // FullName with Username set yields the Username.
-            var cu = AuthService.GetCurrentUser();
-            if (cu == null)
+            var currentUser = AuthService.GetCurrentUser();
+            if (currentUser == null)
                 return Environment.UserName;
-            if (!string.IsNullOrWhiteSpace(cu.FullName))
-                return cu.FullName;
-            if (!string.IsNullOrWhiteSpace(cu.Username))
-                return cu.Username;
+            if (!string.IsNullOrWhiteSpace(currentUser.FullName))
+                return currentUser.FullName;
+            if (!string.IsNullOrWhiteSpace(currentUser.Username))
+                return currentUser.Username;
             return Environment.UserName;
         }
 
@@ -376,7 +376,7 @@ namespace IxreNor.Views
             var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             // AddExtension appends DefaultExt when the typed name has none, and OverwritePrompt
             // asks before an existing file is replaced.
-            var d = new SaveFileDialog
+            return new SaveFileDialog
             {
                 Title = isExcel ? "حفظ ملف Excel" : "حفظ ملف PDF",
                 Filter = isExcel ? "Excel Workbook (*.xlsx)|*.xlsx" : "PDF Document (*.pdf)|*.pdf",
@@ -385,7 +385,6 @@ namespace IxreNor.Views
                 OverwritePrompt = true,
                 FileName = isExcel ? $"ReceiptVouchers_{stamp}.xlsx" : $"ReceiptVouchers_{stamp}.pdf",
             };
-            return d;
         }
 
         private static string GetDialogTitle(ExportKind exportKind)

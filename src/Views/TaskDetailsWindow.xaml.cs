@@ -262,21 +262,21 @@ public partial class TaskDetailsWindow : Window
     private static void ApplyStep(Border circle, TextBlock label, int step, int currentStep)
     {
         SolidColorBrush active = BrushFrom("#D4A900");
-        SolidColorBrush currentFill = BrushFrom("#071026");
+        SolidColorBrush dark = BrushFrom("#071026");
         SolidColorBrush muted = BrushFrom("#9AA3B4");
         SolidColorBrush mutedBorder = BrushFrom("#566074");
-        SolidColorBrush dark = Brushes.White;
+        SolidColorBrush white = Brushes.White;
 
         bool isComplete = step <= currentStep;
         bool isCurrent = step == currentStep;
 
         circle.BorderBrush = isComplete ? active : mutedBorder;
-        circle.Background = isCurrent ? active : currentFill;
+        circle.Background = isCurrent ? active : dark;
         label.Foreground = isComplete ? active : muted;
 
         if (circle.Child is TextBlock number)
         {
-            number.Foreground = isCurrent ? dark : isComplete ? active : muted;
+            number.Foreground = isCurrent ? white : isComplete ? active : muted;
         }
     }
 

@@ -154,7 +154,7 @@ public partial class TaskEditorWindow : Window
             }
             else
             {
-                int taskId = await _service.CreateAsync(new CreateInternalTaskRequest
+                SavedTaskId = await _service.CreateAsync(new CreateInternalTaskRequest
                 {
                     Title = TitleBox.Text,
                     Description = DescriptionBox.Text,
@@ -162,7 +162,6 @@ public partial class TaskEditorWindow : Window
                     DueAt = DueDatePicker.SelectedDate,
                     RecipientUserIds = recipientIds
                 }, _authContext);
-                SavedTaskId = taskId;
                 WasCreated = true;
             }
 
