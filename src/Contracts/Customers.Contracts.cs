@@ -103,7 +103,7 @@ namespace IxreNor.Contracts
         /// </summary>
         public DateTime CreatedAt { get; set; } = DateTime.Now;
 
-        // NEW: indicates whether the binary content exists on DB
+        // Indicates whether the binary content exists on DB
         public bool HasContent { get; set; } = true;
     }
 

@@ -131,7 +131,7 @@ namespace IxreNor.Controls
 
                 if (FindName("LogoImage") is Image img)
                 {
-                    var leftMargin = new System.Windows.Thickness(0, 4, 0, 0);
+                    var innerTopMargin = new System.Windows.Thickness(0, 4, 0, 0);
                     // The main header uses a 260 by 96 logo with an 8-unit top margin, and inner
                     // pages use 140 by 52 with a 4-unit top margin. EnsureTaglineFitsSafe
                     // subtracts the logo's rendered height from the space left for the tagline.
@@ -145,7 +145,7 @@ namespace IxreNor.Controls
                     {
                         img.Width = 140;
                         img.Height = 52;
-                        img.Margin = leftMargin;
+                        img.Margin = innerTopMargin;
                     }
                 }
 
@@ -188,12 +188,12 @@ namespace IxreNor.Controls
                 var tb = FindTaglineBlock();
                 if (tb is null) return;
 
-                const double startFontSpacing = 16.0;
-                const double minFontSpacing = 12.0;
+                const double startFontSize = 16.0;
+                const double minFontSize = 12.0;
                 const double step = 0.5;
                 // Resetting to the start size on every call lets the text grow back after the
                 // header gets taller, since the loop below only shrinks it.
-                tb.FontSize = startFontSpacing;
+                tb.FontSize = startFontSize;
                 tb.UpdateLayout();
 
                 // Before layout has run, the heights are zero and cannot be measured, so the check
@@ -219,9 +219,9 @@ namespace IxreNor.Controls
                 // Each pass takes 0.5 point off and forces a layout so that ActualHeight reflects
                 // the new size. Going from 16 to 12 takes at most eight passes, and the loop stops
                 // at 12 even if the text still overflows.
-                while (tb.ActualHeight > available && tb.FontSize > minFontSpacing)
+                while (tb.ActualHeight > available && tb.FontSize > minFontSize)
                 {
-                    tb.FontSize = Math.Max(minFontSpacing, tb.FontSize - step);
+                    tb.FontSize = Math.Max(minFontSize, tb.FontSize - step);
                     tb.UpdateLayout();
                 }
             }
@@ -242,8 +242,8 @@ namespace IxreNor.Controls
                     try
                     {
                         var text = tb.Text?.Trim();
-                        var obj = (Tagline ?? string.Empty).Trim();
-                        return !string.IsNullOrEmpty(text) && string.Equals(text, obj, StringComparison.Ordinal);
+                        var tagline = (Tagline ?? string.Empty).Trim();
+                        return !string.IsNullOrEmpty(text) && string.Equals(text, tagline, StringComparison.Ordinal);
                     }
                     catch { return false; }
                 });

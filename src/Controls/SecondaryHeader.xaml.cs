@@ -44,7 +44,7 @@ namespace IxreNor.Controls
         /// Stays null until Loaded resolves it. GetNowKsa treats null as a fixed UTC+03 offset.
         /// </summary>
         private TimeZoneInfo? _riyadhTz;
-        // ✅ NEW: مؤقت يتحقق من حالة الترخيص كل 30 دقيقة لإخفاء النسخة التجريبية بعد التفعيل
+        // ✅ مؤقت يتحقق من حالة الترخيص كل 30 دقيقة لإخفاء النسخة التجريبية بعد التفعيل
         private readonly DispatcherTimer _demoLicenseTimer = new DispatcherTimer(DispatcherPriority.Background);
         /// <summary>
         /// Polls the database every 15 seconds, so name or logo edits made elsewhere in the app
@@ -229,7 +229,7 @@ namespace IxreNor.Controls
             _clockTimer.Start();
             UpdateClockNow();
 
-            // ✅ NEW: إخفاء نسخة الاستخدام التجريبي بعد التفعيل
+            // ✅ إخفاء نسخة الاستخدام التجريبي بعد التفعيل
             UpdateDemoLicenseBadge();
             _demoLicenseTimer.Interval = TimeSpan.FromMinutes(30);
             // Removing the handler before adding it keeps a single subscription if Loaded fires
@@ -412,8 +412,7 @@ namespace IxreNor.Controls
                     return;
                 }
 
-                var quote = _quotes[_quoteIndex];
-                TxtQuote.Text = quote;
+                TxtQuote.Text = _quotes[_quoteIndex];
                 TxtQuote.Visibility = Visibility.Visible;
             }
             catch
@@ -441,8 +440,8 @@ namespace IxreNor.Controls
             ar.DateTimeFormat.Calendar = new System.Globalization.GregorianCalendar(System.Globalization.GregorianCalendarTypes.Localized);
 
             // ✅ استخدام التقويم الهجري صراحة
-            var ta = new System.Globalization.CultureInfo("ar-SA");
-            ta.DateTimeFormat.Calendar = new System.Globalization.UmAlQuraCalendar();
+            var arHijri = new System.Globalization.CultureInfo("ar-SA");
+            arHijri.DateTimeFormat.Calendar = new System.Globalization.UmAlQuraCalendar();
 
             try
             {
@@ -455,13 +454,13 @@ namespace IxreNor.Controls
                 TxtGregorianDate.Text = $"{dayNameG} {nowKsa.Day} {monthNameG} {nowKsa.Year}م";
 
                 // هجري: يوم تسلسل هجري + شهر هجـري عربي + سنة هجرية
-                var umAlQura = (System.Globalization.UmAlQuraCalendar)ta.DateTimeFormat.Calendar;
+                var umAlQura = (System.Globalization.UmAlQuraCalendar)arHijri.DateTimeFormat.Calendar;
                 int hYear = umAlQura.GetYear(nowKsa);
                 int hMonth = umAlQura.GetMonth(nowKsa);
                 int hDay = umAlQura.GetDayOfMonth(nowKsa);
 
-                var dayNameH = ta.DateTimeFormat.GetDayName(nowKsa.DayOfWeek);
-                var monthNameH = ta.DateTimeFormat.GetMonthName(hMonth);
+                var dayNameH = arHijri.DateTimeFormat.GetDayName(nowKsa.DayOfWeek);
+                var monthNameH = arHijri.DateTimeFormat.GetMonthName(hMonth);
                 TxtHijriDate.Text = $"{dayNameH} {hDay} {monthNameH} {hYear}هـ";
             }
             catch

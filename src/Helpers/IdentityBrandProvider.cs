@@ -126,11 +126,11 @@ namespace IxreNor.Helpers
         {
             try
             {
-                var setX = typeof(DbContext).GetMethod("Set", new[] { typeof(Type) });
-                if (setX != null)
+                var setByType = typeof(DbContext).GetMethod("Set", new[] { typeof(Type) });
+                if (setByType != null)
                 {
-                    var q1 = setX.Invoke(db, new object[] { entityType }) as IQueryable;
-                    if (q1 != null) return q1.Cast<object>();
+                    var nonGenericSet = setByType.Invoke(db, new object[] { entityType }) as IQueryable;
+                    if (nonGenericSet != null) return nonGenericSet.Cast<object>();
                 }
 
                 var setGeneric = typeof(DbContext)
@@ -140,7 +140,7 @@ namespace IxreNor.Helpers
                 if (setGeneric != null)
                 {
                     var gm = setGeneric.MakeGenericMethod(entityType);
-                    if (gm.Invoke(db, null) is IQueryable q2) return q2.Cast<object>();
+                    if (gm.Invoke(db, null) is IQueryable genericSet) return genericSet.Cast<object>();
                 }
             }
             catch { }
@@ -159,13 +159,13 @@ namespace IxreNor.Helpers
         {
             try
             {
-                var pType = Expression.Parameter(t, "x");
+                var param = Expression.Parameter(t, "x");
                 Expression? body = null;
 
                 var isLogo = t.GetProperty("IsLogo", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (isLogo != null && isLogo.PropertyType == typeof(bool))
                 {
-                    var prop = Expression.Property(pType, isLogo);
+                    var prop = Expression.Property(param, isLogo);
                     var eq = Expression.Equal(prop, Expression.Constant(true));
                     body = Or(body, eq);
                 }
@@ -178,7 +178,7 @@ namespace IxreNor.Helpers
                     // as an enum named Type, is skipped.
                     if (p == null || p.PropertyType != typeof(string)) continue;
 
-                    var strProp = Expression.Property(pType, p);
+                    var strProp = Expression.Property(param, p);
                     // The null test is joined with AndAlso, so Contains is never evaluated on a
                     // null value when the predicate runs in memory.
                     var notNull = Expression.NotEqual(strProp, Expression.Constant(null, typeof(string)));
@@ -198,7 +198,7 @@ namespace IxreNor.Helpers
 
                 if (body == null) return query;
 
-                var lambda = Expression.Lambda(body, pType);
+                var lambda = Expression.Lambda(body, param);
                 return ApplyWhere(query, t, lambda);
             }
             catch

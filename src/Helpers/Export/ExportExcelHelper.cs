@@ -398,13 +398,13 @@ namespace IxreNor.Helpers.Export
             ws.PageSetup.Margins.Right = 0.5;
 
             // Branding header/footer
-            var hdrExcel = ResolveHeaderLogoPath(null);
+            var resolvedHeaderLogo = ResolveHeaderLogoPath(null);
             // Only a text marker is written; the header logo here is resolved without a
             // caller-supplied path.
-            var headerLogoPathResolved = !string.IsNullOrWhiteSpace(hdrExcel) && File.Exists(hdrExcel) ? "[شعار المكتب]" : string.Empty;
+            var headerLogoMarker = !string.IsNullOrWhiteSpace(resolvedHeaderLogo) && File.Exists(resolvedHeaderLogo) ? "[شعار المكتب]" : string.Empty;
 
             ws.PageSetup.Header.Left.Clear(XLHFOccurrence.AllPages);
-            ws.PageSetup.Header.Left.AddText(headerLogoPathResolved);
+            ws.PageSetup.Header.Left.AddText(headerLogoMarker);
 
             ws.PageSetup.Header.Center.Clear(XLHFOccurrence.AllPages);
             // The title carries the run id; e.g. run 42 shows (#42).
@@ -416,9 +416,9 @@ namespace IxreNor.Helpers.Export
 
             // ResolveFooterLogoPath never returns null, so File.Exists alone decides whether the
             // marker appears.
-            var footerLogoPathResolved = File.Exists(ResolveFooterLogoPath()) ? "[شعار المكتب]" : string.Empty;
+            var footerLogoMarker = File.Exists(ResolveFooterLogoPath()) ? "[شعار المكتب]" : string.Empty;
             ws.PageSetup.Footer.Left.Clear(XLHFOccurrence.AllPages);
-            ws.PageSetup.Footer.Left.AddText(footerLogoPathResolved);
+            ws.PageSetup.Footer.Left.AddText(footerLogoMarker);
 
             ws.PageSetup.Footer.Center.Clear(XLHFOccurrence.AllPages);
             ws.PageSetup.Footer.Center.AddText(nowKsaText);
@@ -441,8 +441,7 @@ namespace IxreNor.Helpers.Export
             // The default calendar for ar-SA is Hijri (UmAlQura); swapping in the localized
             // Gregorian calendar makes yyyy/MM/dd print Gregorian years and months. A new writable
             // instance is built on each call.
-            var culture = new CultureInfo("ar-SA") { DateTimeFormat = { Calendar = new GregorianCalendar(GregorianCalendarTypes.Localized) } };
-            return culture;
+            return new CultureInfo("ar-SA") { DateTimeFormat = { Calendar = new GregorianCalendar(GregorianCalendarTypes.Localized) } };
         }
 
         private static DateTime ToKsa(DateTime utc)

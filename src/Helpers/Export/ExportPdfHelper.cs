@@ -1011,9 +1011,9 @@ namespace IxreNor.Helpers.Export
                 {
                     // The allowances column is housing + transportation + other; for example, 1000
                     // + 500 + 250 prints 1750.
-                    var altTotal = l.HousingAllowance + l.TransportationAllowance + l.OtherAllowances;
+                    var allowancesTotal = l.HousingAllowance + l.TransportationAllowance + l.OtherAllowances;
                     // A line without a loaded employee keeps its amounts but shows an empty name.
-                    rows.Add((l.Employee?.FullName ?? string.Empty, l.BaseSalary, altTotal, l.TotalDeductions, l.NetPay, l.Notes ?? string.Empty));
+                    rows.Add((l.Employee?.FullName ?? string.Empty, l.BaseSalary, allowancesTotal, l.TotalDeductions, l.NetPay, l.Notes ?? string.Empty));
                 }
             }
             catch
@@ -2017,14 +2017,14 @@ namespace IxreNor.Helpers.Export
             try
             {
                 using var db = AppDbContextFactory.CreateDbContext();
-                var id = await db.Set<Entities.IdentitySettings>()
+                var settings = await db.Set<Entities.IdentitySettings>()
                     .AsNoTracking()
                     .OrderByDescending(x => x.IsActive)
                     .ThenByDescending(x => x.UpdatedAt ?? x.CreatedAt)
                     .FirstOrDefaultAsync();
 
-                if (id?.LogoBytes != null && id.LogoBytes.Length > 0)
-                    return id.LogoBytes;
+                if (settings?.LogoBytes != null && settings.LogoBytes.Length > 0)
+                    return settings.LogoBytes;
             }
             catch
             {

@@ -259,8 +259,8 @@ public static class ReceiptVoucherExportHelper
         // The returned culture is CultureInfo.InvariantCulture, so the slashes stay literal and
         // the digits stay Western. This string therefore matches the one FormatDateTimeForExport
         // gives the Excel export.
-        var ar = GetArabicGregorianCulture();
-        var nowText = nowKsa.ToString("yyyy/MM/dd HH:mm", ar);
+        var culture = GetInvariantCulture();
+        var nowText = nowKsa.ToString("yyyy/MM/dd HH:mm", culture);
 
         var branding = await GetBrandingAsync().ConfigureAwait(true);
 
@@ -309,7 +309,7 @@ public static class ReceiptVoucherExportHelper
                         // QuestPDF repeats the table's header row on each page that the table
                         // spans.
                         col.Item().Element(tableContainer =>
-                            BuildPdfTable(tableContainer, rows, ar));
+                            BuildPdfTable(tableContainer, rows, culture));
                     });
 
                 // The footer gets the same timestamp text as the meta card.
@@ -512,7 +512,7 @@ public static class ReceiptVoucherExportHelper
     /// are added, filling the columns in turn, so every record must add exactly nine cells in
     /// header order.
     /// </summary>
-    private static void BuildPdfTable(IContainer container, IReadOnlyList<ReceiptVoucherExportRow> rows, CultureInfo ar)
+    private static void BuildPdfTable(IContainer container, IReadOnlyList<ReceiptVoucherExportRow> rows, CultureInfo culture)
     {
         container
             .Border(1)
@@ -875,7 +875,7 @@ public static class ReceiptVoucherExportHelper
     /// Returns the invariant culture, which keeps the Gregorian calendar, Western digits and "/" as
     /// the date separator.
     /// </summary>
-    private static CultureInfo GetArabicGregorianCulture()
+    private static CultureInfo GetInvariantCulture()
     {
         return CultureInfo.InvariantCulture;
     }

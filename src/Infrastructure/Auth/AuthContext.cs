@@ -3,7 +3,7 @@
  * snapshot behind a static Current, and answers access questions from it. The constructor trims
  * the role and permission sets, drops blank entries and compares them without regard to case, then
  * adds permissions implied by roles. Most checks let IsSystem or IsAdmin pass first, then match
- * the canonical role keys plus the alternative spellings from HasRoleAlias_TeamManagerDb.
+ * the canonical role keys plus the alternative spellings from HasRoleAlias.
  * CanViewClient, CanEditClient and CanAddClient test roles in a fixed order, so a user with
  * several roles is judged by the first role that matches.
  */
@@ -104,7 +104,7 @@ namespace IxreNor.Infrastructure.Auth
         // Role aliases for broader compatibility
         private static readonly string[] AdminRoleAliases = new[] { "admin", "sysadmin", "administrator", "root", "system-admin", "AdminRole" };
         /// <summary>
-        /// These arrays are read only through HasRoleAlias_TeamManagerDb; because _roles ignores
+        /// These arrays are read only through HasRoleAlias; because _roles ignores
         /// case, entries that differ only in case match the same roles.
         /// </summary>
         private static readonly string[] PrimaryLawyerRoleAliases = new[]
@@ -148,9 +148,9 @@ namespace IxreNor.Infrastructure.Auth
         /// Also accepts any PrimaryLawyerRoleAliases entry; for example, a user with only the role
         /// "lawyer" gives true.
         /// </summary>
-        public bool IsPrimaryLawyer => HasRole("Lawyer.Primary") || HasRoleAlias_TeamManagerDb("Lawyer.Primary");
-        public bool IsAssociateLawyer => HasRole("Lawyer.Associate") || HasRoleAlias_TeamManagerDb("Lawyer.Associate") || HasRole("lawyer.associate");
-        public bool IsCoLawyer => HasRole("Lawyer.Co") || HasRoleAlias_TeamManagerDb("Lawyer.Co") || HasRole("CoLawyer") || HasRole("co_lawyer") || HasRole("lawyer_co") || HasRole("Lawyer.Co");
+        public bool IsPrimaryLawyer => HasRole("Lawyer.Primary") || HasRoleAlias("Lawyer.Primary");
+        public bool IsAssociateLawyer => HasRole("Lawyer.Associate") || HasRoleAlias("Lawyer.Associate") || HasRole("lawyer.associate");
+        public bool IsCoLawyer => HasRole("Lawyer.Co") || HasRoleAlias("Lawyer.Co") || HasRole("CoLawyer") || HasRole("co_lawyer") || HasRole("lawyer_co") || HasRole("Lawyer.Co");
 
         /// <summary>
         /// System and Admin pass first. For "Customers.View" in any casing, either an explicit
@@ -165,10 +165,10 @@ namespace IxreNor.Infrastructure.Auth
             if (string.Equals(key, "Customers.View", StringComparison.OrdinalIgnoreCase))
             {
                 if (_permissions.Contains(key)) return true;
-                return HasRole("Lawyer.Primary") || HasRoleAlias_TeamManagerDb("Lawyer.Primary")
-                    || HasRole("Lawyer.Associate") || HasRoleAlias_TeamManagerDb("Lawyer.Associate")
-                    || HasRole("Finance.Accountant") || HasRoleAlias_TeamManagerDb("Finance.Accountant")
-                    || HasRole("Team.Manager") || HasRoleAlias_TeamManagerDb("Team.Manager");
+                return HasRole("Lawyer.Primary") || HasRoleAlias("Lawyer.Primary")
+                    || HasRole("Lawyer.Associate") || HasRoleAlias("Lawyer.Associate")
+                    || HasRole("Finance.Accountant") || HasRoleAlias("Finance.Accountant")
+                    || HasRole("Team.Manager") || HasRoleAlias("Team.Manager");
             }
             return _permissions.Contains(key);
         }
@@ -249,11 +249,11 @@ namespace IxreNor.Infrastructure.Auth
         public bool CanViewClient(int ownerUserId, int ownerTeamId, bool isFinanceSection)
         {
             if (IsSystem || IsAdmin) return true;
-            if (HasRole("Finance.Accountant") || HasRoleAlias_TeamManagerDb("Finance.Accountant"))
+            if (HasRole("Finance.Accountant") || HasRoleAlias("Finance.Accountant"))
                 return isFinanceSection;
-            if (HasRole("Lawyer.Primary") || HasRoleAlias_TeamManagerDb("Lawyer.Primary"))
+            if (HasRole("Lawyer.Primary") || HasRoleAlias("Lawyer.Primary"))
                 return ownerUserId == UserId;
-            if (HasRole("Lawyer.Associate") || HasRoleAlias_TeamManagerDb("Lawyer.Associate"))
+            if (HasRole("Lawyer.Associate") || HasRoleAlias("Lawyer.Associate"))
                 return !isFinanceSection && InTeam(ownerTeamId);
             if (IsTeamManager(ownerTeamId))
                 return true;
@@ -268,11 +268,11 @@ namespace IxreNor.Infrastructure.Auth
         public bool CanEditClient(int ownerUserId, int ownerTeamId)
         {
             if (IsSystem || IsAdmin) return true;
-            if (HasRole("Finance.Accountant") || HasRoleAlias_TeamManagerDb("Finance.Accountant"))
+            if (HasRole("Finance.Accountant") || HasRoleAlias("Finance.Accountant"))
                 return false;
-            if (HasRole("Lawyer.Primary") || HasRoleAlias_TeamManagerDb("Lawyer.Primary"))
+            if (HasRole("Lawyer.Primary") || HasRoleAlias("Lawyer.Primary"))
                 return ownerUserId == UserId;
-            if (HasRole("Lawyer.Associate") || HasRoleAlias_TeamManagerDb("Lawyer.Associate"))
+            if (HasRole("Lawyer.Associate") || HasRoleAlias("Lawyer.Associate"))
                 return false;
             if (IsTeamManager(ownerTeamId))
                 return true;
@@ -286,11 +286,11 @@ namespace IxreNor.Infrastructure.Auth
         public bool CanAddClient(int ownerTeamId)
         {
             if (IsSystem || IsAdmin) return true;
-            if (HasRole("Finance.Accountant") || HasRoleAlias_TeamManagerDb("Finance.Accountant"))
+            if (HasRole("Finance.Accountant") || HasRoleAlias("Finance.Accountant"))
                 return false;
-            if (HasRole("Lawyer.Primary") || HasRoleAlias_TeamManagerDb("Lawyer.Primary"))
+            if (HasRole("Lawyer.Primary") || HasRoleAlias("Lawyer.Primary"))
                 return true;
-            if (HasRole("Lawyer.Associate") || HasRoleAlias_TeamManagerDb("Lawyer.Associate"))
+            if (HasRole("Lawyer.Associate") || HasRoleAlias("Lawyer.Associate"))
                 return false;
             if (IsTeamManager(ownerTeamId))
                 return true;
@@ -308,12 +308,12 @@ namespace IxreNor.Infrastructure.Auth
         /// </summary>
         private bool IsTeamManager(int ownerTeamId)
         {
-            if (HasRole("Team.Manager") || HasRoleAlias_TeamManagerDb("Team.Manager")) return true;
+            if (HasRole("Team.Manager") || HasRoleAlias("Team.Manager")) return true;
             return IsLeadOf(ownerTeamId);
         }
 
         // Alias checks
-        private bool HasRoleAlias_TeamManagerDb(string role)
+        private bool HasRoleAlias(string role)
         {
             // Maps a canonical key, in any casing, to its alternative spellings: Team.Manager and
             // Finance.Accountant use inline names, the lawyer and admin keys use the static
@@ -396,10 +396,10 @@ namespace IxreNor.Infrastructure.Auth
 
             // --- Auto-grant hidden permissions based on roles (so المحامي/المحاسب لا يرى شاشة أقل)
             // Base: أي فاعل مالي/محامٍ/مدير فريق يحصل ضمنياً على Customers.View حتى لو لم تُسند الصلاحية في Bitmask
-            if (IsSystem || IsAdmin || HasRole("Lawyer.Primary") || HasRoleAlias_TeamManagerDb("Lawyer.Primary") ||
-                HasRole("Lawyer.Associate") || HasRoleAlias_TeamManagerDb("Lawyer.Associate") ||
-                HasRole("Finance.Accountant") || HasRoleAlias_TeamManagerDb("Finance.Accountant") ||
-                HasRole("Team.Manager") || HasRoleAlias_TeamManagerDb("Team.Manager"))
+            if (IsSystem || IsAdmin || HasRole("Lawyer.Primary") || HasRoleAlias("Lawyer.Primary") ||
+                HasRole("Lawyer.Associate") || HasRoleAlias("Lawyer.Associate") ||
+                HasRole("Finance.Accountant") || HasRoleAlias("Finance.Accountant") ||
+                HasRole("Team.Manager") || HasRoleAlias("Team.Manager"))
             {
                 // Must run after _roles is filled, because the role checks read it; storing the
                 // key also makes it appear in Permissions, not only pass HasPermission.
@@ -407,7 +407,7 @@ namespace IxreNor.Infrastructure.Auth
             }
 
             // Finance Accountant deserves explicit fine-grained payroll rights (in case Bitmask is stale)
-            if (HasRole("Finance.Accountant") || HasRoleAlias_TeamManagerDb("Finance.Accountant") ||
+            if (HasRole("Finance.Accountant") || HasRoleAlias("Finance.Accountant") ||
                 HasRole("accountant") || HasRole("Finance.Accountant"))
             {
                 // Added for accountants by the canonical role or the "accountant" alias; the

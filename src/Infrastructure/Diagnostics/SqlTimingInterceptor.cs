@@ -57,8 +57,7 @@ namespace IxreNor.Infrastructure.Diagnostics
 
         private static void StartWatch(DbCommand command)
         {
-            var sw = Stopwatch.StartNew();
-            _watches[command] = sw;
+            _watches[command] = Stopwatch.StartNew();
         }
 
         /// <summary>

@@ -301,8 +301,7 @@ namespace IxreNor.Infrastructure.Maintenance
         /// </summary>
         private async Task DropAndRecreateDatabaseAsync()
         {
-            var cs = _db.Database.GetDbConnection().ConnectionString;
-            var csb = new SqlConnectionStringBuilder(cs);
+            var csb = new SqlConnectionStringBuilder(_db.Database.GetDbConnection().ConnectionString);
 
             if (string.IsNullOrWhiteSpace(csb.InitialCatalog))
                 csb.InitialCatalog = "IxreNorDB";

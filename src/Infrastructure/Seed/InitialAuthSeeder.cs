@@ -876,7 +876,7 @@ public static class InitialAuthSeeder
             }
 
             // 2.1) Normalize / Merge duplicates by Arabic display or English alias
-            foreach (var (name, inv) in roleSeed)
+            foreach (var (name, arDisplay) in roleSeed)
             {
                 // Aliases that belong to each canonical role. Rows with these names are merged
                 // into the canonical role's keeper, and an unknown name gets no aliases.
@@ -893,7 +893,7 @@ public static class InitialAuthSeeder
 
                 // Runs sequentially per role, and each call clears the tracker, so one role's
                 // merge never sees another role's pending changes.
-                await NormalizeRoleAsync(db, name, inv, altNames);
+                await NormalizeRoleAsync(db, name, arDisplay, altNames);
             }
 
             // Detach everything loaded by the NormalizeRoleAsync calls so we don't
