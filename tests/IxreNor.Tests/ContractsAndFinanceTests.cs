@@ -1,7 +1,7 @@
 /*
- * Contracts (job 12), receipt vouchers (18), instalment payments (20), payment accounts (21) and the
- * dashboard's payments due (4): ContractsService, FinanceService, PaymentsService and
- * PaymentAccountsService on a bootstrapped local-client database with lawyers and customers.
+ * Contracts, receipt vouchers, instalment payments, payment accounts and the dashboard's payments
+ * due: ContractsService, FinanceService, PaymentsService and PaymentAccountsService on a
+ * bootstrapped local-client database with lawyers and customers.
  */
 using System.ComponentModel.DataAnnotations;
 using IxreNor.Entities;

@@ -1,5 +1,5 @@
 /*
- * The contract editor's view model (job 12) as the contracts screen drives it, without WPF:
+ * The contract editor's view model as the contracts screen drives it, without WPF:
  * ContractsWizardViewModel.Recalc (VAT, total, end date, remainder after the advance payment and
  * the instalment amount) and SaveAsync through ContractsService (a new contract with its advance
  * receipt and instalments, an edit that keeps the advance date, a renewal, and the refusals).

@@ -1,5 +1,5 @@
 /*
- * Customers (job 11) and powers of attorney (job 13) through the program's services on a
+ * Customers and powers of attorney through the program's services on a
  * bootstrapped local-client database: customer save with authorized persons, co-lawyers and
  * attachments, codes from the numbering settings, the scoped search, lookups, and the power of
  * attorney life cycle with its Excel export read back.

@@ -1,5 +1,5 @@
 /*
- * Dashboard (job 4): the appeal-deadline card. DashboardViewModel builds one AppealCountdownItem per
+ * Dashboard: the appeal-deadline card. DashboardViewModel builds one AppealCountdownItem per
  * case waiting for its higher-court number (case id, number, customer, deadline, status) and the
  * card shows its countdown; the view model itself starts WPF timers, so the card item is checked
  * as the view model fills it: working days leave out Friday and Saturday, five or fewer make the

@@ -1,5 +1,5 @@
 /*
- * Employees (job 9) through the add/edit employee form's view model, AddEmployeeWindowViewModel,
+ * Employees through the add/edit employee form's view model, AddEmployeeWindowViewModel,
  * as the window uses it: the Save command's validation (required fields, the Saudi mobile rule,
  * the pay fields typed as text) and loading a stored employee for editing from a bootstrapped
  * local-client database. Saving shows message boxes, so the write itself is followed through the

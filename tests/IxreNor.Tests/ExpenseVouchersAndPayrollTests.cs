@@ -1,5 +1,5 @@
 /*
- * Expense vouchers (job 19), employees (job 9) and payroll runs (job 10) through
+ * Expense vouchers, employees and payroll runs through
  * ExpenseVouchersService and PayrollService on a bootstrapped local-client database. The signed-in
  * user is set through AuthContext.SetCurrent, which AuthService.GetCurrentUser falls back to.
  */

@@ -1,5 +1,5 @@
 /*
- * The PDF and Excel exports (jobs' export parts) through the program's own export code on a
+ * The PDF and Excel exports through the program's own export code on a
  * bootstrapped local-client database: each file is read back (PdfPig for PDF words, ClosedXML for
  * .xlsx) and must hold the rows, the totals and the office name from IdentitySettings. Also the
  * office vCard QR, decoded back from its PNG.

@@ -1,6 +1,6 @@
 /*
- * Legal cases search and its PDF list (job 14), hearings with the automatic next session and the pending-session
- * lists (job 15), and internal tasks with in-app notices and e-mail (job 8), run through the
+ * Legal cases search and its PDF list, hearings with the automatic next session and the
+ * pending-session lists, and internal tasks with in-app notices and e-mail, run through the
  * services on a bootstrapped local-client database. Task e-mails go to a real SMTP server
  * (Debian's python3-aiosmtpd) that the test starts on 127.0.0.1 at a free port.
  */

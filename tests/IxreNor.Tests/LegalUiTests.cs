@@ -1,5 +1,5 @@
 /*
- * The hearing window's own logic (job 15), run through LegalCaseSessionWindowViewModel without WPF:
+ * The hearing window's own logic, run through LegalCaseSessionWindowViewModel without WPF:
  * the Gregorian date and its Um al-Qura (Hijri) pickers follow each other, the next-session section
  * and its checks follow the session's outcome, and a session recorded from the window reaches
  * LegalCaseSessionService with its Hijri text, so the next session is made automatically. The

@@ -1,5 +1,5 @@
 /*
- * The server edition's schema (job 1, SQL Server by migrations), checked without a server through
+ * The server edition's schema (SQL Server by migrations), checked without a server through
  * EF's own services on a SQL Server-configured AppDbContext: the migration chain is found in id
  * order, the snapshot matches the model, the chain's operations applied in order give exactly the
  * model's tables, columns, keys and indexes, and the script EF generates creates every table.

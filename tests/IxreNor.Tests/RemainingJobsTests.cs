@@ -1,9 +1,9 @@
 /*
- * Backup, restore and factory reset (job 3), government transactions (job 16) and finance analytics
- * (job 17). The reset runs DataResetService on the local-client database and the next start's
- * Bootstrapper; backup and restore are SQL Server only, so their refusals are tested. The two view
- * models touch WPF in their constructors, busy setters and message boxes, so they are made without
- * a constructor and only their data steps that name no WPF type are run, through reflection.
+ * Backup, restore and factory reset, government transactions and finance analytics. The reset
+ * runs DataResetService on the local-client database and the next start's Bootstrapper; backup
+ * and restore are SQL Server only, so their refusals are tested. The two view models touch WPF in
+ * their constructors, busy setters and message boxes, so they are made without a constructor and
+ * only their data steps that name no WPF type are run, through reflection.
  */
 using System.Collections.ObjectModel;
 using System.Reflection;
@@ -89,7 +89,7 @@ public class RemainingJobsTests
         return (int.Parse(parts[1]), parts[2]);
     }
 
-    // ---------------------------------------------------------------- job 3
+    // ---------------------------------------------------------------- backup, restore and factory reset
 
     [Fact]
     public async Task FactoryReset_EmptiesTheData_ReseedsReferenceDataAndSystemUsers_AndTheNextStartCompletesTheSeed()
@@ -170,7 +170,7 @@ public class RemainingJobsTests
         }
     }
 
-    // ---------------------------------------------------------------- job 16
+    // ---------------------------------------------------------------- government transactions
 
     [Fact]
     public async Task GovernmentTransactions_LookupsScopedToTheLawyer_NextNumberCountsArchived_HistoryNewestFirst()
@@ -222,7 +222,7 @@ public class RemainingJobsTests
         Assert.Equal(new[] { "غير محدد", "المستخدم lawyerA" }, vm.HistoryItems.Select(h => h.ActorName));
     }
 
-    // ---------------------------------------------------------------- job 17
+    // ---------------------------------------------------------------- finance analytics
 
     [Fact]
     public async Task FinanceAnalytics_MonthlyChartScopedByRole_ActivityChart_AndCaseStatusSummary()

@@ -1,5 +1,5 @@
 /*
- * The shell's forced password change (job 2) through ChangePasswordDialogViewModel as the change-
+ * The shell's forced password change through ChangePasswordDialogViewModel as the change-
  * password dialog drives it: a confirmation that differs from the new password is refused before
  * the service is called (the old password still works and the dialog stays open); a matching one
  * changes the password, clears the must-change flag and closes the dialog with true. The dialog

@@ -1,5 +1,5 @@
 /*
- * Start path (job 1) and the password rules sign-in rests on (job 2): the program's Bootstrapper
+ * Start path and the password rules sign-in rests on: the program's Bootstrapper
  * makes and seeds the local-client database, and running it again adds nothing.
  */
 using IxreNor.Infrastructure;

@@ -1,5 +1,5 @@
 /*
- * Users, roles, permissions and sign-in (jobs 2, 6, 7) through UsersService, RolesService,
+ * Users, roles, permissions and sign-in through UsersService, RolesService,
  * PermissionsService, AuthService and the AuthContext builder on a bootstrapped local-client
  * database. Paths whose body names WPF (AuthService.LoginAsync and GetCurrentUser, so also
  * UsersService's role/team assignment with its signed-in-user check) are followed in the code.

@@ -1,5 +1,5 @@
 /*
- * The add-user form (job 6) through AddUserDialogViewModel, as AddUserWindow uses it: field rules
+ * The add-user form through AddUserDialogViewModel, as AddUserWindow uses it: field rules
  * that keep Save disabled, and the form's values handed to UsersService.CreateAsync through
  * ToUserInput. The form is left one rule short of valid on purpose: the moment it becomes valid
  * the view model re-queries its commands through WPF's CommandManager, which cannot load here.
