@@ -21,7 +21,7 @@ using Xunit;
 
 namespace IxreNor.Tests;
 
-public class RemainingJobsTests
+public class MaintenanceGovernmentAndFinanceTests
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
