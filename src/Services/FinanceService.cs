@@ -190,13 +190,15 @@ public sealed partial class FinanceService
                 var invoiceChanged = !string.Equals(newInvoice, v.InvoiceNumber, StringComparison.OrdinalIgnoreCase);
                 var amountChanged = Math.Abs(previousAmount - req.Amount) > 0.0001m;
                 var receivedAtChanged = Math.Abs((previousReceivedAt - (req.ReceivedAtUtc ?? previousReceivedAt)).TotalSeconds) > 0.001d;
+                var accountChanged = v.PaymentAccountId != req.PaymentAccountId;
                 var financeImpactChanged =
                     customerChanged ||
                     contractChanged ||
                     methodChanged ||
                     invoiceChanged ||
                     amountChanged ||
-                    receivedAtChanged;
+                    receivedAtChanged ||
+                    accountChanged;
 
                 PaymentAccount? accountForBalance = null;
 
@@ -210,10 +212,16 @@ public sealed partial class FinanceService
                 }
 
                 Dictionary<int, PaymentBaseline> baseline = new();
+                Dictionary<int, PaymentBaseline> previousContractBaseline = new();
+                var previousContractId = v.ContractId ?? 0;
 
                 if (financeImpactChanged)
                 {
-                    baseline = await CaptureNonReceiptPaymentBaselineAsync(v.ContractId ?? 0, ct);
+                    // Each contract gets its own baseline; a receipt moved to another contract
+                    // leaves the old contract to be rebuilt as well.
+                    baseline = await CaptureNonReceiptPaymentBaselineAsync(req.ContractId ?? 0, ct);
+                    if (contractChanged)
+                        previousContractBaseline = await CaptureNonReceiptPaymentBaselineAsync(previousContractId, ct);
 
                     if (!v.PaymentTransactionId.HasValue)
                         v.PaymentTransactionId = paymentTxId;
@@ -247,6 +255,8 @@ public sealed partial class FinanceService
                     // voucher is saved first (inside the transaction).
                     await _db.SaveChangesAsync(ct);
                     await RebuildContractPaymentsAsync(v.ContractId ?? 0, baseline, ct);
+                    if (contractChanged)
+                        await RebuildContractPaymentsAsync(previousContractId, previousContractBaseline, ct);
                 }
 
                 await _db.SaveChangesAsync(ct);

@@ -212,6 +212,24 @@ public class ContractsAndFinanceTests
             Amount = 287.5m, Method = PaymentMethod.Cash, PaymentAccountId = w.CashId
         });
         Assert.Equal(287.5m, (await InstalmentsAsync(dto.Id))[1].AmountPaid);
+        // Only the account changes: the receipt is stored on the new account.
+        var till = await new PaymentAccountsService().SaveAsync(new PaymentAccountsService.SavePaymentAccountRequest { Name = "صندوق الفرع", Type = PaymentAccountType.Cash });
+        FinanceService.UpdateReceiptRequest Edit(int contractId) => new()
+        {
+            InvoiceNumber = "INV-7", CustomerId = w.CustomerA, ContractId = contractId, PaymentTransactionId = second.Id,
+            Amount = 287.5m, Method = PaymentMethod.Cash, PaymentAccountId = till.Id
+        };
+        Assert.Equal(till.Id, (await new FinanceService(TestDatabase.Open()).UpdateReceiptAsync(receipt.Id, Edit(dto.Id))).PaymentAccountId);
+        // Moved to another contract: the old one no longer counts it, and the new one keeps a payment made without a receipt.
+        var other = NewContract(w, w.CustomerA);
+        await new ContractsService(TestDatabase.Open(), Lawyer(w.Lawyer)).CreateOrUpdateAsync(other, default);
+        using (var db = TestDatabase.Open())
+        {
+            (await db.PaymentTransactions.OrderBy(p => p.SequenceNo).FirstAsync(p => p.ContractId == other.Id)).AmountPaid = 50m;
+            await db.SaveChangesAsync();
+        }
+        await new FinanceService(TestDatabase.Open()).UpdateReceiptAsync(receipt.Id, Edit(other.Id));
+        Assert.Equal((0m, 50m), ((await InstalmentsAsync(dto.Id))[1].AmountPaid, (await InstalmentsAsync(other.Id))[0].AmountPaid));
         Assert.True(await new FinanceService(TestDatabase.Open()).DeleteReceiptAsync(receipt.Id));
         Assert.Equal(new[] { 287.5m, 0m }, (await InstalmentsAsync(dto.Id)).Take(2).Select(r => r.AmountPaid));
     }
