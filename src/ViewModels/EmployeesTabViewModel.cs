@@ -153,8 +153,9 @@ namespace IxreNor.ViewModels
                     if (SelectedItem == null) return false;
                     var ctx = _auth ?? IxreNor.Services.AuthService.GetCurrentUser();
                     if (ctx == null) return false;
-                    if (HasPermission(ctx, "Employees.View")) return true;
-                    return IsAdminLike(ctx) || IsAccountant(ctx);
+                    // Editing takes the same right as adding; viewing alone does not allow it.
+                    if (HasPermission(ctx, "Employees.Add")) return true;
+                    return IsAdminLike(ctx);
                 }
                 catch { return false; }
             }

@@ -2,10 +2,11 @@
  * Employees through the add/edit employee form's view model, AddEmployeeWindowViewModel,
  * as the window uses it: the Save command's validation (required fields, the Saudi mobile rule,
  * the pay fields typed as text) and loading a stored employee for editing from a bootstrapped
- * local-client database. Saving shows message boxes, so the write itself is followed through the
+ * local-client database, and who the list offers editing to. Saving shows message boxes, so the write itself is followed through the
  * code; the list's search and CSV export open WPF dialogs and are not run here.
  */
 using IxreNor.Entities;
+using IxreNor.Infrastructure.Auth;
 using IxreNor.ViewModels;
 using Xunit;
 
@@ -92,6 +93,14 @@ public class EmployeesAffairsUiTests
         vm.IsReadOnly = true;
         vm.IsViewOnly = true;
         Assert.False(vm.SaveCommand.CanExecute(null));
+
+        // The list offers edit to a holder of the add right, not to a user who may only view.
+        AuthContext.SetCurrent(new AuthContext(7, "viewer", "viewer", true, false, false, permissions: new[] { "Employees.View" }));
+        var list = new EmployeesTabViewModel { SelectedItem = stored };
+        Assert.True(list.CanViewSelected);
+        Assert.False(list.CanEditSelected);
+        AuthContext.SetCurrent(new AuthContext(7, "hr", "hr", true, false, false, permissions: new[] { "Employees.View", "Employees.Add" }));
+        Assert.True(list.EditSelectedCommand.CanExecute(null));
 
         // An id that is not stored leaves a new form untouched.
         var fresh = new AddEmployeeWindowViewModel();
