@@ -2,8 +2,9 @@
  * Employees through the add/edit employee form's view model, AddEmployeeWindowViewModel,
  * as the window uses it: the Save command's validation (required fields, the Saudi mobile rule,
  * the pay fields typed as text) and loading a stored employee for editing from a bootstrapped
- * local-client database, and who the list offers editing to. Saving shows message boxes, so the write itself is followed through the
- * code; the list's search and CSV export open WPF dialogs and are not run here.
+ * local-client database, and who the list offers editing to. Saving shows message boxes, so the
+ * write itself is followed through the code; the list's search and CSV export open WPF dialogs and
+ * are not run here.
  */
 using IxreNor.Entities;
 using IxreNor.Infrastructure.Auth;
