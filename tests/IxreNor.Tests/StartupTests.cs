@@ -47,6 +47,9 @@ public class StartupTests
             var sysadmin = await db.Users.IgnoreQueryFilters().Include(u => u.UserRoles).ThenInclude(ur => ur.Role)
                 .SingleAsync(u => u.Username == "sysadmin");
             Assert.Contains(sysadmin.UserRoles, ur => ur.Role!.Name == "admin");
+            // A system account's password comes from its setting.
+            var sysroot = await db.Users.IgnoreQueryFilters().SingleAsync(u => u.Username == "sysroot");
+            Assert.True(PasswordHasher.VerifyPassword(TestDatabase.SysrootPassword, sysroot.Salt, sysroot.PasswordHash));
 
             Assert.Contains(await db.CustomerTypes.Select(t => t.NameAr).ToListAsync(), n => n == "مواطن");
             Assert.True(await db.CountryDialCodes.AnyAsync(d => d.DialCode == "+966"));
@@ -83,6 +86,9 @@ public class StartupTests
             var sysadmin = await db.Users.IgnoreQueryFilters().Include(u => u.UserRoles).ThenInclude(ur => ur.Role)
                 .SingleAsync(u => u.Username == "sysadmin");
             Assert.Contains(sysadmin.UserRoles, ur => ur.Role!.Name == "admin");
+            // A system account's password comes from its setting.
+            var sysroot = await db.Users.IgnoreQueryFilters().SingleAsync(u => u.Username == "sysroot");
+            Assert.True(PasswordHasher.VerifyPassword(TestDatabase.SysrootPassword, sysroot.Salt, sysroot.PasswordHash));
         }
     }
 

@@ -10,6 +10,12 @@ namespace IxreNor.Tests;
 
 public static class TestDatabase
 {
+    /// <summary>Runs before any test, so the program's settings, read once, carry sysroot's password.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void SetSettings() => Environment.SetEnvironmentVariable("SystemAccounts__SysrootPassword", SysrootPassword);
+
+    public const string SysrootPassword = "Root#Setting1";
+
     /// <summary>Switches to a new empty database folder and bootstraps it.</summary>
     public static async Task<string> CreateAsync()
     {

@@ -154,6 +154,12 @@ internal static class AppRuntimeOptions
 
     public static string DemoSqliteConnectionString => SqliteConnectionString;
 
+    /// <summary>
+    /// One setting by key, such as SystemAccounts:SysadminPassword, from appsettings.json or an
+    /// environment variable (SystemAccounts__SysadminPassword); null when it is not set.
+    /// </summary>
+    public static string? GetSetting(string key) => Config[key];
+
     private static IConfigurationRoot BuildConfig()
     {
         var baseDir = AppContext.BaseDirectory;

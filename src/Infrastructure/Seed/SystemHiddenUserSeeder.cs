@@ -9,6 +9,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using IxreNor.Entities;
+using IxreNor.Infrastructure.Runtime;
 
 namespace IxreNor.Infrastructure.Seed;
 
@@ -19,10 +20,12 @@ public static class SystemHiddenUserSeeder
     /// the role queries, so changing it changes both the account name and the role lookup.
     /// </summary>
     private const string SYSADMIN_USERNAME = "sysadmin";
-    private const string SYSADMIN_PASSWORD = "CHANGE_ME_SYSADMIN_PASSWORD";
+    // The passwords are the settings SystemAccounts:SysadminPassword and
+    // SystemAccounts:SysrootPassword; unset, they keep these values.
+    private static string SYSADMIN_PASSWORD => AppRuntimeOptions.GetSetting("SystemAccounts:SysadminPassword") ?? "CHANGE_ME_SYSADMIN_PASSWORD";
 
     private const string SYSROOT_USERNAME = "sysroot";
-    private const string SYSROOT_PASSWORD = "CHANGE_ME_SYSROOT_PASSWORD";
+    private static string SYSROOT_PASSWORD => AppRuntimeOptions.GetSetting("SystemAccounts:SysrootPassword") ?? "CHANGE_ME_SYSROOT_PASSWORD";
 
     // الأدوار الثابتة (Fixed Roles) — الـ seeder يضمنها في DB
     // sysadmin = صلاحيات كاملة (يساوي admin)
@@ -284,7 +287,7 @@ public static class SystemHiddenUserSeeder
         else
         {
             // On every run an existing account is forced back to system and active, its salt and
-            // hash are regenerated from the constant password, and the failed-login count and
+            // hash are regenerated from the configured password, and the failed-login count and
             // lockout are cleared.
             if (!existing.IsSystem)
                 existing.IsSystem = true;

@@ -525,8 +525,9 @@ ELSE
         {            byte[] saltBytes;
             byte[] hashBytes;
             // PasswordHasher fills the salt and hash through out parameters; only these are
-            // stored, and MustChangePassword is set on the new account.
-            PasswordHasher.HashPassword("Change@123", out saltBytes, out hashBytes);
+            // stored, and MustChangePassword is set on the new account. The password is the
+            // SystemAccounts:SysadminPassword setting, or Change@123 when it is not set.
+            PasswordHasher.HashPassword(IxreNor.Infrastructure.Runtime.AppRuntimeOptions.GetSetting("SystemAccounts:SysadminPassword") ?? "Change@123", out saltBytes, out hashBytes);
             user = new User
             {
                 Username = "sysadmin",
