@@ -27,6 +27,10 @@ namespace IxreNor.Models
         public bool CanViewAll { get; set; }
         /// <summary>True: active cases only; false: inactive only; null: both.</summary>
         public bool? ShowOnlyActiveCases { get; set; }
+        /// <summary>First open date (the creation date where none is set), inclusive.</summary>
+        public DateOnly? StartDateFrom { get; set; }
+        /// <summary>Last open date, inclusive.</summary>
+        public DateOnly? StartDateTo { get; set; }
     }
 
     /// <summary>One page of cases and the total count over all pages.</summary>

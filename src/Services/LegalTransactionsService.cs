@@ -93,7 +93,7 @@ namespace IxreNor.Services
         /// co-lawyer of the customer; with no signed-in user the result is empty. Filters: free-text
         /// tokens (each must match the case numbers, customer name/code or description), exact
         /// customer code, primary lawyer, status (enum name or Arabic word), case and court type
-        /// (enum name or Arabic label) and active-only. Newest open date first.
+        /// (enum name or Arabic label), active-only and an open-date range. Newest open date first.
         /// </summary>
         public async Task<LegalTransactionsSearchResult> SearchAsync(LegalTransactionsSearchRequest req, CancellationToken ct = default)
         {
@@ -151,6 +151,18 @@ namespace IxreNor.Services
 
             if (req.ShowOnlyActiveCases == true)
                 q = q.Where(c => c.IsActive);
+
+            if (req.StartDateFrom.HasValue)
+            {
+                var from = req.StartDateFrom.Value.ToDateTime(TimeOnly.MinValue);
+                q = q.Where(c => (c.OpenDate ?? c.CreatedAt) >= from);
+            }
+
+            if (req.StartDateTo.HasValue)
+            {
+                var to = req.StartDateTo.Value.ToDateTime(TimeOnly.MaxValue);
+                q = q.Where(c => (c.OpenDate ?? c.CreatedAt) <= to);
+            }
 
             var total = await q.CountAsync(ct);
             if (total == 0)

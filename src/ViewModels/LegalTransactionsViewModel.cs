@@ -788,6 +788,14 @@ namespace IxreNor.ViewModels
 			return string.Join(" ", parts.Where(x => !string.IsNullOrWhiteSpace(x)));
 		}
 
+		/// <summary>The date filters are typed as yyyy-MM-dd; other text leaves that end open.</summary>
+		private static DateOnly? ParseDateOrNull(string? text)
+		{
+			if (string.IsNullOrWhiteSpace(text)) return null;
+			return DateOnly.TryParseExact(text.Trim(), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
+										  System.Globalization.DateTimeStyles.None, out var d) ? d : null;
+		}
+
 		/// <summary>
 		/// Several calls may overlap. Each cancels the one before it, waits for _ops, and applies
 		/// its page only if it is still the newest. The force argument does not change this path.
@@ -830,7 +838,9 @@ namespace IxreNor.ViewModels
 					Page = Page,
 					PageSize = PageSize,
 					CanViewAll = DetermineCanViewAllCases(),
-					ShowOnlyActiveCases = ShowOnlyActiveCases
+					ShowOnlyActiveCases = ShowOnlyActiveCases,
+					StartDateFrom = ParseDateOrNull(StartDateFromText),
+					StartDateTo = ParseDateOrNull(StartDateToText)
 				};
 
 				// The request carries CanViewAll only for admin-like users, so other users get a

@@ -230,6 +230,8 @@ public class LegalAndTasksTests
         Assert.Equal("4410003,4410001", Numbers(await Search(o.Admin, new() { CanViewAll = true, CustomerCode = "C-0001" })));
         Assert.Equal("4410002", Numbers(await Search(o.Admin, new() { CanViewAll = true, Status = "مغلق" })));
         Assert.Equal("4410003", Numbers(await Search(o.Admin, new() { CanViewAll = true, LawyerId = o.Lawyer2.UserId })));
+        Assert.Equal("4410002,4410001", Numbers(await Search(o.Admin, new()
+        { CanViewAll = true, StartDateFrom = DateOnly.FromDateTime(DateTime.Today.AddDays(-30)), StartDateTo = DateOnly.FromDateTime(DateTime.Today.AddDays(-20)) })));
         var page2 = await Search(o.Admin, new() { CanViewAll = true, Page = 2, PageSize = 2 });
         Assert.Equal((3, "4410001"), (page2.TotalCount, Numbers(page2)));
 
