@@ -266,12 +266,13 @@ namespace IxreNor.ViewModels
                     });
                 }
 
-                // The users listed are those returned for this target. Pre-checking comes from the
-                // member ids of the target's teams and never includes the target.
+                // The users listed are those returned for this target, or every non-system user
+                // when none are. Pre-checking comes from the member ids of the target's teams and
+                // never includes the target.
                 var users = await _usersService.GetUsersForTeamPickAsync(uid);
                 if (users.Count == 0)
                 {
-                    var _ = await _usersService.GetAllUsersAsync();
+                    users = await _usersService.GetAllUsersAsync();
                 }
 
                 // Get IDs of users belonging to the current manager's teams
