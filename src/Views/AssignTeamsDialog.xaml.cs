@@ -46,9 +46,11 @@ namespace IxreNor.Views
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             // A caller-supplied view model is kept; otherwise one is built with user id 0, and the
-            // real id is pushed in afterwards by SyncUserIdIntoVm.
+            // real id is pushed in afterwards by SyncUserIdIntoVm. An id held by the Tag or by the
+            // DataContext being replaced is kept as SelectedUserId first.
             if (DataContext is not AssignTeamsDialogViewModel)
             {
+                SelectedUserId ??= ExtractUserIdFromTagOrDataContext();
                 DataContext = new AssignTeamsDialogViewModel(new UsersService(), userId: 0);
             }
 
