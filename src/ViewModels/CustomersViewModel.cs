@@ -515,6 +515,24 @@ namespace IxreNor.ViewModels
         /// Both app-wide user events lead to TriggerRefreshLawyers. Exceptions are swallowed so a
         /// failed refresh never reaches the code that raised the event.
         /// </summary>
+        /// <summary>
+        /// Attaches the two static AppEvents handlers again after Deactivate; the wizard calls it
+        /// when it is shown, and Deactivate when it leaves the screen, so a closed form is not
+        /// kept alive by the static events.
+        /// </summary>
+        public void Activate()
+            {
+            Deactivate();
+            AppEvents.UsersChanged += AppEvents_UsersChanged;
+            AppEvents.UserCreated += AppEvents_UserCreated;
+            }
+
+        public void Deactivate()
+            {
+            AppEvents.UsersChanged -= AppEvents_UsersChanged;
+            AppEvents.UserCreated -= AppEvents_UserCreated;
+            }
+
         private void AppEvents_UsersChanged()
             {
             try

@@ -113,6 +113,7 @@ namespace IxreNor.Views
                 // across repeated Loaded events.
                 vm.OnSaved -= Vm_OnSaved;
                 vm.OnSaved += Vm_OnSaved;
+                vm.Activate();
             }
 
             EvaluateReadOnlyFromAuth();
@@ -120,13 +121,17 @@ namespace IxreNor.Views
         }
 
         /// <summary>
-        /// Removes both the OnSaved handler and the static AppEvents handlers, since a static event
-        /// keeps a reference to this control for as long as it stays subscribed.
+        /// Removes the OnSaved handler and the static AppEvents handlers of this control and of its
+        /// view model, since a static event keeps a reference to them for as long as it stays
+        /// subscribed; Loaded attaches them again.
         /// </summary>
         private void CustomersWizard_Unloaded(object sender, RoutedEventArgs e)
         {
             if (DataContext is CustomersViewModel vm)
+            {
                 vm.OnSaved -= Vm_OnSaved;
+                vm.Deactivate();
+            }
 
             CustomersWizard_Unloaded_AppEvents(sender, e);
         }
