@@ -137,11 +137,7 @@ namespace IxreNor.ViewModels
             {
                 // A user switch changes the result of every permission property, so both the bound
                 // Can* values and the command states are refreshed.
-                AuthService.CurrentUserChanged += _ =>
-                {
-                    NotifyPermissionsChanged();
-                    InvalidateCommands();
-                };
+                AuthService.CurrentUserChanged += OnCurrentUserChanged;
             }
             catch
             {
@@ -155,6 +151,30 @@ namespace IxreNor.ViewModels
                 AppEvents.PaymentAccountsChanged += AppEvents_PaymentAccountsChanged;
             }
             catch { }
+        }
+
+        private void OnCurrentUserChanged(AuthContext _)
+        {
+            NotifyPermissionsChanged();
+            InvalidateCommands();
+        }
+
+        /// <summary>
+        /// Attaches the two static handlers again after Deactivate; the details tab calls it when
+        /// it is shown, and Deactivate when it leaves the screen, so a closed tab is not kept alive
+        /// by the static events.
+        /// </summary>
+        public void Activate()
+        {
+            Deactivate();
+            AuthService.CurrentUserChanged += OnCurrentUserChanged;
+            AppEvents.PaymentAccountsChanged += AppEvents_PaymentAccountsChanged;
+        }
+
+        public void Deactivate()
+        {
+            AuthService.CurrentUserChanged -= OnCurrentUserChanged;
+            AppEvents.PaymentAccountsChanged -= AppEvents_PaymentAccountsChanged;
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 /*
- * Shows one expense voucher: the constructor attaches an ExpenseVoucherDetailsViewModel, and
- * LoadDetails selects the voucher by setting its ExpenseId. Both skip work in the designer, so
+ * Shows one expense voucher: the constructor attaches an ExpenseVoucherDetailsViewModel, whose
+ * static event handlers are attached while the tab is loaded, and LoadDetails selects the voucher
+ * by setting its ExpenseId. Both skip work in the designer, so
  * LoadDetails relies on the constructor having set DataContext.
  */
 using System.ComponentModel;
@@ -22,6 +23,9 @@ namespace IxreNor.Views
                 return;
 
             DataContext = new ExpenseVoucherDetailsViewModel();
+            // The model's static event handlers are released while the tab is off screen.
+            Loaded += (_, _) => ViewModel.Activate();
+            Unloaded += (_, _) => ViewModel.Deactivate();
         }
 
         public void LoadDetails(int voucherId)
