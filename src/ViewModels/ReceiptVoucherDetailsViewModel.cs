@@ -307,6 +307,19 @@ namespace IxreNor.ViewModels
             }
         }
 
+        /// <summary>
+        /// Attaches the static handler again after Deactivate; the details tab calls it when it is
+        /// shown, and Deactivate when it leaves the screen, so a closed tab is not kept alive by
+        /// the static event.
+        /// </summary>
+        public void Activate()
+        {
+            Deactivate();
+            AppEvents.PaymentAccountsChanged += AppEvents_PaymentAccountsChanged;
+        }
+
+        public void Deactivate() => AppEvents.PaymentAccountsChanged -= AppEvents_PaymentAccountsChanged;
+
         private void AppEvents_PaymentAccountsChanged()
         {
             QueuePaymentAccountsReload();

@@ -33,6 +33,9 @@ namespace IxreNor.Views
             this.Loaded += ReceiptVoucherDetailsTab_Loaded;
             this.Unloaded += ReceiptVoucherDetailsTab_Unloaded;
             this.DataContextChanged += ReceiptVoucherDetailsTab_DataContextChanged;
+            // The model's static event handler is released while the tab is off screen.
+            this.Loaded += (_, _) => ViewModel?.Activate();
+            this.Unloaded += (_, _) => ViewModel?.Deactivate();
 
             // Ensure DataContext exists when tab is constructed
             EnsureReceiptVoucherDetailsVm();
