@@ -512,10 +512,6 @@ namespace IxreNor.ViewModels
             ApplyCoLawyersSelectionCommand = new RelayCommand(_ => { if (CanModifyForm()) ApplyCoLawyersSelection(); }, _ => CanModifyForm());
             }
         /// <summary>
-        /// Both app-wide user events lead to TriggerRefreshLawyers. Exceptions are swallowed so a
-        /// failed refresh never reaches the code that raised the event.
-        /// </summary>
-        /// <summary>
         /// Attaches the two static AppEvents handlers again after Deactivate; the wizard calls it
         /// when it is shown, and Deactivate when it leaves the screen, so a closed form is not
         /// kept alive by the static events.
@@ -533,6 +529,10 @@ namespace IxreNor.ViewModels
             AppEvents.UserCreated -= AppEvents_UserCreated;
             }
 
+        /// <summary>
+        /// Both app-wide user events lead to TriggerRefreshLawyers. Exceptions are swallowed so a
+        /// failed refresh never reaches the code that raised the event.
+        /// </summary>
         private void AppEvents_UsersChanged()
             {
             try

@@ -1,8 +1,8 @@
 /*
  * Shows one expense voucher: the constructor attaches an ExpenseVoucherDetailsViewModel, whose
  * static event handlers are attached while the tab is loaded, and LoadDetails selects the voucher
- * by setting its ExpenseId. Both skip work in the designer, so
- * LoadDetails relies on the constructor having set DataContext.
+ * by setting its ExpenseId. Both skip work in the designer, so LoadDetails relies on the
+ * constructor having set DataContext.
  */
 using System.ComponentModel;
 using System.Windows.Controls;
